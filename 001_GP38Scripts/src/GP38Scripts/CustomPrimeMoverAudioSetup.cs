@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace GP38Scripts
+{
+    /// <summary>
+    /// Has no members. It only marks a GameObject.
+    /// </summary>
+    public class CustomPrimeMoverAudioSetup : MonoBehaviour
+    {
+    }
+}
