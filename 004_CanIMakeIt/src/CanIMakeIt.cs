@@ -1,10 +1,9 @@
-using Helpers;
 using KeyValue.Runtime;
 using Model;
 using Model.AI;
 using Model.Definition;
 using Model.Definition.Data;
-using Model.OpsNew;
+using Model.Ops;
 using Model.Physics;
 using Railloader;
 using RollingStock;
@@ -13,11 +12,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UI.Console;
-using UI.Logs;
 using UI.Map;
-using UI.StatusBar;
 using UnityEngine;
-using UnityEngine.Assertions;
 using Car = Model.Car;
 
 namespace CanIMakeIt {

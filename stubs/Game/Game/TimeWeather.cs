@@ -1,0 +1,38 @@
+// Stand-in for the game clock: game time runs at TimeMultiplier times the engine's frame time.
+using UnityEngine;
+
+namespace Game
+{
+    public readonly struct GameDateTime
+    {
+        public static readonly GameDateTime Zero = new(0);
+
+        public GameDateTime(double totalSeconds)
+        {
+            TotalSeconds = totalSeconds;
+        }
+
+        public double TotalSeconds { get; }
+
+        public int Day => (int)(TotalSeconds / 86400);
+
+        public float Hours => (float)(TotalSeconds % 86400 / 3600);
+
+        public GameDateTime AddingSeconds(double seconds) => new(TotalSeconds + seconds);
+
+        public override string ToString() => $"Day {Day + 1} {(int)Hours:00}:{(int)(TotalSeconds % 3600 / 60):00}";
+    }
+
+    public class TimeWeather : MonoBehaviour
+    {
+        public static GameDateTime Now { get; set; }
+
+        /// <summary>Game seconds per real second.</summary>
+        public static float TimeMultiplier { get; set; } = 60;
+
+        private void Update()
+        {
+            Now = Now.AddingSeconds(Time.deltaTime * TimeMultiplier);
+        }
+    }
+}

@@ -1,0 +1,28 @@
+// Stand-in for the game's interchange: at each service it delivers a new car for each order.
+using System.Collections.Generic;
+using Model.Definition;
+using Model.Definition.Data;
+using Serilog;
+
+namespace Model.Ops
+{
+    public class Interchange : IndustryComponent
+    {
+        public string reportingMark = "";
+
+        /// <summary>Definitions of the cars ordered and not yet delivered.</summary>
+        public List<TypedContainerItem<CarDefinition>> Orders { get; } = new();
+
+        public override void Service(IndustryContext context)
+        {
+            foreach (var order in Orders)
+            {
+                string mark = context.ReportingMarkForNewCar(order);
+                var ident = new CarIdent(mark, context.RoadNumberForNewCar(mark));
+                var car = TrainController.Shared.CreateCar(order, ident, $"{subIdentifier}-{ident.ReportingMark}{ident.RoadNumber}");
+                Log.Information("{Interchange} delivered {Car} ({Definition})", subIdentifier, car.DisplayName, order.Identifier);
+            }
+            Orders.Clear();
+        }
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in for the game's train controller: the cars in the world and the one the player selected.
+using System.Collections.Generic;
+using System.Linq;
+using Model.Definition;
+using Model.Definition.Data;
+using UnityEngine;
+
+namespace Model
+{
+    public class TrainController : MonoBehaviour
+    {
+        private readonly List<Car> _cars = new();
+
+        public static TrainController Shared { get; private set; } = null!;
+
+        public Car? SelectedCar { get; set; }
+
+        public IEnumerable<Car> Cars => _cars;
+
+        private void Awake()
+        {
+            Shared = this;
+        }
+
+        public Car? CarForId(string carId) => _cars.FirstOrDefault(car => car.id == carId);
+
+        /// <summary>Creates a car of the definition's kind, as the game does when it places one.</summary>
+        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId)
+        {
+            var gameObject = new GameObject(ident.ToString());
+            Car car = definitionInfo.Definition switch
+            {
+                SteamLocomotiveDefinition => gameObject.AddComponent<SteamLocomotive>(),
+                DieselLocomotiveDefinition => gameObject.AddComponent<DieselLocomotive>(),
+                _ => gameObject.AddComponent<Car>()
+            };
+            car.id = carId;
+            car.Ident = ident;
+            car.DefinitionInfo = definitionInfo;
+            _cars.Add(car);
+            return car;
+        }
+    }
+}

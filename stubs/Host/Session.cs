@@ -1,0 +1,170 @@
+// One start of the game: the world loaded, every part in Mods/ loaded through its loader, and the
+// player's lines (console commands and host words) carried out.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Game;
+using HarmonyLib;
+using Model;
+using Railloader;
+using Serilog;
+using UI.Builder;
+using UI.Console;
+using UnityEngine;
+using UnityModManagerNet;
+
+namespace Host
+{
+    public sealed class Session : IDisposable
+    {
+        private UnityModManager.ModEntry? _openSettings;
+        private IModTabHandler? _openTab;
+
+        public Session(string worldPath, string modsDirectory)
+        {
+            Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: "[{Level:u3}] {Message:lj}{NewLine}{Exception}").CreateLogger();
+            Engine.Reset();
+            ConsoleCommands.Clear();
+            World.Load(worldPath);
+            Engine.FrameUpdate += () =>
+            {
+                UnityModManager.Update(Time.deltaTime);
+                PluginLoader.Update();
+            };
+            var context = new ModLoadContext(modsDirectory);
+            UnityModManager.LoadMods(modsDirectory, context.LoadMod);
+            PluginLoader.LoadAll(modsDirectory, context.LoadMod);
+        }
+
+        /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>
+        public static string RepoRoot()
+        {
+            foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+            {
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                {
+                    if (File.Exists(Path.Combine(dir.FullName, "Mods.sln")))
+                    {
+                        return dir.FullName;
+                    }
+                }
+            }
+            throw new DirectoryNotFoundException("Mods.sln not found above the current folder");
+        }
+
+        /// <summary>Carries out one line of the player's and returns what the game shows in answer.</summary>
+        public string Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith('#'))
+            {
+                return "";
+            }
+            if (line.StartsWith('/'))
+            {
+                return ConsoleCommands.Execute(line);
+            }
+            string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string argument = words.Length > 1 ? words[1].Trim() : "";
+            return words[0] switch
+            {
+                "select" => Select(argument),
+                "cars" => ListCars(),
+                "frames" => RunFrames(int.Parse(argument, CultureInfo.InvariantCulture)),
+                "wait" => Wait(double.Parse(argument, CultureInfo.InvariantCulture)),
+                "settings" => OpenSettings(argument),
+                "tab" => OpenTab(argument),
+                "close" => Close(),
+                _ => $"Unknown word: {words[0]}"
+            };
+        }
+
+        private static string Select(string name)
+        {
+            var car = TrainController.Shared.Cars.FirstOrDefault(c => c.id == name || c.DisplayName == name);
+            if (car == null)
+            {
+                return $"No car {name}.";
+            }
+            TrainController.Shared.SelectedCar = car;
+            return $"Selected {car.DisplayName}.";
+        }
+
+        private static string ListCars() => string.Join("\n", TrainController.Shared.Cars.Select(car =>
+            $"{car.id}: {car.DisplayName} ({car.DefinitionInfo.Identifier}), consist {string.Join(" ", car.EnumerateCoupled().Select(c => c.id))}"));
+
+        public string RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Engine.RunFrame();
+            }
+            return $"Time: {TimeWeather.Now}";
+        }
+
+        /// <summary>Runs frames until the given game minutes have passed.</summary>
+        public string Wait(double minutes)
+        {
+            double until = TimeWeather.Now.TotalSeconds + minutes * 60;
+            while (TimeWeather.Now.TotalSeconds < until)
+            {
+                Engine.RunFrame();
+            }
+            return $"Time: {TimeWeather.Now}";
+        }
+
+        private string OpenSettings(string id)
+        {
+            Close();
+            var entry = UnityModManager.FindMod(id);
+            if (entry?.OnGUI == null || !entry.Active)
+            {
+                return $"{id} has no settings open to the player.";
+            }
+            _openSettings = entry;
+            DrawnControls.BeginPass();
+            entry.OnGUI(entry);
+            return Screen(DrawnControls.EndPass());
+        }
+
+        private string OpenTab(string id)
+        {
+            Close();
+            if (PluginLoader.FindPlugin(id) is not IModTabHandler handler)
+            {
+                return $"{id} has no mod tab.";
+            }
+            _openTab = handler;
+            DrawnControls.BeginPass();
+            handler.ModTabDidOpen(new UIPanelBuilder());
+            return Screen(DrawnControls.EndPass());
+        }
+
+        private string Close()
+        {
+            if (_openSettings != null)
+            {
+                _openSettings.OnSaveGUI?.Invoke(_openSettings);
+                _openSettings = null;
+                return "Closed.";
+            }
+            if (_openTab != null)
+            {
+                _openTab.ModTabDidClose();
+                _openTab = null;
+                return "Closed.";
+            }
+            return "";
+        }
+
+        private static string Screen(IReadOnlyList<DrawnControl> controls) => string.Join("\n", controls);
+
+        public void Dispose()
+        {
+            Close();
+            new Harmony("host").UnpatchAll();
+        }
+    }
+}

@@ -1,0 +1,80 @@
+// Stand-in for the plugin loader's types that plugins derive from, implement or are handed.
+using UI.Builder;
+using UI.Console;
+
+namespace Railloader
+{
+    public abstract class PluginBase
+    {
+        private bool _isEnabled;
+
+        public bool IsEnabled
+        {
+            get => _isEnabled;
+            set
+            {
+                if (_isEnabled == value)
+                {
+                    return;
+                }
+                _isEnabled = value;
+                if (value)
+                {
+                    OnEnable();
+                }
+                else
+                {
+                    OnDisable();
+                }
+            }
+        }
+
+        public virtual void OnEnable()
+        {
+        }
+
+        public virtual void OnDisable()
+        {
+        }
+    }
+
+    public abstract class SingletonPluginBase<T> : PluginBase where T : SingletonPluginBase<T>
+    {
+        protected SingletonPluginBase()
+        {
+            Shared = (T)this;
+        }
+
+        public static T? Shared { get; private set; }
+    }
+
+    public interface IModdingContext
+    {
+        void RegisterConsoleCommand(IConsoleCommand command);
+    }
+
+    public interface IModDefinition
+    {
+        string Id { get; }
+
+        string Name { get; }
+
+        string Version { get; }
+    }
+
+    public interface IUIHelper
+    {
+    }
+
+    public interface IUpdateHandler
+    {
+        void Update();
+    }
+
+    public interface IModTabHandler
+    {
+        void ModTabDidOpen(UIPanelBuilder builder);
+
+        void ModTabDidClose();
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for UnityEngine.Component and Behaviour: parts of a GameObject.
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        private GameObject? gameObject_;
+
+        public GameObject gameObject => gameObject_!;
+
+        public Transform transform => gameObject.transform;
+
+        internal void Attach(GameObject owner)
+        {
+            gameObject_ = owner;
+            name = owner.name;
+        }
+
+        public T? GetComponent<T>() => gameObject.GetComponent<T>();
+
+        public T? GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+    }
+
+    public class Behaviour : Component
+    {
+        private bool enabled_ = true;
+
+        public bool enabled
+        {
+            get => enabled_;
+            set
+            {
+                if (enabled_ == value)
+                {
+                    return;
+                }
+                enabled_ = value;
+                if (this is MonoBehaviour behaviour && gameObject.activeInHierarchy)
+                {
+                    if (value)
+                    {
+                        behaviour.Activate();
+                    }
+                    else
+                    {
+                        behaviour.Deactivate();
+                    }
+                }
+            }
+        }
+    }
+}

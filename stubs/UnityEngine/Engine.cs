@@ -1,0 +1,46 @@
+// Stand-in for the engine's player loop: the host runs frames, each advancing the clock and
+// running Start/Update/LateUpdate of the active behaviours, then what the game hooked on.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Engine
+    {
+        internal static readonly List<GameObject> objects = new();
+
+        /// <summary>Runs once per frame, after the behaviours.</summary>
+        public static event Action? FrameUpdate;
+
+        public static void RunFrame()
+        {
+            Time.Advance();
+            var behaviours = objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+            foreach (var behaviour in behaviours)
+            {
+                behaviour.RunFrame("Update");
+            }
+            foreach (var behaviour in behaviours)
+            {
+                behaviour.RunFrame("LateUpdate");
+            }
+            FrameUpdate?.Invoke();
+        }
+
+        /// <summary>Destroys every object and clears the clock, for a new start in the same process.</summary>
+        public static void Reset()
+        {
+            foreach (var gameObject in objects.ToList())
+            {
+                if (gameObject.transform.parent == null)
+                {
+                    gameObject.DestroyNow();
+                }
+            }
+            objects.Clear();
+            FrameUpdate = null;
+            Time.Reset();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.Mathf: the float helpers the parts call.
+using System;
+
+namespace UnityEngine
+{
+    public static class Mathf
+    {
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+    }
+}

@@ -1,0 +1,46 @@
+// Stand-in for UnityEngine.Object: a named engine object that compares equal to null once destroyed.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        internal bool destroyed;
+
+        public string name { get; set; } = "";
+
+        public static void Destroy(Object? obj)
+        {
+            switch (obj)
+            {
+                case GameObject gameObject:
+                    gameObject.DestroyNow();
+                    break;
+                case Component component:
+                    component.gameObject.RemoveComponent(component);
+                    break;
+            }
+        }
+
+        public static bool operator ==(Object? a, Object? b)
+        {
+            bool aNull = a is null || a.destroyed;
+            bool bNull = b is null || b.destroyed;
+            if (aNull || bNull)
+            {
+                return aNull && bNull;
+            }
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object? a, Object? b) => !(a == b);
+
+        public static implicit operator bool(Object? obj) => obj != null;
+
+        public override bool Equals(object? other) => other is Object o ? this == o : other is null && destroyed;
+
+        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+
+        public override string ToString() => name;
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.Random: integer ranges exclude the upper bound, as the engine's do.
+namespace UnityEngine
+{
+    public static class Random
+    {
+        private static readonly System.Random Source = new();
+
+        public static int Range(int minInclusive, int maxExclusive) =>
+            maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
+    }
+}

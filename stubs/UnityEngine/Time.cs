@@ -1,0 +1,26 @@
+// Stand-in for UnityEngine.Time: the engine's clock, advanced one frame at a time by Engine.RunFrame.
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public const float FrameSeconds = 1f / 30f;
+
+        public static float time { get; private set; }
+
+        public static float deltaTime => FrameSeconds;
+
+        public static int frameCount { get; private set; }
+
+        internal static void Advance()
+        {
+            frameCount++;
+            time += FrameSeconds;
+        }
+
+        internal static void Reset()
+        {
+            time = 0;
+            frameCount = 0;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using Host;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Mods.Tests
+{
+    /// <summary>Starts the game as the host does, over a copy of Mods/ and of the world that a test may change first.</summary>
+    public static class Start
+    {
+        public static string Root { get; } = Session.RepoRoot();
+
+        public static string CopyMods()
+        {
+            string target = Path.Combine(Path.GetTempPath(), "mods-tests-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(Path.Combine(Root, "Mods"), "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(target, Path.GetRelativePath(Path.Combine(Root, "Mods"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy);
+            }
+            return target;
+        }
+
+        public static void WriteFile(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, text);
+        }
+
+        public static Session Game(string? mods = null, Action<JObject>? changeWorld = null)
+        {
+            string world = Path.Combine(Root, "stubs", "Host", "world.json");
+            if (changeWorld != null)
+            {
+                var json = JObject.Parse(File.ReadAllText(world));
+                changeWorld(json);
+                world = Path.Combine(Path.GetTempPath(), "world-" + Guid.NewGuid().ToString("N") + ".json");
+                File.WriteAllText(world, json.ToString());
+            }
+            return new Session(world, mods ?? CopyMods());
+        }
+    }
+}
