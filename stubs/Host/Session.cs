@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Game;
 using HarmonyLib;
 using Model;
@@ -17,8 +18,25 @@ using UnityModManagerNet;
 
 namespace Host
 {
-    public sealed class Session : IDisposable
+    /// <summary>Marks a method of Session as a host word: it takes the rest of the line and returns what is printed.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class HostWordAttribute : Attribute
     {
+        public HostWordAttribute(string word)
+        {
+            Word = word;
+        }
+
+        public string Word { get; }
+    }
+
+    public sealed partial class Session : IDisposable
+    {
+        private static readonly Dictionary<string, MethodInfo> Words = typeof(Session)
+            .GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .Where(m => m.GetCustomAttribute<HostWordAttribute>() != null)
+            .ToDictionary(m => m.GetCustomAttribute<HostWordAttribute>()!.Word);
+
         private UnityModManager.ModEntry? _openSettings;
         private IModTabHandler? _openTab;
 
@@ -68,19 +86,14 @@ namespace Host
             }
             string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             string argument = words.Length > 1 ? words[1].Trim() : "";
-            return words[0] switch
+            if (!Words.TryGetValue(words[0], out var method))
             {
-                "select" => Select(argument),
-                "cars" => ListCars(),
-                "frames" => RunFrames(int.Parse(argument, CultureInfo.InvariantCulture)),
-                "wait" => Wait(double.Parse(argument, CultureInfo.InvariantCulture)),
-                "settings" => OpenSettings(argument),
-                "tab" => OpenTab(argument),
-                "close" => Close(),
-                _ => $"Unknown word: {words[0]}"
-            };
+                return $"Unknown word: {words[0]}";
+            }
+            return (string)method.Invoke(method.IsStatic ? null : this, new object[] { argument })!;
         }
 
+        [HostWord("select")]
         private static string Select(string name)
         {
             var car = TrainController.Shared.Cars.FirstOrDefault(c => c.id == name || c.DisplayName == name);
@@ -92,8 +105,12 @@ namespace Host
             return $"Selected {car.DisplayName}.";
         }
 
-        private static string ListCars() => string.Join("\n", TrainController.Shared.Cars.Select(car =>
+        [HostWord("cars")]
+        private static string ListCars(string _) => string.Join("\n", TrainController.Shared.Cars.Select(car =>
             $"{car.id}: {car.DisplayName} ({car.DefinitionInfo.Identifier}), consist {string.Join(" ", car.EnumerateCoupled().Select(c => c.id))}"));
+
+        [HostWord("frames")]
+        private string Frames(string count) => RunFrames(int.Parse(count, CultureInfo.InvariantCulture));
 
         public string RunFrames(int count)
         {
@@ -103,6 +120,9 @@ namespace Host
             }
             return $"Time: {TimeWeather.Now}";
         }
+
+        [HostWord("wait")]
+        private string Wait(string minutes) => Wait(double.Parse(minutes, CultureInfo.InvariantCulture));
 
         /// <summary>Runs frames until the given game minutes have passed.</summary>
         public string Wait(double minutes)
@@ -115,9 +135,10 @@ namespace Host
             return $"Time: {TimeWeather.Now}";
         }
 
+        [HostWord("settings")]
         private string OpenSettings(string id)
         {
-            Close();
+            Close("");
             var entry = UnityModManager.FindMod(id);
             if (entry?.OnGUI == null || !entry.Active)
             {
@@ -129,9 +150,10 @@ namespace Host
             return Screen(DrawnControls.EndPass());
         }
 
+        [HostWord("tab")]
         private string OpenTab(string id)
         {
-            Close();
+            Close("");
             if (PluginLoader.FindPlugin(id) is not IModTabHandler handler)
             {
                 return $"{id} has no mod tab.";
@@ -142,7 +164,8 @@ namespace Host
             return Screen(DrawnControls.EndPass());
         }
 
-        private string Close()
+        [HostWord("close")]
+        private string Close(string _)
         {
             if (_openSettings != null)
             {
@@ -163,7 +186,7 @@ namespace Host
 
         public void Dispose()
         {
-            Close();
+            Close("");
             new Harmony("host").UnpatchAll();
         }
     }
