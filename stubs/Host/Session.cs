@@ -51,6 +51,7 @@ namespace Host
                 UnityModManager.Update(Time.deltaTime);
                 PluginLoader.Update();
             };
+            Engine.GuiPass += () => _openSettings?.OnGUI?.Invoke(_openSettings);
             var context = new ModLoadContext(modsDirectory);
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
@@ -145,9 +146,8 @@ namespace Host
                 return $"{id} has no settings open to the player.";
             }
             _openSettings = entry;
-            DrawnControls.BeginPass();
-            entry.OnGUI(entry);
-            return Screen(DrawnControls.EndPass());
+            Engine.RunFrame();
+            return Screen("");
         }
 
         [HostWord("tab")]
@@ -159,9 +159,9 @@ namespace Host
                 return $"{id} has no mod tab.";
             }
             _openTab = handler;
-            DrawnControls.BeginPass();
             handler.ModTabDidOpen(new UIPanelBuilder());
-            return Screen(DrawnControls.EndPass());
+            Engine.RunFrame();
+            return Screen("");
         }
 
         [HostWord("close")]
@@ -182,7 +182,31 @@ namespace Host
             return "";
         }
 
-        private static string Screen(IReadOnlyList<DrawnControl> controls) => string.Join("\n", controls);
+        [HostWord("screen")]
+        private static string Screen(string _) => string.Join("\n", DrawnControls.Screen);
+
+        /// <summary>The player clicks the control with this text; the next frames show what follows.</summary>
+        [HostWord("click")]
+        private static string Click(string text) => Input(text, null);
+
+        /// <summary>The player sets the control with this text (up to " = ") to a value.</summary>
+        [HostWord("set")]
+        private static string Set(string argument)
+        {
+            int split = argument.LastIndexOf(" = ", StringComparison.Ordinal);
+            return split < 0 ? "Usage: set <control text> = <value>" : Input(argument[..split], argument[(split + 3)..]);
+        }
+
+        private static string Input(string text, string? value)
+        {
+            if (!DrawnControls.Input(text, value))
+            {
+                return $"Nothing on screen reads {text}.";
+            }
+            Engine.RunFrame();
+            Engine.RunFrame();
+            return Screen("");
+        }
 
         public void Dispose()
         {

@@ -13,6 +13,9 @@ namespace UnityEngine
         /// <summary>Runs once per frame, after the behaviours.</summary>
         public static event Action? FrameUpdate;
 
+        /// <summary>Runs in each frame's GUI pass, after the behaviours' OnGUI.</summary>
+        public static event Action? GuiPass;
+
         public static void RunFrame()
         {
             Time.Advance();
@@ -26,6 +29,13 @@ namespace UnityEngine
                 behaviour.RunFrame("LateUpdate");
             }
             FrameUpdate?.Invoke();
+            DrawnControls.BeginPass();
+            foreach (var behaviour in behaviours.Where(b => b.Runs))
+            {
+                behaviour.Send("OnGUI");
+            }
+            GuiPass?.Invoke();
+            DrawnControls.EndPass();
         }
 
         /// <summary>Destroys every object and clears the clock, for a new start in the same process.</summary>
@@ -40,6 +50,8 @@ namespace UnityEngine
             }
             objects.Clear();
             FrameUpdate = null;
+            GuiPass = null;
+            DrawnControls.Reset();
             Time.Reset();
         }
     }
