@@ -17,6 +17,7 @@ namespace UnityEngine
     {
         private static readonly List<DrawnControl> Current = new();
         private static readonly Dictionary<string, string?> Pending = new();
+        private static readonly Dictionary<(string Kind, string Text), int> Drawn = new();
 
         /// <summary>The immediate-mode controls of the last GUI pass.</summary>
         public static IReadOnlyList<DrawnControl> LastPass { get; private set; } = new List<DrawnControl>();
@@ -26,7 +27,11 @@ namespace UnityEngine
 
         public static IEnumerable<DrawnControl> Screen => LastPass.Concat(RetainedSources.SelectMany(source => source()));
 
-        public static void BeginPass() => Current.Clear();
+        public static void BeginPass()
+        {
+            Current.Clear();
+            Drawn.Clear();
+        }
 
         public static IReadOnlyList<DrawnControl> EndPass()
         {
@@ -76,9 +81,22 @@ namespace UnityEngine
         public static void Reset()
         {
             Current.Clear();
+            Drawn.Clear();
             Pending.Clear();
             LastPass = new List<DrawnControl>();
             RetainedSources.Clear();
         }
+
+        /// <summary>The text an immediate-mode control is listed and found under: its own text, with " #n" added when
+        /// it is the n-th control of that kind with that text in this pass (so each can be clicked or set).</summary>
+        public static string Unique(string kind, string text)
+        {
+            int count = Drawn.GetValueOrDefault((kind, text)) + 1;
+            Drawn[(kind, text)] = count;
+            return count == 1 ? text : $"{text} #{count}";
+        }
+
+        /// <summary>The text of the last control of this kind drawn in this pass, if any.</summary>
+        public static string? LastText(string kind) => Current.LastOrDefault(c => c.Kind == kind)?.Text;
     }
 }

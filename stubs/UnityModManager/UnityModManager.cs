@@ -14,7 +14,7 @@ namespace UnityModManagerNet
         void OnChange();
     }
 
-    public class UnityModManager
+    public partial class UnityModManager
     {
         public static List<ModEntry> modEntries = new();
 
