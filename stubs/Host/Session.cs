@@ -39,6 +39,7 @@ namespace Host
 
         private UnityModManager.ModEntry? _openSettings;
         private IModTabHandler? _openTab;
+        private UIPanel? _openTabPanel;
 
         public Session(string worldPath, string modsDirectory)
         {
@@ -159,7 +160,7 @@ namespace Host
                 return $"{id} has no mod tab.";
             }
             _openTab = handler;
-            handler.ModTabDidOpen(new UIPanelBuilder());
+            _openTabPanel = new UIPanel(handler.ModTabDidOpen);
             Engine.RunFrame();
             return Screen("");
         }
@@ -175,6 +176,7 @@ namespace Host
             }
             if (_openTab != null)
             {
+                _openTabPanel?.Dispose();
                 _openTab.ModTabDidClose();
                 _openTab = null;
                 return "Closed.";

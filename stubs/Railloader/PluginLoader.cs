@@ -21,7 +21,26 @@ namespace Railloader
 
     public class ModdingContext : IModdingContext
     {
+        /// <summary>The loader's settings folder: one JSON file per mod id.</summary>
+        public string SettingsDirectory { get; }
+
+        public ModdingContext(string settingsDirectory)
+        {
+            SettingsDirectory = settingsDirectory;
+        }
+
         public void RegisterConsoleCommand(IConsoleCommand command) => ConsoleCommands.Register(command);
+
+        private string SettingsFile(string id) => Path.Combine(SettingsDirectory, id + ".json");
+
+        public T? LoadSettingsData<T>(string id) where T : class =>
+            File.Exists(SettingsFile(id)) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(SettingsFile(id))) : null;
+
+        public void SaveSettingsData<T>(string id, T settings)
+        {
+            System.IO.Directory.CreateDirectory(SettingsDirectory);
+            File.WriteAllText(SettingsFile(id), JsonConvert.SerializeObject(settings, Formatting.Indented));
+        }
     }
 
     public class UIHelper : IUIHelper
@@ -32,11 +51,13 @@ namespace Railloader
     {
         public static List<(ModDefinition Definition, PluginBase Plugin)> Plugins { get; } = new();
 
-        /// <summary>Builds and enables the plugin of every Mods/*/definition.json; a plugin that throws is reported and skipped.</summary>
+        /// <summary>Builds and enables the plugin of every Mods/*/definition.json; a plugin that throws is reported and skipped.
+        /// Settings data is kept beside the mods folder, in a folder named after it with ".Settings" (Mods.Settings).</summary>
         public static void LoadAll(string modsDirectory, Func<string, Assembly> loadAssembly)
         {
             Plugins.Clear();
-            var context = new ModdingContext();
+            string mods = Path.TrimEndingDirectorySeparator(Path.GetFullPath(modsDirectory));
+            var context = new ModdingContext(Path.Combine(Path.GetDirectoryName(mods)!, Path.GetFileName(mods) + ".Settings"));
             var uiHelper = new UIHelper();
             foreach (var dir in System.IO.Directory.GetDirectories(modsDirectory).OrderBy(d => d, StringComparer.Ordinal))
             {

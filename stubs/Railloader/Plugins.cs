@@ -51,6 +51,11 @@ namespace Railloader
     public interface IModdingContext
     {
         void RegisterConsoleCommand(IConsoleCommand command);
+
+        /// <summary>The settings data last saved under this mod id, or null when none was.</summary>
+        T? LoadSettingsData<T>(string id) where T : class;
+
+        void SaveSettingsData<T>(string id, T settings);
     }
 
     public interface IModDefinition
