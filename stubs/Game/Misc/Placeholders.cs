@@ -1,11 +1,4 @@
 // Stand-in placeholders for game types whose namespaces parts import; their members come with the parts that call them.
-namespace KeyValue.Runtime
-{
-    public class KeyValueObject : UnityEngine.MonoBehaviour
-    {
-    }
-}
-
 namespace Model.AI
 {
     public enum AutoEngineerMode

@@ -1,5 +1,6 @@
 // Stand-in for the game's car: identity, definition, weight and the cars coupled at each end.
 using System.Collections.Generic;
+using KeyValue.Runtime;
 using Model.Definition;
 using Model.Definition.Data;
 using UnityEngine;
@@ -93,6 +94,8 @@ namespace Model
                 current = next;
             }
         }
+
+        public KeyValueObject KeyValueObject { get; internal set; } = null!;
     }
 
     public class BaseLocomotive : Car

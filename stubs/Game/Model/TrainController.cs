@@ -1,6 +1,7 @@
 // Stand-in for the game's train controller: the cars in the world and the one the player selected.
 using System.Collections.Generic;
 using System.Linq;
+using KeyValue.Runtime;
 using Model.Definition;
 using Model.Definition.Data;
 using UnityEngine;
@@ -37,6 +38,7 @@ namespace Model
             car.id = carId;
             car.Ident = ident;
             car.DefinitionInfo = definitionInfo;
+            car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
             _cars.Add(car);
             return car;
         }
