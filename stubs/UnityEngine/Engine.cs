@@ -24,6 +24,7 @@ namespace UnityEngine
             {
                 behaviour.RunFrame("Update");
             }
+            Coroutine.RunAll();
             foreach (var behaviour in behaviours)
             {
                 behaviour.RunFrame("LateUpdate");
@@ -52,6 +53,7 @@ namespace UnityEngine
             FrameUpdate = null;
             GuiPass = null;
             DrawnControls.Reset();
+            Coroutine.running.Clear();
             Time.Reset();
         }
     }

@@ -82,5 +82,9 @@ namespace UnityEngine
                 }
             }
         }
+
+        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => new(this, routine);
+
+        public void StopCoroutine(Coroutine routine) => routine.Stop();
     }
 }

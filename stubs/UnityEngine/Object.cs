@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Object: a named engine object that compares equal to null once destroyed.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -42,5 +43,17 @@ namespace UnityEngine
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public override string ToString() => name;
+
+        private static int lastInstanceId;
+        private int instanceId;
+
+        public int GetInstanceID() => instanceId != 0 ? instanceId : instanceId = ++lastInstanceId;
+
+        /// <summary>The first component of the type on an active GameObject, or null.</summary>
+        public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
+        /// <summary>Every component of the type on active GameObjects.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
     }
 }

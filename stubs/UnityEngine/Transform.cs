@@ -40,5 +40,15 @@ namespace UnityEngine
                 child.Collect(found, includeInactive);
             }
         }
+
+        /// <summary>Where the object stands, relative to its parent (no rotation or scale is kept).</summary>
+        public Vector3 localPosition { get; set; }
+
+        /// <summary>Where the object stands in the world: its parent's position plus its local position.</summary>
+        public Vector3 position
+        {
+            get => parent == null ? localPosition : parent.position + localPosition;
+            set => localPosition = parent == null ? value : value - parent.position;
+        }
     }
 }
