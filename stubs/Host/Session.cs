@@ -46,6 +46,7 @@ namespace Host
             Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: "[{Level:u3}] {Message:lj}{NewLine}{Exception}").CreateLogger();
             Engine.Reset();
             ConsoleCommands.Clear();
+            WallClock.Follow();
             World.Load(worldPath);
             Engine.FrameUpdate += () =>
             {

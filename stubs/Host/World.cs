@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace Host
 {
-    public static class World
+    public static partial class World
     {
         public static Dictionary<string, TypedContainerItem<CarDefinition>> Definitions { get; } = new();
 
@@ -54,6 +54,8 @@ namespace Host
                     cars[i].CoupleTo(Car.LogicalEnd.B, cars[i + 1], Car.LogicalEnd.A);
                 }
             }
+
+            LoadTrack(world, game);
 
             foreach (var json in world["industries"]!)
             {

@@ -1,7 +1,21 @@
 // Stand-in placeholders for game types whose namespaces parts import; their members come with the parts that call them.
-namespace Model.AI
+namespace Game.Events
 {
-    public enum AutoEngineerMode
+    public class MapDidLoadEvent
+    {
+    }
+}
+
+namespace Game.Messages
+{
+    public class PropertyChange
+    {
+    }
+}
+
+namespace Game.State
+{
+    public class StateManager
     {
     }
 }

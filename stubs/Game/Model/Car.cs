@@ -1,8 +1,10 @@
 // Stand-in for the game's car: identity, definition, weight and the cars coupled at each end.
 using System.Collections.Generic;
+using System.Linq;
 using KeyValue.Runtime;
 using Model.Definition;
 using Model.Definition.Data;
+using Track;
 using UnityEngine;
 
 namespace Model
@@ -96,6 +98,69 @@ namespace Model
         }
 
         public KeyValueObject KeyValueObject { get; internal set; } = null!;
+
+        public enum End
+        {
+            A,
+            B
+        }
+
+        public bool IsLocomotive => this is BaseLocomotive;
+
+        public bool FrontIsA { get; set; } = true;
+
+        /// <summary>Where the car's A and B ends stand on the track, both facing the way the A end points.</summary>
+        public Location LocationA { get; set; }
+
+        public Location LocationB { get; set; }
+
+        /// <summary>The front and rear ends, both facing the way the front points.</summary>
+        public Location LocationF => FrontIsA ? LocationA : LocationB.Flipped();
+
+        public Location LocationR => FrontIsA ? LocationB : LocationA.Flipped();
+
+        /// <summary>Metres per second, positive toward the front.</summary>
+        public float velocity { get; set; }
+
+        public float VelocityMphAbs => System.Math.Abs(velocity) * 2.23694f;
+
+        public bool TryGetAdjacentCar(LogicalEnd end, out Car adjacent)
+        {
+            adjacent = CoupledTo(end)!;
+            return adjacent != null;
+        }
+
+        private readonly Dictionary<int, CarLoadInfo> _loads = new();
+
+        /// <summary>What the load slot holds; null when it holds nothing.</summary>
+        public CarLoadInfo? GetLoadInfo(int slotIndex) => _loads.TryGetValue(slotIndex, out var info) ? info : null;
+
+        /// <summary>The first slot holding the load, and what it holds; null (slot -1) when none does.</summary>
+        public CarLoadInfo? GetLoadInfo(string loadId, out int slotIndex)
+        {
+            slotIndex = -1;
+            foreach (var (index, info) in _loads.OrderBy(pair => pair.Key))
+            {
+                if (info.LoadId == loadId)
+                {
+                    slotIndex = index;
+                    return info;
+                }
+            }
+            return null;
+        }
+
+        public void SetLoadInfo(int slotIndex, CarLoadInfo? info)
+        {
+            if (info is { } value)
+            {
+                _loads[slotIndex] = value;
+            }
+            else
+            {
+                _loads.Remove(slotIndex);
+            }
+        }
     }
 
     public class BaseLocomotive : Car

@@ -7,6 +7,17 @@ namespace Model.Definition.Data
     {
         /// <summary>Empty weight in pounds.</summary>
         public float WeightEmpty { get; set; }
+
+        /// <summary>Length in metres.</summary>
+        public float Length { get; set; }
+
+        public List<LoadSlot> LoadSlots { get; set; } = new();
+
+        public bool TryGetTenderIdentifier(out string identifier)
+        {
+            identifier = (this as SteamLocomotiveDefinition)?.TenderIdentifier ?? "";
+            return identifier.Length > 0;
+        }
     }
 
     public class Wheelset
@@ -35,5 +46,8 @@ namespace Model.Definition.Data
         public float TotalHeatingSurface { get; set; }
 
         public float MaximumBoilerPressure { get; set; }
+
+        /// <summary>The definition of the tender that runs behind the engine, if it has one.</summary>
+        public string? TenderIdentifier { get; set; }
     }
 }

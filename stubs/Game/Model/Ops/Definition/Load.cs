@@ -1,0 +1,8 @@
+// Stand-in for the game's load (a kind of cargo or supply); its name is its id, as parts that make one by name look it up by id.
+namespace Model.Ops.Definition
+{
+    public class Load : UnityEngine.Object
+    {
+        public string id => name;
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the game's track graph: the segments of the map, by id.
+using System.Collections.Generic;
+
+namespace Track
+{
+    public partial class Graph
+    {
+        private readonly Dictionary<string, TrackSegment> _segments = new();
+
+        public static Graph Shared { get; set; } = new();
+
+        public IEnumerable<TrackSegment> Segments => _segments.Values;
+
+        public void AddSegment(TrackSegment segment) => _segments[segment.id] = segment;
+    }
+}
