@@ -527,10 +527,14 @@ internal class rwMB : MonoBehaviour
 
     /// <summary>
     /// True if the engine front, engine rear or tender rear lies within 1 m of the stored waypoint.
-    /// It needs _waypoint to be non-null.
+    /// False while no waypoint was stored (one reached before the first check adopted it).
     /// </summary>
     public bool atWaypoint(listEntry lE)
     {
+        if (lE._waypoint == null)
+        {
+            return false;
+        }
         Location newBoundaryLocation = Graph.Shared.ResolveLocationString(lE._waypoint.Value.LocationString);
         Vector3 nbLocation = newBoundaryLocation.GetPosition();
 
@@ -571,8 +575,8 @@ internal class rwMB : MonoBehaviour
     public void buildUI(UIPanelBuilder builder)
     {
 
-        // Captures the list at build time. Abort removes by value, so it only works while the
-        // entry has not changed since the tab was built.
+        // Captures the list at build time. Abort removes the entry of that engine added at that
+        // time, also when the entry has changed since the tab was built.
         builder.AddSection("Locos being watched:", delegate (UIPanelBuilder builder2)
         {
             foreach (listEntry ll in _locosToWatch)
@@ -581,7 +585,7 @@ internal class rwMB : MonoBehaviour
                 builder2.AddField(lambdaLE._loco.DisplayName,
                     builder2.AddButton("Abort", delegate
                     {
-                        _locosToWatch.Remove(lambdaLE);
+                        _locosToWatch.RemoveAll(e => e._loco == lambdaLE._loco && e._dateTime == lambdaLE._dateTime);
                         builder.Rebuild();
                     }).RectTransform
             );
