@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Game;
+using Game.State;
 using HarmonyLib;
 using Model;
 using Railloader;
@@ -41,11 +42,13 @@ namespace Host
         private IModTabHandler? _openTab;
         private UIPanel? _openTabPanel;
 
-        public Session(string worldPath, string modsDirectory)
+        /// <param name="beforeMap">Runs once the parts have loaded, before the map loads (as a part's own code would).</param>
+        public Session(string worldPath, string modsDirectory, Action<ModLoadContext>? beforeMap = null)
         {
             Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: "[{Level:u3}] {Message:lj}{NewLine}{Exception}").CreateLogger();
             Engine.Reset();
             ConsoleCommands.Clear();
+            NewProcess.Reset();
             World.Load(worldPath);
             Engine.FrameUpdate += () =>
             {
@@ -56,6 +59,8 @@ namespace Host
             var context = new ModLoadContext(modsDirectory);
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
+            beforeMap?.Invoke(context);
+            World.LoadMap();
         }
 
         /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>
@@ -213,6 +218,7 @@ namespace Host
         public void Dispose()
         {
             Close("");
+            StateManager.Shared.UnloadMap();
             new Harmony("host").UnpatchAll();
         }
     }

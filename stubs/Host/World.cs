@@ -1,15 +1,19 @@
-// Reads the world file (the map and save) and builds the game's objects from it.
+// Reads the world file (the map and save) and builds the game's objects from it: the game at start,
+// the map once the parts have loaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Game;
+using Game.AccessControl;
+using Game.State;
 using Model;
 using Model.Definition;
 using Model.Definition.Data;
 using Model.Ops;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Host
 {
@@ -17,26 +21,39 @@ namespace Host
     {
         public static Dictionary<string, TypedContainerItem<CarDefinition>> Definitions { get; } = new();
 
+        private static JObject _world = new();
+
+        /// <summary>The game starts: its clock, controllers and UI, before the parts load.</summary>
         public static void Load(string path)
         {
-            var world = JObject.Parse(File.ReadAllText(path));
+            var world = _world = JObject.Parse(File.ReadAllText(path));
             var game = new GameObject("Game");
             TimeWeather.Now = new GameDateTime((double)world["time"]!["hour"]! * 3600);
             TimeWeather.TimeMultiplier = (float)world["time"]!["multiplier"]!;
             game.AddComponent<TimeWeather>();
             game.AddComponent<TrainController>();
             game.AddComponent<OpsController>();
+            game.AddComponent<StateManager>().PlayerAccess = Enum.Parse<AuthorizationRequirement>((string?)world["player"]?["access"] ?? "LeadPartner");
+            game.AddComponent<EventSystem>();
+        }
 
+        /// <summary>The map loads, after the parts: the car definitions (a container, read through
+        /// ContainerSerialization), cars, consists and industries; then the map-loaded event.</summary>
+        public static void LoadMap()
+        {
+            var world = _world;
             Definitions.Clear();
-            foreach (var (identifier, json) in (JObject)world["definitions"]!)
+            var container = new JObject
             {
-                CarDefinition definition = (string)json!["kind"]! switch
+                ["objects"] = new JArray(((JObject)world["definitions"]!).Properties()
+                    .Select(p => new JObject { ["identifier"] = p.Name, ["definition"] = p.Value }))
+            };
+            foreach (var item in ContainerSerialization.Deserialize(container.ToString()).Objects)
+            {
+                if (item.Definition is CarDefinition definition)
                 {
-                    "steam" => json.ToObject<SteamLocomotiveDefinition>()!,
-                    "diesel" => json.ToObject<DieselLocomotiveDefinition>()!,
-                    _ => json.ToObject<CarDefinition>()!
-                };
-                Definitions[identifier] = new TypedContainerItem<CarDefinition>(identifier, definition);
+                    Definitions[item.Identifier] = new TypedContainerItem<CarDefinition>(item.Identifier, definition);
+                }
             }
 
             foreach (var json in world["cars"]!)
@@ -75,6 +92,7 @@ namespace Host
                 }
                 OpsController.Shared.AddIndustry(industry);
             }
+            StateManager.Shared.OnMapDidLoad();
         }
 
         private static Interchange AddInterchange(GameObject gameObject, JToken json)

@@ -20,6 +20,10 @@ namespace UnityEngine
         public T? GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        public T? GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     }
 
     public class Behaviour : Component

@@ -26,6 +26,10 @@ namespace UnityEngine
             }
             foreach (var behaviour in behaviours)
             {
+                behaviour.RunCoroutines();
+            }
+            foreach (var behaviour in behaviours)
+            {
                 behaviour.RunFrame("LateUpdate");
             }
             FrameUpdate?.Invoke();
@@ -53,6 +57,7 @@ namespace UnityEngine
             GuiPass = null;
             DrawnControls.Reset();
             Time.Reset();
+            InputSystem.InputAction.Reset();
         }
     }
 }

@@ -95,5 +95,33 @@ namespace UnityEngine
             destroyed = true;
             Engine.objects.Remove(this);
         }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>()!;
+            return component != null && !(component is Object o && o == null);
+        }
+
+        /// <summary>The first T on this object or a parent (active or not, as called here).</summary>
+        public T? GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                if (t.gameObject.GetComponent<T>() is { } found)
+                {
+                    return found;
+                }
+            }
+            return default;
+        }
+
+        /// <summary>A blank primitive: named, with its collider and renderer.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var primitive = new GameObject(type.ToString());
+            primitive.AddComponent<BoxCollider>();
+            primitive.AddComponent<MeshRenderer>();
+            return primitive;
+        }
     }
 }

@@ -6,5 +6,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+
+        public static float Max(float a, float b) => Math.Max(a, b);
     }
 }

@@ -82,5 +82,37 @@ namespace UnityEngine
                 }
             }
         }
+
+        private readonly System.Collections.Generic.List<Coroutine> coroutines = new();
+
+        /// <summary>Runs the routine to its first wait now, then a step each frame after Update.</summary>
+        public Coroutine StartCoroutine(System.Collections.IEnumerator routine)
+        {
+            var coroutine = new Coroutine(routine);
+            if (coroutine.Step())
+            {
+                coroutines.Add(coroutine);
+            }
+            return coroutine;
+        }
+
+        public void StopCoroutine(Coroutine? coroutine)
+        {
+            if (coroutine != null)
+            {
+                coroutines.Remove(coroutine);
+            }
+        }
+
+        internal void RunCoroutines()
+        {
+            foreach (var coroutine in coroutines.ToArray())
+            {
+                if (Runs && coroutines.Contains(coroutine) && !coroutine.Step())
+                {
+                    coroutines.Remove(coroutine);
+                }
+            }
+        }
     }
 }

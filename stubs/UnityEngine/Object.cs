@@ -42,5 +42,10 @@ namespace UnityEngine
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public override string ToString() => name;
+
+        /// <summary>There is one scene; nothing is unloaded.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+        }
     }
 }

@@ -1,14 +1,21 @@
 // Stand-in for UnityEngine.Transform: the parent and children of a GameObject.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public class Transform : Component
+    public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new();
 
-        public Transform? parent { get; private set; }
+        private Transform? parent_;
+
+        public Transform? parent
+        {
+            get => parent_;
+            set => SetParent(value);
+        }
 
         public int childCount => children.Count;
 
@@ -16,8 +23,8 @@ namespace UnityEngine
 
         public void SetParent(Transform? newParent)
         {
-            parent?.children.Remove(this);
-            parent = newParent;
+            parent_?.children.Remove(this);
+            parent_ = newParent;
             newParent?.children.Add(this);
         }
 
@@ -40,5 +47,14 @@ namespace UnityEngine
                 child.Collect(found, includeInactive);
             }
         }
+
+        public Vector3 position { get; set; }
+
+        public Quaternion rotation { get; set; } = Quaternion.identity;
+
+        public Vector3 localScale { get; set; } = new(1f, 1f, 1f);
+
+        /// <summary>The children, as `foreach (Transform child in transform)` reads them.</summary>
+        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 }

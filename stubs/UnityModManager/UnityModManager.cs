@@ -144,7 +144,7 @@ namespace UnityModManagerNet
 
         /// <summary>
         /// Reads every Mods/*/Info.json, then loads each mod after the mods it requires. A mod whose
-        /// entry method throws or returns false stays listed, not active.
+        /// entry method throws or returns false stays listed, not active; so do the mods requiring it.
         /// </summary>
         public static void LoadMods(string modsDirectory, Func<string, Assembly> loadAssembly)
         {
@@ -174,6 +174,11 @@ namespace UnityModManagerNet
                     return;
                 }
                 LoadWithRequirements(requirement, done, loadAssembly);
+                if (!requirement.Active)
+                {
+                    entry.Logger.Error($"Requires {required}, which failed to load.");
+                    return;
+                }
             }
             entry.Logger.Log(entry.Load(loadAssembly) ? "Loaded." : "Failed to load.");
         }

@@ -26,6 +26,7 @@ using UI.Map;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityModManagerNet;
+using static UnityModManagerNet.UnityModManager;
 using Component = Model.Definition.Component;
 
 namespace MinoLor

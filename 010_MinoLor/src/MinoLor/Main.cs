@@ -34,6 +34,7 @@ using System.Collections;
 using Effects.Decals;
 using RollingStock;
 using Quaternion = Model.Quaternion;
+using Component = Model.Definition.Component;
 using Random = UnityEngine.Random;
 using Graphics.Tags;
 using Track.V2.Custom;

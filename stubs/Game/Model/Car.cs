@@ -1,8 +1,12 @@
-// Stand-in for the game's car: identity, definition, weight and the cars coupled at each end.
+// Stand-in for the game's car: identity, definition, weight, the cars coupled at each end, its set-up,
+// wear and oil as it moves, and who may write its keys.
 using System.Collections.Generic;
+using Game.AccessControl;
 using KeyValue.Runtime;
+using Model.ComponentBuilders;
 using Model.Definition;
 using Model.Definition.Data;
+using Model.Physics;
 using UnityEngine;
 
 namespace Model
@@ -96,6 +100,45 @@ namespace Model
         }
 
         public KeyValueObject KeyValueObject { get; internal set; } = null!;
+
+        public bool IsOwnedByPlayer { get; set; } = true;
+
+        /// <summary>The fastest the car may go; FinishSetup sets it.</summary>
+        public float maxSpeedMph;
+
+        /// <summary>The speed asked of the car; it moves at most at maxSpeedMph.</summary>
+        public float VelocityMph { get; set; }
+
+        /// <summary>1 new, wearing down as the car moves.</summary>
+        public float Condition { get; private set; } = 1f;
+
+        /// <summary>1 freshly oiled, used up as the car moves.</summary>
+        public float Oiled { get; private set; } = 1f;
+
+        /// <summary>Sets the car up from its definition: builds its components and its speed limit.</summary>
+        public virtual void FinishSetup()
+        {
+            ComponentFactory.Build(gameObject, Definition.Components);
+            maxSpeedMph = 50f;
+        }
+
+        /// <summary>Wear for moving that many meters: a car wears out over 1000 km.</summary>
+        public float WearForMovement(float meters) => meters / 1_000_000f;
+
+        /// <summary>Oil used for moving that many meters: a car's oil lasts 200 km.</summary>
+        public float OilUseForMovement(float meters) => meters / 200_000f;
+
+        /// <summary>Moves the car at its speed (capped at maxSpeedMph) for this frame's game seconds.</summary>
+        private void Update()
+        {
+            float mph = Mathf.Max(0f, System.Math.Min(VelocityMph, maxSpeedMph));
+            float meters = mph * 0.44704f * Time.deltaTime * Game.TimeWeather.TimeMultiplier;
+            Condition = Mathf.Max(0f, Condition - WearForMovement(meters));
+            Oiled = Mathf.Max(0f, Oiled - OilUseForMovement(meters));
+        }
+
+        /// <summary>Who may write a key of this car's key-value object.</summary>
+        internal AuthorizationRequirementInfo AuthorizationRequirementForPropertyWrite(string key) => AuthorizationRequirement.Player;
     }
 
     public class BaseLocomotive : Car
@@ -104,9 +147,19 @@ namespace Model
 
     public class DieselLocomotive : BaseLocomotive
     {
+        public override void FinishSetup()
+        {
+            base.FinishSetup();
+            gameObject.AddComponent<PrimeMover>();
+        }
     }
 
     public class SteamLocomotive : BaseLocomotive
     {
+        public override void FinishSetup()
+        {
+            base.FinishSetup();
+            gameObject.AddComponent<SteamEngine>();
+        }
     }
 }

@@ -40,6 +40,7 @@ namespace Model
             car.DefinitionInfo = definitionInfo;
             car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
             _cars.Add(car);
+            car.FinishSetup();
             return car;
         }
     }

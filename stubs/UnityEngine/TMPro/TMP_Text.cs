@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's text component: the text and font size a label is given.
+// Stand-in for TextMeshPro: the text and font size a label is given, input fields and dropdowns.
 using UnityEngine;
 
 namespace TMPro
@@ -8,5 +8,34 @@ namespace TMPro
         public string text { get; set; } = "";
 
         public float fontSize { get; set; }
+    }
+}
+
+namespace TMPro
+{
+    public class TMP_InputField : UnityEngine.Component
+    {
+    }
+
+    /// <summary>A dropdown's options, in order, and the chosen one.</summary>
+    public class TMP_Dropdown : UnityEngine.Component
+    {
+        public class OptionData
+        {
+            public OptionData(string text)
+            {
+                this.text = text;
+            }
+
+            public string text { get; set; }
+        }
+
+        public System.Collections.Generic.List<OptionData> options { get; } = new();
+
+        public int value { get; set; }
+
+        public void ClearOptions() => options.Clear();
+
+        public void AddOptions(System.Collections.Generic.List<string> texts) => options.AddRange(texts.ConvertAll(t => new OptionData(t)));
     }
 }

@@ -58,6 +58,13 @@ namespace UI.Builder
             DrawnControls.RetainedSources.Remove(_source);
             Engine.FrameUpdate -= RebuildIfDue;
         }
+
+        /// <summary>A window's panel is listed by its window, only while shown.</summary>
+        internal IEnumerable<DrawnControl> ListedBy(object window)
+        {
+            DrawnControls.RetainedSources.Remove(_source);
+            return _source();
+        }
     }
 
     /// <summary>One control of a panel: a line on screen, its element and RectTransform, and its input.</summary>

@@ -1,0 +1,63 @@
+// Stand-in placeholders for game namespaces that 010 imports without using a type of them.
+namespace Game.Progression
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Graphics.Tags
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Track.V2.Custom
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Track.V2.Data
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Track.V2.Ballast
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace UI.EngineControls
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace UI.Tabs
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Game.Notices
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace UI.Console.Commands
+{
+    internal static class Placeholder
+    {
+    }
+}

@@ -1,0 +1,114 @@
+// Stand-in for the game's car definitions (the data a car is built from), by kind: "Car",
+// "SteamLocomotive", "DieselLocomotive".
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Model.Definition.Data
+{
+    public enum CarArchetype
+    {
+        Boxcar,
+        Tankcar,
+        Hopper,
+        Coach,
+        Caboose,
+        LocomotiveDiesel,
+        LocomotiveSteam,
+        Tender
+    }
+
+    public class LoadSlot
+    {
+        public string RequiredLoadIdentifier { get; set; } = "";
+
+        public float MaximumCapacity { get; set; }
+    }
+
+    public class AnimationReference
+    {
+        public string Name { get; set; } = "";
+    }
+
+    public class CarDefinition : ObjectDefinition
+    {
+        public override string Kind => "Car";
+
+        public string ModelIdentifier { get; set; } = "";
+
+        public string CarType { get; set; } = "";
+
+        public CarArchetype Archetype { get; set; }
+
+        public bool VisibleInPlacer { get; set; } = true;
+
+        public int BasePrice { get; set; }
+
+        public string BaseRoadNumber { get; set; } = "";
+
+        /// <summary>Empty weight in pounds.</summary>
+        public float WeightEmpty { get; set; }
+
+        public string TruckIdentifier { get; set; } = "";
+
+        public float TruckSeparation { get; set; }
+
+        public List<LoadSlot> LoadSlots { get; set; } = new();
+
+        /// <summary>Length in meters.</summary>
+        public float Length { get; set; }
+
+        public float CouplerHeight { get; set; }
+
+        public Vector3 AirHosePosition { get; set; }
+
+        public List<AnimationReference>? BrakeAnimations { get; set; }
+
+        public float MinimumCurveRadius { get; set; }
+    }
+
+    public class DieselLocomotiveDefinition : CarDefinition
+    {
+        public override string Kind => "DieselLocomotive";
+
+        public float StartingTractiveEffort { get; set; }
+    }
+
+    public class SteamLocomotiveDefinition : CarDefinition
+    {
+        public class Wheelset
+        {
+            public float Offset { get; set; }
+
+            public float Length { get; set; }
+
+            /// <summary>Diameter in meters.</summary>
+            public float Diameter { get; set; }
+
+            public int NumberOfAxles { get; set; }
+        }
+
+        public override string Kind => "SteamLocomotive";
+
+        public float PublishedTractiveEffort { get; set; }
+
+        public float PistonDiameterInches { get; set; }
+
+        public float PistonStrokeInches { get; set; }
+
+        public List<Wheelset> Wheelsets { get; set; } = new();
+
+        public int MainDriverIndex { get; set; }
+
+        public float TotalHeatingSurface { get; set; }
+
+        public float MaximumBoilerPressure { get; set; }
+
+        public float WeightOnDrivers { get; set; }
+
+        public string TenderIdentifier { get; set; } = "";
+
+        public float PositionHead { get; set; }
+
+        public float PositionTail { get; set; }
+    }
+}

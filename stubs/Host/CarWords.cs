@@ -1,0 +1,130 @@
+// Host words for the player's hand on a car: inspect it, drive its consist, customize it, open the
+// car editor, press a key.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Model;
+using Model.Physics;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using UI.CarCustomizeWindow;
+using UI.CarEditor;
+using UI.Common;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace Host
+{
+    public sealed partial class Session
+    {
+        private GameObject? _carWindow;
+
+        private static Car? FindCar(string name) =>
+            TrainController.Shared.Cars.FirstOrDefault(c => c.id == name || c.DisplayName == name);
+
+        /// <summary>The car's speed limit, condition, oil, engine use, keys and parts (on/off, with their components).</summary>
+        [HostWord("inspect")]
+        private static string Inspect(string name)
+        {
+            var car = FindCar(name);
+            if (car == null)
+            {
+                return $"No car {name}.";
+            }
+            var lines = new List<string>
+            {
+                string.Create(CultureInfo.InvariantCulture, $"{car.DisplayName} ({car.DefinitionInfo.Identifier}): max {car.maxSpeedMph} mph, condition {car.Condition:P2}, oil {car.Oiled:P2}")
+            };
+            if (car.GetComponent<PrimeMover>() is { } primeMover)
+            {
+                lines.Add(string.Create(CultureInfo.InvariantCulture, $"fuel used {primeMover.FuelUsed:0.##} gal"));
+            }
+            if (car.GetComponent<SteamEngine>() is { } steam)
+            {
+                lines.Add(string.Create(CultureInfo.InvariantCulture, $"coal used {steam.CoalUsed:0.##} lb, water used {steam.WaterUsed:0.##} lb"));
+            }
+            lines.AddRange(car.KeyValueObject.Dictionary.Select(pair => $"key {pair.Key} = {pair.Value}"));
+            AddParts(lines, car.transform, "part ");
+            return string.Join("\n", lines);
+        }
+
+        private static void AddParts(List<string> lines, Transform parent, string indent)
+        {
+            foreach (Transform child in parent)
+            {
+                var components = child.gameObject.GetComponentsInChildren<Component>(true)
+                    .Where(c => c.gameObject == child.gameObject && c is not Transform).Select(c => c.GetType().Name);
+                lines.Add($"{indent}{child.name} {(child.gameObject.activeSelf ? "on" : "off")} [{string.Join(", ", components)}]");
+                AddParts(lines, child, "  " + indent);
+            }
+        }
+
+        /// <summary>The car's consist runs at that speed (each car at most at its limit) for the game minutes.</summary>
+        [HostWord("move")]
+        private string Move(string argument)
+        {
+            string[] words = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var car = words.Length == 3 ? FindCar(words[0]) : null;
+            if (car == null)
+            {
+                return "Usage: move <car> <mph> <minutes>";
+            }
+            var consist = car.EnumerateCoupled().ToList();
+            consist.ForEach(c => c.VelocityMph = float.Parse(words[1], CultureInfo.InvariantCulture));
+            string answer = Wait(double.Parse(words[2], CultureInfo.InvariantCulture));
+            consist.ForEach(c => c.VelocityMph = 0);
+            return answer;
+        }
+
+        /// <summary>Opens the customize window of the selected car.</summary>
+        [HostWord("customize")]
+        private string Customize(string _)
+        {
+            var car = TrainController.Shared.SelectedCar;
+            if (car == null)
+            {
+                return "No selected car.";
+            }
+            OpenCarWindow("Customize");
+            _carWindow!.AddComponent<Window>();
+            _carWindow.AddComponent<CarCustomizeWindow>().Show(car);
+            return Screen("");
+        }
+
+        /// <summary>Opens the car editor on a definition: the definition as the editor reads it, and the screen.</summary>
+        [HostWord("editor")]
+        private string Editor(string identifier)
+        {
+            if (!World.Definitions.TryGetValue(identifier, out var definition))
+            {
+                return $"No definition {identifier}.";
+            }
+            OpenCarWindow("Car Editor");
+            _carWindow!.AddComponent<CarEditorWindow>();
+            var settings = new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Ignore, ContractResolver = new CamelCasePropertyNamesContractResolver(), Converters = { new Model.Definition.Vec3Conv() } };
+            return JsonConvert.SerializeObject(definition.Definition, settings) + "\n" + Screen("");
+        }
+
+        private void OpenCarWindow(string name)
+        {
+            if (_carWindow != null)
+            {
+                UnityEngine.Object.Destroy(_carWindow);
+            }
+            _carWindow = new GameObject(name);
+        }
+
+        /// <summary>The player presses a key (as bound, e.g. &lt;Keyboard&gt;/f9, or its name, f9); prints the screen after.</summary>
+        [HostWord("press")]
+        private static string Press(string key)
+        {
+            if (InputAction.Press(key) == 0)
+            {
+                return $"Nothing is bound to {key}.";
+            }
+            Engine.RunFrame();
+            return Screen("");
+        }
+    }
+}
