@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Effects.Decals;
 using Model;
 using Model.Physics;
 using Newtonsoft.Json;
@@ -13,6 +14,7 @@ using UI.CarEditor;
 using UI.Common;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering.Universal;
 
 namespace Host
 {
@@ -54,13 +56,22 @@ namespace Host
             foreach (Transform child in parent)
             {
                 var components = child.gameObject.GetComponentsInChildren<Component>(true)
-                    .Where(c => c.gameObject == child.gameObject && c is not Transform).Select(c => c.GetType().Name);
+                    .Where(c => c.gameObject == child.gameObject && c is not Transform).Select(Describe);
                 lines.Add($"{indent}{child.name} {(child.gameObject.activeSelf ? "on" : "off")} [{string.Join(", ", components)}]");
                 AddParts(lines, child, "  " + indent);
             }
         }
 
-        /// <summary>The car's consist runs at that speed (each car at most at its limit) for the game minutes.</summary>
+        private static string Describe(Component component) => component switch
+        {
+            DecalProjector d => string.Create(CultureInfo.InvariantCulture, $"DecalProjector size {d.size} pivot {d.pivot} draw distance {d.drawDistance} material {d.material?.name} {(d.enabled ? "on" : "off")}"),
+            Renderer r => $"{r.GetType().Name} material {r.material?.name}",
+            Collider c => $"{c.GetType().Name} {(c.enabled ? "on" : "off")}",
+            DecalProjectorHelper h => $"DecalProjectorHelper {(h.Registered ? "registered" : "unregistered")}",
+            _ => component.GetType().Name
+        };
+
+        /// <summary>The car's consist runs at that speed (at most the lowest limit of its cars) for the game minutes.</summary>
         [HostWord("move")]
         private string Move(string argument)
         {
@@ -71,7 +82,8 @@ namespace Host
                 return "Usage: move <car> <mph> <minutes>";
             }
             var consist = car.EnumerateCoupled().ToList();
-            consist.ForEach(c => c.VelocityMph = float.Parse(words[1], CultureInfo.InvariantCulture));
+            float mph = Math.Min(float.Parse(words[1], CultureInfo.InvariantCulture), consist.Min(c => c.maxSpeedMph));
+            consist.ForEach(c => c.VelocityMph = mph);
             string answer = Wait(double.Parse(words[2], CultureInfo.InvariantCulture));
             consist.ForEach(c => c.VelocityMph = 0);
             return answer;

@@ -450,6 +450,7 @@ namespace MinoLor
                 ? new List<AnimationReference>(car.BrakeAnimations)
                 : null;
             result.MinimumCurveRadius = car.MinimumCurveRadius;
+            result.Components = car.Components;
             // These are placeholder-sized defaults: two single-axle wheelsets at offsets 5 and 10,
             // 24 x 28 in pistons at 200 psi, and the "default_tender" tender.
             result.PublishedTractiveEffort = 35000;
