@@ -219,7 +219,13 @@ namespace Host
         {
             Close("");
             StateManager.Shared.UnloadMap();
-            new Harmony("host").UnpatchAll();
+            // Every patch goes, by owner: UnpatchAll finds a patch by its method, which Harmony may look up
+            // in an earlier start's copy of the same part (same module id) and then leave in place.
+            var harmony = new Harmony("host");
+            foreach (var method in Harmony.GetAllPatchedMethods().ToList())
+            {
+                harmony.Unpatch(method, HarmonyPatchType.All, "*");
+            }
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Mods.Tests
             File.WriteAllText(path, text);
         }
 
-        public static Session Game(string? mods = null, Action<JObject>? changeWorld = null)
+        public static Session Game(string? mods = null, Action<JObject>? changeWorld = null, Action<Host.ModLoadContext>? beforeMap = null)
         {
             string world = Path.Combine(Root, "stubs", "Host", "world.json");
             if (changeWorld != null)
@@ -41,7 +41,7 @@ namespace Mods.Tests
                 world = Path.Combine(Path.GetTempPath(), "world-" + Guid.NewGuid().ToString("N") + ".json");
                 File.WriteAllText(world, json.ToString());
             }
-            return new Session(world, mods ?? CopyMods());
+            return new Session(world, mods ?? CopyMods(), beforeMap);
         }
     }
 }

@@ -744,11 +744,11 @@ namespace MinoLor
 
 	    public static void Postfix(object __instance)
 	    {
-	        // "<>1__state" is the iterator's state field. A value of -2 means the Configure
+	        // "<>1__state" is the iterator's state field. A value of -1 means the Configure
 	        // enumerator has run to completion, so the detail model is fully loaded before the
 	        // handler is told.
-	        var stateField = __instance.GetType().GetField("<>1__state");
-	        if (stateField != null && (int)stateField.GetValue(__instance) == -2)
+	        var stateField = __instance.GetType().GetField("<>1__state", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+	        if (stateField != null && (int)stateField.GetValue(__instance) == -1)
 	        {
 	            // "<>4__this" holds the DetailModelController that owns the running iterator.
 	            var thisField = __instance.GetType().GetField("<>4__this");
