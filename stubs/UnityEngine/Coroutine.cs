@@ -5,11 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         public WaitForSeconds(float seconds)
         {
@@ -19,7 +15,7 @@ namespace UnityEngine
         internal float Seconds { get; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         private readonly Stack<IEnumerator> _stack = new();
         private float _waitUntil;
@@ -28,8 +24,6 @@ namespace UnityEngine
         {
             _stack.Push(routine);
         }
-
-        internal bool Done => _stack.Count == 0;
 
         /// <summary>Runs until the next wait; false once the routine has ended.</summary>
         internal bool Step()

@@ -12,11 +12,8 @@ namespace UnityEngine.InputSystem
 
         public InputAction(string? name = null, string? binding = null)
         {
-            this.name = name ?? "";
             this.binding = binding ?? "";
         }
-
-        public string name { get; }
 
         public string binding { get; }
 
@@ -30,8 +27,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public void Disable() => Enabled.Remove(this);
-
         /// <summary>The player presses a key, named as bound ("&lt;Keyboard&gt;/f11") or by its last part ("f11");
         /// the number of actions performed.</summary>
         public static int Press(string key)
@@ -39,7 +34,7 @@ namespace UnityEngine.InputSystem
             var bound = Enabled.Where(a => a.binding == key || a.binding.EndsWith("/" + key, StringComparison.OrdinalIgnoreCase)).ToList();
             foreach (var action in bound)
             {
-                action.performed?.Invoke(new CallbackContext(action));
+                action.performed?.Invoke(new CallbackContext());
             }
             return bound.Count;
         }
@@ -48,12 +43,6 @@ namespace UnityEngine.InputSystem
 
         public readonly struct CallbackContext
         {
-            public CallbackContext(InputAction action)
-            {
-                this.action = action;
-            }
-
-            public InputAction action { get; }
         }
     }
 }

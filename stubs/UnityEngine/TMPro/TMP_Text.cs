@@ -17,7 +17,7 @@ namespace TMPro
     {
     }
 
-    /// <summary>A dropdown's options, in order, and the chosen one.</summary>
+    /// <summary>A dropdown's options, in order.</summary>
     public class TMP_Dropdown : UnityEngine.Component
     {
         public class OptionData
@@ -31,8 +31,6 @@ namespace TMPro
         }
 
         public System.Collections.Generic.List<OptionData> options { get; } = new();
-
-        public int value { get; set; }
 
         public void ClearOptions() => options.Clear();
 

@@ -5,16 +5,9 @@ using UnityEngine;
 
 namespace Model.Definition.Data
 {
+    /// <summary>What sort of car a definition makes; its values come with the parts that name them.</summary>
     public enum CarArchetype
     {
-        Boxcar,
-        Tankcar,
-        Hopper,
-        Coach,
-        Caboose,
-        LocomotiveDiesel,
-        LocomotiveSteam,
-        Tender
     }
 
     public class LoadSlot
@@ -26,7 +19,6 @@ namespace Model.Definition.Data
 
     public class AnimationReference
     {
-        public string Name { get; set; } = "";
     }
 
     public class CarDefinition : ObjectDefinition
