@@ -75,21 +75,5 @@ namespace Host
             var picker = UnityEngine.Object.FindObjectOfType<AutoEngineerDestinationPicker>()!;
             return picker.Click(locomotive, WorldTransformer.GameToWorld(point)) ? OrdersLine(locomotive) : "Nothing there to pick.";
         }
-
-        /// <summary>`inspect`: the selected car's place on the track, speed, load slots and notices.</summary>
-        [HostWord("inspect")]
-        private static string Inspect(string _)
-        {
-            if (TrainController.Shared.SelectedCar is not { } car)
-            {
-                return "No car selected.";
-            }
-            var lines = new[] { string.Format(CultureInfo.InvariantCulture, "{0} at {1}, {2:0.0} mph", car.DisplayName,
-                    car.LocationA.IsValid ? car.LocationA.ToString() : "no track", car.VelocityMphAbs) }
-                .Concat(car.Definition.LoadSlots.Select((slot, i) => string.Format(CultureInfo.InvariantCulture, "slot {0} {1}: {2:0}/{3:0}",
-                    i, slot.RequiredLoadIdentifier, car.GetLoadInfo(i)?.Quantity ?? 0, slot.MaximumCapacity)))
-                .Concat(car.Notices().Select(notice => $"notice {notice.Key}: {notice.Value}"));
-            return string.Join("\n", lines);
-        }
     }
 }

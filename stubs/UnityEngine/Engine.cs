@@ -55,6 +55,7 @@ namespace UnityEngine
             DrawnControls.Reset();
             Coroutine.running.Clear();
             Time.Reset();
+            InputSystem.InputAction.Reset();
         }
     }
 }

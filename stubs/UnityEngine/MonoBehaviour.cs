@@ -85,6 +85,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => new(this, routine);
 
-        public void StopCoroutine(Coroutine routine) => routine.Stop();
+        public void StopCoroutine(Coroutine? routine) => routine?.Stop();
     }
 }

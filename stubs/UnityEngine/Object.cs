@@ -55,5 +55,10 @@ namespace UnityEngine
         /// <summary>Every component of the type on active GameObjects.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
+
+        /// <summary>There is one scene; nothing is unloaded.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+        }
     }
 }

@@ -18,6 +18,8 @@ namespace UnityEngine
             this.w = w;
         }
 
+        public static Quaternion identity => new(0f, 0f, 0f, 1f);
+
         /// <summary>Yaw about the vertical, then pitch, as the engine's with the world's up: no roll.</summary>
         public static Quaternion LookRotation(Vector3 forward)
         {

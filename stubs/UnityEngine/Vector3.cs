@@ -10,7 +10,7 @@ namespace UnityEngine
         public float y;
         public float z;
 
-        public Vector3(float x, float y, float z)
+        public Vector3(float x, float y, float z = 0f)
         {
             this.x = x;
             this.y = y;
@@ -42,5 +42,17 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
+    }
+
+    public struct Vector2Int
+    {
+        public int x;
+        public int y;
+
+        public Vector2Int(int x, int y)
+        {
+            this.x = x;
+            this.y = y;
+        }
     }
 }

@@ -8,6 +8,10 @@ namespace Mods.Tests
 {
     public class RefuelWaypointTests
     {
+        /// <summary>The selected car's place, speed, load slots and notices, from what `inspect` prints.</summary>
+        private static string Place(Host.Session game) => string.Join("\n", game.Execute("inspect").Split('\n')
+            .Where(line => line.Contains(" at ") || line.StartsWith("slot ") || line.StartsWith("notice ")));
+
         private static Host.Session Watching(string loco, string mph, string pick)
         {
             var game = Start.Game();
@@ -52,11 +56,11 @@ namespace Mods.Tests
         {
             using var game = Watching("mogul-1", "15", "east 300");
             game.Execute("wait 16");
-            Assert.Equal("BRYS 20 at east|301.266|B, 5.0 mph", game.Execute("inspect"));
+            Assert.Equal("BRYS 20 at east|301.266|B, 5.0 mph", Place(game));
             game.Execute("wait 60");
-            Assert.Equal("BRYS 20 at east|325|B, 0.0 mph\nnotice ai-stop: Filled up coal", game.Execute("inspect"));
+            Assert.Equal("BRYS 20 at east|325|B, 0.0 mph\nnotice ai-stop: Filled up coal", Place(game));
             game.Execute("select tender-1");
-            Assert.Equal("BRYS 20T at east|305.001|B, 0.0 mph\nslot 0 coal: 16000/16000\nslot 1 water: 3000/8000", game.Execute("inspect"));
+            Assert.Equal("BRYS 20T at east|305.001|B, 0.0 mph\nslot 0 coal: 16000/16000\nslot 1 water: 3000/8000", Place(game));
         }
 
         [Fact]
@@ -67,7 +71,7 @@ namespace Mods.Tests
             game.Execute("wait 3");
             Assert.Equal("[Section] Locos being watched:", game.Execute("click BRYS 201"));
             game.Execute("wait 60");
-            Assert.Equal("BRYS 201 at west|200|A, 0.0 mph\nslot 0 diesel-fuel: 300/1200", game.Execute("inspect"));
+            Assert.Equal("BRYS 201 at west|200|A, 0.0 mph\nslot 0 diesel-fuel: 300/1200", Place(game));
         }
 
         [Fact]
@@ -79,7 +83,7 @@ namespace Mods.Tests
             game.Execute("wait 1");
             game.Execute("ai waypoint");
             game.Execute("wait 60");
-            Assert.Equal("BRYS 201 at west|200|A, 0.0 mph\nslot 0 diesel-fuel: 300/1200", game.Execute("inspect"));
+            Assert.Equal("BRYS 201 at west|200|A, 0.0 mph\nslot 0 diesel-fuel: 300/1200", Place(game));
         }
 
         [Fact]
@@ -110,7 +114,7 @@ namespace Mods.Tests
             game.Execute("ai waypoint 15");
             game.Execute("pick east 300");
             game.Execute("wait 80");
-            Assert.Equal("BRYS 20 at east|325|B, 0.0 mph\nnotice ai-stop: Filled up coal", game.Execute("inspect"));
+            Assert.Equal("BRYS 20 at east|325|B, 0.0 mph\nnotice ai-stop: Filled up coal", Place(game));
         }
     }
 }
