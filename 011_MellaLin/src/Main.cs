@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using GalaSoft.MvvmLight.Messaging;
 using Game;
 using Game.Messages;
-using Game.Progress;
 using Game.State;
 using HarmonyLib;
 using MinoLor;
@@ -17,6 +16,7 @@ using Model.Ops.Timetable;
 using Model.Definition;
 using Model.Definition.Data;
 using Model.AI;
+using Model.ComponentBuilders;
 using UnityEngine;
 using UnityModManagerNet;
 using Serilog;
@@ -709,7 +709,9 @@ namespace MellaLin
         /// Entries with zero miles never match any trip, because GetBaggageForMiles needs miles
         /// strictly below the trip.
         /// </summary>
-        public List<MilageEntry> milageEntries = new List<MilageEntry>() 
+        // An array, so that reading saved settings replaces these defaults; the serializer added the
+        // saved entries to a pre-filled list, which grew at each load.
+        public MilageEntry[] milageEntries = new MilageEntry[] 
                                                                         { new MilageEntry(), 
                                                                         new MilageEntry(), 
                                                                         new MilageEntry(), 

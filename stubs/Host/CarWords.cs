@@ -55,6 +55,7 @@ namespace Host
             lines.AddRange(car.Definition.LoadSlots.Select((slot, i) => string.Format(CultureInfo.InvariantCulture, "slot {0} {1}: {2:0}/{3:0}",
                 i, slot.RequiredLoadIdentifier, car.GetLoadInfo(i)?.Quantity ?? 0, slot.MaximumCapacity)));
             lines.AddRange(car.Notices().Select(notice => $"notice {notice.Key}: {notice.Value}"));
+            lines.AddRange(OpsLines(car));
             return string.Join("\n", lines);
         }
 

@@ -32,7 +32,6 @@ namespace Host
             TimeWeather.TimeMultiplier = (float)world["time"]!["multiplier"]!;
             game.AddComponent<TimeWeather>();
             game.AddComponent<TrainController>();
-            game.AddComponent<OpsController>();
             game.AddComponent<StateManager>().PlayerAccess = Enum.Parse<AuthorizationRequirement>((string?)world["player"]?["access"] ?? "LeadPartner");
             game.AddComponent<EventSystem>();
         }
@@ -73,6 +72,7 @@ namespace Host
             }
 
             LoadTrack(world, TrainController.Shared.gameObject);
+            LoadOps(world, TrainController.Shared.gameObject);
 
             foreach (var json in world["industries"]!)
             {

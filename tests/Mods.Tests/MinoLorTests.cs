@@ -35,7 +35,7 @@ namespace Mods.Tests
             using var game = Start.Game(ModsWithEdits(("gp7.json", "{\"identifier\":\"gp7\",\"bulkAdds\":[{\"kind\":\"AttributeModifierComponent\",\"name\":\"Attrs\",\"maxSpeed\":30}]}")));
             Assert.Equal("AttributeModifierComponent", Definition("gp7").Components.Single().GetType().Name);
             Assert.Contains("max 30 mph", game.Execute("inspect loco-diesel"));
-            Assert.EndsWith("[Dropdown] Add Component = Decal | AttributeModifierComponent | ComponentGroup | Graffiti", game.Execute("editor gp7"));
+            Assert.EndsWith("[Dropdown] Add Component = Decal | AttributeModifierComponent | ComponentGroup | Graffiti | CustomBonus", game.Execute("editor gp7"));
         }
 
         [Fact]

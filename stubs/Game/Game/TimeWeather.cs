@@ -21,6 +21,19 @@ namespace Game
         public GameDateTime AddingSeconds(double seconds) => new(TotalSeconds + seconds);
 
         public override string ToString() => $"Day {Day + 1} {(int)Hours:00}:{(int)(TotalSeconds % 3600 / 60):00}";
+
+        public GameDateTime AddingHours(float hours) => AddingSeconds(hours * 3600.0);
+
+        /// <summary>Days (and their fraction) from the other time to this one.</summary>
+        public float DaysSince(GameDateTime other) => (float)((TotalSeconds - other.TotalSeconds) / 86400);
+
+        public static bool operator <(GameDateTime a, GameDateTime b) => a.TotalSeconds < b.TotalSeconds;
+
+        public static bool operator >(GameDateTime a, GameDateTime b) => a.TotalSeconds > b.TotalSeconds;
+
+        public static bool operator <=(GameDateTime a, GameDateTime b) => a.TotalSeconds <= b.TotalSeconds;
+
+        public static bool operator >=(GameDateTime a, GameDateTime b) => a.TotalSeconds >= b.TotalSeconds;
     }
 
     public class TimeWeather : MonoBehaviour

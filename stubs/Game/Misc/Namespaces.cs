@@ -1,4 +1,4 @@
-// Stand-in placeholders for game namespaces that 010 imports without using a type of them.
+// Stand-in placeholders for game namespaces that parts import without using a type of them.
 namespace Game.Progression
 {
     internal static class Placeholder
@@ -56,6 +56,13 @@ namespace Game.Notices
 }
 
 namespace UI.Console.Commands
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Model.Ops.Timetable
 {
     internal static class Placeholder
     {

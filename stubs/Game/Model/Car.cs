@@ -7,6 +7,7 @@ using KeyValue.Runtime;
 using Model.ComponentBuilders;
 using Model.Definition;
 using Model.Definition.Data;
+using Model.Ops;
 using Model.Physics;
 using Track;
 using UnityEngine;
@@ -204,6 +205,20 @@ namespace Model
 
         /// <summary>Who may write a key of this car's key-value object.</summary>
         internal AuthorizationRequirementInfo AuthorizationRequirementForPropertyWrite(string key) => AuthorizationRequirement.Player;
+
+        public string CarType => Definition.CarType;
+
+        /// <summary>The car's waybill; CarExtensions.SetWaybill sets it.</summary>
+        public Waybill? Waybill { get; internal set; }
+
+        /// <summary>Who rides the car and where it takes them; CarExtensions reads and sets it.</summary>
+        internal PassengerMarker? PassengerMarker { get; set; }
+
+        /// <summary>The game sets up a car it has made or placed, then finishes its set-up.</summary>
+        public void Setup()
+        {
+            FinishSetup();
+        }
     }
 
     public class BaseLocomotive : Car

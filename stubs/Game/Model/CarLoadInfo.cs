@@ -1,7 +1,7 @@
 // Stand-in for what one of a car's load slots holds: a load and its quantity.
 namespace Model
 {
-    public readonly struct CarLoadInfo
+    public struct CarLoadInfo
     {
         public CarLoadInfo(string loadId, float quantity)
         {
@@ -11,6 +11,6 @@ namespace Model
 
         public string LoadId { get; }
 
-        public float Quantity { get; }
+        public float Quantity { get; set; }
     }
 }

@@ -40,8 +40,10 @@ namespace Model
             car.DefinitionInfo = definitionInfo;
             car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
             _cars.Add(car);
-            car.FinishSetup();
+            car.Setup();
             return car;
         }
+
+        public CarPrototypeLibrary carPrototypeLibrary => CarPrototypeLibrary.instance;
     }
 }

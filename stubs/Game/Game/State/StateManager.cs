@@ -1,5 +1,6 @@
 // Stand-in for the game's state manager: the map loading and unloading, the player's access, and
 // changes applied to a car's key-value store when the player may write that key.
+using System;
 using Game.AccessControl;
 using Game.Events;
 using Game.Messages;
@@ -57,6 +58,22 @@ namespace Game.State
                 return;
             }
             car.KeyValueObject[change.Key] = change.Value.ToRuntimeValue();
+        }
+
+        /// <summary>True where this game runs the world (alone, or hosting others); here always.</summary>
+        public static bool IsHost { get; set; } = true;
+
+        /// <summary>The game's settings kept with the save.</summary>
+        public GameStorage Storage { get; } = new();
+
+        /// <summary>Changes made inside are sent together; with no other player they apply at once.</summary>
+        public static IDisposable TransactionScope() => new Transaction();
+
+        private sealed class Transaction : IDisposable
+        {
+            public void Dispose()
+            {
+            }
         }
     }
 }

@@ -6,5 +6,7 @@ namespace Model.Definition.Data
         public string RequiredLoadIdentifier { get; set; } = "";
 
         public float MaximumCapacity { get; set; }
+
+        public bool LoadRequirementsMatch(string loadId) => RequiredLoadIdentifier == loadId;
     }
 }

@@ -36,6 +36,8 @@ namespace Model.Ops
                 industry.Service(new IndustryContext(industry, now));
             }
         }
+
+        public IOpsCar CarForId(string carId) => new OpsCar(TrainController.Shared.CarForId(carId)!);
     }
 
     public class Industry : MonoBehaviour

@@ -55,6 +55,9 @@ namespace Model.Definition.Data
             identifier = (this as SteamLocomotiveDefinition)?.TenderIdentifier ?? "";
             return identifier.Length > 0;
         }
+
+        /// <summary>Seats for passengers; a passenger car has some.</summary>
+        public int Seats { get; set; }
     }
 
     public class DieselLocomotiveDefinition : CarDefinition

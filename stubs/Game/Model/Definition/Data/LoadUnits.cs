@@ -1,0 +1,9 @@
+// Stand-in for the units a load is measured in.
+namespace Model.Definition.Data
+{
+    public enum LoadUnits
+    {
+        Pounds,
+        Tons
+    }
+}
