@@ -185,7 +185,8 @@ namespace MellaLin
             totalCapacity += GetCapacity(car);
             foreach (Car c in car.EnumerateCoupled(Car.LogicalEnd.A))
             {
-                if (c.IsOwnedByPlayer)
+                // The consist includes the car itself, whose room is already counted.
+                if (c.IsOwnedByPlayer && c != car)
                 {
                     totalCapacity += GetCapacity(c);
                 }
@@ -558,10 +559,14 @@ namespace MellaLin
         static void Postfix(ref float __result, Car car)
         {
             List<Car> carconsist = car.EnumerateCoupled(Car.LogicalEnd.A).ToList();
-            // The car's own components count whatever their bonusType, so a Train-type component
-            // on this car is counted here and again in the consist loop below.
+            // The car's own Car-type components; its Train-type ones are counted once, with the
+            // consist's below (counted here too, they were added twice).
             foreach (CustomBonusComponent component in car.Definition.Components.OfType<CustomBonusComponent>())
             {
+                if (component.bonusType == CustomBonusComponent.BonusType.Train)
+                {
+                    continue;
+                }
 
                 bool broke = false;
                 if (!RequirementFunctions.MinNumofCars(carconsist, component.MinNumOfCars))
