@@ -1,9 +1,12 @@
-// Host words for operations: the passenger stops as the station agent shows them, and what inspect tells
-// of a car's passengers and waybill.
+// Host words for operations: the passenger stops, the industries by area, the company window, and what
+// inspect tells of a car's passengers and waybill.
 using System.Collections.Generic;
 using System.Linq;
 using Model;
+using KeyValue.Runtime;
 using Model.Ops;
+using UI.Common;
+using UI.CompanyWindow;
 using UnityEngine;
 
 namespace Host
@@ -16,6 +19,37 @@ namespace Host
             $"{stop.name} ({stop.identifier}), mile {stop.milepost}, fares {stop.Revenue}, cars " +
             $"[{string.Join(", ", TrainController.Shared.Cars.Where(c => c.GetPassengerMarker() != null && stop.span.Contains(c.LocationA)).Select(c => c.id))}]" +
             string.Concat(stop.Waiting.Select(g => $"\n  waiting {g}"))));
+
+        /// <summary>Each area's industries: contract, last service by the interchanges, key values, and each component
+        /// (interchange or loader) with its tracks and the orders it has still to fill.</summary>
+        [HostWord("industries")]
+        private static string Industries(string _) => string.Join("\n", OpsController.Shared.Areas.SelectMany(area =>
+            area.GetComponentsInChildren<Industry>().Select(industry =>
+                $"{area.identifier}/{industry.identifier} ({industry.name}): contract {(industry.usesContract ? industry.Contract?.Tier.ToString() ?? "none" : "not used")}, " +
+                $"last served {industry.Storage.InterchangeLastServiced?.ToString() ?? "never"}" +
+                string.Concat(industry.GetComponent<KeyValueObject>()!.Dictionary.Select(pair => $"\n  key {pair.Key} = {pair.Value}")) +
+                string.Concat(industry.Components.Select(component => "\n  " + Describe(component))))));
+
+        private static string Describe(IndustryComponent component) => component switch
+        {
+            Interchange i => $"interchange {i.Identifier} \"{i.DisplayName}\" {i.reportingMark}, tracks [{string.Join(", ", i.trackSpans.AsEnumerable())}], " +
+                             $"orders [{string.Join(", ", i.PendingOrders.Select(o => $"{o.Count} {o.Filter} {o.Load?.id ?? "empty"} for {o.Destination.Identifier}"))}]",
+            IndustryLoader l => $"loader {l.subIdentifier} {l.carTypeFilter} {l.load?.id ?? "no load"}, empties {l.orderEmpties}, away-loaded {l.orderAwayLoaded}, " +
+                                $"tracks [{string.Join(", ", l.trackSpans.AsEnumerable())}]",
+            _ => component.GetType().Name
+        };
+
+        /// <summary>Opens the company window on its locations: the industries by area; a click on one shows it in detail.</summary>
+        [HostWord("company")]
+        private string Company(string _)
+        {
+            OpenCarWindow("Company");
+            var window = _carWindow!.AddComponent<Window>();
+            window.Title = "Company";
+            WindowCreatorHelper.Shared.PopulateWindow(window, new LocationsPanelBuilder().Build);
+            window.ShowWindow();
+            return Screen("");
+        }
 
         /// <summary>What inspect adds for a car: its passengers and its waybill.</summary>
         private static IEnumerable<string> OpsLines(Car car)

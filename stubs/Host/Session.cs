@@ -58,6 +58,7 @@ namespace Host
             };
             Engine.GuiPass += () => _openSettings?.OnGUI?.Invoke(_openSettings);
             var context = new ModLoadContext(modsDirectory);
+            NewProcess.FindPatchesIn(context);
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
             beforeMap?.Invoke(context);

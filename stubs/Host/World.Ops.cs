@@ -1,7 +1,8 @@
 // Reads the world file's operations: the controller and passenger expiration (woken with the map, after
-// its loads), passenger stops with the passengers waiting there, and who rides each passenger car.
+// its loads), the serve hour, areas, passenger stops with the passengers waiting there, and who rides each passenger car.
 using System.Linq;
 using Game;
+using Game.State;
 using Model;
 using Model.Ops;
 using Newtonsoft.Json.Linq;
@@ -17,10 +18,24 @@ namespace Host
         private static TrackSpan Span(JToken json) =>
             new(Graph.Shared.ResolveLocationString((string)json[0]!), Graph.Shared.ResolveLocationString((string)json[1]!));
 
+        /// <summary>An industry stands in its area (the area's child) and may be turned off by progression.</summary>
+        private static void PlaceIndustry(Industry industry, JToken json)
+        {
+            var area = UnityEngine.Object.FindObjectsOfType<Area>().FirstOrDefault(a => a.identifier == (string?)json["area"]);
+            industry.transform.SetParent(area?.transform);
+            industry.ProgressionDisabled = (bool?)json["progressionDisabled"] ?? false;
+        }
+
         private static void LoadOps(JObject world, GameObject game)
         {
             game.AddComponent<OpsController>();
             game.AddComponent<PassengerExpiration>();
+            StateManager.Shared.Storage.InterchangeServeHour = (int?)world["time"]!["interchangeServeHour"] ?? 6;
+            CarPrototypeLibrary.instance.CarDefinitionInfos = Definitions.Values.ToList();
+            foreach (var json in world["areas"] ?? new JArray())
+            {
+                new GameObject((string)json["name"]!).AddComponent<Area>().identifier = (string)json["identifier"]!;
+            }
             foreach (var json in world["passengerStops"] ?? new JArray())
             {
                 var stop = new GameObject((string)json["name"]!).AddComponent<PassengerStop>();

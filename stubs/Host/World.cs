@@ -1,5 +1,5 @@
 // Reads the world file (the map and save) and builds the game's objects from it: the game at start,
-// the map once the parts have loaded.
+// the map once the parts have loaded (industries register with operations as they wake).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,9 +76,10 @@ namespace Host
 
             foreach (var json in world["industries"]!)
             {
-                var industryObject = new GameObject((string)json["identifier"]!);
+                var industryObject = new GameObject((string?)json["name"] ?? (string)json["identifier"]!);
                 var industry = industryObject.AddComponent<Industry>();
                 industry.identifier = (string)json["identifier"]!;
+                PlaceIndustry(industry, json);
                 foreach (var componentJson in json["components"]!)
                 {
                     var child = new GameObject((string)componentJson["subIdentifier"]!);
@@ -92,7 +93,6 @@ namespace Host
                     component.Industry = industry;
                     industry.Components.Add(component);
                 }
-                OpsController.Shared.AddIndustry(industry);
             }
             StateManager.Shared.OnMapDidLoad();
         }
@@ -101,6 +101,8 @@ namespace Host
         {
             var interchange = gameObject.AddComponent<Interchange>();
             interchange.reportingMark = (string)json["reportingMark"]!;
+            interchange.DisplayName = (string?)json["name"] ?? "";
+            interchange.trackSpans = (json["spans"] ?? new JArray()).Select(Span).ToArray();
             interchange.Orders.AddRange(json["orders"]!.Select(id => Definitions[(string)id!]));
             return interchange;
         }
