@@ -302,27 +302,29 @@ public class MarketWindow : MonoBehaviour
         var passenger = allRollingStock.Where(definition => (definition.Definition.Archetype == CarArchetype.Coach || definition.Definition.Archetype == CarArchetype.Baggage) && !definition.Definition.Archetype.IsLocomotive()).ToArray();
         var freight = allRollingStock.Where(definition => definition.Definition.Archetype.IsFreight()).ToArray();
         var misc = allRollingStock.Where(definition => definition.Definition.Archetype.IsMisc()).ToArray();
-        for (int i = 0; i < UnityEngine.Random.Range(Main.settings.minOfSteam, Main.settings.maxOfSteam); i++)
+        // Each count is rolled once, the maximum included, and a kind with nothing for sale offers none (seen: the
+        // bound rolled again each pass never reached the maximum, and an empty kind threw, so the market never opened).
+        for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfSteam, Main.settings.maxOfSteam + 1); i < n && steamLocos.Length > 0; i++)
         {
             UsedItem item = UsedItem.Random(steamLocos[(int)UnityEngine.Random.Range(0, steamLocos.Length)]);
             usedItems.Add(item);
         }
-        for (int i = 0; i < UnityEngine.Random.Range(Main.settings.minOfDiesel, Main.settings.maxOfDiesel); i++)
+        for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfDiesel, Main.settings.maxOfDiesel + 1); i < n && dieselLocos.Length > 0; i++)
         {
             UsedItem item = UsedItem.Random(dieselLocos[(int)UnityEngine.Random.Range(0, dieselLocos.Length)]);
             usedItems.Add(item);
         }
-        for (int i = 0; i < UnityEngine.Random.Range(Main.settings.minOfPassenger, Main.settings.maxOfPassenger); i++)
+        for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfPassenger, Main.settings.maxOfPassenger + 1); i < n && passenger.Length > 0; i++)
         {
             UsedItem item = UsedItem.Random(passenger[(int)UnityEngine.Random.Range(0, passenger.Length)]);
             usedItems.Add(item);
         }
-        for (int i = 0; i < UnityEngine.Random.Range(Main.settings.minOfFreight, Main.settings.maxOfFreight); i++)
+        for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfFreight, Main.settings.maxOfFreight + 1); i < n && freight.Length > 0; i++)
         {
             UsedItem item = UsedItem.Random(freight[(int)UnityEngine.Random.Range(0, freight.Length)]);
             usedItems.Add(item);
         }
-        for (int i = 0; i < UnityEngine.Random.Range(Main.settings.minOfMisc, Main.settings.maxOfMisc); i++)
+        for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfMisc, Main.settings.maxOfMisc + 1); i < n && misc.Length > 0; i++)
         {
             UsedItem item = UsedItem.Random(misc[(int)UnityEngine.Random.Range(0, misc.Length)]);
             usedItems.Add(item);
@@ -455,6 +457,7 @@ public class MarketWindow : MonoBehaviour
     _selectedItem,
     (builder, entry) =>
     {
+        if (entry == null) return;
         builder.AddField("Car Type", builder.AddSelectableControl(true, entry.CarDefinitionInfo.Metadata.Name, null));
         builder.AddField("Car Road Number", builder.AddSelectableControl(true, entry.cars[0].Name, null));
         builder.AddField("Condition", builder.AddSelectableControl(true, (entry.condition * 100).ToString("f2") + "%", null));

@@ -33,6 +33,10 @@ public class PurchaseRequest
         }
         
     }
+    // Filled from its caller (Main.cs:513): a new request, with a generated id.
+    public PurchaseRequest(UsedItem usedItem, string player) : this(usedItem, player, null)
+    {
+    }
     public DictionaryPropertyValue ToValue()
     {
         return new DictionaryPropertyValue(new Dictionary<string, IPropertyValue>

@@ -87,4 +87,18 @@ public class UsedItem
             { "identifier", new StringPropertyValue(CarDefinitionInfo.Identifier) }
         });
     }
+
+    // Filled from their callers (Main.cs:459, :482-484): the car offered (its road number, the definition's
+    // base one), its history (the first event's message names the car and its description), amenities, colour.
+    public List<UsedCar> cars => new() { new UsedCar(CarDefinitionInfo.Definition.BaseRoadNumber) };
+    public Trainset trainset => new(new EventLog(new() { new LogEntry(new LoggedEvent(new LogMessage(new object[] { CarDefinitionInfo.Metadata.Name, CarDefinitionInfo.Metadata.Description }))) }));
+    public string ammenities = "";
+    public string color = "";
 }
+
+public record UsedCar(string Name);
+public record Trainset(EventLog EventLog);
+public record EventLog(List<LogEntry> History);
+public record LogEntry(LoggedEvent Event);
+public record LoggedEvent(LogMessage Message);
+public record LogMessage(object[] Arguments);

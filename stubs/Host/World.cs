@@ -35,6 +35,7 @@ namespace Host
             game.AddComponent<OpsController>();
             game.AddComponent<StateManager>().PlayerAccess = Enum.Parse<AuthorizationRequirement>((string?)world["player"]?["access"] ?? "LeadPartner");
             game.AddComponent<EventSystem>();
+            LoadPlayer(world, game);
         }
 
         /// <summary>The map loads, after the parts: the car definitions (a container, read through
@@ -46,13 +47,14 @@ namespace Host
             var container = new JObject
             {
                 ["objects"] = new JArray(((JObject)world["definitions"]!).Properties()
-                    .Select(p => new JObject { ["identifier"] = p.Name, ["definition"] = p.Value }))
+                    .Select(p => new JObject { ["identifier"] = p.Name, ["metadata"] = p.Value["metadata"], ["definition"] = p.Value }))
             };
             foreach (var item in ContainerSerialization.Deserialize(container.ToString()).Objects)
             {
                 if (item.Definition is CarDefinition definition)
                 {
-                    Definitions[item.Identifier] = new TypedContainerItem<CarDefinition>(item.Identifier, definition);
+                    Definitions[item.Identifier] = new TypedContainerItem<CarDefinition>(item.Identifier, definition, item.Metadata);
+                    TrainController.Shared.PrefabStore.Add(Definitions[item.Identifier]);
                 }
             }
 

@@ -1,5 +1,12 @@
-// Stand-in placeholder for the engine's UI namespace, which 010 imports without using a type of it.
+// Stand-in placeholders for the engine's UI namespaces, which 010 and 005 import without using a type of them.
 namespace UnityEngine.UI
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace UnityEngine.UIElements
 {
     internal static class Placeholder
     {

@@ -81,6 +81,7 @@ namespace UnityModManagerNet
                 try
                 {
                     var assembly = loadAssembly(System.IO.Path.Combine(Path, Info.AssemblyName));
+                    Assembly = assembly;
                     int split = Info.EntryMethod.LastIndexOf('.');
                     var type = assembly.GetType(Info.EntryMethod[..split], true)!;
                     var method = type.GetMethod(Info.EntryMethod[(split + 1)..], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
@@ -113,6 +114,9 @@ namespace UnityModManagerNet
                     Enabled = value;
                 }
             }
+
+            /// <summary>The mod's assembly, once loaded.</summary>
+            public Assembly? Assembly { get; private set; }
         }
 
         public class ModSettings

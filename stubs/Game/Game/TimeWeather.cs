@@ -21,6 +21,16 @@ namespace Game
         public GameDateTime AddingSeconds(double seconds) => new(TotalSeconds + seconds);
 
         public override string ToString() => $"Day {Day + 1} {(int)Hours:00}:{(int)(TotalSeconds % 3600 / 60):00}";
+
+        public float TotalDays => (float)(TotalSeconds / 86400);
+
+        public GameDateTime AddingHours(float hours) => AddingSeconds(hours * 3600.0);
+
+        public GameDateTime AddingDays(float days) => AddingSeconds(days * 86400.0);
+
+        public static bool operator <=(GameDateTime a, GameDateTime b) => a.TotalSeconds <= b.TotalSeconds;
+
+        public static bool operator >=(GameDateTime a, GameDateTime b) => a.TotalSeconds >= b.TotalSeconds;
     }
 
     public class TimeWeather : MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in placeholders for game namespaces that 010 imports without using a type of them.
+// Stand-in placeholders for game namespaces that 010 and 005 import without using a type of them.
 namespace Game.Progression
 {
     internal static class Placeholder
@@ -56,6 +56,27 @@ namespace Game.Notices
 }
 
 namespace UI.Console.Commands
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Model.Ops.Timetable
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Model.Definition.Equipment
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace UI.CarInspector
 {
     internal static class Placeholder
     {

@@ -1,5 +1,5 @@
 // Stand-in for the game's car: identity, definition, weight, the cars coupled at each end, its set-up,
-// wear and oil as it moves, and who may write its keys.
+// wear and oil as it moves, and who may write its keys; set up from a descriptor, its condition and odometer.
 using System.Collections.Generic;
 using System.Linq;
 using Game.AccessControl;
@@ -204,6 +204,26 @@ namespace Model
 
         /// <summary>Who may write a key of this car's key-value object.</summary>
         internal AuthorizationRequirementInfo AuthorizationRequirementForPropertyWrite(string key) => AuthorizationRequirement.Player;
+
+        /// <summary>Sets the car up from the descriptor it is placed by: its id, ident, definition, a key-value
+        /// object holding the descriptor's properties; then FinishSetup.</summary>
+        public void Setup(CarDescriptor descriptor)
+        {
+            id = descriptor.Id ?? id;
+            Ident = descriptor.Ident;
+            DefinitionInfo = descriptor.DefinitionInfo;
+            KeyValueObject = gameObject.AddComponent<KeyValueObject>();
+            foreach (var (key, value) in descriptor.Properties)
+            {
+                KeyValueObject[key] = value;
+            }
+            FinishSetup();
+        }
+
+        public void SetCondition(float condition) => Condition = condition;
+
+        /// <summary>Kilometres run since the last overhaul.</summary>
+        public float OdometerService { get; private set; }
     }
 
     public class BaseLocomotive : Car

@@ -1,9 +1,12 @@
-// Stand-in for the game's train controller: the cars in the world and the one the player selected.
+// Stand-in for the game's train controller: the cars in the world and the one the player selected, the
+// definitions of cars that can be placed, and new cars placed on the track as a train.
 using System.Collections.Generic;
 using System.Linq;
 using KeyValue.Runtime;
+using Model.Database;
 using Model.Definition;
 using Model.Definition.Data;
+using Track;
 using UnityEngine;
 
 namespace Model
@@ -25,8 +28,8 @@ namespace Model
 
         public Car? CarForId(string carId) => _cars.FirstOrDefault(car => car.id == carId);
 
-        /// <summary>Creates a car of the definition's kind, as the game does when it places one.</summary>
-        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId)
+        /// <summary>Creates a car of the definition's kind and sets it up (from the descriptor when given), as the game does when it places one.</summary>
+        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId, CarDescriptor? descriptor = null)
         {
             var gameObject = new GameObject(ident.ToString());
             Car car = definitionInfo.Definition switch
@@ -36,12 +39,27 @@ namespace Model
                 _ => gameObject.AddComponent<Car>()
             };
             car.id = carId;
-            car.Ident = ident;
-            car.DefinitionInfo = definitionInfo;
-            car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
             _cars.Add(car);
-            car.FinishSetup();
+            car.Setup(descriptor ?? new CarDescriptor(definitionInfo, ident, carId, null, false, new Dictionary<string, Value>()));
             return car;
+        }
+
+        /// <summary>The definitions of the cars that can be placed.</summary>
+        public PrefabStore PrefabStore { get; } = new();
+
+        /// <summary>Places the cars as a train: each set up from its descriptor (a new id when it has none), the first
+        /// one's A end at the location, each coupled behind the one before.</summary>
+        public void PlaceTrain(Location location, List<CarDescriptor> descriptors, IEnumerable<int>? handbrakesToSet, float velocity, int options)
+        {
+            Car? previous = null;
+            foreach (var descriptor in descriptors)
+            {
+                var car = CreateCar(descriptor.DefinitionInfo, descriptor.Ident, descriptor.Id ?? $"{descriptor.DefinitionInfo.Identifier}-{_cars.Count + 1}", descriptor);
+                previous?.CoupleTo(Car.LogicalEnd.B, car, Car.LogicalEnd.A);
+                car.LocationA = location;
+                car.LocationB = location = Graph.Shared.LocationByMoving(location, -car.Definition.Length, false, true);
+                previous = car;
+            }
         }
     }
 }

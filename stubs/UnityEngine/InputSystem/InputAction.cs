@@ -28,13 +28,20 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>The player presses a key, named as bound ("&lt;Keyboard&gt;/f11") or by its last part ("f11");
-        /// the number of actions performed.</summary>
+        /// the number of actions performed. A callback that throws is logged, as in the engine.</summary>
         public static int Press(string key)
         {
             var bound = Enabled.Where(a => a.binding == key || a.binding.EndsWith("/" + key, StringComparison.OrdinalIgnoreCase)).ToList();
             foreach (var action in bound)
             {
-                action.performed?.Invoke(new CallbackContext());
+                try
+                {
+                    action.performed?.Invoke(new CallbackContext());
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                }
             }
             return bound.Count;
         }

@@ -1,9 +1,11 @@
 // Stand-in for the game's state manager: the map loading and unloading, the player's access, and
-// changes applied to a car's key-value store when the player may write that key.
+// changes applied to a car's or the game's key-value store when the player may write that key; the
+// game's storage, the players, the railroad's mark and balance.
 using Game.AccessControl;
 using Game.Events;
 using Game.Messages;
 using GalaSoft.MvvmLight.Messaging;
+using KeyValue.Runtime;
 using Model;
 using Serilog;
 using UnityEngine;
@@ -22,6 +24,7 @@ namespace Game.State
         private void Awake()
         {
             Shared = this;
+            Storage = new GameStorage(gameObject.AddComponent<KeyValueObject>());
         }
 
         public void OnMapDidLoad()
@@ -42,21 +45,42 @@ namespace Game.State
             IsMapLoaded = false;
         }
 
-        /// <summary>Applies the change to the car's store when the player meets the key's write requirement.</summary>
+        /// <summary>Applies the change to the car's (or, for "_game", the game's) store when the player meets the key's write requirement.</summary>
         public static void ApplyLocal(PropertyChange change)
         {
-            var car = TrainController.Shared.CarForId(change.ObjectId);
-            if (car == null)
+            var storage = change.ObjectId == GameStorage.ObjectId ? Shared.Storage : null;
+            var car = storage == null ? TrainController.Shared.CarForId(change.ObjectId) : null;
+            var keyValueObject = storage?.KeyValueObject ?? car?.KeyValueObject;
+            if (keyValueObject == null)
             {
                 return;
             }
-            var required = car.AuthorizationRequirementForPropertyWrite(change.Key).Requirement;
+            var required = (storage?.AuthorizationRequirementForPropertyWrite(change.Key) ?? car!.AuthorizationRequirementForPropertyWrite(change.Key)).Requirement;
+            string name = car?.DisplayName ?? "the game";
             if (Shared.PlayerAccess < required)
             {
-                Log.Warning("Not authorized: writing {Key} on {Car} needs {Requirement}", change.Key, car.DisplayName, required);
+                Log.Warning("Not authorized: writing {Key} on {Object} needs {Requirement}", change.Key, name, required);
                 return;
             }
-            car.KeyValueObject[change.Key] = change.Value.ToRuntimeValue();
+            keyValueObject[change.Key] = change.Value.ToRuntimeValue();
+        }
+
+        public GameStorage Storage { get; private set; } = null!;
+
+        /// <summary>True in the game that hosts (here always: the host is the only game).</summary>
+        public static bool IsHost => true;
+
+        public PlayersManager PlayersManager { get; } = new();
+
+        public RailroadMark RailroadMark { get; set; }
+
+        /// <summary>The railroad's money, in dollars.</summary>
+        public int Balance { get; set; }
+
+        public void ApplyToBalance(int amount, Ledger.Category category, EntityReference? entityReference, string? memo, int count)
+        {
+            Balance += amount;
+            Log.Information("Balance {Balance:N0} ({Amount:N0}, {Category})", Balance, amount, category);
         }
     }
 }

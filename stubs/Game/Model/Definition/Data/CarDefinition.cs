@@ -8,6 +8,13 @@ namespace Model.Definition.Data
     /// <summary>What sort of car a definition makes; its values come with the parts that name them.</summary>
     public enum CarArchetype
     {
+        LocomotiveSteam,
+        LocomotiveDiesel,
+        Coach,
+        Baggage,
+        Caboose,
+        Hopper,
+        Tankcar
     }
 
     public class AnimationReference
