@@ -13,8 +13,6 @@ namespace Model.Database
 
         public void Add(TypedContainerItem<CarDefinition> info) => _cars[info.Identifier] = info;
 
-        public void Clear() => _cars.Clear();
-
         /// <summary>The definition with that identifier; null when there is none.</summary>
         public TypedContainerItem<CarDefinition>? CarDefinitionInfoForIdentifier(string identifier) => _cars.GetValueOrDefault(identifier);
     }
