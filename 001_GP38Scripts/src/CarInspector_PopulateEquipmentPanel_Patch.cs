@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UI.CarInspector;
 using Model;
-using UI.Console.Controls;
 using GP38Scripts.GameUI;
 using KeyValue.Runtime;
 using System.Reflection;

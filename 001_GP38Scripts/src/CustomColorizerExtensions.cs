@@ -1,7 +1,6 @@
 using Model;
 using KeyValue.Runtime;
 using UI.Builder;
-using UI.Aspects;
 using GP38Scripts;
 
 public static class CustomColorizerExtensions

@@ -8,7 +8,6 @@ using Model.Physics;
 
 //Using Statements
 using KeyValue.Runtime;
-using UI.Console.Controls;
 using Model.Ops;
 using UI.Builder;
 using Track;

@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.Component and Behaviour: parts of a GameObject.
+using System.Linq;
+
 namespace UnityEngine
 {
     public class Component : Object
@@ -20,6 +22,13 @@ namespace UnityEngine
         public T? GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        public T? GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+
+        public Component? GetComponentInChildren(System.Type type) =>
+            GetComponentsInChildren<Component>().FirstOrDefault(type.IsInstanceOfType);
     }
 
     public class Behaviour : Component

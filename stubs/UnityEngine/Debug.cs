@@ -8,5 +8,7 @@ namespace UnityEngine
         public static void LogWarning(object message) => System.Console.WriteLine($"[Warning] {message}");
 
         public static void LogError(object message) => System.Console.WriteLine($"[Error] {message}");
+
+        public static void LogError(object message, Object context) => LogError($"{message} ({context.name})");
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's player loop: the host runs frames, each advancing the clock and
-// running Start/Update/LateUpdate of the active behaviours, then what the game hooked on.
+// running Start/Update, coroutines and LateUpdate of the active behaviours, then what the game hooked on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,6 +23,10 @@ namespace UnityEngine
             foreach (var behaviour in behaviours)
             {
                 behaviour.RunFrame("Update");
+            }
+            foreach (var behaviour in behaviours)
+            {
+                behaviour.RunCoroutines();
             }
             foreach (var behaviour in behaviours)
             {

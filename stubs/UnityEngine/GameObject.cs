@@ -47,6 +47,7 @@ namespace UnityEngine
                 else if (!value)
                 {
                     behaviour.Deactivate();
+                    behaviour.StopAllCoroutines();
                 }
             }
         }
@@ -95,5 +96,23 @@ namespace UnityEngine
             destroyed = true;
             Engine.objects.Remove(this);
         }
+
+        /// <summary>The component on this object or the nearest parent that has one.</summary>
+        public T? GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                if (t.gameObject.GetComponent<T>() is { } found)
+                {
+                    return found;
+                }
+            }
+            return default;
+        }
+
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
+        /// <summary>The first active object with that name.</summary>
+        public static GameObject? Find(string name) => Engine.objects.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.MonoBehaviour: the engine calls its message methods by name.
+using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityEngine
@@ -52,6 +54,7 @@ namespace UnityEngine
             {
                 Send("OnDestroy");
             }
+            StopAllCoroutines();
         }
 
         internal bool Runs => !destroyed && enabled && gameObject.activeInHierarchy;
@@ -79,6 +82,61 @@ namespace UnityEngine
                 {
                     method.Invoke(this, null);
                     return;
+                }
+            }
+        }
+
+        private readonly List<Coroutine> coroutines = new();
+
+        /// <summary>Runs the routine at once up to its first wait, then once a frame after Update until it ends.</summary>
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var coroutine = new Coroutine(routine);
+            coroutines.Add(coroutine);
+            if (!coroutine.Step())
+            {
+                coroutines.Remove(coroutine);
+            }
+            return coroutine;
+        }
+
+        public void StopCoroutine(Coroutine? coroutine)
+        {
+            if (coroutine != null)
+            {
+                coroutine.Stop();
+                coroutines.Remove(coroutine);
+            }
+        }
+
+        /// <summary>Stops the coroutine running this very enumerator, if any.</summary>
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (var coroutine in coroutines.FindAll(c => c.Routine == routine))
+            {
+                StopCoroutine(coroutine);
+            }
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (var coroutine in coroutines.ToArray())
+            {
+                StopCoroutine(coroutine);
+            }
+        }
+
+        internal void RunCoroutines()
+        {
+            if (destroyed || !gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            foreach (var coroutine in coroutines.ToArray())
+            {
+                if (!coroutine.Finished && !coroutine.Step())
+                {
+                    coroutines.Remove(coroutine);
                 }
             }
         }

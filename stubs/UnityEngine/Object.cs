@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Object: a named engine object that compares equal to null once destroyed.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -42,5 +43,41 @@ namespace UnityEngine
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public override string ToString() => name;
+
+        /// <summary>Scenes are not loaded here, so every object already stays.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+        }
+
+        /// <summary>The components of that type on active objects, in the order the objects were made.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>())
+                .Where(c => c is not Behaviour b || b.enabled).ToArray();
+
+        public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
+        public int GetInstanceID() => GetHashCode();
+
+        /// <summary>A copy of a game object: its name with "(Clone)", its children copied the same way, placed under the parent.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform? parent = null) where T : Object
+        {
+            var copy = Copy((GameObject)(Object)original, parent);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            return (T)(Object)copy;
+        }
+
+        private static GameObject Copy(GameObject original, Transform? parent)
+        {
+            var copy = new GameObject(original.name + "(Clone)");
+            copy.transform.SetParent(parent);
+            copy.transform.localPosition = original.transform.localPosition;
+            copy.transform.localRotation = original.transform.localRotation;
+            foreach (var child in original.transform.children)
+            {
+                Copy(child.gameObject, copy.transform).name = child.gameObject.name;
+            }
+            return copy;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Random: integer ranges exclude the upper bound, as the engine's do.
+// Stand-in for UnityEngine.Random: integer ranges exclude the upper bound, as the engine's do; float ranges include it.
 namespace UnityEngine
 {
     public static class Random
@@ -7,5 +7,8 @@ namespace UnityEngine
 
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
+
+        /// <summary>A float from min up to max (both included).</summary>
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)Source.NextDouble() * (maxInclusive - minInclusive);
     }
 }

@@ -9,6 +9,12 @@ namespace UnityEngine
 
         public static float deltaTime => FrameSeconds;
 
+        /// <summary>The physics step: the frame here.</summary>
+        public static float fixedDeltaTime => FrameSeconds;
+
+        /// <summary>No scene is loaded after the start, so the time since the start.</summary>
+        public static float timeSinceLevelLoad => time;
+
         public static int frameCount { get; private set; }
 
         internal static void Advance()

@@ -1,5 +1,4 @@
 using System.Collections;
-using Audio.Utilities;
 using Model;
 using Model.Physics;
 using System;

@@ -3,6 +3,10 @@ namespace Model.AI
 {
     public enum AutoEngineerMode
     {
+        Off,
+        Road,
+        Yard,
+        Waypoint
     }
 }
 
@@ -10,6 +14,13 @@ namespace RollingStock
 {
     public class CarColorController : UnityEngine.MonoBehaviour
     {
+        /// <summary>The player's saved colours.</summary>
+        public System.Collections.Generic.List<UnityEngine.Color> palette = new();
+
+        public event System.Action<CarColorScheme>? ColorSchemeChanged;
+
+        /// <summary>Paints the car in the scheme kept under "_colorScheme".</summary>
+        private void UpdateForColorScheme(KeyValue.Runtime.Value value) => ColorSchemeChanged?.Invoke(CarColorScheme.From(value));
     }
 }
 

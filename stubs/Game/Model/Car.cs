@@ -1,8 +1,11 @@
-// Stand-in for the game's car: identity, definition, weight and the cars coupled at each end.
+// Stand-in for the game's car: identity, definition, weight, the cars coupled at each end and its speed; locomotives
+// with their fuel, prime mover or steam engine and tractive effort.
 using System.Collections.Generic;
+using Audio;
 using KeyValue.Runtime;
 using Model.Definition;
 using Model.Definition.Data;
+using Model.Physics;
 using UnityEngine;
 
 namespace Model
@@ -96,17 +99,100 @@ namespace Model
         }
 
         public KeyValueObject KeyValueObject { get; internal set; } = null!;
+
+        /// <summary>Speed along the track in m/s, signed by direction.</summary>
+        public float velocity { get; set; }
+
+        public float VelocityMphAbs => System.Math.Abs(velocity * 2.23694f);
+
+        public bool IsLocomotive => this is BaseLocomotive;
+
+        /// <summary>The car's physical ends, front and rear.</summary>
+        public enum End
+        {
+            F,
+            R
+        }
+
+        public CarAirSystem? air => GetComponent<CarAirSystem>();
+
+        public bool IsOwnedByPlayer { get; set; } = true;
+
+        /// <summary>Where the car's front truck stands on the track.</summary>
+        public Track.Location LocationF { get; set; }
+
+        /// <summary>The cars moved together with this one.</summary>
+        public IntegrationSet set => new(EnumerateCoupled());
     }
 
     public class BaseLocomotive : Car
     {
+        private bool _hasFuel = true;
+
+        public event System.Action? OnHasFuelDidChange;
+
+        /// <summary>False once the fuel is spent; set again when refuelled.</summary>
+        public bool HasFuel
+        {
+            get => _hasFuel;
+            set
+            {
+                if (_hasFuel != value)
+                {
+                    _hasFuel = value;
+                    OnHasFuelDidChange?.Invoke();
+                }
+            }
+        }
+
+        public CarWheelState WheelState { get; set; }
+
+        /// <summary>The controls the crew (or the autopilot) works: here the locomotive's own air brakes.</summary>
+        public BaseLocomotive locomotiveControl => this;
     }
 
     public class DieselLocomotive : BaseLocomotive
     {
+        private PrimeMoverAudioPlayer? _primeMoverAudioPlayer;
+
+        public PrimeMover primeMover => GetComponent<PrimeMover>()!;
+
+        private void Start()
+        {
+            if (DefinitionInfo?.Definition is DieselLocomotiveDefinition definition)
+            {
+                primeMover.startingTractiveEffort = (int)definition.StartingTractiveEffort;
+            }
+            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
+        }
+
+        /// <summary>The engine-sound player follows the throttle.</summary>
+        private void Update()
+        {
+            if (_primeMoverAudioPlayer != null)
+            {
+                _primeMoverAudioPlayer.Notch = primeMover.notch;
+            }
+        }
+
+        /// <summary>Pounds, signed by the reverser: the prime mover's effort at that speed, none in neutral.</summary>
+        public float CalculateTractiveEffort(float signedVelocityMph) =>
+            System.Math.Sign(primeMover.reverser) * primeMover.TractiveEffortAt(System.Math.Abs(signedVelocityMph));
     }
 
     public class SteamLocomotive : BaseLocomotive
     {
+        public SteamEngine engine => GetComponent<SteamEngine>()!;
+
+        /// <summary>Pounds: the starting effort (published, else the cylinder formula at full boiler pressure) times
+        /// the regulator, signed and scaled by the reverser.</summary>
+        public float CalculateTractiveEffort(float signedVelocityMph)
+        {
+            var definition = (SteamLocomotiveDefinition)Definition;
+            float starting = definition.PublishedTractiveEffort > 0 ? definition.PublishedTractiveEffort
+                : TrainMath.TractiveEffort(new TrainMath.SteamEngineCharacteristics(2, definition.PistonDiameterInches, definition.PistonStrokeInches,
+                    definition.Wheelsets[definition.MainDriverIndex].Diameter * 39.3701f, definition.TotalHeatingSurface, null), System.Math.Abs(signedVelocityMph), definition.MaximumBoilerPressure);
+            return engine.regulator * engine.reverser * starting;
+        }
     }
 }

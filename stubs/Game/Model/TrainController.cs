@@ -16,6 +16,8 @@ namespace Model
 
         public Car? SelectedCar { get; set; }
 
+        public BaseLocomotive? SelectedLocomotive => SelectedCar as BaseLocomotive;
+
         public IEnumerable<Car> Cars => _cars;
 
         private void Awake()
@@ -39,8 +41,20 @@ namespace Model
             car.Ident = ident;
             car.DefinitionInfo = definitionInfo;
             car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
+            LocomotivePrefab.AddParts(car);
             _cars.Add(car);
             return car;
         }
+
+        /// <summary>The prefabs and profiles of the parts the game puts on every car: placeholders, the art is absent.</summary>
+        public GameObject? couplerPrefab;
+        public GameObject? cutLeverPrefab;
+        public GameObject? anglecockPrefab;
+        public GameObject? oilPointPrefab;
+        public GameObject? locomotiveMapIconPrefab;
+        public Object? rollingProfile;
+        public Object? wheelClackProfile;
+
+        public Model.Database.IPrefabStore? PrefabStore { get; set; }
     }
 }

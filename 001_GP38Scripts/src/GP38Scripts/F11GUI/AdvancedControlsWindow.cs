@@ -1,4 +1,5 @@
 using UnityEngine;
+using GP38Scripts.Common;
 
 namespace GP38Scripts.F11GUI
 {

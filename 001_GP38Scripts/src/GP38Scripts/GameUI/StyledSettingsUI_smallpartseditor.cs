@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Model;
 using Serilog;
-using UI.Settings;
 using UnityEngine;
 using UnityEngine.UI;
 

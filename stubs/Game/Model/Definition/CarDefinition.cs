@@ -7,6 +7,9 @@ namespace Model.Definition.Data
     {
         /// <summary>Empty weight in pounds.</summary>
         public float WeightEmpty { get; set; }
+
+        /// <summary>The model this definition is a variant of (the definition's own identifier when not set).</summary>
+        public string ModelIdentifier { get; set; } = "";
     }
 
     public class Wheelset

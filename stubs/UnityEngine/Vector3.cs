@@ -1,0 +1,140 @@
+// Stand-in for the engine's Vector3 and Quaternion: plain vector and rotation arithmetic (Euler angles in degrees,
+// applied Z, then X, then Y, as the engine does).
+using System;
+
+namespace UnityEngine
+{
+    public struct Vector3
+    {
+        public float x;
+        public float y;
+        public float z;
+
+        public Vector3(float x, float y, float z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
+
+        public static Vector3 zero => new(0f, 0f, 0f);
+
+        public static Vector3 one => new(1f, 1f, 1f);
+
+        public static Vector3 up => new(0f, 1f, 0f);
+
+        public static Vector3 right => new(1f, 0f, 0f);
+
+        public static Vector3 forward => new(0f, 0f, 1f);
+
+        public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
+
+        public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
+
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
+
+        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
+
+        public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
+
+        public static Vector3 operator *(float d, Vector3 a) => a * d;
+
+        public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
+
+        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-5f;
+
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+
+        public override bool Equals(object? obj) => obj is Vector3 other && this == other;
+
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
+
+        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+    }
+
+    public struct Quaternion
+    {
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Quaternion(float x, float y, float z, float w)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+            this.w = w;
+        }
+
+        public static Quaternion identity => new(0f, 0f, 0f, 1f);
+
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            var n = axis.normalized;
+            float half = angle * Mathf.Deg2Rad / 2f;
+            float s = MathF.Sin(half);
+            return new Quaternion(n.x * s, n.y * s, n.z * s, MathF.Cos(half));
+        }
+
+        public static Quaternion Euler(float x, float y, float z) =>
+            AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+
+        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
+
+        /// <summary>The angles (0..360) that Euler turns back into this rotation.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                float sinX = Math.Clamp(2f * (w * x - y * z), -1f, 1f);
+                float ex = MathF.Asin(sinX);
+                float ey, ez;
+                if (MathF.Abs(sinX) < 0.9999f)
+                {
+                    ey = MathF.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y));
+                    ez = MathF.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z));
+                }
+                else
+                {
+                    ey = MathF.Atan2(-2f * (x * z - w * y), 1f - 2f * (y * y + z * z));
+                    ez = 0f;
+                }
+                static float Degrees(float radians) => (radians * Mathf.Rad2Deg % 360f + 360f) % 360f;
+                return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
+            }
+        }
+
+        public static Quaternion operator *(Quaternion a, Quaternion b) => new(
+            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+            a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
+            a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
+            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            var p = q * new Quaternion(v.x, v.y, v.z, 0f) * new Quaternion(-q.x, -q.y, -q.z, q.w);
+            return new Vector3(p.x, p.y, p.z);
+        }
+
+        /// <summary>Straight between the two rotations (the shorter way), normalised; t kept within 0..1.</summary>
+        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float sign = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w < 0f ? -1f : 1f;
+            var q = new Quaternion(a.x + (sign * b.x - a.x) * t, a.y + (sign * b.y - a.y) * t, a.z + (sign * b.z - a.z) * t, a.w + (sign * b.w - a.w) * t);
+            float length = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+            return new Quaternion(q.x / length, q.y / length, q.z / length, q.w / length);
+        }
+
+        public override string ToString() => eulerAngles.ToString();
+    }
+
+    public enum Space
+    {
+        World,
+        Self
+    }
+}
