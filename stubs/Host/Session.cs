@@ -46,7 +46,6 @@ namespace Host
             Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: "[{Level:u3}] {Message:lj}{NewLine}{Exception}").CreateLogger();
             Engine.Reset();
             ConsoleCommands.Clear();
-            World.Load(worldPath);
             Engine.FrameUpdate += () =>
             {
                 UnityModManager.Update(Time.deltaTime);
@@ -56,6 +55,8 @@ namespace Host
             var context = new ModLoadContext(modsDirectory);
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
+            // As in the game, the mods are loaded at its start and the save (the world) after them.
+            World.Load(worldPath, name => context.Assemblies.Append(typeof(Car).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
         }
 
         /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>

@@ -17,7 +17,8 @@ namespace Host
     {
         public static Dictionary<string, TypedContainerItem<CarDefinition>> Definitions { get; } = new();
 
-        public static void Load(string path)
+        /// <summary>Builds the world; partType finds a type of a part's prefab component by its full name.</summary>
+        public static void Load(string path, Func<string, Type?> partType)
         {
             var world = JObject.Parse(File.ReadAllText(path));
             var game = new GameObject("Game");
@@ -42,7 +43,8 @@ namespace Host
             foreach (var json in world["cars"]!)
             {
                 var ident = new CarIdent((string)json["mark"]!, (string)json["number"]!);
-                TrainController.Shared.CreateCar(Definitions[(string)json["definition"]!], ident, (string)json["id"]!);
+                TrainController.Shared.CreateCar(Definitions[(string)json["definition"]!], ident, (string)json["id"]!,
+                    car => AddParts(car, json["parts"], partType));
             }
 
             // Each consist lists its cars in order: one car's B end is coupled to the next car's A end.
@@ -75,6 +77,58 @@ namespace Host
                 }
                 OpsController.Shared.AddIndustry(industry);
             }
+        }
+
+        /// <summary>
+        /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
+        /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name.
+        /// </summary>
+        private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
+        {
+            foreach (var part in parts ?? new JArray())
+            {
+                var spec = part as JObject ?? new JObject { ["type"] = part };
+                string typeName = (string)spec["type"]!;
+                var type = partType(typeName) ?? throw new InvalidDataException($"No type {typeName} for a part of {car.id}");
+                var target = car.gameObject;
+                if (spec["child"] is { } child)
+                {
+                    target = car.transform.Find((string)child!)?.gameObject ?? new GameObject((string)child!);
+                    target.transform.SetParent(car.transform);
+                }
+                var component = target.AddComponent(type);
+                foreach (var (name, value) in spec)
+                {
+                    if (name is "type" or "child")
+                    {
+                        continue;
+                    }
+                    var field = type.GetField(name) ?? throw new InvalidDataException($"{typeName} has no field {name}");
+                    field.SetValue(component, FieldValue(field.FieldType, value!));
+                }
+            }
+        }
+
+        private static object? FieldValue(Type type, JToken value)
+        {
+            if (type.IsArray && value is JArray array)
+            {
+                var element = type.GetElementType()!;
+                var values = Array.CreateInstance(element, array.Count);
+                for (int i = 0; i < array.Count; i++)
+                {
+                    values.SetValue(FieldValue(element, array[i]), i);
+                }
+                return values;
+            }
+            if (typeof(UnityEngine.Object).IsAssignableFrom(type) && value.Type == JTokenType.String)
+            {
+                var placeholder = (UnityEngine.Object)Activator.CreateInstance(type, true)!;
+                placeholder.name = (string)value!;
+                return placeholder;
+            }
+            return value.ToObject(type);
         }
 
         private static Interchange AddInterchange(GameObject gameObject, JToken json)

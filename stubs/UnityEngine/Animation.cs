@@ -1,62 +1,35 @@
-// Stand-in for the engine's animation: curves evaluated linearly between their keys; clips are named placeholders and
-// an Animation component keeps its clips and the one it last played.
+// Stand-in for the engine's animation: curves kept as their keys; clips are named placeholders and an Animation
+// component keeps its clips.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
-    public struct Keyframe
-    {
-        public Keyframe(float time, float value)
-        {
-            this.time = time;
-            this.value = value;
-        }
-
-        public float time { get; set; }
-
-        public float value { get; set; }
-    }
-
+    /// <summary>A curve from its keys (times and values); nothing here evaluates it.</summary>
     public class AnimationCurve
     {
-        public AnimationCurve(params Keyframe[] keys)
+        private readonly (float Time, float Value)[] _keys;
+
+        public AnimationCurve()
         {
-            this.keys = keys;
+            _keys = System.Array.Empty<(float, float)>();
         }
 
-        public Keyframe[] keys { get; set; }
+        private AnimationCurve(params (float Time, float Value)[] keys)
+        {
+            _keys = keys;
+        }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        /// <summary>The value at the time, straight between the keys around it, held past the ends.</summary>
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0)
-            {
-                return 0f;
-            }
-            var sorted = keys.OrderBy(k => k.time).ToArray();
-            if (time <= sorted[0].time)
-            {
-                return sorted[0].value;
-            }
-            for (int i = 1; i < sorted.Length; i++)
-            {
-                if (time <= sorted[i].time)
-                {
-                    float t = (time - sorted[i - 1].time) / (sorted[i].time - sorted[i - 1].time);
-                    return Mathf.Lerp(sorted[i - 1].value, sorted[i].value, t);
-                }
-            }
-            return sorted[^1].value;
-        }
+            new((timeStart, valueStart), (timeEnd, valueEnd));
     }
 
     public class AnimationClip : Object
     {
-        public AnimationClip(string name = "")
+        public AnimationClip()
+        {
+        }
+
+        public AnimationClip(string name)
         {
             this.name = name;
         }
@@ -68,9 +41,6 @@ namespace UnityEngine
 
         public AnimationClip? clip { get; set; }
 
-        /// <summary>The name of the clip last played.</summary>
-        public string? Playing { get; private set; }
-
         public void AddClip(AnimationClip clip, string newName) => _clips[newName] = clip;
 
         public AnimationClip? GetClip(string name) => _clips.GetValueOrDefault(name);
@@ -81,7 +51,6 @@ namespace UnityEngine
             {
                 return false;
             }
-            Playing = animation;
             return true;
         }
     }

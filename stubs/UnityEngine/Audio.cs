@@ -8,7 +8,11 @@ namespace UnityEngine
     /// <summary>A sound asset: a name and a length in seconds, no samples.</summary>
     public class AudioClip : Object
     {
-        public AudioClip(string name = "", float length = 0f)
+        public AudioClip()
+        {
+        }
+
+        public AudioClip(string name, float length = 0f)
         {
             this.name = name;
             this.length = length;
@@ -79,9 +83,6 @@ namespace UnityEngine
 
         public Audio.AudioMixerGroup? outputAudioMixerGroup { get; set; }
 
-        /// <summary>The clips played once over the source's own, last first.</summary>
-        public List<(AudioClip Clip, float Volume)> OneShots { get; } = new();
-
         public void Play()
         {
             time = 0f;
@@ -93,12 +94,10 @@ namespace UnityEngine
             isPlaying = false;
         }
 
-        public void Pause()
+        /// <summary>Plays the clip once over the source's own: nothing to keep, it is not heard.</summary>
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
-            isPlaying = false;
         }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => OneShots.Insert(0, (clip, volumeScale));
 
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var curve) ? curve : new AnimationCurve();
 

@@ -9,7 +9,11 @@ namespace UnityEngine
     {
         private static readonly List<string> Ids = new();
 
-        public Shader(string name = "")
+        public Shader()
+        {
+        }
+
+        public Shader(string name)
         {
             this.name = name;
         }
@@ -37,23 +41,16 @@ namespace UnityEngine
 
         public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
 
-        public Color GetColor(string name) => Values.GetValueOrDefault(name) is Color color ? color : default;
-
         public void SetTexture(string name, Texture? value) => Values[name] = value;
 
         public void SetTexture(int id, Texture? value) => SetTexture(Shader.NameOf(id), value);
 
-        public Texture? GetTexture(string name) => Values.GetValueOrDefault(name) as Texture;
-
-        public void SetFloat(string name, float value) => Values[name] = value;
     }
 
     public class Material : Object
     {
-        public Material(Shader shader)
+        public Material()
         {
-            this.shader = shader;
-            name = shader.name;
         }
 
         public Material(Material source)
@@ -66,23 +63,20 @@ namespace UnityEngine
             }
         }
 
-        public Shader shader { get; set; }
+        public Shader shader { get; set; } = new("Standard");
 
         public MaterialProperties Properties { get; } = new();
 
         public Texture? mainTexture
         {
-            get => Properties.GetTexture("_MainTex");
+            get => Properties.Values.GetValueOrDefault("_MainTex") as Texture;
             set => Properties.SetTexture("_MainTex", value);
         }
 
         public void SetColor(string name, Color value) => Properties.SetColor(name, value);
 
-        public Color GetColor(string name) => Properties.GetColor(name);
-
         public void SetTexture(string name, Texture? value) => Properties.SetTexture(name, value);
 
-        public void SetFloat(string name, float value) => Properties.SetFloat(name, value);
     }
 
     public class MaterialPropertyBlock : MaterialProperties
@@ -97,6 +91,10 @@ namespace UnityEngine
     /// <summary>A texture of a size; pixels set are not kept.</summary>
     public class Texture2D : Texture
     {
+        public Texture2D()
+        {
+        }
+
         public Texture2D(int width, int height)
         {
             this.width = width;
@@ -199,10 +197,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
-
-        public Color color { get; set; } = Color.white;
-
-        public float range { get; set; } = 10f;
     }
 
     public class Collider : Component

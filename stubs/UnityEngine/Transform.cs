@@ -46,11 +46,7 @@ namespace UnityEngine
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
+        public Vector3 localEulerAngles => localRotation.eulerAngles;
 
         public Quaternion rotation
         {

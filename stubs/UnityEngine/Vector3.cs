@@ -19,39 +19,30 @@ namespace UnityEngine
 
         public static Vector3 zero => new(0f, 0f, 0f);
 
-        public static Vector3 one => new(1f, 1f, 1f);
-
         public static Vector3 up => new(0f, 1f, 0f);
 
         public static Vector3 right => new(1f, 0f, 0f);
 
         public static Vector3 forward => new(0f, 0f, 1f);
 
-        public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
-
-        public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+        public Vector3 normalized
+        {
+            get
+            {
+                float length = MathF.Sqrt(x * x + y * y + z * z);
+                return length > 1e-5f ? this / length : zero;
+            }
+        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
 
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
 
         public static Vector3 operator *(float d, Vector3 a) => a * d;
 
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-5f;
-
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-        public override bool Equals(object? obj) => obj is Vector3 other && this == other;
-
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
-
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion
@@ -71,7 +62,7 @@ namespace UnityEngine
 
         public static Quaternion identity => new(0f, 0f, 0f, 1f);
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        internal static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             var n = axis.normalized;
             float half = angle * Mathf.Deg2Rad / 2f;
@@ -128,8 +119,6 @@ namespace UnityEngine
             float length = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
             return new Quaternion(q.x / length, q.y / length, q.z / length, q.w / length);
         }
-
-        public override string ToString() => eulerAngles.ToString();
     }
 
     public enum Space

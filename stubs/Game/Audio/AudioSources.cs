@@ -9,8 +9,6 @@ namespace Audio
     {
         AudioClip? clip { get; set; }
 
-        float volume { get; set; }
-
         float pitch { get; set; }
 
         bool isPlaying { get; }
@@ -30,18 +28,12 @@ namespace Audio
             Source = child.AddComponent<AudioSource>();
         }
 
-        public AudioSource Source { get; }
+        private AudioSource Source { get; }
 
         public AudioClip? clip
         {
             get => Source.clip;
             set => Source.clip = value;
-        }
-
-        public float volume
-        {
-            get => Source.volume;
-            set => Source.volume = value;
         }
 
         public float pitch
@@ -66,6 +58,7 @@ namespace Audio
         private void Awake()
         {
             Shared = this;
+            mixer.Groups.Add(Group.Locomotive);
         }
 
         /// <summary>The mixer's groups, by name.</summary>

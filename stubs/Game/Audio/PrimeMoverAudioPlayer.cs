@@ -7,7 +7,6 @@ namespace Audio
 {
     public interface IPrimeMoverAudioPlayer
     {
-        int Notch { get; set; }
     }
 
     /// <summary>The sounds an engine-sound player is given by its prefab.</summary>

@@ -8,15 +8,8 @@ public enum PickableActivationFilter
     MainplayerNotLocal
 }
 
-public enum PickableActivation
-{
-    Primary
-}
-
 public struct PickableActivateEvent
 {
-    public PickableActivation Activation { get; set; }
-
     public bool IsShiftDown { get; set; }
 
     public bool IsControlDown { get; set; }

@@ -149,6 +149,9 @@ namespace Model
 
         /// <summary>The controls the crew (or the autopilot) works: here the locomotive's own air brakes.</summary>
         public BaseLocomotive locomotiveControl => this;
+
+        /// <summary>Pounds the locomotive pulled with in the last frame (negative in reverse).</summary>
+        public float TractiveEffort { get; protected set; }
     }
 
     public class DieselLocomotive : BaseLocomotive
@@ -166,13 +169,19 @@ namespace Model
             _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
         }
 
-        /// <summary>The engine-sound player follows the throttle.</summary>
+        /// <summary>Each frame the engine-sound player follows the throttle.</summary>
         private void Update()
         {
             if (_primeMoverAudioPlayer != null)
             {
                 _primeMoverAudioPlayer.Notch = primeMover.notch;
             }
+        }
+
+        /// <summary>After the prime mover's step, the physics takes the effort at the speed.</summary>
+        private void LateUpdate()
+        {
+            TractiveEffort = CalculateTractiveEffort(velocity * 2.23694f);
         }
 
         /// <summary>Pounds, signed by the reverser: the prime mover's effort at that speed, none in neutral.</summary>
@@ -183,6 +192,11 @@ namespace Model
     public class SteamLocomotive : BaseLocomotive
     {
         public SteamEngine engine => GetComponent<SteamEngine>()!;
+
+        private void LateUpdate()
+        {
+            TractiveEffort = CalculateTractiveEffort(velocity * 2.23694f);
+        }
 
         /// <summary>Pounds: the starting effort (published, else the cylinder formula at full boiler pressure) times
         /// the regulator, signed and scaled by the reverser.</summary>

@@ -27,10 +27,12 @@ namespace Model
 
         public Car? CarForId(string carId) => _cars.FirstOrDefault(car => car.id == carId);
 
-        /// <summary>Creates a car of the definition's kind, as the game does when it places one.</summary>
-        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId)
+        /// <summary>Creates a car of the definition's kind, as the game does when it places one: as from a prefab, every
+        /// part (the locomotive's own, then those the caller adds) is on the object before any of them wakes.</summary>
+        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId, System.Action<Car>? addParts = null)
         {
             var gameObject = new GameObject(ident.ToString());
+            gameObject.SetActive(false);
             Car car = definitionInfo.Definition switch
             {
                 SteamLocomotiveDefinition => gameObject.AddComponent<SteamLocomotive>(),
@@ -42,7 +44,9 @@ namespace Model
             car.DefinitionInfo = definitionInfo;
             car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
             LocomotivePrefab.AddParts(car);
+            addParts?.Invoke(car);
             _cars.Add(car);
+            gameObject.SetActive(true);
             return car;
         }
 

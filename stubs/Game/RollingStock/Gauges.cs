@@ -5,12 +5,7 @@ namespace RollingStock
 {
     public interface IGauge
     {
-        float Value { get; set; }
-    }
-
-    public class Gauge : MonoBehaviour, IGauge
-    {
-        public float Value { get; set; }
+        float Value { get; }
     }
 
     public class LocomotiveCabControlsHookup : MonoBehaviour

@@ -6,7 +6,6 @@ namespace Track
 {
     public class TrackNode
     {
-        public string id = "";
     }
 
     public class Graph : MonoBehaviour

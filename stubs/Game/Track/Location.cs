@@ -15,16 +15,16 @@ namespace Track
     public readonly struct Location
     {
         public readonly TrackSegment segment;
-        public readonly float distance;
+        private readonly float _distance;
         public readonly TrackSegment.End end;
 
         public Location(TrackSegment segment, float distance, TrackSegment.End end)
         {
             this.segment = segment;
-            this.distance = distance;
+            _distance = distance;
             this.end = end;
         }
 
-        public float Distance => distance;
+        public float Distance => _distance;
     }
 }

@@ -16,8 +16,6 @@ namespace Model.Physics
 
         public Reservoir BrakeCylinder { get; } = new();
 
-        public float brakePercent;
-
         public float anglecockFlowA;
 
         public float anglecockFlowB;

@@ -28,13 +28,13 @@ namespace Model.Physics
 
         public bool HasFuel => GetComponent<BaseLocomotive>()?.HasFuel ?? true;
 
-        /// <summary>The game's step: power and rpm at the notch's values (none when stopped or dry), then amps and effort.</summary>
+        /// <summary>The game's step: power and rpm at the notch's values (none when stopped or out of fuel), then amps and effort.</summary>
         private void Update()
         {
             float absMph = Mathf.Abs(GetComponent<Car>()?.VelocityMphAbs ?? 0f);
             bool powered = running && HasFuel;
             actualPowerPercent = powered ? _notchToPowerPercent[notch] : 0f;
-            rpms = running ? _notchToRpm[notch] : 0f;
+            rpms = powered ? _notchToRpm[notch] : 0f;
             amps = CalculateAmps(absMph);
             tractiveEffort = TractiveEffortAt(absMph);
         }

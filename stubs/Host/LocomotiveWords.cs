@@ -1,0 +1,130 @@
+// Host words for the player's hand on the selected locomotive's cab (throttle, reverser), its fuel, its autopilot and
+// the mod manager's enable toggle; and what the cab shows and the player hears of it.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using KeyValue.Runtime;
+using Model;
+using Model.AI;
+using UnityEngine;
+using UnityModManagerNet;
+
+namespace Host
+{
+    public sealed partial class Session
+    {
+        private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
+
+        /// <summary>The player flips a mod manager mod's enable toggle.</summary>
+        [HostWord("toggle")]
+        private static string ToggleMod(string id)
+        {
+            var entry = UnityModManager.FindMod(id);
+            if (entry == null || !entry.Loaded)
+            {
+                return $"No mod {id} loaded.";
+            }
+            entry.Toggle(!entry.Active);
+            return $"{id} {(entry.Active ? "enabled" : "disabled")}.";
+        }
+
+        /// <summary>Diesel: the throttle notch 0..8; steam: the regulator 0..1.</summary>
+        [HostWord("throttle")]
+        private string Throttle(string value) => WithLocomotive(locomotive =>
+        {
+            if (locomotive is DieselLocomotive diesel)
+            {
+                diesel.primeMover.notch = Math.Clamp(int.Parse(value, Invariant), 0, 8);
+            }
+            else if (locomotive is SteamLocomotive steam)
+            {
+                steam.engine.regulator = Math.Clamp(float.Parse(value, Invariant), 0f, 1f);
+            }
+        });
+
+        /// <summary>Diesel: -1, 0 or 1 (by the sign given); steam: the cut-off -1..1.</summary>
+        [HostWord("reverser")]
+        private string Reverser(string value) => WithLocomotive(locomotive =>
+        {
+            float position = Math.Clamp(float.Parse(value, Invariant), -1f, 1f);
+            if (locomotive is DieselLocomotive diesel)
+            {
+                diesel.primeMover.reverser = Math.Sign(position);
+            }
+            else if (locomotive is SteamLocomotive steam)
+            {
+                steam.engine.reverser = position;
+            }
+        });
+
+        /// <summary>The fuel runs out ("empty") or the locomotive is refuelled ("full").</summary>
+        [HostWord("fuel")]
+        private string Fuel(string state) => WithLocomotive(locomotive => locomotive.HasFuel = state switch
+        {
+            "full" => true,
+            "empty" => false,
+            _ => throw new FormatException("fuel empty|full")
+        });
+
+        /// <summary>The player sets the autopilot's mode (off, road, yard, waypoint); its orders are kept in the
+        /// locomotive's key-value object as "aiOrders" with an int "mode".</summary>
+        [HostWord("autopilot")]
+        private string Autopilot(string mode) => WithLocomotive(locomotive =>
+        {
+            var orders = new Dictionary<string, Value>(locomotive.KeyValueObject["aiOrders"].DictionaryValue)
+            {
+                ["mode"] = (int)Enum.Parse<AutoEngineerMode>(mode, true)
+            };
+            locomotive.KeyValueObject["aiOrders"] = Value.Dictionary(orders);
+        });
+
+        /// <summary>Runs a frame after the change, then shows the locomotive.</summary>
+        private string WithLocomotive(Action<BaseLocomotive> change)
+        {
+            if (TrainController.Shared.SelectedLocomotive is not { } locomotive)
+            {
+                return "No locomotive selected.";
+            }
+            try
+            {
+                change(locomotive);
+            }
+            catch (Exception e) when (e is FormatException or ArgumentException or OverflowException)
+            {
+                return e.Message;
+            }
+            Engine.RunFrame();
+            return Locomotive("");
+        }
+
+        /// <summary>The selected locomotive's cab readouts, its key values (what its lights and switches show), then each
+        /// of its sound sources.</summary>
+        [HostWord("loco")]
+        private static string Locomotive(string _)
+        {
+            if (TrainController.Shared.SelectedLocomotive is not { } locomotive)
+            {
+                return "No locomotive selected.";
+            }
+            string controls = locomotive switch
+            {
+                DieselLocomotive diesel => string.Format(Invariant, "notch {0}, reverser {1}, {2:F0} rpm, {3:F0} A",
+                    diesel.primeMover.notch, diesel.primeMover.reverser, diesel.primeMover.rpms, diesel.primeMover.amps),
+                SteamLocomotive steam => string.Format(Invariant, "regulator {0:F2}, reverser {1:F2}", steam.engine.regulator, steam.engine.reverser),
+                _ => ""
+            };
+            var mode = (AutoEngineerMode)locomotive.KeyValueObject["aiOrders"]["mode"].IntValueOrDefault(0);
+            var lines = new List<string>
+            {
+                string.Format(Invariant, "{0}: {1}, {2:F1} mph, tractive effort {3:F0} lb, fuel {4}, autopilot {5}", locomotive.DisplayName,
+                    controls, locomotive.VelocityMphAbs, locomotive.TractiveEffort, locomotive.HasFuel ? "yes" : "no", mode)
+            };
+            lines.Add("  keys: " + string.Join(", ", locomotive.KeyValueObject.Keys.OrderBy(k => k, StringComparer.Ordinal)
+                .Select(key => $"{key}={locomotive.KeyValueObject[key]}")));
+            lines.AddRange(locomotive.GetComponentsInChildren<AudioSource>(true).Select(source => string.Format(Invariant, "  {0}: {1} {2}, pitch {3:F3}",
+                source.gameObject.name, source.clip?.name ?? "(no clip)", source.isPlaying ? "playing" : "stopped", source.pitch)));
+            return string.Join("\n", lines);
+        }
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Linq;
+using Model;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Mods.Tests
+{
+    public class GP38ScriptsTests
+    {
+        /// <summary>The world with prefab parts (type names, or objects with fields) on a car.</summary>
+        private static Action<JObject> WithParts(string carId, params object[] parts) => world =>
+            world["cars"]!.First(car => (string)car["id"]! == carId)["parts"] = JArray.FromObject(parts);
+
+        private const string Override = "GP38Scripts.RealisticPrimeMover.TractiveEffortOverride";
+
+        private static int UiObjects() => UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Count(b => b.gameObject.name == "{[GP38UI]}");
+
+        [Fact]
+        public void SettingsStartAtTheirDefaultsAndSaveSettingsKeepsThemForTheNextStart()
+        {
+            string mods = Start.CopyMods();
+            using (var game = Start.Game(mods))
+            {
+                string panel = game.Execute("settings GP38Scripts");
+                Assert.Contains("[Toggle] Enable Auto-Initialize = On\n", panel);
+                Assert.Contains("[Toggle] Road Mode = On\n[Toggle] Yard Mode = Off\n[Toggle] Waypoint Mode = On", panel);
+                Assert.Contains("[Slider] Volume Control: = 1\n", game.Execute("click Air Dryer Settings"));
+                Assert.Contains("Current Maximum Interval: 45.0 seconds", game.Execute("set Volume Control: = 0.25"));
+                game.Execute("click Enable Auto-Initialize");
+                game.Execute("click Yard Mode");
+                game.Execute("click Save Settings");
+                Assert.NotNull(GameObject.Find("F11Menu"));
+                Assert.NotNull(GameObject.Find("PrintPrefabs"));
+                Assert.Equal(1, UiObjects());
+            }
+            Assert.Contains("<volume>0.25</volume>", File.ReadAllText(Path.Combine(mods, "GP38Scripts", "Settings.xml")));
+            using (var game = Start.Game(mods))
+            {
+                string panel = game.Execute("settings GP38Scripts");
+                Assert.Contains("[Slider] Volume Control: = 0.25\n[Label] Current Volume: 25%", panel);
+                Assert.Contains("[Toggle] Enable Auto-Initialize = Off\n", panel);
+                Assert.Contains("[Toggle] Yard Mode = On\n", panel);
+            }
+        }
+
+        [Fact]
+        public void DisablingRemovesEveryPatchAndKeepsTheObjectsWhileEnablingAgainAddsABuildShop()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Override));
+            game.Execute("select loco-diesel");
+            game.Execute("reverser 1");
+            Assert.Contains("notch 3, reverser 1, 497 rpm, 600 A, 0.0 mph, tractive effort 50000 lb", game.Execute("throttle 3"));
+            Assert.Equal("GP38Scripts disabled.", game.Execute("toggle GP38Scripts"));
+            game.Execute("frames 1");
+            // The tables already set stay; the game's own amps (power x 1000) and effort come back.
+            Assert.Contains("notch 3, reverser 1, 497 rpm, 400 A, 0.0 mph, tractive effort 24800 lb", game.Execute("loco"));
+            Assert.Equal(1, UiObjects());
+            Assert.NotNull(GameObject.Find("F11Menu"));
+            game.Execute("toggle GP38Scripts");
+            Assert.Contains("600 A, 0.0 mph, tractive effort 50000 lb", game.Execute("throttle 3"));
+            Assert.Equal(2, UiObjects());
+        }
+
+        [Fact]
+        public void AutopilotModesLightTheDitchLightsAndGyralightAsTheOptionsSay()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "GP38Scripts.AIHeadlightAccessoryController"));
+            game.Execute("select loco-diesel");
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 1}, gyralight=True, headlight=2\n", game.Execute("autopilot road"));
+            // Yard is off by default: what the autopilot lit goes back as it was.
+            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 2}, gyralight=False, headlight=0\n", game.Execute("autopilot yard"));
+            game.Execute("settings GP38Scripts");
+            game.Execute("click Yard Mode");
+            Assert.Contains("gyralight=False", game.Execute("loco"));
+            game.Execute("click Advanced:");
+            Assert.Contains("[Button] Force Update", game.Execute("screen"));
+            game.Execute("click Force Update");
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 2}, gyralight=True, headlight=2\n", game.Execute("loco"));
+            // Stopped, the lamps go back as they were.
+            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0}, gyralight=False, headlight=0\n", game.Execute("autopilot off"));
+        }
+
+        [Fact]
+        public void EveryDieselPrimeMoverHasTheModsNotchTablesAndRetunedAmps()
+        {
+            using var game = Start.Game();
+            game.Execute("select loco-diesel");
+            Assert.Contains("notch 8, reverser 0, 904 rpm, 1500 A", game.Execute("throttle 8"));
+            Assert.Contains("notch 1, reverser 0, 318 rpm, 150 A", game.Execute("throttle 1"));
+            // Amps = power x effort(20 mph) / starting effort x 1500; the game's effort halves from 10 to 20 mph.
+            TrainController.Shared.CarForId("loco-diesel")!.velocity = 20f / 2.23694f;
+            Assert.Contains("notch 5, reverser 0, 636 rpm, 525 A, 20.0 mph", game.Execute("throttle 5"));
+        }
+
+        [Fact]
+        public void EngineSoundTakesARandomPitchTheCustomLoopsAndFallsSilentWithoutFuel()
+        {
+            using var game = Start.Game(changeWorld: world =>
+            {
+                WithParts("loco-diesel", "GP38Scripts.SpecialPrimeMoverModifier",
+                    new { type = "GP38Scripts.CustomPrimeMoverAudioProfile", notchLoops = Enumerable.Range(0, 9).Select(n => $"notch{n}") })(world);
+                ((JArray)world["cars"]!).Add(JObject.FromObject(new { id = "loco-plain", definition = "gp7", mark = "BRYS", number = "102" }));
+            });
+            game.Execute("select loco-diesel");
+            string sound = game.Execute("frames 2") + game.Execute("loco");
+            string pitch = sound.Split("Loop A: notch0 playing, pitch ")[1][..5];
+            Assert.InRange(float.Parse(pitch, System.Globalization.CultureInfo.InvariantCulture), 0.98f, 1.02f);
+            Assert.Contains($"Loop B: notch0 stopped, pitch {pitch}", sound);
+            Assert.Contains($"Loop A: notch0 playing, pitch {pitch}", game.Execute("throttle 6"));
+            Assert.Contains("Loop A: notch0 stopped", game.Execute("fuel empty"));
+            Assert.Contains("Loop A: notch0 stopped", game.Execute("frames 30") + game.Execute("loco"));
+            // Refuelled, the player is set up again: a new pitch and the loop of the notch it is in.
+            Assert.Matches(@"Loop A: notch6 playing, pitch (0\.9[89]|1\.0[01])\d", game.Execute("fuel full"));
+            // A plain diesel's player gets its pitch too.
+            var plain = TrainController.Shared.CarForId("loco-plain")!.GetComponentsInChildren<MonoBehaviour>().First(b => b.GetType().Name == "RandomPitchHolder");
+            Assert.InRange((float)plain.GetType().GetProperty("Pitch")!.GetValue(plain)!, 0.98f, 1.02f);
+        }
+
+        [Fact]
+        public void AnOverriddenLocomotivePullsWithTheOverrideSignedByItsReverser()
+        {
+            using var game = Start.Game(changeWorld: world =>
+            {
+                WithParts("loco-diesel", new { type = Override, customTractiveEffort = 50000, physicsScaling = 0.7 })(world);
+                WithParts("loco-steam", new { type = Override, customTractiveEffort = 40000 })(world);
+            });
+            game.Execute("select loco-diesel");
+            Assert.Contains("tractive effort 35000 lb", game.Execute("reverser 1"));
+            Assert.Contains("tractive effort -35000 lb", game.Execute("reverser -1"));
+            Assert.Contains("reverser 0, 318 rpm, 0 A, 0.0 mph, tractive effort 0 lb", game.Execute("reverser 0"));
+            game.Execute("select loco-steam");
+            game.Execute("throttle 0.5");
+            Assert.Contains("tractive effort 40000 lb", game.Execute("reverser 0.75"));
+            Assert.Contains("tractive effort -40000 lb", game.Execute("reverser -0.2"));
+            Assert.Contains("reverser 0.05, 0.0 mph, tractive effort 0 lb", game.Execute("reverser 0.05"));
+        }
+
+        [Fact]
+        public void TheGameKeepsItsEffortWhileTheOverrideIsOffOrTheAutopilotDrivesAUnitOfTheConsist()
+        {
+            using var game = Start.Game(changeWorld: world =>
+            {
+                WithParts("loco-diesel", new { type = Override, customTractiveEffort = 50000 }, "GP38Scripts.RealisticPrimeMover.TractiveEffortController")(world);
+                WithParts("loco-steam", new { type = Override, enableOverride = false })(world);
+            });
+            game.Execute("select loco-steam");
+            game.Execute("throttle 0.5");
+            // The game's own: regulator x reverser x 0.85 x 200 psi x 22^2 x 30 / 55.1 in = 0.5 x 44784.
+            Assert.Contains("tractive effort 22392 lb", game.Execute("reverser 1"));
+            game.Execute("autopilot yard");
+            game.Execute("select loco-diesel");
+            game.Execute("throttle 8");
+            Assert.Contains("tractive effort 62000 lb", game.Execute("reverser 1"));
+            game.Execute("select loco-steam");
+            game.Execute("autopilot off");
+            // The example controller feeds 0 + sin(t) x 10000 into the override each frame.
+            var diesel = (DieselLocomotive)TrainController.Shared.CarForId("loco-diesel")!;
+            Assert.Equal(Math.Abs(Mathf.Sin(Time.time) * 10000f), diesel.TractiveEffort, 0.5f);
+        }
+    }
+}
