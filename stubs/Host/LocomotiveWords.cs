@@ -1,33 +1,18 @@
-// Host words for the player's hand on the selected locomotive's cab (throttle, reverser), its fuel, its autopilot and
-// the mod manager's enable toggle; and what the cab shows and the player hears of it.
+// Host words for the player's hand on the selected locomotive's cab (throttle, reverser) and its fuel; and what the
+// cab shows and the player hears of it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using KeyValue.Runtime;
 using Model;
 using Model.AI;
 using UnityEngine;
-using UnityModManagerNet;
 
 namespace Host
 {
     public sealed partial class Session
     {
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
-
-        /// <summary>The player flips a mod manager mod's enable toggle.</summary>
-        [HostWord("toggle")]
-        private static string ToggleMod(string id)
-        {
-            var entry = UnityModManager.FindMod(id);
-            if (entry == null || !entry.Loaded)
-            {
-                return $"No mod {id} loaded.";
-            }
-            entry.Toggle(!entry.Active);
-            return $"{id} {(entry.Active ? "enabled" : "disabled")}.";
-        }
 
         /// <summary>Diesel: the throttle notch 0..8; steam: the regulator 0..1.</summary>
         [HostWord("throttle")]
@@ -67,18 +52,6 @@ namespace Host
             _ => throw new FormatException("fuel empty|full")
         });
 
-        /// <summary>The player sets the autopilot's mode (off, road, yard, waypoint); its orders are kept in the
-        /// locomotive's key-value object as "aiOrders" with an int "mode".</summary>
-        [HostWord("autopilot")]
-        private string Autopilot(string mode) => WithLocomotive(locomotive =>
-        {
-            var orders = new Dictionary<string, Value>(locomotive.KeyValueObject["aiOrders"].DictionaryValue)
-            {
-                ["mode"] = (int)Enum.Parse<AutoEngineerMode>(mode, true)
-            };
-            locomotive.KeyValueObject["aiOrders"] = Value.Dictionary(orders);
-        });
-
         /// <summary>Runs a frame after the change, then shows the locomotive.</summary>
         private string WithLocomotive(Action<BaseLocomotive> change)
         {
@@ -114,7 +87,7 @@ namespace Host
                 SteamLocomotive steam => string.Format(Invariant, "regulator {0:F2}, reverser {1:F2}", steam.engine.regulator, steam.engine.reverser),
                 _ => ""
             };
-            var mode = (AutoEngineerMode)locomotive.KeyValueObject["aiOrders"]["mode"].IntValueOrDefault(0);
+            var mode = new AutoEngineerPersistence(locomotive.KeyValueObject).Orders.Mode;
             var lines = new List<string>
             {
                 string.Format(Invariant, "{0}: {1}, {2:F1} mph, tractive effort {3:F0} lb, fuel {4}, autopilot {5}", locomotive.DisplayName,

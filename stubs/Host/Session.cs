@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Game;
+using Game.State;
 using HarmonyLib;
 using Model;
 using Railloader;
@@ -41,11 +42,16 @@ namespace Host
         private IModTabHandler? _openTab;
         private UIPanel? _openTabPanel;
 
-        public Session(string worldPath, string modsDirectory)
+        /// <param name="beforeMap">Runs once the parts have loaded, before the map loads (as a part's own code would).</param>
+        public Session(string worldPath, string modsDirectory, Action<ModLoadContext>? beforeMap = null)
         {
             Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: "[{Level:u3}] {Message:lj}{NewLine}{Exception}").CreateLogger();
             Engine.Reset();
             ConsoleCommands.Clear();
+            NewProcess.Reset();
+            WallClock.Follow();
+            // As in the game: the game starts (clock, controllers), the mods load, then the map and save (the world).
+            World.Load(worldPath);
             Engine.FrameUpdate += () =>
             {
                 UnityModManager.Update(Time.deltaTime);
@@ -55,8 +61,8 @@ namespace Host
             var context = new ModLoadContext(modsDirectory);
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
-            // As in the game, the mods are loaded at its start and the save (the world) after them.
-            World.Load(worldPath, name => context.Assemblies.Append(typeof(Car).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
+            beforeMap?.Invoke(context);
+            World.LoadMap(name => context.Assemblies.Append(typeof(Car).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
         }
 
         /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>
@@ -214,7 +220,13 @@ namespace Host
         public void Dispose()
         {
             Close("");
-            new Harmony("host").UnpatchAll();
+            StateManager.Shared.UnloadMap();
+            // Every patch goes, whatever its owner, so that the next start in this process begins unpatched.
+            var harmony = new Harmony("host");
+            foreach (var method in Harmony.GetAllPatchedMethods().ToList())
+            {
+                harmony.Unpatch(method, HarmonyPatchType.All, "*");
+            }
         }
     }
 }

@@ -29,6 +29,8 @@ namespace UnityEngine
 
         public Component? GetComponentInChildren(System.Type type) =>
             GetComponentsInChildren<Component>().FirstOrDefault(type.IsInstanceOfType);
+
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     }
 
     public class Behaviour : Component

@@ -1,5 +1,6 @@
 // Stand-in for the engine's coroutines: a behaviour's enumerator stepped once a frame after Update; it waits on
-// null (the next frame), WaitForSeconds, WaitUntil, a nested enumerator or another coroutine.
+// null (the next frame), WaitForSeconds, WaitUntil, a nested enumerator or another coroutine. One that throws is
+// logged and ends, as in the engine; its owner's destruction or deactivation ends it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -50,7 +51,18 @@ namespace UnityEngine
                     break;
                 }
                 var top = _stack.Peek();
-                if (!top.MoveNext())
+                bool more;
+                try
+                {
+                    more = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                    Stop();
+                    break;
+                }
+                if (!more)
                 {
                     _stack.Pop();
                     continue;
@@ -63,7 +75,7 @@ namespace UnityEngine
                         break;
                     case WaitForSeconds wait:
                         float until = Time.time + wait.Seconds;
-                        _waiting = () => Time.time >= until - 1e-4f;
+                        _waiting = () => Time.time >= until;
                         break;
                     case CustomYieldInstruction custom:
                         _waiting = () => !custom.keepWaiting;

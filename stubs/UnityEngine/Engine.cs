@@ -57,6 +57,7 @@ namespace UnityEngine
             GuiPass = null;
             DrawnControls.Reset();
             Time.Reset();
+            InputSystem.InputAction.Reset();
         }
     }
 }

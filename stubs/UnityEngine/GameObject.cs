@@ -97,7 +97,13 @@ namespace UnityEngine
             Engine.objects.Remove(this);
         }
 
-        /// <summary>The component on this object or the nearest parent that has one.</summary>
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>()!;
+            return component != null && !(component is Object o && o == null);
+        }
+
+        /// <summary>The first T on this object or a parent (active or not, as called here).</summary>
         public T? GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent)
@@ -114,5 +120,14 @@ namespace UnityEngine
 
         /// <summary>The first active object with that name.</summary>
         public static GameObject? Find(string name) => Engine.objects.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
+
+        /// <summary>A blank primitive: named, with its collider and renderer.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var primitive = new GameObject(type.ToString());
+            primitive.AddComponent<BoxCollider>();
+            primitive.AddComponent<MeshRenderer>();
+            return primitive;
+        }
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public static float Cos(float f) => MathF.Cos(f);
 
-
         public static float Min(float a, float b) => Math.Min(a, b);
 
         public static float Max(float a, float b) => Math.Max(a, b);

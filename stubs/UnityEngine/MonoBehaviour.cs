@@ -130,6 +130,7 @@ namespace UnityEngine
         {
             if (destroyed || !gameObject.activeInHierarchy)
             {
+                StopAllCoroutines();
                 return;
             }
             foreach (var coroutine in coroutines.ToArray())

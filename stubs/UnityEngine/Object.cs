@@ -44,19 +44,23 @@ namespace UnityEngine
 
         public override string ToString() => name;
 
-        /// <summary>Scenes are not loaded here, so every object already stays.</summary>
+        /// <summary>There is one scene; nothing is unloaded, so every object already stays.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
         }
 
-        /// <summary>The components of that type on active objects, in the order the objects were made.</summary>
+        /// <summary>The components of that type on active objects (enabled, for behaviours), in the order the objects were made.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>())
                 .Where(c => c is not Behaviour b || b.enabled).ToArray();
 
+        /// <summary>The first component of the type on an active GameObject, or null.</summary>
         public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-        public int GetInstanceID() => GetHashCode();
+        private static int lastInstanceId;
+        private int instanceId;
+
+        public int GetInstanceID() => instanceId != 0 ? instanceId : instanceId = ++lastInstanceId;
 
         /// <summary>A copy of a game object: its name with "(Clone)", its children copied the same way, placed under the parent.</summary>
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform? parent = null) where T : Object

@@ -1,6 +1,9 @@
 // Stand-in for the engine's rendering: shaders are named placeholders; a material keeps its shader and the colours,
-// textures and numbers set on it by property name; a renderer keeps its materials and property block. Nothing is drawn.
+// textures and numbers set on it by property name; a renderer keeps its materials and property block; colliders,
+// primitives and asset bundles (a bundle is a text file naming its assets, "<Type> <name>" a line). Nothing is drawn.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace UnityEngine
@@ -116,7 +119,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private Material?[] _shared = System.Array.Empty<Material>();
+        private Material?[] _shared = Array.Empty<Material>();
         private bool _instanced;
         private MaterialPropertyBlock? _block;
 
@@ -203,11 +206,61 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
     }
+
+    public class BoxCollider : Collider
+    {
+    }
+
+    public enum PrimitiveType
+    {
+        Cube
+    }
+
+    public sealed class AssetBundle : Object
+    {
+        private string[] _lines = Array.Empty<string>();
+
+        /// <summary>The bundle in that file; null when there is none, as the engine answers.</summary>
+        public static AssetBundle? LoadFromFile(string path)
+        {
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            return new AssetBundle { name = Path.GetFileName(path), _lines = File.ReadAllLines(path) };
+        }
+
+        /// <summary>A blank placeholder object for each asset of the type the bundle names.</summary>
+        public T[] LoadAllAssets<T>() where T : Object => _lines
+            .Select(line => line.Split(' ', 2, StringSplitOptions.TrimEntries))
+            .Where(parts => parts.Length == 2 && parts[0] == typeof(T).Name)
+            .Select(parts =>
+            {
+                var asset = (T)Activator.CreateInstance(typeof(T), true)!;
+                asset.name = parts[1];
+                return asset;
+            })
+            .ToArray();
+    }
 }
 
 namespace UnityEngine.Rendering
 {
     public class LensFlareComponentSRP : Behaviour
     {
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public class DecalProjector : Behaviour
+    {
+        public Vector3 size { get; set; }
+
+        public Vector3 pivot { get; set; }
+
+        public float drawDistance { get; set; }
+
+        public Material? material { get; set; }
     }
 }

@@ -9,7 +9,13 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new();
 
-        public Transform? parent { get; private set; }
+        private Transform? parent_;
+
+        public Transform? parent
+        {
+            get => parent_;
+            set => SetParent(value);
+        }
 
         public int childCount => children.Count;
 
@@ -17,8 +23,8 @@ namespace UnityEngine
 
         public void SetParent(Transform? newParent)
         {
-            parent?.children.Remove(this);
-            parent = newParent;
+            parent_?.children.Remove(this);
+            parent_ = newParent;
             newParent?.children.Add(this);
         }
 
@@ -60,6 +66,9 @@ namespace UnityEngine
             set => localPosition = parent == null ? value : Inverse(parent.rotation) * (value - parent.position);
         }
 
+        /// <summary>Kept as set; no scale is applied to positions here.</summary>
+        public Vector3 localScale { get; set; } = new(1f, 1f, 1f);
+
         private static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
         /// <summary>Turns by the Euler angles about its own axes.</summary>
@@ -82,7 +91,7 @@ namespace UnityEngine
             return current;
         }
 
-        /// <summary>The children, as the engine lists them.</summary>
+        /// <summary>The children, as `foreach (Transform child in transform)` reads them.</summary>
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 }

@@ -16,6 +16,9 @@ namespace Mods.Tests
 
         private const string Override = "GP38Scripts.RealisticPrimeMover.TractiveEffortOverride";
 
+        /// <summary>The rest of the autopilot's orders, as the engine controls keep them.</summary>
+        private const string Orders = "forward: False, maxSpeedMph: 0, distance: 0";
+
         private static int UiObjects() => UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Count(b => b.gameObject.name == "{[GP38UI]}");
 
         [Fact]
@@ -53,13 +56,13 @@ namespace Mods.Tests
             game.Execute("select loco-diesel");
             game.Execute("reverser 1");
             Assert.Contains("notch 3, reverser 1, 497 rpm, 600 A, 0.0 mph, tractive effort 50000 lb", game.Execute("throttle 3"));
-            Assert.Equal("GP38Scripts disabled.", game.Execute("toggle GP38Scripts"));
+            Assert.Equal("GP38Scripts disabled.", game.Execute("disable GP38Scripts"));
             game.Execute("frames 1");
             // The tables already set stay; the game's own amps (power x 1000) and effort come back.
             Assert.Contains("notch 3, reverser 1, 497 rpm, 400 A, 0.0 mph, tractive effort 24800 lb", game.Execute("loco"));
             Assert.Equal(1, UiObjects());
             Assert.NotNull(GameObject.Find("F11Menu"));
-            game.Execute("toggle GP38Scripts");
+            game.Execute("enable GP38Scripts");
             Assert.Contains("600 A, 0.0 mph, tractive effort 50000 lb", game.Execute("throttle 3"));
             Assert.Equal(2, UiObjects());
         }
@@ -69,18 +72,22 @@ namespace Mods.Tests
         {
             using var game = Start.Game(changeWorld: WithParts("loco-diesel", "GP38Scripts.AIHeadlightAccessoryController"));
             game.Execute("select loco-diesel");
-            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 1}, gyralight=True, headlight=2\n", game.Execute("autopilot road"));
+            game.Execute("frames 1");
+            game.Execute("ai road");
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 1, " + Orders + "}, gyralight=True, headlight=2\n", game.Execute("loco"));
             // Yard is off by default: what the autopilot lit goes back as it was.
-            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 2}, gyralight=False, headlight=0\n", game.Execute("autopilot yard"));
+            game.Execute("ai yard");
+            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 2, " + Orders + "}, gyralight=False, headlight=0\n", game.Execute("loco"));
             game.Execute("settings GP38Scripts");
             game.Execute("click Yard Mode");
             Assert.Contains("gyralight=False", game.Execute("loco"));
             game.Execute("click Advanced:");
             Assert.Contains("[Button] Force Update", game.Execute("screen"));
             game.Execute("click Force Update");
-            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 2}, gyralight=True, headlight=2\n", game.Execute("loco"));
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 2, " + Orders + "}, gyralight=True, headlight=2\n", game.Execute("loco"));
             // Stopped, the lamps go back as they were.
-            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0}, gyralight=False, headlight=0\n", game.Execute("autopilot off"));
+            game.Execute("ai off");
+            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0, " + Orders + "}, gyralight=False, headlight=0\n", game.Execute("loco"));
         }
 
         [Fact]
@@ -150,12 +157,13 @@ namespace Mods.Tests
             game.Execute("throttle 0.5");
             // The game's own: regulator x reverser x 0.85 x 200 psi x 22^2 x 30 / 55.1 in = 0.5 x 44784.
             Assert.Contains("tractive effort 22392 lb", game.Execute("reverser 1"));
-            game.Execute("autopilot yard");
+            game.Execute("ai yard");
             game.Execute("select loco-diesel");
             game.Execute("throttle 8");
             Assert.Contains("tractive effort 62000 lb", game.Execute("reverser 1"));
             game.Execute("select loco-steam");
-            game.Execute("autopilot off");
+            game.Execute("ai off");
+            game.Execute("frames 1");
             // The example controller feeds 0 + sin(t) x 10000 into the override each frame.
             var diesel = (DieselLocomotive)TrainController.Shared.CarForId("loco-diesel")!;
             Assert.Equal(Math.Abs(Mathf.Sin(Time.time) * 10000f), diesel.TractiveEffort, 0.5f);

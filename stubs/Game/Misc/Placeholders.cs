@@ -1,15 +1,4 @@
 // Stand-in placeholders for game types whose namespaces parts import; their members come with the parts that call them.
-namespace Model.AI
-{
-    public enum AutoEngineerMode
-    {
-        Off,
-        Road,
-        Yard,
-        Waypoint
-    }
-}
-
 namespace RollingStock
 {
     public class CarColorController : UnityEngine.MonoBehaviour

@@ -1,11 +1,16 @@
-// Stand-in for the game's car: identity, definition, weight, the cars coupled at each end and its speed; locomotives
-// with their fuel, prime mover or steam engine and tractive effort.
+// Stand-in for the game's car: identity, definition, weight, the cars coupled at each end, its set-up, speed,
+// wear and oil as it moves, and who may write its keys; locomotives with their fuel, prime mover or steam engine and
+// tractive effort.
 using System.Collections.Generic;
+using System.Linq;
 using Audio;
+using Game.AccessControl;
 using KeyValue.Runtime;
+using Model.ComponentBuilders;
 using Model.Definition;
 using Model.Definition.Data;
 using Model.Physics;
+using Track;
 using UnityEngine;
 
 namespace Model
@@ -100,26 +105,112 @@ namespace Model
 
         public KeyValueObject KeyValueObject { get; internal set; } = null!;
 
-        /// <summary>Speed along the track in m/s, signed by direction.</summary>
-        public float velocity { get; set; }
-
-        public float VelocityMphAbs => System.Math.Abs(velocity * 2.23694f);
-
-        public bool IsLocomotive => this is BaseLocomotive;
-
-        /// <summary>The car's physical ends, front and rear.</summary>
+        /// <summary>The car's ends: A and B, or front and rear.</summary>
         public enum End
         {
+            A,
+            B,
             F,
             R
         }
 
-        public CarAirSystem? air => GetComponent<CarAirSystem>();
+        public bool IsLocomotive => this is BaseLocomotive;
+
+        public bool FrontIsA { get; set; } = true;
+
+        /// <summary>Where the car's A and B ends stand on the track, both facing the way the A end points.</summary>
+        public Location LocationA { get; set; }
+
+        public Location LocationB { get; set; }
+
+        /// <summary>The front and rear ends, both facing the way the front points.</summary>
+        public Location LocationF => FrontIsA ? LocationA : LocationB.Flipped();
+
+        public Location LocationR => FrontIsA ? LocationB : LocationA.Flipped();
+
+        /// <summary>Metres per second, positive toward the front.</summary>
+        public float velocity { get; set; }
+
+        public float VelocityMphAbs => System.Math.Abs(velocity) * 2.23694f;
+
+        public bool TryGetAdjacentCar(LogicalEnd end, out Car adjacent)
+        {
+            adjacent = CoupledTo(end)!;
+            return adjacent != null;
+        }
+
+        private readonly Dictionary<int, CarLoadInfo> _loads = new();
+
+        /// <summary>What the load slot holds; null when it holds nothing.</summary>
+        public CarLoadInfo? GetLoadInfo(int slotIndex) => _loads.TryGetValue(slotIndex, out var info) ? info : null;
+
+        /// <summary>The first slot holding the load, and what it holds; null (slot -1) when none does.</summary>
+        public CarLoadInfo? GetLoadInfo(string loadId, out int slotIndex)
+        {
+            slotIndex = -1;
+            foreach (var (index, info) in _loads.OrderBy(pair => pair.Key))
+            {
+                if (info.LoadId == loadId)
+                {
+                    slotIndex = index;
+                    return info;
+                }
+            }
+            return null;
+        }
+
+        public void SetLoadInfo(int slotIndex, CarLoadInfo? info)
+        {
+            if (info is { } value)
+            {
+                _loads[slotIndex] = value;
+            }
+            else
+            {
+                _loads.Remove(slotIndex);
+            }
+        }
 
         public bool IsOwnedByPlayer { get; set; } = true;
 
-        /// <summary>Where the car's front truck stands on the track.</summary>
-        public Track.Location LocationF { get; set; }
+        /// <summary>The fastest the car may go; FinishSetup sets it.</summary>
+        public float maxSpeedMph;
+
+        /// <summary>The speed asked of the car; it moves at most at maxSpeedMph.</summary>
+        public float VelocityMph { get; set; }
+
+        /// <summary>1 new, wearing down as the car moves.</summary>
+        public float Condition { get; private set; } = 1f;
+
+        /// <summary>1 freshly oiled, used up as the car moves.</summary>
+        public float Oiled { get; private set; } = 1f;
+
+        /// <summary>Sets the car up from its definition: builds its components and its speed limit.</summary>
+        public virtual void FinishSetup()
+        {
+            ComponentFactory.Build(gameObject, Definition.Components);
+            maxSpeedMph = 50f;
+        }
+
+        /// <summary>Wear for moving that many meters: a car wears out over 1000 km.</summary>
+        public float WearForMovement(float meters) => meters / 1_000_000f;
+
+        /// <summary>Oil used for moving that many meters: a car's oil lasts 200 km.</summary>
+        public float OilUseForMovement(float meters) => meters / 200_000f;
+
+        /// <summary>Moves the car at its speed (capped at maxSpeedMph) for this frame's game seconds.</summary>
+        protected void Update()
+        {
+            float mph = Mathf.Max(0f, System.Math.Min(VelocityMph, maxSpeedMph));
+            float meters = mph * 0.44704f * Time.deltaTime * Game.TimeWeather.TimeMultiplier;
+            Condition = Mathf.Max(0f, Condition - WearForMovement(meters));
+            Oiled = Mathf.Max(0f, Oiled - OilUseForMovement(meters));
+        }
+
+        /// <summary>Who may write a key of this car's key-value object.</summary>
+        internal AuthorizationRequirementInfo AuthorizationRequirementForPropertyWrite(string key) => AuthorizationRequirement.Player;
+
+        public CarAirSystem? air => GetComponent<CarAirSystem>();
 
         /// <summary>The cars moved together with this one.</summary>
         public IntegrationSet set => new(EnumerateCoupled());
@@ -160,6 +251,12 @@ namespace Model
 
         public PrimeMover primeMover => GetComponent<PrimeMover>()!;
 
+        /// <summary>The prime mover comes with the locomotive's prefab (LocomotivePrefab).</summary>
+        public override void FinishSetup()
+        {
+            base.FinishSetup();
+        }
+
         private void Start()
         {
             if (DefinitionInfo?.Definition is DieselLocomotiveDefinition definition)
@@ -169,9 +266,10 @@ namespace Model
             _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
         }
 
-        /// <summary>Each frame the engine-sound player follows the throttle.</summary>
-        private void Update()
+        /// <summary>Each frame the engine-sound player follows the throttle; the car moves as a car does.</summary>
+        private new void Update()
         {
+            base.Update();
             if (_primeMoverAudioPlayer != null)
             {
                 _primeMoverAudioPlayer.Notch = primeMover.notch;
@@ -192,6 +290,12 @@ namespace Model
     public class SteamLocomotive : BaseLocomotive
     {
         public SteamEngine engine => GetComponent<SteamEngine>()!;
+
+        /// <summary>The steam engine comes with the locomotive's prefab (LocomotivePrefab).</summary>
+        public override void FinishSetup()
+        {
+            base.FinishSetup();
+        }
 
         private void LateUpdate()
         {

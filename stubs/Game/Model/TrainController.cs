@@ -28,7 +28,8 @@ namespace Model
         public Car? CarForId(string carId) => _cars.FirstOrDefault(car => car.id == carId);
 
         /// <summary>Creates a car of the definition's kind, as the game does when it places one: as from a prefab, every
-        /// part (the locomotive's own, then those the caller adds) is on the object before any of them wakes.</summary>
+        /// part (the locomotive's own, then those the caller adds) is on the object and the car is set up from its
+        /// definition (FinishSetup) before any of them wakes.</summary>
         public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId, System.Action<Car>? addParts = null)
         {
             var gameObject = new GameObject(ident.ToString());
@@ -46,6 +47,7 @@ namespace Model
             LocomotivePrefab.AddParts(car);
             addParts?.Invoke(car);
             _cars.Add(car);
+            car.FinishSetup();
             gameObject.SetActive(true);
             return car;
         }

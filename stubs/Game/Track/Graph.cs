@@ -1,6 +1,5 @@
-// Stand-in for the game's track graph: its nodes and segments, made by the map (none are loaded yet).
+// Stand-in for the game's track graph: the segments of the map, by id, and its nodes (none are made here).
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace Track
 {
@@ -8,17 +7,16 @@ namespace Track
     {
     }
 
-    public class Graph : MonoBehaviour
+    public partial class Graph
     {
-        public static Graph? Shared { get; private set; }
+        private readonly Dictionary<string, TrackSegment> _segments = new();
 
-        public List<TrackNode> Nodes { get; } = new();
+        public static Graph Shared { get; set; } = new();
 
-        public List<TrackSegment> Segments { get; } = new();
+        public IEnumerable<TrackNode> Nodes { get; } = new List<TrackNode>();
 
-        private void Awake()
-        {
-            Shared = this;
-        }
+        public IEnumerable<TrackSegment> Segments => _segments.Values;
+
+        public void AddSegment(TrackSegment segment) => _segments[segment.id] = segment;
     }
 }
