@@ -1,5 +1,7 @@
 // The host's load context for the parts: the engine, game, loaders and packages come from the host,
-// a part's assembly from its Mods/ folder, so that another part that references it finds it.
+// a part's assembly from its Mods/ folder, so that another part that references it finds it. Each start
+// loads its own copy of a part under a new module id: Harmony finds a patch method by module id and token,
+// and would otherwise take it from an earlier start's copy in the same process.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,28 +29,30 @@ namespace Host
             var name = AssemblyName.GetAssemblyName(path).Name!;
             if (!_loaded.TryGetValue(name, out var assembly))
             {
-                assembly = LoadFromStream(new MemoryStream(WithNewModuleId(File.ReadAllBytes(path))));
+                assembly = LoadWithNewModuleId(path);
                 _loaded[name] = assembly;
             }
             return assembly;
         }
 
-        /// <summary>
-        /// Each start loads its own copy of a part (tests start the game many times in one process). Harmony
-        /// finds a patch method again by its module's id, so each copy gets an id of its own; else an
-        /// unpatch may look in an earlier start's copy and leave the patch in place.
-        /// </summary>
-        private static byte[] WithNewModuleId(byte[] image)
+        private Assembly LoadWithNewModuleId(string path)
         {
-            int offset;
+            byte[] image = File.ReadAllBytes(path);
             using (var pe = new PEReader(new MemoryStream(image)))
             {
-                var reader = pe.GetMetadataReader();
-                var mvid = reader.GetModuleDefinition().Mvid;
-                offset = pe.PEHeaders.MetadataStartOffset + reader.GetHeapMetadataOffset(HeapIndex.Guid) + (MetadataTokens.GetHeapOffset(mvid) - 1) * 16;
+                var metadata = pe.GetMetadataReader();
+                var mvid = metadata.GetModuleDefinition().Mvid;
+                int offset = pe.PEHeaders.MetadataStartOffset + metadata.GetHeapMetadataOffset(HeapIndex.Guid)
+                    + (MetadataTokens.GetHeapOffset(mvid) - 1) * 16;
+                if (new Guid(image.AsSpan(offset, 16)) != metadata.GetGuid(mvid))
+                {
+                    throw new BadImageFormatException("Module id not found", path);
+                }
+                Guid.NewGuid().TryWriteBytes(image.AsSpan(offset, 16));
             }
-            Guid.NewGuid().TryWriteBytes(image.AsSpan(offset, 16));
-            return image;
+            string pdb = Path.ChangeExtension(path, ".pdb");
+            using var symbols = File.Exists(pdb) ? new MemoryStream(File.ReadAllBytes(pdb)) : null;
+            return LoadFromStream(new MemoryStream(image), symbols);
         }
 
         protected override Assembly? Load(AssemblyName assemblyName)

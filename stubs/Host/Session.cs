@@ -50,6 +50,7 @@ namespace Host
             ConsoleCommands.Clear();
             NewProcess.Reset();
             WallClock.Follow();
+            // As in the game: the game starts (clock, controllers), the mods load, then the map and save (the world).
             World.Load(worldPath);
             Engine.FrameUpdate += () =>
             {
@@ -61,7 +62,7 @@ namespace Host
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
             beforeMap?.Invoke(context);
-            World.LoadMap();
+            World.LoadMap(name => context.Assemblies.Append(typeof(Car).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
         }
 
         /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>
@@ -220,8 +221,7 @@ namespace Host
         {
             Close("");
             StateManager.Shared.UnloadMap();
-            // Every patch goes, by owner: UnpatchAll finds a patch by its method, which Harmony may look up
-            // in an earlier start's copy of the same part (same module id) and then leave in place.
+            // Every patch goes, whatever its owner, so that the next start in this process begins unpatched.
             var harmony = new Harmony("host");
             foreach (var method in Harmony.GetAllPatchedMethods().ToList())
             {

@@ -1,5 +1,5 @@
 // Stand-in for the engine's player loop: the host runs frames, each advancing the clock and
-// running Start/Update/LateUpdate of the active behaviours, then what the game hooked on.
+// running Start/Update, coroutines and LateUpdate of the active behaviours, then what the game hooked on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +24,10 @@ namespace UnityEngine
             {
                 behaviour.RunFrame("Update");
             }
-            Coroutine.RunAll();
+            foreach (var behaviour in behaviours)
+            {
+                behaviour.RunCoroutines();
+            }
             foreach (var behaviour in behaviours)
             {
                 behaviour.RunFrame("LateUpdate");
@@ -53,7 +56,6 @@ namespace UnityEngine
             FrameUpdate = null;
             GuiPass = null;
             DrawnControls.Reset();
-            Coroutine.running.Clear();
             Time.Reset();
             InputSystem.InputAction.Reset();
         }

@@ -47,6 +47,7 @@ namespace UnityEngine
                 else if (!value)
                 {
                     behaviour.Deactivate();
+                    behaviour.StopAllCoroutines();
                 }
             }
         }
@@ -114,6 +115,11 @@ namespace UnityEngine
             }
             return default;
         }
+
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
+        /// <summary>The first active object with that name.</summary>
+        public static GameObject? Find(string name) => Engine.objects.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
 
         /// <summary>A blank primitive: named, with its collider and renderer.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)

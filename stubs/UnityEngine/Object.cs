@@ -44,21 +44,44 @@ namespace UnityEngine
 
         public override string ToString() => name;
 
+        /// <summary>There is one scene; nothing is unloaded, so every object already stays.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+        }
+
+        /// <summary>The components of that type on active objects (enabled, for behaviours), in the order the objects were made.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>())
+                .Where(c => c is not Behaviour b || b.enabled).ToArray();
+
+        /// <summary>The first component of the type on an active GameObject, or null.</summary>
+        public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
         private static int lastInstanceId;
         private int instanceId;
 
         public int GetInstanceID() => instanceId != 0 ? instanceId : instanceId = ++lastInstanceId;
 
-        /// <summary>The first component of the type on an active GameObject, or null.</summary>
-        public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
-        /// <summary>Every component of the type on active GameObjects.</summary>
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            Engine.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
-
-        /// <summary>There is one scene; nothing is unloaded.</summary>
-        public static void DontDestroyOnLoad(Object target)
+        /// <summary>A copy of a game object: its name with "(Clone)", its children copied the same way, placed under the parent.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform? parent = null) where T : Object
         {
+            var copy = Copy((GameObject)(Object)original, parent);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            return (T)(Object)copy;
+        }
+
+        private static GameObject Copy(GameObject original, Transform? parent)
+        {
+            var copy = new GameObject(original.name + "(Clone)");
+            copy.transform.SetParent(parent);
+            copy.transform.localPosition = original.transform.localPosition;
+            copy.transform.localRotation = original.transform.localRotation;
+            foreach (var child in original.transform.children)
+            {
+                Copy(child.gameObject, copy.transform).name = child.gameObject.name;
+            }
+            return copy;
         }
     }
 }

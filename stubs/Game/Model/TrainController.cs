@@ -19,6 +19,8 @@ namespace Model
 
         public Car? SelectedCar { get; set; }
 
+        public BaseLocomotive? SelectedLocomotive => SelectedCar as BaseLocomotive;
+
         public IEnumerable<Car> Cars => _cars;
 
         private void Awake()
@@ -28,10 +30,13 @@ namespace Model
 
         public Car? CarForId(string carId) => _cars.FirstOrDefault(car => car.id == carId);
 
-        /// <summary>Creates a car of the definition's kind and sets it up (from the descriptor when given), as the game does when it places one.</summary>
-        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId, CarDescriptor? descriptor = null)
+        /// <summary>Creates a car of the definition's kind, as the game does when it places one: as from a prefab, every
+        /// part (the locomotive's own, then those the caller adds) is on the object and the car is set up (from the
+        /// descriptor when given, then FinishSetup) before any of them wakes.</summary>
+        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId, CarDescriptor? descriptor = null, System.Action<Car>? addParts = null)
         {
             var gameObject = new GameObject(ident.ToString());
+            gameObject.SetActive(false);
             Car car = definitionInfo.Definition switch
             {
                 SteamLocomotiveDefinition => gameObject.AddComponent<SteamLocomotive>(),
@@ -39,13 +44,17 @@ namespace Model
                 _ => gameObject.AddComponent<Car>()
             };
             car.id = carId;
+            car.Ident = ident;
+            car.DefinitionInfo = definitionInfo;
+            car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
+            LocomotivePrefab.AddParts(car);
+            addParts?.Invoke(car);
             _cars.Add(car);
             car.Setup(descriptor ?? new CarDescriptor(definitionInfo, ident, carId, null, false, new Dictionary<string, Value>()));
+            gameObject.SetActive(true);
             return car;
         }
 
-        /// <summary>The definitions of the cars that can be placed.</summary>
-        public PrefabStore PrefabStore { get; } = new();
 
         /// <summary>Places the cars as a train: each set up from its descriptor (a new id when it has none), the first
         /// one's A end at the location, each coupled behind the one before.</summary>
@@ -61,5 +70,17 @@ namespace Model
                 previous = car;
             }
         }
+
+        /// <summary>The prefabs and profiles of the parts the game puts on every car: placeholders, the art is absent.</summary>
+        public GameObject? couplerPrefab;
+        public GameObject? cutLeverPrefab;
+        public GameObject? anglecockPrefab;
+        public GameObject? oilPointPrefab;
+        public GameObject? locomotiveMapIconPrefab;
+        public Object? rollingProfile;
+        public Object? wheelClackProfile;
+
+        /// <summary>The definitions of the cars that can be placed.</summary>
+        public PrefabStore PrefabStore { get; } = new();
     }
 }

@@ -18,6 +18,8 @@ namespace Track
             this.end = end;
         }
 
+        public float Distance => distance;
+
         /// <summary>False for the default location, on no segment (a car that stands on no track).</summary>
         public bool IsValid => segment != null;
 

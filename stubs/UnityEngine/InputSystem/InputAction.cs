@@ -1,5 +1,5 @@
-// Stand-in for the input system's action: a key binding; the host's key press performs every
-// enabled action bound to that key.
+// Stand-in for the input system's action: a key binding path such as "<Keyboard>/f11", enabled or not, and its
+// performed callbacks; the host's key press performs every enabled action bound to that key.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,8 @@ namespace UnityEngine.InputSystem
 
         public string binding { get; }
 
+        public bool enabled => Enabled.Contains(this);
+
         public event Action<CallbackContext>? performed;
 
         public void Enable()
@@ -26,6 +28,8 @@ namespace UnityEngine.InputSystem
                 Enabled.Add(this);
             }
         }
+
+        public void Disable() => Enabled.Remove(this);
 
         /// <summary>The player presses a key, named as bound ("&lt;Keyboard&gt;/f11") or by its last part ("f11");
         /// the number of actions performed. A callback that throws is logged, as in the engine.</summary>

@@ -1,4 +1,5 @@
-// Stand-in for the game's state messages: a change of one key of an object's key-value store.
+// Stand-in for the game's state messages: a change of one key of an object's key-value store, and the key under which
+// each cab control is kept.
 using KeyValue.Runtime;
 
 namespace Game.Messages
@@ -34,5 +35,16 @@ namespace Game.Messages
         public string Key { get; }
 
         public IPropertyValue Value { get; }
+
+        public enum Control
+        {
+            MultipleUnit
+        }
+
+        public static string KeyForControl(Control control) => control switch
+        {
+            Control.MultipleUnit => "mu",
+            _ => control.ToString()
+        };
     }
 }

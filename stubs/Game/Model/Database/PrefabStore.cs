@@ -5,7 +5,7 @@ using Model.Definition.Data;
 
 namespace Model.Database
 {
-    public class PrefabStore
+    public class PrefabStore : IPrefabStore
     {
         private readonly Dictionary<string, TypedContainerItem<CarDefinition>> _cars = new();
 
