@@ -181,6 +181,12 @@ namespace Host
                 _openTab = null;
                 return "Closed.";
             }
+            if (_openWindow != null)
+            {
+                _openWindow.Dispose();
+                _openWindow = null;
+                return "Closed.";
+            }
             return "";
         }
 

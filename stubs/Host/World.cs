@@ -4,11 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Game;
+using Game.State;
 using Model;
 using Model.Definition;
 using Model.Definition.Data;
 using Model.Ops;
 using Newtonsoft.Json.Linq;
+using Track;
 using UnityEngine;
 
 namespace Host
@@ -26,6 +28,9 @@ namespace Host
             game.AddComponent<TimeWeather>();
             game.AddComponent<TrainController>();
             game.AddComponent<OpsController>();
+            game.AddComponent<Graph>();
+            game.AddComponent<StateManager>();
+            OpsWorld.LoadTracks(world);
 
             Definitions.Clear();
             foreach (var (identifier, json) in (JObject)world["definitions"]!)
@@ -60,6 +65,7 @@ namespace Host
                 var industryObject = new GameObject((string)json["identifier"]!);
                 var industry = industryObject.AddComponent<Industry>();
                 industry.identifier = (string)json["identifier"]!;
+                OpsWorld.SetUp(industry, json);
                 foreach (var componentJson in json["components"]!)
                 {
                     var child = new GameObject((string)componentJson["subIdentifier"]!);
@@ -67,14 +73,16 @@ namespace Host
                     IndustryComponent component = (string)componentJson["kind"]! switch
                     {
                         "interchange" => AddInterchange(child, componentJson),
-                        var kind => throw new InvalidDataException($"Unknown industry component kind {kind}")
+                        var kind => OpsWorld.AddComponent(child, componentJson, kind)
                     };
                     component.subIdentifier = (string)componentJson["subIdentifier"]!;
                     component.Industry = industry;
+                    OpsWorld.SetUp(component, componentJson);
                     industry.Components.Add(component);
                 }
                 OpsController.Shared.AddIndustry(industry);
             }
+            OpsWorld.PlaceCars(world);
         }
 
         private static Interchange AddInterchange(GameObject gameObject, JToken json)

@@ -7,5 +7,10 @@ namespace UnityEngine
 
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
+
+        /// <summary>A number from 0 to 1.</summary>
+        public static float value => Source.NextSingle();
+
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + Source.NextSingle() * (maxInclusive - minInclusive);
     }
 }

@@ -7,6 +7,12 @@ namespace Model.Definition.Data
     {
         /// <summary>Empty weight in pounds.</summary>
         public float WeightEmpty { get; set; }
+
+        /// <summary>The type code industries filter cars by (e.g. XM for a box car).</summary>
+        public string CarType { get; set; } = "";
+
+        /// <summary>How much load the car holds.</summary>
+        public float LoadCapacity { get; set; }
     }
 
     public class Wheelset

@@ -1,5 +1,7 @@
-// Stand-in for the game's interchange: at each service it delivers a new car for each order.
+// Stand-in for the game's interchange: at each service it delivers a new car for each order, in the
+// order ShuffleIfNeeded leaves them, onto its track.
 using System.Collections.Generic;
+using System.Linq;
 using Model.Definition;
 using Model.Definition.Data;
 using Serilog;
@@ -15,11 +17,14 @@ namespace Model.Ops
 
         public override void Service(IndustryContext context)
         {
-            foreach (var order in Orders)
+            var ordered = Orders.Select(order => new IndustryContext.OrderedCar(order)).ToList();
+            context.ShuffleIfNeeded(ordered);
+            foreach (var order in ordered.Select(orderedCar => orderedCar.Definition))
             {
                 string mark = context.ReportingMarkForNewCar(order);
                 var ident = new CarIdent(mark, context.RoadNumberForNewCar(mark));
                 var car = TrainController.Shared.CreateCar(order, ident, $"{subIdentifier}-{ident.ReportingMark}{ident.RoadNumber}");
+                OpsController.Shared.OpsCarFor(car).Position = this;
                 Log.Information("{Interchange} delivered {Car} ({Definition})", subIdentifier, car.DisplayName, order.Identifier);
             }
             Orders.Clear();
