@@ -1,3 +1,4 @@
+using HarmonyLib;
 using Railloader;
 using UI.Builder;
 
@@ -9,6 +10,8 @@ namespace AbsoluteMadness;
 /// </summary>
 public class ABPlugin : SingletonPluginBase<ABPlugin>, IModTabHandler
 {
+    public ABPlugin(IModDefinition self) => new Harmony(self.Id).PatchAll(GetType().Assembly);
+
     public void ModTabDidOpen(UIPanelBuilder builder)
     {
     }

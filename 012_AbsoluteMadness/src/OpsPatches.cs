@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using Game;
 using HarmonyLib;
 using Model;
-using Model.OpsNew;
+using Model.Ops;
 using Track;
 using UI.Map;
 using UnityEngine;
-using CarExtensions = Model.OpsNew.CarExtensions;
+using CarExtensions = Model.Ops.CarExtensions;
 
 namespace AbsoluteMadness;
 

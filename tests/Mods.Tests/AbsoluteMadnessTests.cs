@@ -1,0 +1,30 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Mods.Tests
+{
+    public class AbsoluteMadnessTests
+    {
+        [Fact]
+        public void ReleasedCarsGoToLoadersAndUnloadersWithRoomAtTheGamesPrice()
+        {
+            // The Alarka loader's grain storage is full, so the sawmill is the one loader with room.
+            using var game = Start.Game(changeWorld: world => world["industries"]![3]!["storage"] = new JObject { ["grain"] = 120 });
+            game.Execute("disable SomeKindOfMadness");
+            game.Execute("wait 60");
+            Assert.Equal("to sawmill-loader from alarka-unloader, $162, 1 grace days", SomeKindOfMadnessTests.Waybill(game, "box-3"));
+            Assert.Equal("to alarka-unloader from sawmill-loader, $162, 1 grace days", SomeKindOfMadnessTests.Waybill(game, "box-4"));
+        }
+
+        [Fact]
+        public void DisabledPluginLeavesTheGamesRouting()
+        {
+            using var game = Start.Game();
+            game.Execute("disable SomeKindOfMadness");
+            game.Execute("disable AbsoluteMadness");
+            game.Execute("wait 60");
+            Assert.Equal("to bryson-interchange from alarka-unloader, $328, 2 grace days", SomeKindOfMadnessTests.Waybill(game, "box-3"));
+            Assert.StartsWith("to whittier-interchange", SomeKindOfMadnessTests.Waybill(game, "box-4"));
+        }
+    }
+}
