@@ -12,6 +12,7 @@ using Model.Definition;
 using Model.Definition.Data;
 using Model.Ops;
 using Newtonsoft.Json.Linq;
+using Track;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -77,12 +78,14 @@ namespace Host
             }
 
             LoadTrack(world, TrainController.Shared.gameObject);
+            OpsWorld.LoadLoads();
 
             foreach (var json in world["industries"]!)
             {
                 var industryObject = new GameObject((string)json["identifier"]!);
                 var industry = industryObject.AddComponent<Industry>();
                 industry.identifier = (string)json["identifier"]!;
+                OpsWorld.SetUp(industry, json);
                 foreach (var componentJson in json["components"]!)
                 {
                     var child = new GameObject((string)componentJson["subIdentifier"]!);
@@ -90,14 +93,16 @@ namespace Host
                     IndustryComponent component = (string)componentJson["kind"]! switch
                     {
                         "interchange" => AddInterchange(child, componentJson),
-                        var kind => throw new InvalidDataException($"Unknown industry component kind {kind}")
+                        var kind => OpsWorld.AddComponent(child, componentJson, kind)
                     };
                     component.subIdentifier = (string)componentJson["subIdentifier"]!;
                     component.Industry = industry;
+                    OpsWorld.SetUp(component, componentJson);
                     industry.Components.Add(component);
                 }
                 OpsController.Shared.AddIndustry(industry);
             }
+            OpsWorld.PlaceCars(world);
             StateManager.Shared.OnMapDidLoad();
         }
 

@@ -53,5 +53,9 @@ namespace UnityEngine
 
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
+
+        public static int RoundToInt(float f) => (int)Math.Round(f);
+
+        public static float Sqrt(float f) => MathF.Sqrt(f);
     }
 }

@@ -8,6 +8,9 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
 
+        /// <summary>A number from 0 to 1.</summary>
+        public static float value => Source.NextSingle();
+
         /// <summary>A float from min up to max (both included).</summary>
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)Source.NextDouble() * (maxInclusive - minInclusive);
     }

@@ -1,6 +1,6 @@
 // Stand-in for the game's state manager: the map loading and unloading, the player's access, and
 // changes applied to a car's or the game's key-value store when the player may write that key; the
-// game's storage, the players, the railroad's mark and balance.
+// game's storage, the players, the railroad's mark and balance, and whether this player hosts the game.
 using Game.AccessControl;
 using Game.Events;
 using Game.Messages;
@@ -24,6 +24,7 @@ namespace Game.State
         private void Awake()
         {
             Shared = this;
+            IsHost = true;
             Storage = new GameStorage(gameObject.AddComponent<KeyValueObject>());
         }
 
@@ -67,8 +68,8 @@ namespace Game.State
 
         public GameStorage Storage { get; private set; } = null!;
 
-        /// <summary>True in the game that hosts (here always: the host is the only game).</summary>
-        public static bool IsHost => true;
+        /// <summary>True for the player who started the game; false for one who joined another's.</summary>
+        public static bool IsHost { get; set; }
 
         public PlayersManager PlayersManager { get; } = new();
 

@@ -4,5 +4,7 @@ namespace Model.Ops.Definition
     public class Load : UnityEngine.Object
     {
         public string id => name;
+
+        public override string ToString() => id;
     }
 }
