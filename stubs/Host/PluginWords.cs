@@ -1,23 +1,31 @@
-// Host words for the plugin loader's mod list: the player turns a plugin off or on.
+// Host words for the mod lists of both loaders: the player turns a plugin or a mod manager mod off or on.
 using Railloader;
+using UnityModManagerNet;
 
 namespace Host
 {
     public sealed partial class Session
     {
         [HostWord("disable")]
-        private static string DisablePlugin(string id) => SetPluginEnabled(id, false);
+        private static string DisablePlugin(string id) => SetModEnabled(id, false);
 
         [HostWord("enable")]
-        private static string EnablePlugin(string id) => SetPluginEnabled(id, true);
+        private static string EnablePlugin(string id) => SetModEnabled(id, true);
 
-        private static string SetPluginEnabled(string id, bool enabled)
+        private static string SetModEnabled(string id, bool enabled)
         {
-            if (PluginLoader.FindPlugin(id) is not { } plugin)
+            if (PluginLoader.FindPlugin(id) is { } plugin)
             {
-                return $"No plugin {id}.";
+                plugin.IsEnabled = enabled;
             }
-            plugin.IsEnabled = enabled;
+            else if (UnityModManager.FindMod(id) is { Loaded: true } entry)
+            {
+                entry.Toggle(enabled);
+            }
+            else
+            {
+                return $"No mod {id}.";
+            }
             return $"{id} {(enabled ? "enabled" : "disabled")}.";
         }
     }

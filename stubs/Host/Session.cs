@@ -50,6 +50,7 @@ namespace Host
             ConsoleCommands.Clear();
             NewProcess.Reset();
             WallClock.Follow();
+            // As in the game: the game starts (clock, controllers), the mods load, then the map and save (the world).
             World.Load(worldPath);
             Engine.FrameUpdate += () =>
             {
@@ -58,11 +59,10 @@ namespace Host
             };
             Engine.GuiPass += () => _openSettings?.OnGUI?.Invoke(_openSettings);
             var context = new ModLoadContext(modsDirectory);
-            NewProcess.FindPatchesIn(context);
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
             beforeMap?.Invoke(context);
-            World.LoadMap();
+            World.LoadMap(name => context.Assemblies.Append(typeof(Car).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
         }
 
         /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>
@@ -188,6 +188,12 @@ namespace Host
                 _openTab = null;
                 return "Closed.";
             }
+            if (_openWindow != null)
+            {
+                _openWindow.Dispose();
+                _openWindow = null;
+                return "Closed.";
+            }
             return "";
         }
 
@@ -221,8 +227,7 @@ namespace Host
         {
             Close("");
             StateManager.Shared.UnloadMap();
-            // Every patch goes, by owner: UnpatchAll finds a patch by its method, which Harmony may look up
-            // in an earlier start's copy of the same part (same module id) and then leave in place.
+            // Every patch goes, whatever its owner, so that the next start in this process begins unpatched.
             var harmony = new Harmony("host");
             foreach (var method in Harmony.GetAllPatchedMethods().ToList())
             {

@@ -18,12 +18,11 @@ namespace Host
         private static TrackSpan Span(JToken json) =>
             new(Graph.Shared.ResolveLocationString((string)json[0]!), Graph.Shared.ResolveLocationString((string)json[1]!));
 
-        /// <summary>An industry stands in its area (the area's child) and may be turned off by progression.</summary>
+        /// <summary>An industry stands in its area (the area's child).</summary>
         private static void PlaceIndustry(Industry industry, JToken json)
         {
             var area = UnityEngine.Object.FindObjectsOfType<Area>().FirstOrDefault(a => a.identifier == (string?)json["area"]);
             industry.transform.SetParent(area?.transform);
-            industry.ProgressionDisabled = (bool?)json["progressionDisabled"] ?? false;
         }
 
         private static void LoadOps(JObject world, GameObject game)

@@ -1,9 +1,9 @@
-// Stand-in for the engine's coroutines: each frame, after Update, a running coroutine resumes once its
-// yield (null: next frame; WaitForSeconds: engine time; an IEnumerator: when that one ends) is done.
-// One that throws is logged and ends, as in the engine; its owner's destruction or deactivation ends it.
+// Stand-in for the engine's coroutines: a behaviour's enumerator stepped once a frame after Update; it waits on
+// null (the next frame), WaitForSeconds, WaitUntil, a nested enumerator or another coroutine. One that throws is
+// logged and ends, as in the engine; its owner's destruction or deactivation ends it.
+using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -11,83 +11,115 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
-        internal static readonly List<Coroutine> running = new();
+        private readonly Stack<IEnumerator> _stack = new();
+        private Func<bool>? _waiting;
 
-        private readonly MonoBehaviour owner;
-        private readonly Stack<IEnumerator> stack = new();
-        private float resumeAt;
-
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        internal Coroutine(IEnumerator routine)
         {
-            this.owner = owner;
-            stack.Push(routine);
-            running.Add(this);
-            Step();
+            Routine = routine;
+            _stack.Push(routine);
         }
 
-        internal static void RunAll()
+        internal IEnumerator Routine { get; }
+
+        public bool Finished { get; private set; }
+
+        internal void Stop()
         {
-            foreach (var coroutine in running.ToList())
-            {
-                if (coroutine.owner.destroyed || !coroutine.owner.gameObject.activeInHierarchy)
-                {
-                    running.Remove(coroutine);
-                }
-                else if (running.Contains(coroutine) && Time.time >= coroutine.resumeAt)
-                {
-                    coroutine.Step();
-                }
-            }
+            Finished = true;
+            _stack.Clear();
         }
 
-        internal void Stop() => running.Remove(this);
-
-        private void Step()
+        /// <summary>Runs the routine until its next wait that is not yet over; false once it has ended.</summary>
+        internal bool Step()
         {
-            while (stack.Count > 0)
+            while (!Finished)
             {
+                if (_waiting != null)
+                {
+                    if (!_waiting())
+                    {
+                        return true;
+                    }
+                    _waiting = null;
+                }
+                if (_stack.Count == 0)
+                {
+                    Finished = true;
+                    break;
+                }
+                var top = _stack.Peek();
                 bool more;
                 try
                 {
-                    more = stack.Peek().MoveNext();
+                    more = top.MoveNext();
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     Debug.LogError(e);
                     Stop();
-                    return;
+                    break;
                 }
                 if (!more)
                 {
-                    stack.Pop();
+                    _stack.Pop();
                     continue;
                 }
-                switch (stack.Peek().Current)
+                switch (top.Current)
                 {
+                    case null:
+                        int frame = Time.frameCount;
+                        _waiting = () => Time.frameCount > frame;
+                        break;
                     case WaitForSeconds wait:
-                        resumeAt = Time.time + wait.seconds;
-                        return;
+                        float until = Time.time + wait.Seconds;
+                        _waiting = () => Time.time >= until;
+                        break;
+                    case CustomYieldInstruction custom:
+                        _waiting = () => !custom.keepWaiting;
+                        break;
+                    case Coroutine other:
+                        _waiting = () => other.Finished;
+                        break;
                     case IEnumerator nested:
-                        stack.Push(nested);
-                        continue;
+                        _stack.Push(nested);
+                        break;
                     default:
-                        resumeAt = Time.time + Time.deltaTime / 2;
-                        return;
+                        frame = Time.frameCount;
+                        _waiting = () => Time.frameCount > frame;
+                        break;
                 }
             }
-            Stop();
+            return false;
         }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        public WaitForSeconds(float seconds)
+        {
+            Seconds = seconds;
+        }
+
+        internal float Seconds { get; }
+    }
+
+    public abstract class CustomYieldInstruction
+    {
+        public abstract bool keepWaiting { get; }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        private readonly Func<bool> _predicate;
+
+        public WaitUntil(Func<bool> predicate)
+        {
+            _predicate = predicate;
+        }
+
+        public override bool keepWaiting => !_predicate();
     }
 }

@@ -8,8 +8,10 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
 
-        /// <summary>A float from min to max, both included.</summary>
-        public static float Range(float minInclusive, float maxInclusive) =>
-            minInclusive + (float)Source.NextDouble() * (maxInclusive - minInclusive);
+        /// <summary>A number from 0 to 1.</summary>
+        public static float value => Source.NextSingle();
+
+        /// <summary>A float from min up to max (both included).</summary>
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)Source.NextDouble() * (maxInclusive - minInclusive);
     }
 }

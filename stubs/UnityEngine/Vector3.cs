@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Vector3: a point or direction in metres, with the arithmetic the game's track needs.
+// Stand-in for UnityEngine.Vector3 (with Vector2Int and Space): a point or direction in metres, with the arithmetic the
+// game's track and the parts need.
 using System;
 using System.Globalization;
 
@@ -19,7 +20,15 @@ namespace UnityEngine
 
         public static Vector3 zero => new(0f, 0f, 0f);
 
+        public static Vector3 up => new(0f, 1f, 0f);
+
+        public static Vector3 right => new(1f, 0f, 0f);
+
+        public static Vector3 forward => new(0f, 0f, 1f);
+
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
+
+        public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
@@ -30,6 +39,10 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
 
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
+
+        public static Vector3 operator *(float d, Vector3 a) => a * d;
+
+        public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
 
         public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
 
@@ -54,5 +67,11 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
         }
+    }
+
+    public enum Space
+    {
+        World,
+        Self
     }
 }

@@ -48,7 +48,7 @@ namespace Mods.Tests
         public void MapLoadAddsCrossTrafficAndExpressIndustriesOverTheInterchangeTracksAndTheExpressLoadOnce()
         {
             using var game = Start.Game();
-            string tracks = "tracks [west|250|A..west|300|A, east|500|A..east|600|A]";
+            string tracks = "tracks [bryson-yard|0|A..bryson-yard|400|A, whittier-yard|0|A..whittier-yard|300|A]";
             Assert.EndsWith("bryson/alrarix (Cross Traffic): contract none, last served never\n" +
                             $"  loader noclue NONE boxcar-generic, empties False, away-loaded False, {tracks}\n" +
                             "bryson/legosexpressfreight (Express Freight): contract none, last served never\n" +

@@ -22,6 +22,10 @@ namespace Game
 
         public override string ToString() => $"Day {Day + 1} {(int)Hours:00}:{(int)(TotalSeconds % 3600 / 60):00}";
 
+        public float TotalDays => (float)(TotalSeconds / 86400);
+
+        public GameDateTime AddingDays(float days) => AddingSeconds(days * 86400.0);
+
         public GameDateTime AddingHours(float hours) => AddingSeconds(hours * 3600.0);
 
         /// <summary>Days (and their fraction) from the other time to this one.</summary>

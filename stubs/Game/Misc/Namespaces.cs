@@ -68,3 +68,17 @@ namespace Model.Ops.Timetable
     {
     }
 }
+
+namespace Model.Definition.Equipment
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace UI.CarInspector
+{
+    internal static class Placeholder
+    {
+    }
+}

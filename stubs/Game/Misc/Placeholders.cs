@@ -3,6 +3,13 @@ namespace RollingStock
 {
     public class CarColorController : UnityEngine.MonoBehaviour
     {
+        /// <summary>The player's saved colours.</summary>
+        public System.Collections.Generic.List<UnityEngine.Color> palette = new();
+
+        public event System.Action<CarColorScheme>? ColorSchemeChanged;
+
+        /// <summary>Paints the car in the scheme kept under "_colorScheme".</summary>
+        private void UpdateForColorScheme(KeyValue.Runtime.Value value) => ColorSchemeChanged?.Invoke(CarColorScheme.From(value));
     }
 }
 

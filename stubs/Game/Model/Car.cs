@@ -1,7 +1,9 @@
-// Stand-in for the game's car: identity, definition, weight, the cars coupled at each end, its set-up,
-// wear and oil as it moves, and who may write its keys.
+// Stand-in for the game's car: identity, definition, weight, the cars coupled at each end, its set-up, speed,
+// wear and oil as it moves, and who may write its keys; set up from a descriptor, its condition and odometer;
+// locomotives with their fuel, prime mover or steam engine and tractive effort.
 using System.Collections.Generic;
 using System.Linq;
+using Audio;
 using Game.AccessControl;
 using KeyValue.Runtime;
 using Model.ComponentBuilders;
@@ -104,10 +106,13 @@ namespace Model
 
         public KeyValueObject KeyValueObject { get; internal set; } = null!;
 
+        /// <summary>The car's ends: A and B, or front and rear.</summary>
         public enum End
         {
             A,
-            B
+            B,
+            F,
+            R
         }
 
         public bool IsLocomotive => this is BaseLocomotive;
@@ -195,7 +200,7 @@ namespace Model
         public float OilUseForMovement(float meters) => meters / 200_000f;
 
         /// <summary>Moves the car at its speed (capped at maxSpeedMph) for this frame's game seconds.</summary>
-        private void Update()
+        protected void Update()
         {
             float mph = Mathf.Max(0f, System.Math.Min(VelocityMph, maxSpeedMph));
             float meters = mph * 0.44704f * Time.deltaTime * Game.TimeWeather.TimeMultiplier;
@@ -214,32 +219,127 @@ namespace Model
         /// <summary>Who rides the car and where it takes them; CarExtensions reads and sets it.</summary>
         internal PassengerMarker? PassengerMarker { get; set; }
 
-        /// <summary>The game sets up a car it has made or placed, then finishes its set-up.</summary>
-        public void Setup()
+        /// <summary>Sets the car up from the descriptor it is placed by: its id, ident, definition, a key-value
+        /// object holding the descriptor's properties; then FinishSetup.</summary>
+        public void Setup(CarDescriptor descriptor)
         {
+            id = descriptor.Id ?? id;
+            Ident = descriptor.Ident;
+            DefinitionInfo = descriptor.DefinitionInfo;
+            KeyValueObject = GetComponent<KeyValueObject>() ?? gameObject.AddComponent<KeyValueObject>();
+            foreach (var (key, value) in descriptor.Properties)
+            {
+                KeyValueObject[key] = value;
+            }
             FinishSetup();
         }
+
+        public void SetCondition(float condition) => Condition = condition;
+
+        /// <summary>Kilometres run since the last overhaul.</summary>
+        public float OdometerService { get; private set; }
+
+        public CarAirSystem? air => GetComponent<CarAirSystem>();
+
+        /// <summary>The cars moved together with this one.</summary>
+        public IntegrationSet set => new(EnumerateCoupled());
     }
 
     public class BaseLocomotive : Car
     {
+        private bool _hasFuel = true;
+
+        public event System.Action? OnHasFuelDidChange;
+
+        /// <summary>False once the fuel is spent; set again when refuelled.</summary>
+        public bool HasFuel
+        {
+            get => _hasFuel;
+            set
+            {
+                if (_hasFuel != value)
+                {
+                    _hasFuel = value;
+                    OnHasFuelDidChange?.Invoke();
+                }
+            }
+        }
+
+        public CarWheelState WheelState { get; set; }
+
+        /// <summary>The controls the crew (or the autopilot) works: here the locomotive's own air brakes.</summary>
+        public BaseLocomotive locomotiveControl => this;
+
+        /// <summary>Pounds the locomotive pulled with in the last frame (negative in reverse).</summary>
+        public float TractiveEffort { get; protected set; }
     }
 
     public class DieselLocomotive : BaseLocomotive
     {
+        private PrimeMoverAudioPlayer? _primeMoverAudioPlayer;
+
+        public PrimeMover primeMover => GetComponent<PrimeMover>()!;
+
+        /// <summary>The prime mover comes with the locomotive's prefab (LocomotivePrefab).</summary>
         public override void FinishSetup()
         {
             base.FinishSetup();
-            gameObject.AddComponent<PrimeMover>();
         }
+
+        private void Start()
+        {
+            if (DefinitionInfo?.Definition is DieselLocomotiveDefinition definition)
+            {
+                primeMover.startingTractiveEffort = (int)definition.StartingTractiveEffort;
+            }
+            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
+        }
+
+        /// <summary>Each frame the engine-sound player follows the throttle; the car moves as a car does.</summary>
+        private new void Update()
+        {
+            base.Update();
+            if (_primeMoverAudioPlayer != null)
+            {
+                _primeMoverAudioPlayer.Notch = primeMover.notch;
+            }
+        }
+
+        /// <summary>After the prime mover's step, the physics takes the effort at the speed.</summary>
+        private void LateUpdate()
+        {
+            TractiveEffort = CalculateTractiveEffort(velocity * 2.23694f);
+        }
+
+        /// <summary>Pounds, signed by the reverser: the prime mover's effort at that speed, none in neutral.</summary>
+        public float CalculateTractiveEffort(float signedVelocityMph) =>
+            System.Math.Sign(primeMover.reverser) * primeMover.TractiveEffortAt(System.Math.Abs(signedVelocityMph));
     }
 
     public class SteamLocomotive : BaseLocomotive
     {
+        public SteamEngine engine => GetComponent<SteamEngine>()!;
+
+        /// <summary>The steam engine comes with the locomotive's prefab (LocomotivePrefab).</summary>
         public override void FinishSetup()
         {
             base.FinishSetup();
-            gameObject.AddComponent<SteamEngine>();
+        }
+
+        private void LateUpdate()
+        {
+            TractiveEffort = CalculateTractiveEffort(velocity * 2.23694f);
+        }
+
+        /// <summary>Pounds: the starting effort (published, else the cylinder formula at full boiler pressure) times
+        /// the regulator, signed and scaled by the reverser.</summary>
+        public float CalculateTractiveEffort(float signedVelocityMph)
+        {
+            var definition = (SteamLocomotiveDefinition)Definition;
+            float starting = definition.PublishedTractiveEffort > 0 ? definition.PublishedTractiveEffort
+                : TrainMath.TractiveEffort(new TrainMath.SteamEngineCharacteristics(2, definition.PistonDiameterInches, definition.PistonStrokeInches,
+                    definition.Wheelsets[definition.MainDriverIndex].Diameter * 39.3701f, definition.TotalHeatingSurface, null), System.Math.Abs(signedVelocityMph), definition.MaximumBoilerPressure);
+            return engine.regulator * engine.reverser * starting;
         }
     }
 }

@@ -1,9 +1,12 @@
-// Stand-in for the game's train controller: the cars in the world and the one the player selected.
+// Stand-in for the game's train controller: the cars in the world and the one the player selected, the
+// definitions of cars that can be placed, and new cars placed on the track as a train.
 using System.Collections.Generic;
 using System.Linq;
 using KeyValue.Runtime;
+using Model.Database;
 using Model.Definition;
 using Model.Definition.Data;
+using Track;
 using UnityEngine;
 
 namespace Model
@@ -16,6 +19,8 @@ namespace Model
 
         public Car? SelectedCar { get; set; }
 
+        public BaseLocomotive? SelectedLocomotive => SelectedCar as BaseLocomotive;
+
         public IEnumerable<Car> Cars => _cars;
 
         private void Awake()
@@ -25,10 +30,13 @@ namespace Model
 
         public Car? CarForId(string carId) => _cars.FirstOrDefault(car => car.id == carId);
 
-        /// <summary>Creates a car of the definition's kind, as the game does when it places one.</summary>
-        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId)
+        /// <summary>Creates a car of the definition's kind, as the game does when it places one: as from a prefab, every
+        /// part (the locomotive's own, then those the caller adds) is on the object and the car is set up (from the
+        /// descriptor when given, then FinishSetup) before any of them wakes.</summary>
+        public Car CreateCar(TypedContainerItem<CarDefinition> definitionInfo, CarIdent ident, string carId, CarDescriptor? descriptor = null, System.Action<Car>? addParts = null)
         {
             var gameObject = new GameObject(ident.ToString());
+            gameObject.SetActive(false);
             Car car = definitionInfo.Definition switch
             {
                 SteamLocomotiveDefinition => gameObject.AddComponent<SteamLocomotive>(),
@@ -39,10 +47,40 @@ namespace Model
             car.Ident = ident;
             car.DefinitionInfo = definitionInfo;
             car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
+            LocomotivePrefab.AddParts(car);
+            addParts?.Invoke(car);
             _cars.Add(car);
-            car.Setup();
+            car.Setup(descriptor ?? new CarDescriptor(definitionInfo, ident, carId, null, false, new Dictionary<string, Value>()));
+            gameObject.SetActive(true);
             return car;
         }
+
+        /// <summary>Places the cars as a train: each set up from its descriptor (a new id when it has none), the first
+        /// one's A end at the location, each coupled behind the one before.</summary>
+        public void PlaceTrain(Location location, List<CarDescriptor> descriptors, IEnumerable<int>? handbrakesToSet, float velocity, int options)
+        {
+            Car? previous = null;
+            foreach (var descriptor in descriptors)
+            {
+                var car = CreateCar(descriptor.DefinitionInfo, descriptor.Ident, descriptor.Id ?? $"{descriptor.DefinitionInfo.Identifier}-{_cars.Count + 1}", descriptor);
+                previous?.CoupleTo(Car.LogicalEnd.B, car, Car.LogicalEnd.A);
+                car.LocationA = location;
+                car.LocationB = location = Graph.Shared.LocationByMoving(location, -car.Definition.Length, false, true);
+                previous = car;
+            }
+        }
+
+        /// <summary>The prefabs and profiles of the parts the game puts on every car: placeholders, the art is absent.</summary>
+        public GameObject? couplerPrefab;
+        public GameObject? cutLeverPrefab;
+        public GameObject? anglecockPrefab;
+        public GameObject? oilPointPrefab;
+        public GameObject? locomotiveMapIconPrefab;
+        public Object? rollingProfile;
+        public Object? wheelClackProfile;
+
+        /// <summary>The definitions of the cars that can be placed.</summary>
+        public PrefabStore PrefabStore { get; } = new();
 
         public CarPrototypeLibrary carPrototypeLibrary => CarPrototypeLibrary.instance;
     }

@@ -1,5 +1,5 @@
-// Stand-in for the input system's action: a key binding; the host's key press performs every
-// enabled action bound to that key.
+// Stand-in for the input system's action: a key binding path such as "<Keyboard>/f11", enabled or not, and its
+// performed callbacks; the host's key press performs every enabled action bound to that key.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,8 @@ namespace UnityEngine.InputSystem
 
         public string binding { get; }
 
+        public bool enabled => Enabled.Contains(this);
+
         public event Action<CallbackContext>? performed;
 
         public void Enable()
@@ -27,14 +29,23 @@ namespace UnityEngine.InputSystem
             }
         }
 
+        public void Disable() => Enabled.Remove(this);
+
         /// <summary>The player presses a key, named as bound ("&lt;Keyboard&gt;/f11") or by its last part ("f11");
-        /// the number of actions performed.</summary>
+        /// the number of actions performed. A callback that throws is logged, as in the engine.</summary>
         public static int Press(string key)
         {
             var bound = Enabled.Where(a => a.binding == key || a.binding.EndsWith("/" + key, StringComparison.OrdinalIgnoreCase)).ToList();
             foreach (var action in bound)
             {
-                action.performed?.Invoke(new CallbackContext());
+                try
+                {
+                    action.performed?.Invoke(new CallbackContext());
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                }
             }
             return bound.Count;
         }

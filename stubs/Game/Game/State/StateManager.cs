@@ -1,10 +1,12 @@
 // Stand-in for the game's state manager: the map loading and unloading, the player's access, and
-// changes applied to a car's key-value store when the player may write that key.
+// changes applied to a car's or the game's key-value store when the player may write that key; the
+// game's storage, the players, the railroad's mark and balance, and whether this player hosts the game.
 using System;
 using Game.AccessControl;
 using Game.Events;
 using Game.Messages;
 using GalaSoft.MvvmLight.Messaging;
+using KeyValue.Runtime;
 using Model;
 using Serilog;
 using UnityEngine;
@@ -23,6 +25,8 @@ namespace Game.State
         private void Awake()
         {
             Shared = this;
+            IsHost = true;
+            Storage = new GameStorage(gameObject.AddComponent<KeyValueObject>());
         }
 
         public void OnMapDidLoad()
@@ -43,28 +47,43 @@ namespace Game.State
             IsMapLoaded = false;
         }
 
-        /// <summary>Applies the change to the car's store when the player meets the key's write requirement.</summary>
+        /// <summary>Applies the change to the car's (or, for "_game", the game's) store when the player meets the key's write requirement.</summary>
         public static void ApplyLocal(PropertyChange change)
         {
-            var car = TrainController.Shared.CarForId(change.ObjectId);
-            if (car == null)
+            var storage = change.ObjectId == GameStorage.ObjectId ? Shared.Storage : null;
+            var car = storage == null ? TrainController.Shared.CarForId(change.ObjectId) : null;
+            var keyValueObject = storage?.KeyValueObject ?? car?.KeyValueObject;
+            if (keyValueObject == null)
             {
                 return;
             }
-            var required = car.AuthorizationRequirementForPropertyWrite(change.Key).Requirement;
+            var required = (storage?.AuthorizationRequirementForPropertyWrite(change.Key) ?? car!.AuthorizationRequirementForPropertyWrite(change.Key)).Requirement;
+            string name = car?.DisplayName ?? "the game";
             if (Shared.PlayerAccess < required)
             {
-                Log.Warning("Not authorized: writing {Key} on {Car} needs {Requirement}", change.Key, car.DisplayName, required);
+                Log.Warning("Not authorized: writing {Key} on {Object} needs {Requirement}", change.Key, name, required);
                 return;
             }
-            car.KeyValueObject[change.Key] = change.Value.ToRuntimeValue();
+            keyValueObject[change.Key] = change.Value.ToRuntimeValue();
         }
 
-        /// <summary>True where this game runs the world (alone, or hosting others); here always.</summary>
-        public static bool IsHost { get; set; } = true;
+        public GameStorage Storage { get; private set; } = null!;
 
-        /// <summary>The game's settings kept with the save.</summary>
-        public GameStorage Storage { get; } = new();
+        /// <summary>True for the player who started the game; false for one who joined another's.</summary>
+        public static bool IsHost { get; set; }
+
+        public PlayersManager PlayersManager { get; } = new();
+
+        public RailroadMark RailroadMark { get; set; }
+
+        /// <summary>The railroad's money, in dollars.</summary>
+        public int Balance { get; set; }
+
+        public void ApplyToBalance(int amount, Ledger.Category category, EntityReference? entityReference, string? memo, int count)
+        {
+            Balance += amount;
+            Log.Information("Balance {Balance:N0} ({Amount:N0}, {Category})", Balance, amount, category);
+        }
 
         /// <summary>Changes made inside are sent together; with no other player they apply at once.</summary>
         public static IDisposable TransactionScope() => new Transaction();

@@ -1,4 +1,4 @@
-// Stand-in for the autopilot's orders as a locomotive keeps them: in its key-value object, under "orders".
+// Stand-in for the autopilot's orders as a locomotive keeps them: in its key-value object, under "aiOrders".
 using System.Collections.Generic;
 using KeyValue.Runtime;
 
@@ -45,7 +45,7 @@ namespace Model.AI
 
     public class AutoEngineerPersistence
     {
-        private const string Key = "orders";
+        private const string Key = "aiOrders";
         private readonly KeyValueObject _keyValueObject;
 
         public AutoEngineerPersistence(KeyValueObject keyValueObject)

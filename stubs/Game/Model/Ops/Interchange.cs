@@ -1,5 +1,6 @@
-// Stand-in for the game's interchange: at each service it delivers a new car for each car ordered by
-// definition, then fills the orders it was given: cars of the order's types, loaded, waybilled to their destination.
+// Stand-in for the game's interchange: at each service it delivers onto its track a new car for each car ordered
+// by definition, in the order ShuffleIfNeeded leaves them, then fills the orders it was given: cars of the order's
+// types, loaded, waybilled to their destination.
 using System.Collections.Generic;
 using System.Linq;
 using Model.Definition;
@@ -19,7 +20,9 @@ namespace Model.Ops
 
         public override void Service(IndustryContext context)
         {
-            foreach (var order in Orders)
+            var ordered = Orders.Select(order => new IndustryContext.OrderedCar(order)).ToList();
+            context.ShuffleIfNeeded(ordered);
+            foreach (var order in ordered.Select(orderedCar => orderedCar.Definition))
             {
                 Deliver(order, context, "");
             }
@@ -32,6 +35,7 @@ namespace Model.Ops
             string mark = context.ReportingMarkForNewCar(definition);
             var ident = new CarIdent(mark, context.RoadNumberForNewCar(mark));
             var car = TrainController.Shared.CreateCar(definition, ident, $"{subIdentifier}-{ident.ReportingMark}{ident.RoadNumber}");
+            OpsController.Shared.OpsCarFor(car).Position = this;
             Log.Information("{Interchange} delivered {Car} ({Definition}){Bound}", subIdentifier, car.DisplayName, definition.Identifier, bound);
             return car;
         }
@@ -52,9 +56,9 @@ namespace Model.Ops
                         $" for {order.Destination.Identifier}{(order.Load == null ? "" : " with " + order.Load.id)}");
                     if (order.Load != null)
                     {
-                        new OpsCar(car).Load(order.Load, float.MaxValue);
+                        ((IOpsCar)OpsController.Shared.OpsCarFor(car)).Load(order.Load, float.MaxValue);
                     }
-                    car.SetWaybill(new Waybill { Created = context.Now });
+                    car.SetWaybill(new Waybill(context.Now, this, order.Destination, 0, false, null, 0));
                 }
                 if (definitions.Count == 0)
                 {

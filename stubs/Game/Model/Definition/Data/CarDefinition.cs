@@ -8,6 +8,13 @@ namespace Model.Definition.Data
     /// <summary>What sort of car a definition makes; its values come with the parts that name them.</summary>
     public enum CarArchetype
     {
+        LocomotiveSteam,
+        LocomotiveDiesel,
+        Coach,
+        Baggage,
+        Caboose,
+        Hopper,
+        Tankcar
     }
 
     public class AnimationReference
@@ -20,7 +27,11 @@ namespace Model.Definition.Data
 
         public string ModelIdentifier { get; set; } = "";
 
+        /// <summary>The type code industries filter cars by (e.g. XM for a box car).</summary>
         public string CarType { get; set; } = "";
+
+        /// <summary>How much load the car holds.</summary>
+        public float LoadCapacity { get; set; }
 
         public CarArchetype Archetype { get; set; }
 

@@ -12,5 +12,7 @@ namespace Model.Ops.Definition
         public string description = "";
 
         public float payPerQuantity;
+
+        public override string ToString() => id;
     }
 }

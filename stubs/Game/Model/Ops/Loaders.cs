@@ -1,0 +1,41 @@
+// Stand-in for the game's loading components: loaders and teleport loaders fill the cars at their track
+// from the industry's storage, unloaders empty them into it; a filled or emptied car is released.
+using Model.Ops.Definition;
+
+namespace Model.Ops
+{
+    public class IndustryLoader : IndustryComponent
+    {
+        public Load load = null!;
+
+        public bool orderEmpties;
+
+        public bool orderAwayLoaded;
+
+        public float maxStorage;
+
+        public override void Service(IndustryContext context) => context.FillCars(this, load);
+    }
+
+    public class TeleportLoadingIndustry : IndustryComponent
+    {
+        public Load load = null!;
+
+        public bool orderEmpties;
+
+        public float maxStorage;
+
+        public override void Service(IndustryContext context) => context.FillCars(this, load);
+    }
+
+    public class IndustryUnloader : IndustryComponent
+    {
+        public Load load = null!;
+
+        public bool orderLoads;
+
+        public float maxStorage;
+
+        public override void Service(IndustryContext context) => context.EmptyCars(this, load);
+    }
+}
