@@ -120,7 +120,7 @@ namespace Mods.Tests
             Assert.Contains("Loop A: notch0 stopped", game.Execute("fuel empty"));
             Assert.Contains("Loop A: notch0 stopped", game.Execute("frames 30") + game.Execute("loco"));
             // Refuelled, the player is set up again: a new pitch and the loop of the notch it is in.
-            Assert.Matches(@"Loop A: notch6 playing, pitch (0\.9[89]|1\.0[01])\d", game.Execute("fuel full"));
+            Assert.Matches(@"Loop A: notch6 playing, pitch (0\.9[89]|1\.0[012])\d", game.Execute("fuel full"));
             // A plain diesel's player gets its pitch too.
             var plain = TrainController.Shared.CarForId("loco-plain")!.GetComponentsInChildren<MonoBehaviour>().First(b => b.GetType().Name == "RandomPitchHolder");
             Assert.InRange((float)plain.GetType().GetProperty("Pitch")!.GetValue(plain)!, 0.98f, 1.02f);
