@@ -82,3 +82,17 @@ namespace UI.CarInspector
     {
     }
 }
+
+namespace Model.OpsNew
+{
+    internal static class Placeholder
+    {
+    }
+}
+
+namespace Network.Messages
+{
+    internal static class Placeholder
+    {
+    }
+}

@@ -234,6 +234,79 @@ namespace Model
 
         /// <summary>The cars moved together with this one.</summary>
         public IntegrationSet set => new(EnumerateCoupled());
+
+        /// <summary>The car's type code from its definition (e.g. "LT" for a tender).</summary>
+        public string CarType { get; set; } = "";
+
+        public float carLength { get; set; } = 12f;
+
+        public enum EndGearStateKey
+        {
+            Anglecock,
+            IsCoupled
+        }
+
+        /// <summary>What is at one end: the coupler (coupled when a car is coupled there) and the anglecock.</summary>
+        public class EndGear
+        {
+            private readonly Car _car;
+            private readonly LogicalEnd _end;
+            private RollingStock.Coupler? _coupler;
+
+            internal EndGear(Car car, LogicalEnd end)
+            {
+                _car = car;
+                _end = end;
+            }
+
+            public float AnglecockSetting = 1f;
+
+            public bool IsCoupled => _car.CoupledTo(_end) != null;
+
+            public bool IsAnglecockOpen => AnglecockSetting > 0.5f;
+
+            public RollingStock.Coupler Coupler => _coupler ??= new GameObject("Coupler").AddComponent<RollingStock.Coupler>();
+        }
+
+        private EndGear? _endGearA, _endGearB;
+
+        public EndGear EndGearA => _endGearA ??= new EndGear(this, LogicalEnd.A);
+
+        public EndGear EndGearB => _endGearB ??= new EndGear(this, LogicalEnd.B);
+
+        public LogicalEnd EndToLogical(End end) => (end == End.F) == FrontIsA ? LogicalEnd.A : LogicalEnd.B;
+
+        public End LogicalToEnd(LogicalEnd logicalEnd) => (logicalEnd == LogicalEnd.A) == FrontIsA ? End.F : End.R;
+
+        /// <summary>Sets an end's anglecock, or (IsCoupled 0) uncouples the car there.</summary>
+        public void ApplyEndGearChange(LogicalEnd end, EndGearStateKey key, float value)
+        {
+            if (key == EndGearStateKey.Anglecock)
+            {
+                (end == LogicalEnd.A ? EndGearA : EndGearB).AnglecockSetting = value;
+            }
+            else if (value == 0f)
+            {
+                Uncouple(end);
+            }
+        }
+
+        /// <summary>The player's click on a coupler: a coupled one is uncoupled.</summary>
+        public void HandleCouplerClick(RollingStock.Coupler coupler) => Uncouple(coupler == EndGearA.Coupler ? LogicalEnd.A : LogicalEnd.B);
+
+        private void Uncouple(LogicalEnd end)
+        {
+            var other = CoupledTo(end);
+            if (other != null)
+            {
+                other.SetCoupled(other.EndCoupledTo(this), null);
+                SetCoupled(end, null);
+            }
+        }
+
+        public Vector3 GetCenterPosition(Graph graph) => (LocationA.GetPosition() + LocationB.GetPosition()) * 0.5f;
+
+        public string SortName => DisplayName;
     }
 
     public class BaseLocomotive : Car

@@ -6,6 +6,7 @@ using KeyValue.Runtime;
 using Model.Database;
 using Model.Definition;
 using Model.Definition.Data;
+using Serilog;
 using Track;
 using UnityEngine;
 
@@ -82,5 +83,28 @@ namespace Model
 
         /// <summary>The definitions of the cars that can be placed.</summary>
         public PrefabStore PrefabStore { get; } = new();
+
+        public bool TryGetCarForId(string carId, out Car car)
+        {
+            car = CarForId(carId)!;
+            return car != null;
+        }
+
+        /// <summary>A switch may be thrown unless a car stands within a car length of it; that car is given.</summary>
+        public bool CanSetSwitch(TrackNode node, bool thrown, out Car foulingCar)
+        {
+            foulingCar = Cars.FirstOrDefault(car => car.LocationA.IsValid &&
+                Vector3.Distance(car.GetCenterPosition(Graph.Shared), node.Position) < car.carLength)!;
+            return foulingCar == null;
+        }
+
+        public void HandleRequestSetSwitch(Game.Messages.RequestSetSwitch request, Game.LocalPlayer sender)
+        {
+            if (Graph.Shared.NodeForId(request.nodeId) is { } node)
+            {
+                node.isThrown = request.thrown;
+                Log.Information("Switch {Node} {State}", node.id, node.isThrown ? "reversed" : "normal");
+            }
+        }
     }
 }

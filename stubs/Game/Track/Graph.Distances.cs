@@ -11,15 +11,38 @@ namespace Track
     public readonly struct TrackSpan
     {
         public readonly string segment;
-        public readonly float lower;
-        public readonly float upper;
+        public readonly float lowerDistance;
+        public readonly float upperDistance;
 
         public TrackSpan(string segment, float lower, float upper)
         {
             this.segment = segment;
-            this.lower = lower;
-            this.upper = upper;
+            lowerDistance = lower;
+            upperDistance = upper;
         }
+
+        public string id => $"{segment}:{lowerDistance}-{upperDistance}";
+
+        public float Length => upperDistance - lowerDistance;
+
+        public Location? lower => Graph.Shared.SegmentForId(segment) is { } s ? new Location(s, lowerDistance, TrackSegment.End.A) : null;
+
+        public Location? upper => Graph.Shared.SegmentForId(segment) is { } s ? new Location(s, upperDistance, TrackSegment.End.A) : null;
+
+        /// <summary>Whether the car's middle stands on this span.</summary>
+        public bool Contains(Model.Car car)
+        {
+            Location a = car.LocationA, b = car.LocationB;
+            if (a.segment?.id != segment)
+            {
+                return false;
+            }
+            float middle = (a.DistanceFromA + (b.segment == a.segment ? b.DistanceFromA : a.DistanceFromA)) / 2;
+            return middle >= lowerDistance && middle <= upperDistance;
+        }
+
+        public IEnumerable<TrackSegment> GetSegments() =>
+            Graph.Shared.SegmentForId(segment) is { } s ? new[] { s } : Enumerable.Empty<TrackSegment>();
     }
 
     public partial class Graph
@@ -59,7 +82,7 @@ namespace Track
             {
                 return float.PositiveInfinity;
             }
-            float atA = (a.lower + a.upper) / 2, atB = (b.lower + b.upper) / 2;
+            float atA = (a.lowerDistance + a.upperDistance) / 2, atB = (b.lowerDistance + b.upperDistance) / 2;
             if (a.segment == b.segment)
             {
                 return Mathf.Abs(atA - atB);

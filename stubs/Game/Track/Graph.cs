@@ -5,6 +5,12 @@ namespace Track
 {
     public class TrackNode
     {
+        public string id = "";
+
+        public UnityEngine.Vector3 Position;
+
+        /// <summary>For a switch: whether it is thrown to the reversed branch.</summary>
+        public bool isThrown;
     }
 
     public partial class Graph

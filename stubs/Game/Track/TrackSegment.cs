@@ -27,5 +27,9 @@ namespace Track
         public float Length => Vector3.Distance(A, B);
 
         public Vector3 PointAt(End end) => end == End.A ? A : B;
+
+        public TrackNode a => Graph.Shared.NodeAt(A);
+
+        public TrackNode b => Graph.Shared.NodeAt(B);
     }
 }

@@ -83,5 +83,14 @@ namespace Game.State
             Balance += amount;
             Log.Information("Balance {Balance:N0} ({Amount:N0}, {Category})", Balance, amount, category);
         }
+
+        private readonly System.Collections.Generic.Dictionary<string, (IKeyValueObject, IPropertyAccessControlDelegate)> _propertyObjects = new();
+
+        public bool HasPropertyObject(string id) => _propertyObjects.ContainsKey(id);
+
+        public void RegisterPropertyObject(string id, IKeyValueObject keyValueObject, IPropertyAccessControlDelegate accessControl) =>
+            _propertyObjects[id] = (keyValueObject, accessControl);
+
+        public void UnregisterPropertyObject(string id) => _propertyObjects.Remove(id);
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Model.Ops
 {
-    public class IndustryContext
+    public class IndustryContext : IIndustryContext
     {
         public IndustryContext(Industry industry, GameDateTime now)
         {

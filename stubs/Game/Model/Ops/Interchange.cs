@@ -15,8 +15,9 @@ namespace Model.Ops
         /// <summary>Definitions of the cars ordered and not yet delivered.</summary>
         public List<TypedContainerItem<CarDefinition>> Orders { get; } = new();
 
-        public override void Service(IndustryContext context)
+        public override void Service(IIndustryContext ctx)
         {
+            var context = (IndustryContext)ctx;
             var ordered = Orders.Select(order => new IndustryContext.OrderedCar(order)).ToList();
             context.ShuffleIfNeeded(ordered);
             foreach (var order in ordered.Select(orderedCar => orderedCar.Definition))

@@ -27,7 +27,7 @@ namespace Model.Ops
 
         public float maxStorage;
 
-        public override void Service(IndustryContext context) => context.FillCars(this, load);
+        public override void Service(IIndustryContext context) => ((IndustryContext)context).FillCars(this, load);
     }
 
     public class TeleportLoadingIndustry : IndustryComponent
@@ -38,7 +38,7 @@ namespace Model.Ops
 
         public float maxStorage;
 
-        public override void Service(IndustryContext context) => context.FillCars(this, load);
+        public override void Service(IIndustryContext context) => ((IndustryContext)context).FillCars(this, load);
     }
 
     public class IndustryUnloader : IndustryComponent
@@ -49,6 +49,6 @@ namespace Model.Ops
 
         public float maxStorage;
 
-        public override void Service(IndustryContext context) => context.EmptyCars(this, load);
+        public override void Service(IIndustryContext context) => ((IndustryContext)context).EmptyCars(this, load);
     }
 }

@@ -99,6 +99,30 @@ namespace Model.Ops
             float distance = 0f, secondary = 0f;
             return Graph.Shared.TryFindDistance(from, to, ref distance, ref secondary) ? distance : null;
         }
+
+        public List<Area> Areas { get; } = new();
+
+        public Industry? IndustryForId(string identifier) => _industries.FirstOrDefault(industry => industry.identifier == identifier);
+
+        /// <summary>The area holding the industry whose component (or which itself) the position names.</summary>
+        public Area? AreaForCarPosition(OpsCarPosition position) =>
+            Areas.FirstOrDefault(area => area.Industries.Any(industry => industry.identifier == position.Identifier ||
+                industry.Components.Any(c => c.subIdentifier == position.Identifier || c.Identifier == position.Identifier)));
+
+        /// <summary>The cars standing (by their middle) on one of the position's spans.</summary>
+        public IEnumerable<Car> CarsAtPosition(OpsCarPosition position) =>
+            TrainController.Shared.Cars.Where(car => (position.Spans ?? Array.Empty<TrackSpan>()).Any(span => span.Contains(car)));
+
+        /// <summary>Where the car's waybill sends it; false when it has none.</summary>
+        public bool TryGetDestinationInfo(Car car, out string text, out bool isUnloaded, out Vector3 worldPosition, out OpsCarPosition position)
+        {
+            var waybill = OpsCarFor(car).Waybill;
+            text = waybill?.Destination.DisplayName ?? "";
+            isUnloaded = false;
+            worldPosition = Vector3.zero;
+            position = waybill?.Destination ?? default;
+            return waybill != null;
+        }
     }
 
     public class Industry : MonoBehaviour
@@ -124,9 +148,13 @@ namespace Model.Ops
                 component.Service(context);
             }
         }
+
+        public IEnumerable<IndustryComponent> VisibleComponents => Components;
+
+        public IEnumerable<IIndustryTrackDisplayable> TrackDisplayables => Components;
     }
 
-    public abstract class IndustryComponent : MonoBehaviour
+    public abstract class IndustryComponent : MonoBehaviour, IIndustryTrackDisplayable
     {
         public string subIdentifier = "";
 
@@ -139,6 +167,30 @@ namespace Model.Ops
         /// <summary>The track the component's cars stand on.</summary>
         public TrackSpan[] TrackSpans { get; set; } = Array.Empty<TrackSpan>();
 
-        public abstract void Service(IndustryContext context);
+        public abstract void Service(IIndustryContext context);
+
+        /// <summary>The component's track spans as map data sets them (the same as TrackSpans).</summary>
+        public TrackSpan[] trackSpans { get => TrackSpans; set => TrackSpans = value; }
+
+        public string Identifier => $"{Industry.identifier}.{subIdentifier}";
+
+        public virtual void OrderCars(IIndustryContext ctx)
+        {
+        }
+
+        protected virtual void ValidateIndustryComponent()
+        {
+        }
+
+        /// <summary>What the component shows in the industry panel.</summary>
+        public virtual void BuildPanel(UI.Builder.UIPanelBuilder builder)
+        {
+        }
+
+        public string DisplayName { get; set; } = "";
+
+        public string TrackGrouping() => Identifier;
+
+        public string ShortName(Industry industry) => DisplayName;
     }
 }

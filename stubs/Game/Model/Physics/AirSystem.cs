@@ -19,6 +19,9 @@ namespace Model.Physics
         public float anglecockFlowA;
 
         public float anglecockFlowB;
+
+        /// <summary>How far the car's brakes are applied, 0 to 1.</summary>
+        public float brakePercent => Mathf.Clamp01(BrakeCylinder.Pressure / 50f);
     }
 
     public class LocomotiveAirSystem : CarAirSystem

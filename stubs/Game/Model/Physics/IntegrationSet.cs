@@ -11,5 +11,9 @@ namespace Model.Physics
         }
 
         public List<Car> Cars { get; }
+
+        private static uint _nextId;
+
+        public uint Id { get; } = ++_nextId;
     }
 }

@@ -32,5 +32,11 @@ namespace UI.EngineControls
         {
             SetOrdersValue(null, null, null, null, (location, coupleToCarId));
         }
+
+        public void ClearWaypoint()
+        {
+            Orders orders = Orders;
+            _persistence.Orders = new Orders(orders.Mode, orders.Forward, orders.MaxSpeedMph, orders.Distance, null);
+        }
     }
 }
