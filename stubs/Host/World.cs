@@ -102,6 +102,7 @@ namespace Host
                 }
                 OpsController.Shared.AddIndustry(industry);
             }
+            LoadMapData(partType);
             OpsWorld.PlaceCars(world);
             StateManager.Shared.OnMapDidLoad();
         }

@@ -49,6 +49,17 @@ namespace Game.State
         /// <summary>Applies the change to the car's (or, for "_game", the game's) store when the player meets the key's write requirement.</summary>
         public static void ApplyLocal(PropertyChange change)
         {
+            if (Shared._propertyObjects.TryGetValue(change.ObjectId, out var registered))
+            {
+                var requirement = registered.Item2.AuthorizationRequirementForPropertyWrite(change.Key).Requirement;
+                if (Shared.PlayerAccess < requirement)
+                {
+                    Log.Warning("Not authorized: writing {Key} on {Object} needs {Requirement}", change.Key, change.ObjectId, requirement);
+                    return;
+                }
+                registered.Item1[change.Key] = change.Value.ToRuntimeValue();
+                return;
+            }
             var storage = change.ObjectId == GameStorage.ObjectId ? Shared.Storage : null;
             var car = storage == null ? TrainController.Shared.CarForId(change.ObjectId) : null;
             var keyValueObject = storage?.KeyValueObject ?? car?.KeyValueObject;
