@@ -383,8 +383,8 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
         }, 0.0f);
         var dir = Path.Combine("Mods", "YardSort", "Loadouts");
         // Backslashes become slashes so paths look the same on every platform; a missing folder
-        // makes EnumerateFiles throw.
-        var fileList = Directory.EnumerateFiles(dir).Select(s => s.Replace('\\', '/')).ToList();
+        // (none saved yet) lists no loadouts.
+        var fileList = Directory.Exists(dir) ? Directory.EnumerateFiles(dir).Select(s => s.Replace('\\', '/')).ToList() : new List<string>();
         // The saved index is reset when files have been removed since the last build.
         if (loadLoadoutIndex >= fileList.Count) loadLoadoutIndex = 0;
         builder2.AddSection("Load Loadout from file", delegate(UI.Builder.UIPanelBuilder builder3)
