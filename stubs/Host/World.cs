@@ -102,6 +102,7 @@ namespace Host
                     industry.Components.Add(component);
                 }
             }
+            LoadMapData(partType);
             OpsWorld.PlaceCars(world);
             StateManager.Shared.OnMapDidLoad();
         }

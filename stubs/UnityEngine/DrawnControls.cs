@@ -47,7 +47,7 @@ namespace UnityEngine
         public static bool Input(string text, string? value)
         {
             var controls = Screen.ToList();
-            var control = controls.FirstOrDefault(c => c.Text == text) ?? controls.FirstOrDefault(c => c.Text.Contains(text));
+            var control = controls.FirstOrDefault(c => c.Text == text) ?? Nth(controls, text) ?? controls.FirstOrDefault(c => c.Text.Contains(text));
             if (control == null)
             {
                 return false;
@@ -61,6 +61,15 @@ namespace UnityEngine
                 Pending[control.Text] = value;
             }
             return true;
+        }
+
+        /// <summary>"text #N": the Nth control of a panel that reads text (immediate-mode ones are numbered when drawn).</summary>
+        private static DrawnControl? Nth(List<DrawnControl> controls, string text)
+        {
+            int mark = text.LastIndexOf(" #", StringComparison.Ordinal);
+            return mark > 0 && int.TryParse(text[(mark + 2)..], out int n) && n > 0
+                ? controls.Where(c => c.Text == text[..mark]).ElementAtOrDefault(n - 1)
+                : null;
         }
 
         /// <summary>True once when the player clicked the control with this text.</summary>

@@ -49,7 +49,7 @@ namespace Mods.Tests
         {
             using var game = Start.Game();
             string tracks = "tracks [bryson-yard|0|A..bryson-yard|400|A, whittier-yard|0|A..whittier-yard|300|A]";
-            Assert.EndsWith("bryson/alrarix (Cross Traffic): contract none, last served never\n" +
+            Assert.Contains("bryson/alrarix (Cross Traffic): contract none, last served never\n" +
                             $"  loader noclue NONE boxcar-generic, empties False, away-loaded False, {tracks}\n" +
                             "bryson/legosexpressfreight (Express Freight): contract none, last served never\n" +
                             $"  loader noclue NONE boxcar-generic, empties False, away-loaded False, {tracks}", game.Execute("industries"));

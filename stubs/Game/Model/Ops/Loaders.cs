@@ -14,7 +14,7 @@ namespace Model.Ops
 
         public float maxStorage;
 
-        public override void Service(IndustryContext context) => context.FillCars(this, load);
+        public override void Service(IIndustryContext context) => ((IndustryContext)context).FillCars(this, load);
     }
 
     public class TeleportLoadingIndustry : IndustryComponent
@@ -25,7 +25,7 @@ namespace Model.Ops
 
         public float maxStorage;
 
-        public override void Service(IndustryContext context) => context.FillCars(this, load);
+        public override void Service(IIndustryContext context) => ((IndustryContext)context).FillCars(this, load);
     }
 
     public class IndustryUnloader : IndustryComponent
@@ -36,6 +36,6 @@ namespace Model.Ops
 
         public float maxStorage;
 
-        public override void Service(IndustryContext context) => context.EmptyCars(this, load);
+        public override void Service(IIndustryContext context) => ((IndustryContext)context).EmptyCars(this, load);
     }
 }
