@@ -86,7 +86,7 @@ internal static class IndustryWindow
 		                   {
 				                   // Only waybilled cars that are empty or already hold this load
 				                   // are listed, fullest first.
-				                   foreach (IOpsCar item in EnumerateCars(component, context, requireWaybill: true).Where(s => s.IsEmptyOrContains(load)).OrderByDescending(p => p.QuantityOfLoad(load).amount))
+				                   foreach (IOpsCar item in EnumerateCars(component, context, requireWaybill: true).Where(s => s.IsEmptyOrContains(load)).OrderByDescending(p => p.QuantityOfLoad(load).quantity))
 				                   {
 					                   string est = "no est.";
 					                   (float amount, float max) = item.QuantityOfLoad(load);

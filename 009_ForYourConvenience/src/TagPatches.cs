@@ -10,10 +10,10 @@ static class TagPatches
     static readonly StringBuilder sb = new StringBuilder();
     static void Postfix(Model.Car car, TagCallout tagCallout, Model.Ops.OpsController opsController)
     {
-        // A disabled or absent plugin falls back to Default, which leaves the tag untouched.
+        // A disabled or absent plugin falls back to None, which leaves the tag untouched.
         var settings = FYCPlugin.Shared is { IsEnabled: true } plugin ? plugin.Settings : null;
-        var tagMode = settings?.CarTagMode ?? CarTagMode.Default;
-        if (tagMode == CarTagMode.Default) return;
+        var tagMode = settings?.CarTagMode ?? CarTagMode.None;
+        if (tagMode == CarTagMode.None) return;
         sb.Clear();
         // Starts from the tag text the game just set, so the extra lines are appended each update
         // instead of accumulating.

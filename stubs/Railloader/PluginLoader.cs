@@ -45,6 +45,11 @@ namespace Railloader
 
     public class UIHelper : IUIHelper
     {
+        public UI.Common.Window CreateWindow(int width, int height, UI.Common.Window.Position position = UI.Common.Window.Position.Center) =>
+            UI.Common.WindowCreatorHelper.Shared.CreateWindow(width, height, position);
+
+        public UI.Builder.UIPanel PopulateWindow(UI.Common.Window window, System.Action<UI.Builder.UIPanelBuilder> build) =>
+            UI.Common.WindowCreatorHelper.Shared.PopulateWindow(window, build);
     }
 
     public static class PluginLoader

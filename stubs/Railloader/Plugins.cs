@@ -69,6 +69,9 @@ namespace Railloader
 
     public interface IUIHelper
     {
+        UI.Common.Window CreateWindow(int width, int height, UI.Common.Window.Position position = UI.Common.Window.Position.Center);
+
+        UI.Builder.UIPanel PopulateWindow(UI.Common.Window window, System.Action<UI.Builder.UIPanelBuilder> build);
     }
 
     public interface IUpdateHandler

@@ -60,5 +60,7 @@ namespace UnityEngine
                 }
             }
         }
+
+        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 }

@@ -17,6 +17,8 @@ namespace UnityEngine
 
         public static float Floor(float f) => MathF.Floor(f);
 
+        public static float Ceil(float f) => MathF.Ceiling(f);
+
         public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
 
         public static float Abs(float f) => Math.Abs(f);

@@ -83,5 +83,17 @@ namespace UnityEngine
             }
             return copy;
         }
+
+        /// <summary>A copy of a component's game object under the parent, with a fresh component of the same type.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Component
+        {
+            var copy = Copy(original.gameObject, parent);
+            return (T)copy.AddComponent(original.GetType());
+        }
+
+        /// <summary>The components of the type, on inactive GameObjects too when asked; in no particular order.</summary>
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
+            Engine.objects.Where(o => findObjectsInactive == FindObjectsInactive.Include || o.activeInHierarchy)
+                .SelectMany(o => o.components.OfType<T>()).ToArray();
     }
 }

@@ -264,3 +264,23 @@ namespace UnityEngine.Rendering.Universal
         public Material? material { get; set; }
     }
 }
+
+namespace UnityEngine
+{
+    public class SphereCollider : Collider
+    {
+        public float radius { get; set; } = 0.5f;
+    }
+
+    public enum FindObjectsInactive
+    {
+        Exclude,
+        Include
+    }
+
+    public enum FindObjectsSortMode
+    {
+        None,
+        InstanceID
+    }
+}

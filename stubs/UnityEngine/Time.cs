@@ -17,6 +17,9 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
+        /// <summary>Real seconds since the start: each frame counts as its length, paused or not.</summary>
+        public static float realtimeSinceStartup => time;
+
         internal static void Advance()
         {
             frameCount++;

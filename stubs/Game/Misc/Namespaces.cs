@@ -82,3 +82,11 @@ namespace UI.CarInspector
     {
     }
 }
+
+// Stand-in placeholder for the game namespace 009 imports without using a type of it.
+namespace UI.Conductor
+{
+    internal static class Placeholder
+    {
+    }
+}

@@ -8,8 +8,16 @@ public enum PickableActivationFilter
     MainplayerNotLocal
 }
 
+public enum PickableActivation
+{
+    Primary,
+    Secondary
+}
+
 public struct PickableActivateEvent
 {
+    public PickableActivation Activation { get; set; }
+
     public bool IsShiftDown { get; set; }
 
     public bool IsControlDown { get; set; }

@@ -13,9 +13,3 @@ namespace RollingStock
     }
 }
 
-namespace UI.Map
-{
-    public class MapBuilder : UnityEngine.MonoBehaviour
-    {
-    }
-}

@@ -223,6 +223,12 @@ namespace Model
                 KeyValueObject[key] = value;
             }
             FinishSetup();
+            _setupPrefabs = TrainController.Shared.CarSetupPrefabs;
+            if (this is BaseLocomotive)
+            {
+                MapIcon = Instantiate(_setupPrefabs.LocomotiveMapIcon, transform);
+                MapIcon.SetText(Ident.RoadNumber);
+            }
         }
 
         public void SetCondition(float condition) => Condition = condition;
@@ -234,6 +240,24 @@ namespace Model
 
         /// <summary>The cars moved together with this one.</summary>
         public IntegrationSet set => new(EnumerateCoupled());
+
+        /// <summary>The prefabs the game sets every car up with.</summary>
+        public class SetupPrefabs
+        {
+            public SetupPrefabs(UI.Map.MapIcon locomotiveMapIcon)
+            {
+                LocomotiveMapIcon = locomotiveMapIcon;
+            }
+
+            public UI.Map.MapIcon LocomotiveMapIcon { get; }
+        }
+
+        private SetupPrefabs _setupPrefabs = null!;
+
+        /// <summary>The car's icon on the map: locomotives get one when set up.</summary>
+        public UI.Map.MapIcon? MapIcon;
+
+        public string CarType => Definition.CarType;
     }
 
     public class BaseLocomotive : Car

@@ -12,5 +12,13 @@ namespace Model
         public string LoadId { get; }
 
         public float Quantity { get; }
+
+        /// <summary>The quantity in the load's units and its name: "12000 lb coal".</summary>
+        public string LoadString(Model.Ops.Definition.Load load) => load.units switch
+        {
+            Model.Ops.Definition.LoadUnits.Pounds => $"{Quantity:0} lb {load.description}".TrimEnd(),
+            Model.Ops.Definition.LoadUnits.Gallons => $"{Quantity:0} gal {load.description}".TrimEnd(),
+            _ => $"{Quantity:0} {(load.description.Length > 0 ? load.description : load.name)}"
+        };
     }
 }

@@ -82,5 +82,17 @@ namespace Model
 
         /// <summary>The definitions of the cars that can be placed.</summary>
         public PrefabStore PrefabStore { get; } = new();
+
+        private Car.SetupPrefabs? _setupPrefabs;
+
+        /// <summary>What each car is set up with: the locomotive map icon over the map-icon prefab (a blank placeholder).</summary>
+        public Car.SetupPrefabs CarSetupPrefabs => _setupPrefabs ??= new Car.SetupPrefabs(MapIconPrefab());
+
+        private UI.Map.MapIcon MapIconPrefab()
+        {
+            locomotiveMapIconPrefab ??= new GameObject("Locomotive Map Icon");
+            locomotiveMapIconPrefab.SetActive(false);
+            return locomotiveMapIconPrefab.GetComponent<UI.Map.MapIcon>() ?? locomotiveMapIconPrefab.AddComponent<UI.Map.MapIcon>();
+        }
     }
 }

@@ -10,13 +10,16 @@ using UnityEngine;
 
 namespace Model.Ops
 {
-    public class IndustryContext
+    public class IndustryContext : IIndustryContext
     {
-        public IndustryContext(Industry industry, GameDateTime now)
+        public IndustryContext(Industry industry, GameDateTime now, float deltaTime = 3600f)
         {
             Industry = industry;
             Now = now;
+            DeltaTime = deltaTime;
         }
+
+        public float DeltaTime { get; }
 
         public Industry Industry { get; }
 

@@ -28,6 +28,11 @@ namespace Model.Ops
         public float maxStorage;
 
         public override void Service(IndustryContext context) => context.FillCars(this, load);
+
+        /// <summary>Per day.</summary>
+        public float productionRate;
+
+        public float carLoadRate;
     }
 
     public class TeleportLoadingIndustry : IndustryComponent
@@ -39,6 +44,12 @@ namespace Model.Ops
         public float maxStorage;
 
         public override void Service(IndustryContext context) => context.FillCars(this, load);
+
+        /// <summary>Per day.</summary>
+        public float productionRate;
+
+        /// <summary>Seconds between car loads.</summary>
+        public float carLoadPeriod;
     }
 
     public class IndustryUnloader : IndustryComponent
@@ -50,5 +61,10 @@ namespace Model.Ops
         public float maxStorage;
 
         public override void Service(IndustryContext context) => context.EmptyCars(this, load);
+
+        /// <summary>Per day.</summary>
+        public float storageConsumptionRate;
+
+        public float carUnloadRate;
     }
 }

@@ -13,6 +13,10 @@ namespace Model.Ops
 
         /// <summary>How much of the load the car holds, and how much it can hold.</summary>
         (float quantity, float capacity) QuantityOfLoad(Load load);
+
+        string DisplayName { get; }
+
+        bool IsEmptyOrContains(Load load);
     }
 
     /// <summary>The stand-in's ops state of one car, kept by OpsController.</summary>
@@ -44,6 +48,8 @@ namespace Model.Ops
         public (float quantity, float capacity) QuantityOfLoad(Load load) => (Load == load ? Quantity : 0f, Capacity);
 
         public bool IsEmptyOrContains(Load load) => Quantity <= 0f || Load == load;
+
+        public string DisplayName => Car.DisplayName;
     }
 
     public static class CarExtensions

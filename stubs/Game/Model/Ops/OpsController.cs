@@ -114,8 +114,8 @@ namespace Model.Ops
         /// <summary>What the industry holds of each load.</summary>
         public Dictionary<Load, float> Storage { get; } = new();
 
-        public IEnumerable<(IndustryComponent, IndustryContext)> EnumerateComponentContexts() =>
-            Components.Select(component => (component, new IndustryContext(this, TimeWeather.Now)));
+        public IEnumerable<(IndustryComponent, IndustryContext)> EnumerateComponentContexts(float deltaTime = 3600f) =>
+            Components.Select(component => (component, new IndustryContext(this, TimeWeather.Now, deltaTime)));
 
         public void Service(IndustryContext context)
         {
@@ -124,6 +124,14 @@ namespace Model.Ops
                 component.Service(context);
             }
         }
+
+        /// <summary>The components shown to the player: all of them here.</summary>
+        public IEnumerable<IndustryComponent> VisibleComponents => Components;
+
+        /// <summary>The rates' multiplier of the industry's contract tier: 1 without a contract.</summary>
+        public float GetContractMultiplier() => ContractMultiplier;
+
+        public float ContractMultiplier { get; set; } = 1f;
     }
 
     public abstract class IndustryComponent : MonoBehaviour
@@ -140,5 +148,13 @@ namespace Model.Ops
         public TrackSpan[] TrackSpans { get; set; } = Array.Empty<TrackSpan>();
 
         public abstract void Service(IndustryContext context);
+
+        public string Identifier => $"{Industry.identifier}.{subIdentifier}";
+
+        public string DisplayName => name;
+
+        /// <summary>The cars standing at the component, only those waybilled to it when asked.</summary>
+        private IEnumerable<IOpsCar> EnumerateCars(IIndustryContext ctx, bool requireWaybill = false) =>
+            OpsController.Shared.OpsCars.Where(car => car.Position == this && (!requireWaybill || car.Waybill?.Destination == this));
     }
 }

@@ -33,13 +33,28 @@ namespace UI.Common
 
         internal UIPanel? Panel { get; set; }
 
-        public void ShowWindow() => IsShown = true;
+        public void ShowWindow() => SetShown(true);
 
-        public void CloseWindow() => IsShown = false;
+        public void CloseWindow() => SetShown(false);
 
         private void OnEnable() => DrawnControls.RetainedSources.Add(_source);
 
         private void OnDisable() => DrawnControls.RetainedSources.Remove(_source);
+
+        /// <summary>Raised with the new state when the window is shown or closed.</summary>
+        public event Action<bool>? OnShownDidChange;
+
+        public void SetResizable(Vector2 minSize, Vector2 maxSize) => _resizable = true;
+
+        private void SetShown(bool shown)
+        {
+            if (IsShown == shown)
+            {
+                return;
+            }
+            IsShown = shown;
+            OnShownDidChange?.Invoke(shown);
+        }
     }
 
     public class WindowCreatorHelper

@@ -6,5 +6,17 @@ namespace Model.Ops.Definition
         public string id => name;
 
         public override string ToString() => id;
+
+        public string description = "";
+
+        public LoadUnits units;
+    }
+
+    public enum LoadUnits
+    {
+        Quantity,
+        Pounds,
+        Gallons,
+        Unitary
     }
 }
