@@ -21,5 +21,37 @@ namespace Mods.Tests
             Assert.Contains("[Toggle] Show mph = True", tab);
             Assert.Contains("[Toggle] Show loads = False", tab);
         }
+
+        private static Host.Session GameWith(string settings)
+        {
+            string mods = Start.CopyMods();
+            Start.WriteFile(mods + ".Settings/ForYourConvenience.json", settings);
+            return Start.Game(mods);
+        }
+
+        [Fact]
+        public void CabooseSetUpWithTheFlagGetsTheLocomotiveMapIconWithItsRoadNumber()
+        {
+            using var game = GameWith("{ \"CarIconMode\": 1 }");
+            string map = game.Execute("map");
+            Assert.Contains("car caboose-1: icon C9", map);
+            Assert.Contains("car loco-diesel: icon 101", map);
+            Assert.DoesNotContain("car box-1", map);
+        }
+
+        [Fact]
+        public void TagShowsEachLoadSlotAndTheSpeed()
+        {
+            using var game = GameWith("{ \"CarTagMode\": 3 }");
+            Assert.Equal("BRYS 20T\n25% 4000 coal\n38% 3000 water\n0.0 mph", game.Execute("tag tender-1"));
+        }
+
+        [Fact]
+        public void FlagsOffLeaveCabooseWithoutIconAndTagsAsTheGameWritesThem()
+        {
+            using var game = Start.Game();
+            Assert.DoesNotContain("caboose-1", game.Execute("map"));
+            Assert.Equal("BRYS 20T", game.Execute("tag tender-1"));
+        }
     }
 }
