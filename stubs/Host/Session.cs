@@ -194,7 +194,9 @@ namespace Host
                 _openWindow = null;
                 return "Closed.";
             }
-            return "";
+            var shown = UnityEngine.Object.FindObjectsOfType<UI.Common.Window>().Where(window => window.IsShown).ToList();
+            shown.ForEach(window => window.CloseWindow());
+            return shown.Count > 0 ? "Closed." : "";
         }
 
         [HostWord("screen")]

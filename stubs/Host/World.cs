@@ -93,6 +93,7 @@ namespace Host
                     IndustryComponent component = (string)componentJson["kind"]! switch
                     {
                         "interchange" => AddInterchange(child, componentJson),
+                        "formulaic" => AddFormulaic(child, componentJson),
                         var kind => OpsWorld.AddComponent(child, componentJson, kind)
                     };
                     component.subIdentifier = (string)componentJson["subIdentifier"]!;
@@ -103,6 +104,7 @@ namespace Host
                 OpsController.Shared.AddIndustry(industry);
             }
             OpsWorld.PlaceCars(world);
+            LoadStations(world);
             StateManager.Shared.OnMapDidLoad();
         }
 

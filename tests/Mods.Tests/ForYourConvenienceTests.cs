@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace Mods.Tests
@@ -52,6 +53,22 @@ namespace Mods.Tests
             using var game = Start.Game();
             Assert.DoesNotContain("caboose-1", game.Execute("map"));
             Assert.Equal("BRYS 20T", game.Execute("tag tender-1"));
+        }
+
+        [Fact]
+        public void ClickedStationIconOpensItsStationRefreshedEveryFiveSecondsUntilClosed()
+        {
+            using var game = Start.Game();
+            Assert.Contains("icon Alarka Station (clickable)", game.Execute("map"));
+            Assert.Contains("[Window] Alarka\n[Label] SOU 3003", game.Execute("map Alarka Station"));
+            var agent = UnityEngine.Object.FindObjectsOfType<Model.Ops.StationAgent>().Single(a => a.Area.name == "Alarka");
+            game.Execute("frames 1");
+            int opened = agent.FreightCarListUpdates;
+            game.Execute("frames 160");
+            Assert.Equal(opened + 1, agent.FreightCarListUpdates);
+            Assert.Equal("Closed.", game.Execute("close"));
+            game.Execute("frames 400");
+            Assert.Equal(opened + 1, agent.FreightCarListUpdates);
         }
     }
 }

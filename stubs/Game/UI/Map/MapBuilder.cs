@@ -44,7 +44,6 @@ namespace UI.Map
                 icon.SetText(agent.Area.name);
                 var colliderObject = new GameObject("Collider");
                 colliderObject.transform.SetParent(go.transform);
-                colliderObject.SetActive(false);
                 colliderObject.AddComponent<SphereCollider>().enabled = false;
                 _mapIcons.Add(icon);
             }
