@@ -70,5 +70,18 @@ namespace Mods.Tests
             game.Execute("frames 400");
             Assert.Equal(opened + 1, agent.FreightCarListUpdates);
         }
+
+        [Fact]
+        public void IndustryWindowShowsPickedComponentsRatesStorageAndCars()
+        {
+            using var game = Start.Game();
+            game.Execute("tab ForYourConvenience");
+            Assert.Contains("[Item] whittier-sawmill = selected", game.Execute("click Inconveniently placed button"));
+            string loader = game.Execute("click sawmill-loader");
+            Assert.Contains("[Field] Production Rate = 10.0/h\n[Field] Car Load Rate = 20.0/h\n[Field] Storage = 80.0/200.0", loader);
+            Assert.Contains("[Field] SOU 3004 = 0.0/40.0 (0.0%; empty)", loader);
+            game.Execute("click alarka-team-track");
+            Assert.Contains("[Field] SOU 3003 = 40.0/40.0 (100.0%; no est.)", game.Execute("click alarka-unloader"));
+        }
     }
 }
