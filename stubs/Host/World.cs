@@ -94,6 +94,7 @@ namespace Host
                     IndustryComponent component = (string)componentJson["kind"]! switch
                     {
                         "interchange" => AddInterchange(child, componentJson),
+                        "formulaic" => AddFormulaic(child, componentJson),
                         var kind => OpsWorld.AddComponent(child, componentJson, kind)
                     };
                     component.subIdentifier = (string)componentJson["subIdentifier"]!;
@@ -104,6 +105,7 @@ namespace Host
             }
             LoadMapData(partType);
             OpsWorld.PlaceCars(world);
+            LoadStations(world);
             StateManager.Shared.OnMapDidLoad();
         }
 

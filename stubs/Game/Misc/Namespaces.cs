@@ -96,3 +96,10 @@ namespace Network.Messages
     {
     }
 }
+
+namespace UI.Conductor
+{
+    internal static class Placeholder
+    {
+    }
+}

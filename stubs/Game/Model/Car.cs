@@ -232,6 +232,12 @@ namespace Model
                 KeyValueObject[key] = value;
             }
             FinishSetup();
+            _setupPrefabs = TrainController.Shared.CarSetupPrefabs;
+            if (this is BaseLocomotive)
+            {
+                MapIcon = Instantiate(_setupPrefabs.LocomotiveMapIcon, transform);
+                MapIcon.SetText(Ident.RoadNumber);
+            }
         }
 
         public void SetCondition(float condition) => Condition = condition;
@@ -313,6 +319,22 @@ namespace Model
         public Vector3 GetCenterPosition(Graph graph) => (LocationA.GetPosition() + LocationB.GetPosition()) * 0.5f;
 
         public string SortName => DisplayName;
+        /// <summary>The prefabs the game sets every car up with.</summary>
+        public class SetupPrefabs
+        {
+            public SetupPrefabs(UI.Map.MapIcon locomotiveMapIcon)
+            {
+                LocomotiveMapIcon = locomotiveMapIcon;
+            }
+
+            public UI.Map.MapIcon LocomotiveMapIcon { get; }
+        }
+
+        private SetupPrefabs _setupPrefabs = null!;
+
+        /// <summary>The car's icon on the map: locomotives get one when set up.</summary>
+        public UI.Map.MapIcon? MapIcon;
+
     }
 
     public class BaseLocomotive : Car

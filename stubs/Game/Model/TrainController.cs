@@ -107,5 +107,17 @@ namespace Model
                 Log.Information("Switch {Node} {State}", node.id, node.isThrown ? "reversed" : "normal");
             }
         }
+
+        private Car.SetupPrefabs? _setupPrefabs;
+
+        /// <summary>What each car is set up with: the locomotive map icon over the map-icon prefab (a blank placeholder).</summary>
+        public Car.SetupPrefabs CarSetupPrefabs => _setupPrefabs ??= new Car.SetupPrefabs(MapIconPrefab());
+
+        private UI.Map.MapIcon MapIconPrefab()
+        {
+            locomotiveMapIconPrefab ??= new GameObject("Locomotive Map Icon");
+            locomotiveMapIconPrefab.SetActive(false);
+            return locomotiveMapIconPrefab.GetComponent<UI.Map.MapIcon>() ?? locomotiveMapIconPrefab.AddComponent<UI.Map.MapIcon>();
+        }
     }
 }

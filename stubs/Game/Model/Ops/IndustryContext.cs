@@ -12,11 +12,14 @@ namespace Model.Ops
 {
     public class IndustryContext : IIndustryContext
     {
-        public IndustryContext(Industry industry, GameDateTime now)
+        public IndustryContext(Industry industry, GameDateTime now, float deltaTime = 3600f)
         {
             Industry = industry;
             Now = now;
+            DeltaTime = deltaTime;
         }
+
+        public float DeltaTime { get; }
 
         public Industry Industry { get; }
 

@@ -15,6 +15,11 @@ namespace Model.Ops
         public float maxStorage;
 
         public override void Service(IIndustryContext context) => ((IndustryContext)context).FillCars(this, load);
+
+        /// <summary>Per day.</summary>
+        public float productionRate;
+
+        public float carLoadRate;
     }
 
     public class TeleportLoadingIndustry : IndustryComponent
@@ -26,6 +31,12 @@ namespace Model.Ops
         public float maxStorage;
 
         public override void Service(IIndustryContext context) => ((IndustryContext)context).FillCars(this, load);
+
+        /// <summary>Per day.</summary>
+        public float productionRate;
+
+        /// <summary>Seconds between car loads.</summary>
+        public float carLoadPeriod;
     }
 
     public class IndustryUnloader : IndustryComponent
@@ -37,5 +48,10 @@ namespace Model.Ops
         public float maxStorage;
 
         public override void Service(IIndustryContext context) => ((IndustryContext)context).EmptyCars(this, load);
+
+        /// <summary>Per day.</summary>
+        public float storageConsumptionRate;
+
+        public float carUnloadRate;
     }
 }

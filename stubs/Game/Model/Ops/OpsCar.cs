@@ -18,6 +18,10 @@ namespace Model.Ops
 
         /// <summary>Puts up to quantity of the load into the car's slots that take it; how much went in.</summary>
         float Load(Load load, float quantity);
+
+        string DisplayName { get; }
+
+        bool IsEmptyOrContains(Load load);
     }
 
     /// <summary>The stand-in's ops state of one car, kept by OpsController; the waybill is the car's own.</summary>
@@ -53,6 +57,8 @@ namespace Model.Ops
         public (float quantity, float capacity) QuantityOfLoad(Load load) => (Load == load ? Quantity : 0f, Capacity);
 
         public bool IsEmptyOrContains(Load load) => Quantity <= 0f || Load == load;
+
+        public string DisplayName => Car.DisplayName;
 
         /// <summary>Fills the car's load slots that take the load (and hold none other).</summary>
         float IOpsCar.Load(Load load, float quantity)

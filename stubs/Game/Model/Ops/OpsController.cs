@@ -155,8 +155,8 @@ namespace Model.Ops
 
         public List<IndustryComponent> Components { get; } = new();
 
-        public IEnumerable<(IndustryComponent, IndustryContext)> EnumerateComponentContexts() =>
-            Components.Select(component => (component, new IndustryContext(this, TimeWeather.Now)));
+        public IEnumerable<(IndustryComponent, IndustryContext)> EnumerateComponentContexts(float deltaTime = 3600f) =>
+            Components.Select(component => (component, new IndustryContext(this, TimeWeather.Now, deltaTime)));
 
         public void Service(IndustryContext context)
         {
@@ -244,10 +244,17 @@ namespace Model.Ops
         {
         }
 
-        public string DisplayName { get; set; } = "";
+        private string? _displayName;
+
+        /// <summary>The name shown for the component: as set, else its object's name.</summary>
+        public string DisplayName { get => _displayName ?? name; set => _displayName = value; }
 
         public string TrackGrouping() => Identifier;
 
         public string ShortName(Industry industry) => DisplayName;
+
+        /// <summary>The cars standing at the component, only those waybilled to it when asked.</summary>
+        private IEnumerable<IOpsCar> EnumerateCars(IIndustryContext ctx, bool requireWaybill = false) =>
+            OpsController.Shared.OpsCars.Where(car => car.Position == this && (!requireWaybill || car.Waybill?.Destination == this));
     }
 }

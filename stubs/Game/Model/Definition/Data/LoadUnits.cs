@@ -3,7 +3,10 @@ namespace Model.Definition.Data
 {
     public enum LoadUnits
     {
+        Quantity,
         Pounds,
-        Tons
+        Tons,
+        Gallons,
+        Unitary
     }
 }

@@ -1,7 +1,0 @@
-// Stand-in for what the game hands an industry component when it services it or orders its cars.
-namespace Model.Ops
-{
-    public interface IIndustryContext
-    {
-    }
-}
