@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using Model;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Mods.Tests
+{
+    /// <summary>001's cab scripts, which only the locomotive prefab attaches: the world's car "parts" add them.</summary>
+    public class GP38ScriptsCabTests
+    {
+        private static Host.Session Loco(params object[] parts)
+        {
+            var game = Start.Game(changeWorld: world =>
+                world["cars"]!.First(car => (string)car["id"]! == "loco-diesel")["parts"] = JArray.FromObject(parts));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 1");
+            return game;
+        }
+
+        private static Transform Child(string name) => TrainController.Shared.CarForId("loco-diesel")!.transform.Find(name)!;
+
+        [Fact]
+        public void TheHeadlightSwitchCyclesItsEndsBitsAndTheDitchLightsAlternateAfterTheFlashButtonOrTheHorn()
+        {
+            using var game = Loco(new { type = "GP38Scripts.HeadlightControlManager", child = "SwitchF", isFrontHeadlight = true },
+                new { type = "GP38Scripts.HeadlightControlManager", child = "SwitchR" }, "GP38Scripts.DitchLightController");
+            Assert.Contains("Front Headlight: Dim\n  keys: headlight=1", game.Execute("pickable SwitchF"));
+            Assert.Contains("headlight=2", game.Execute("pickable SwitchF"));
+            game.Execute("frames 3");
+            Assert.Equal(90f, Child("SwitchF").localEulerAngles.y, 0.1f);
+            Assert.Contains("Rear Headlight: Dim\n  keys: headlight=6", game.Execute("pickable SwitchR"));
+            Assert.Contains("Front Headlight: Off\n  keys: headlight=4", game.Execute("pickable SwitchF"));
+            game.Execute("key DitchLightsActive = true");
+            Assert.Contains("DitchLightL=True, DitchLightR=True", game.Execute("loco"));
+            Assert.Equal("DitchLightFlashButton=False", game.Execute("key DitchLightFlashButton = true"));
+            game.Execute("frames 7");
+            Assert.Contains("DitchLightL=False, DitchLightR=True", game.Execute("loco"));
+            game.Execute("frames 15");
+            Assert.Contains("DitchLightL=True, DitchLightR=False", game.Execute("loco"));
+            game.Execute("frames 900");
+            Assert.Contains("DitchLightL=True, DitchLightR=True", game.Execute("loco"));
+            game.Execute("key DitchLightHornToggle = true");
+            game.Execute("key horn = 1");
+            game.Execute("frames 7");
+            Assert.Contains("DitchLightL=False, DitchLightR=True", game.Execute("loco"));
+        }
+    }
+}
