@@ -62,7 +62,7 @@ namespace Host
             UnityModManager.LoadMods(modsDirectory, context.LoadMod);
             PluginLoader.LoadAll(modsDirectory, context.LoadMod);
             beforeMap?.Invoke(context);
-            World.LoadMap(name => context.Assemblies.Append(typeof(Car).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
+            World.LoadMap(name => context.Assemblies.Append(typeof(Car).Assembly).Append(typeof(GameObject).Assembly).Select(a => a.GetType(name)).FirstOrDefault(t => t != null));
         }
 
         /// <summary>The repo's Mods/ and stubs/Host/world.json, found from the current or the program's folder.</summary>

@@ -104,7 +104,8 @@ namespace Host
         /// <summary>
         /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
-        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name.
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component field
+        /// (a light, a source...), the car's child of that name carrying it.
         /// </summary>
         private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
         {
@@ -127,12 +128,12 @@ namespace Host
                         continue;
                     }
                     var field = type.GetField(name) ?? throw new InvalidDataException($"{typeName} has no field {name}");
-                    field.SetValue(component, FieldValue(field.FieldType, value!));
+                    field.SetValue(component, FieldValue(field.FieldType, value!, car.transform));
                 }
             }
         }
 
-        private static object? FieldValue(Type type, JToken value)
+        private static object? FieldValue(Type type, JToken value, Transform car)
         {
             if (type.IsArray && value is JArray array)
             {
@@ -140,9 +141,16 @@ namespace Host
                 var values = Array.CreateInstance(element, array.Count);
                 for (int i = 0; i < array.Count; i++)
                 {
-                    values.SetValue(FieldValue(element, array[i]), i);
+                    values.SetValue(FieldValue(element, array[i], car), i);
                 }
                 return values;
+            }
+            if (typeof(UnityEngine.Component).IsAssignableFrom(type) && value.Type == JTokenType.String)
+            {
+                // A component field names the car's child that carries it.
+                var child = car.Find((string)value!)?.gameObject ?? new GameObject((string)value!);
+                child.transform.SetParent(car);
+                return child.GetComponents<UnityEngine.Component>().FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);
             }
             if (typeof(UnityEngine.Object).IsAssignableFrom(type) && value.Type == JTokenType.String)
             {

@@ -46,5 +46,44 @@ namespace Mods.Tests
             game.Execute("frames 7");
             Assert.Contains("DitchLightL=False, DitchLightR=True", game.Execute("loco"));
         }
+
+        [Fact]
+        public void AClassLightStepsItsColourFromOffAndAnAuxLightFadesToItsKeysState()
+        {
+            using var game = Loco(new { type = "UnityEngine.MeshRenderer", child = "Class" },
+                new { type = "GP38Scripts.ClassLightToggle2", child = "Class", textures = new[] { "off", "green", "white" }, offMaterial = "dark", coloredMaterial = "lit" },
+                new { type = "UnityEngine.Light", child = "Aux" },
+                new { type = "GP38Scripts.Lights.AuxDimmableLightControl", child = "Aux", lightKeyValue = "aux" });
+            // Off is applied at the start, and the aux light, lit in the scene, fades out on its first state 0.
+            game.Execute("frames 30");
+            Assert.Contains("Class on [MeshRenderer material dark (Instance) texture off", game.Execute("inspect"));
+            Assert.Contains("Aux on [Light intensity 0,", game.Execute("inspect"));
+            Assert.Contains("Current Color: green\n  keys: ClassLight_Class=1", game.Execute("pickable Class"));
+            Assert.Contains("Class on [MeshRenderer material lit (Instance) texture green", game.Execute("inspect"));
+            Assert.Contains("Current Color: Off", game.Execute("pickable Class shift"));
+            Assert.Contains("Current Color: white\n  keys: ClassLight_Class=2", game.Execute("pickable Class shift"));
+            Assert.Contains("Current Color: Off\n  keys: ClassLight_Class=0", game.Execute("pickable Class ctrl"));
+            game.Execute("key aux = 1");
+            game.Execute("frames 30");
+            Assert.Contains("Aux on [Light intensity 0.5,", game.Execute("inspect"));
+        }
+
+        [Fact]
+        public void NightLightsBurnUntilSixAndTheGyralightSweepsOnlyWithItsKeyAndTheHeadlightOn()
+        {
+            using var game = Loco(new { type = "GP38Scripts.AutoLightController", controlledLights = new[] { "Night" }, turbineAudio = "Turbine", enableFlash = false },
+                new { type = "GP38Scripts.GyralightController", child = "Gyra", keyValueName = "gyra", headlightKeyValue = "headlight" });
+            game.Execute("frames 30");
+            Assert.Contains("Night on [Light intensity 1]", game.Execute("inspect"));
+            game.Execute("key gyra = true");
+            Assert.Equal(Quaternion.identity, Child("Gyra").localRotation);
+            game.Execute("key headlight = 2");
+            var swept = Child("Gyra").localRotation;
+            Assert.NotEqual(Quaternion.identity, swept);
+            game.Execute("key gyra = false");
+            Assert.Equal(swept, Child("Gyra").localRotation);
+            game.Execute("wait 31");
+            Assert.Contains("Night on [Light intensity 0]", game.Execute("inspect"));
+        }
     }
 }

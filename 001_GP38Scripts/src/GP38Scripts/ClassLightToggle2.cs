@@ -13,7 +13,8 @@ namespace GP38Scripts
     public class ClassLightToggle2 : MonoBehaviour, IPickable
     {
         public Texture[] textures;
-        private int currentTextureIndex = 0;
+        // -1 until Start applies the loaded (or off) index, so that index 0 is applied too.
+        private int currentTextureIndex = -1;
 
         public Material offMaterial;      // Material to use when in the "Off" state
         public Material coloredMaterial;  // Material to use in the colored states

@@ -30,10 +30,9 @@ namespace GP38Scripts.Lights
         private KeyValueObject keyValueObject;
         private IDisposable lightObserver;
         /// <summary>
-        /// Starts at 0, so a first value of 0 is ignored and the light keeps its scene intensity
-        /// until a different state arrives.
+        /// Starts at -1 (no state yet), so the first value, 0 too, is applied.
         /// </summary>
-        private int currentState = 0;
+        private int currentState = -1;
         private Coroutine fadeCoroutine;
 
         private void Start()
