@@ -85,5 +85,24 @@ namespace Mods.Tests
             game.Execute("wait 31");
             Assert.Contains("Night on [Light intensity 0]", game.Execute("inspect"));
         }
+
+        [Fact]
+        public void TheFanComesOnAt170WithTheEngineRunningRampsUpInFiveSecondsAndCoolsItBackTo160()
+        {
+            using var game = Loco(new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = 169.9f },
+                new { type = "GP38Scripts.CoolingFanController", child = "Fan", fanTransform = "Fan", audioSource = "FanSound" });
+            game.Execute("frames 60");
+            Assert.Contains("CoolingFanStatus_Fan=False", game.Execute("loco"));
+            game.Execute("key EngRun = true");
+            game.Execute("frames 60");
+            Assert.Contains("CoolingFanStatus_Fan=True", game.Execute("loco"));
+            game.Execute("frames 150");
+            // The idle engine's 318 rpm / 3.8, the loop pitched at rpm / 250.
+            Assert.Contains("CoolingFanRPM_Fan=83.68421, CoolingFanStatus_Fan=True", game.Execute("loco"));
+            Assert.Contains("FanSound: (no clip) stopped, pitch 0.335", game.Execute("loco"));
+            Assert.NotEqual(Quaternion.identity, Child("Fan").localRotation);
+            game.Execute("frames 900");
+            Assert.Contains("CoolingFanRPM_Fan=0, CoolingFanStatus_Fan=False", game.Execute("loco"));
+        }
     }
 }

@@ -66,6 +66,8 @@ namespace GP38Scripts
             rpmKeyBase = "CoolingFanRPM_" + gameObject.name;
             fanStatusKeyBase = "CoolingFanStatus_" + gameObject.name;
 
+            // Found before the observers, whose first call reads its temperature.
+            engineTemperatureSimulation = GetComponentInParent<EngineTemperatureSimulation>();
             if (keyValueObject != null)
             {
                 LoadState();
@@ -78,7 +80,6 @@ namespace GP38Scripts
                 Debug.LogError("KeyValueObject not found.");
             }
 
-            engineTemperatureSimulation = GetComponentInParent<EngineTemperatureSimulation>();
             if (engineTemperatureSimulation == null)
             {
                 Debug.LogError("EngineTemperatureSimulation component not found.");
@@ -300,6 +301,8 @@ namespace GP38Scripts
 
         private void OnRPMChange(Value value)
         {
+            // Its own SaveState comes back here each frame: only another speed restarts the ramp.
+            if (value.FloatValueOrDefault(0f) == currentSpeedRPM) return;
             currentSpeedRPM = value.FloatValueOrDefault(0f);
             UpdateFanState();
         }

@@ -291,10 +291,11 @@ namespace GP38Scripts
 
         /// <summary>
         /// Called from the KeyValue store, including for values this component's own SaveState
-        /// writes. Each call restarts the ramp from the stored speed.
+        /// writes; only another speed restarts the ramp from the stored speed.
         /// </summary>
         private void OnRPMChange(Value value)
         {
+            if (value.FloatValueOrDefault(0f) == _currentSpeedFan2RPM) return;
             _currentSpeedFan2RPM = value.FloatValueOrDefault(0f);
             UpdateFanState();
         }

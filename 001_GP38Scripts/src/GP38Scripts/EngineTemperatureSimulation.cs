@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Model.Physics;
 using UnityEngine;
 
 namespace GP38Scripts
@@ -12,7 +13,17 @@ namespace GP38Scripts
         public float engineTemperature = 70f;
         public bool Overheat;
 
+        [Header("Heating (°F per second)")]
+        public float ambientTemperature = 70f;
+        public float runningHeatRate = 0.2f;
+        /// <summary>Added at full load (1500 A), in proportion to the amps.</summary>
+        public float loadHeatRate = 0.6f;
+        /// <summary>Loss to the air, per °F above ambient.</summary>
+        public float ambientCoolingRate = 0.001f;
+        public float overheatTemperature = 250f;
+
         private readonly List<CoolingFanController> coolingFans = new List<CoolingFanController>();
+        private PrimeMover primeMover;
 
         public void RegisterCoolingFan(CoolingFanController fan)
         {
@@ -25,6 +36,27 @@ namespace GP38Scripts
         public void UnregisterCoolingFan(CoolingFanController fan)
         {
             coolingFans.Remove(fan);
+        }
+
+        private void Start()
+        {
+            primeMover = GetComponentInParent<PrimeMover>() ?? GetComponentInChildren<PrimeMover>();
+        }
+
+        private void Update()
+        {
+            float rate = -(engineTemperature - ambientTemperature) * ambientCoolingRate;
+            if (primeMover != null && primeMover.running && primeMover.HasFuel)
+            {
+                rate += runningHeatRate + loadHeatRate * Mathf.Clamp01(primeMover.amps / 1500f);
+            }
+            // Each fan takes its coolingContribution per second for every 10 rpm it turns.
+            foreach (var fan in coolingFans)
+            {
+                rate -= fan.coolingContribution * fan.CurrentRPM / 10f;
+            }
+            engineTemperature = Mathf.Max(ambientTemperature, engineTemperature + rate * Time.deltaTime);
+            Overheat = engineTemperature > overheatTemperature;
         }
     }
 }
