@@ -35,6 +35,7 @@ namespace Host
             game.AddComponent<OpsController>();
             game.AddComponent<StateManager>().PlayerAccess = Enum.Parse<AuthorizationRequirement>((string?)world["player"]?["access"] ?? "LeadPartner");
             game.AddComponent<EventSystem>();
+            game.AddComponent<Audio.AudioController>();
             LoadPlayer(world, game);
         }
 
@@ -127,7 +128,7 @@ namespace Host
                     {
                         continue;
                     }
-                    var field = type.GetField(name) ?? throw new InvalidDataException($"{typeName} has no field {name}");
+                    var field = type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) ?? throw new InvalidDataException($"{typeName} has no field {name}");
                     field.SetValue(component, FieldValue(field.FieldType, value!, car.transform));
                 }
             }

@@ -104,5 +104,22 @@ namespace Mods.Tests
             game.Execute("frames 900");
             Assert.Contains("CoolingFanRPM_Fan=0, CoolingFanStatus_Fan=False", game.Execute("loco"));
         }
+
+        [Fact]
+        public void TheReverserPlaysTheClipOfTheMoveItMakesOnTheLocomotiveMixerGroup()
+        {
+            var clips = new[] { "RevF", "RevR", "FortoC", "RevtoC", "CtoFor", "CtoRev" };
+            var part = new JObject { ["type"] = "GP38Scripts.LocomotiveReverserAudio", ["child"] = "Reverser" };
+            foreach (string clip in clips)
+            {
+                part[clip] = clip;
+            }
+            using var game = Loco(part);
+            Assert.Equal("Locomotive", Child("Reverser").GetComponent<AudioSource>()!.outputAudioMixerGroup!.name);
+            Assert.Contains("Reverser: RevF playing", game.Execute("key reverser = 1") + game.Execute("loco"));
+            Assert.Contains("Reverser: FortoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
+            Assert.Contains("Reverser: RevR playing", game.Execute("key reverser = -1") + game.Execute("loco"));
+            Assert.Contains("Reverser: RevtoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
+        }
     }
 }

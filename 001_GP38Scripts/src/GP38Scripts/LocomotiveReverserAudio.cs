@@ -7,7 +7,7 @@ namespace GP38Scripts
 {
     /// <summary>
     /// Plays a reverser clip each time the "reverser" key changes, chosen from the new position and
-    /// the position before the previous change.
+    /// the position it leaves.
     /// </summary>
     public class LocomotiveReverserAudio : MonoBehaviour
     {
@@ -56,10 +56,9 @@ namespace GP38Scripts
             // when it is 0.
             if (!Mathf.Approximately(newPosition, currentPosition))
             {
-                PlaySoundBasedOnMovement(newPosition);
-                // lastPosition is updated after the clip is chosen, so PlaySoundBasedOnMovement
-                // compares against the position from two changes back, not the one being left.
+                // lastPosition is the position being left, which the clip is chosen against.
                 lastPosition = currentPosition;
+                PlaySoundBasedOnMovement(newPosition);
                 currentPosition = newPosition;
             }
         }
