@@ -105,8 +105,8 @@ namespace Host
         /// <summary>
         /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
-        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component field
-        /// (a light, a source...), the car's child of that name carrying it.
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component or
+        /// GameObject field (a light, a source...), the car's child of that name carrying it.
         /// </summary>
         private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
         {
@@ -128,8 +128,18 @@ namespace Host
                     {
                         continue;
                     }
-                    var field = type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) ?? throw new InvalidDataException($"{typeName} has no field {name}");
-                    field.SetValue(component, FieldValue(field.FieldType, value!, car.transform));
+                    // A field (serialized private ones too), else a property such as a renderer's sharedMaterial.
+                    var field = type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    var property = field == null ? type.GetProperty(name) ?? throw new InvalidDataException($"{typeName} has no field {name}") : null;
+                    var fieldValue = FieldValue(field?.FieldType ?? property!.PropertyType, value!, car.transform);
+                    if (field != null)
+                    {
+                        field.SetValue(component, fieldValue);
+                    }
+                    else
+                    {
+                        property!.SetValue(component, fieldValue);
+                    }
                 }
             }
         }
@@ -146,12 +156,13 @@ namespace Host
                 }
                 return values;
             }
-            if (typeof(UnityEngine.Component).IsAssignableFrom(type) && value.Type == JTokenType.String)
+            if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject)) && value.Type == JTokenType.String)
             {
-                // A component field names the car's child that carries it.
+                // A component or object field names the car's child that carries it.
                 var child = car.Find((string)value!)?.gameObject ?? new GameObject((string)value!);
                 child.transform.SetParent(car);
-                return child.GetComponents<UnityEngine.Component>().FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);
+                return type == typeof(GameObject) ? child
+                    : child.GetComponents<UnityEngine.Component>().FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);
             }
             if (typeof(UnityEngine.Object).IsAssignableFrom(type) && value.Type == JTokenType.String)
             {

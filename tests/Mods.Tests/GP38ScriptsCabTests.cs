@@ -121,5 +121,22 @@ namespace Mods.Tests
             Assert.Contains("Reverser: RevR playing", game.Execute("key reverser = -1") + game.Execute("loco"));
             Assert.Contains("Reverser: RevtoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
         }
+
+        [Fact]
+        public void TheThreeDigitDisplayShowsTheSpeedInTensUnitsAndTenthsAndStopsAt99Point9()
+        {
+            var digits = new[] { "D1", "D2", "D3", "DP" }.Select(d => (object)new { type = "UnityEngine.MeshRenderer", child = d, sharedMaterial = "digit" });
+            using var game = Loco(digits.Append(new { type = "GP38Scripts.CarGaugeDisplay", child = "Gauge", digit1 = "D1", digit2 = "D2", digit3 = "D3",
+                decimalPoint = "DP", numberTextures = Enumerable.Range(0, 10).Select(n => $"n{n}"), decimalTexture = "dot" }).ToArray());
+            var car = TrainController.Shared.CarForId("loco-diesel")!;
+            car.velocity = 45.25f / 2.23694f;
+            game.Execute("frames 1");
+            string shown = game.Execute("inspect");
+            Assert.Equal(new[] { "n4", "n5", "n2", "dot" }, new[] { "D1", "D2", "D3", "DP" }.Select(d => shown.Split($"{d} on [MeshRenderer material digit (Instance) texture ")[1].Split(']')[0]));
+            car.velocity = 120f / 2.23694f;
+            game.Execute("frames 1");
+            shown = game.Execute("inspect");
+            Assert.Equal(new[] { "n9", "n9", "n9" }, new[] { "D1", "D2", "D3" }.Select(d => shown.Split($"{d} on [MeshRenderer material digit (Instance) texture ")[1].Split(']')[0]));
+        }
     }
 }

@@ -97,9 +97,8 @@ namespace GP38Scripts
 
         private void UpdateDisplay(float value)
         {
-            // Values of 100 or more give a first digit above 9, so numberTextures needs that many
-            // entries or indexing throws; with ten textures the range is 0 to 99.9.
-            value = Mathf.Clamp(value, 0f, 999.9f);
+            // Tens, units and tenths of ten textures: the range is 0 to 99.9.
+            value = Mathf.Clamp(value, 0f, 99.9f);
 
             int digit1Value = Mathf.FloorToInt(value / 10);
             int digit2Value = Mathf.FloorToInt(value % 10);
