@@ -35,6 +35,7 @@ namespace Host
             game.AddComponent<TrainController>();
             game.AddComponent<StateManager>().PlayerAccess = Enum.Parse<AuthorizationRequirement>((string?)world["player"]?["access"] ?? "LeadPartner");
             game.AddComponent<EventSystem>();
+            game.AddComponent<Audio.AudioController>();
             LoadPlayer(world, game);
         }
 
@@ -112,7 +113,8 @@ namespace Host
         /// <summary>
         /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
-        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name.
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component or
+        /// GameObject field (a light, a source...), the car's child of that name carrying it.
         /// </summary>
         private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
         {
@@ -134,13 +136,23 @@ namespace Host
                     {
                         continue;
                     }
-                    var field = type.GetField(name) ?? throw new InvalidDataException($"{typeName} has no field {name}");
-                    field.SetValue(component, FieldValue(field.FieldType, value!));
+                    // A field (serialized private ones too), else a property such as a renderer's sharedMaterial.
+                    var field = type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    var property = field == null ? type.GetProperty(name) ?? throw new InvalidDataException($"{typeName} has no field {name}") : null;
+                    var fieldValue = FieldValue(field?.FieldType ?? property!.PropertyType, value!, car.transform);
+                    if (field != null)
+                    {
+                        field.SetValue(component, fieldValue);
+                    }
+                    else
+                    {
+                        property!.SetValue(component, fieldValue);
+                    }
                 }
             }
         }
 
-        private static object? FieldValue(Type type, JToken value)
+        private static object? FieldValue(Type type, JToken value, Transform car)
         {
             if (type.IsArray && value is JArray array)
             {
@@ -148,9 +160,17 @@ namespace Host
                 var values = Array.CreateInstance(element, array.Count);
                 for (int i = 0; i < array.Count; i++)
                 {
-                    values.SetValue(FieldValue(element, array[i]), i);
+                    values.SetValue(FieldValue(element, array[i], car), i);
                 }
                 return values;
+            }
+            if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject)) && value.Type == JTokenType.String)
+            {
+                // A component or object field names the car's child that carries it.
+                var child = car.Find((string)value!)?.gameObject ?? new GameObject((string)value!);
+                child.transform.SetParent(car);
+                return type == typeof(GameObject) ? child
+                    : child.GetComponents<UnityEngine.Component>().FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);
             }
             if (typeof(UnityEngine.Object).IsAssignableFrom(type) && value.Type == JTokenType.String)
             {
