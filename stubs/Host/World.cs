@@ -104,7 +104,8 @@ namespace Host
         /// <summary>
         /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
-        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name.
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component
+        /// field (an audio source...), that component on the car's child of that name (added when missing).
         /// </summary>
         private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
         {
@@ -127,20 +128,30 @@ namespace Host
                         continue;
                     }
                     var field = type.GetField(name) ?? throw new InvalidDataException($"{typeName} has no field {name}");
-                    field.SetValue(component, FieldValue(field.FieldType, value!));
+                    field.SetValue(component, FieldValue(field.FieldType, value!, car));
                 }
             }
         }
 
-        private static object? FieldValue(Type type, JToken value)
+        private static object? FieldValue(Type type, JToken value, Car car)
         {
+            if (typeof(UnityEngine.Component).IsAssignableFrom(type) && value.Type == JTokenType.String)
+            {
+                var holder = car.transform.Find((string)value!)?.gameObject;
+                if (holder == null)
+                {
+                    holder = new GameObject((string)value!);
+                    holder.transform.SetParent(car.transform);
+                }
+                return holder.GetComponents<UnityEngine.Component>().FirstOrDefault(type.IsInstanceOfType) ?? holder.AddComponent(type);
+            }
             if (type.IsArray && value is JArray array)
             {
                 var element = type.GetElementType()!;
                 var values = Array.CreateInstance(element, array.Count);
                 for (int i = 0; i < array.Count; i++)
                 {
-                    values.SetValue(FieldValue(element, array[i]), i);
+                    values.SetValue(FieldValue(element, array[i], car), i);
                 }
                 return values;
             }

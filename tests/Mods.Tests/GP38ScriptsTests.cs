@@ -168,5 +168,89 @@ namespace Mods.Tests
             var diesel = (DieselLocomotive)TrainController.Shared.CarForId("loco-diesel")!;
             Assert.Equal(Math.Abs(Mathf.Sin(Time.time) * 10000f), diesel.TractiveEffort, 0.5f);
         }
+    
+        private const string Startup = "GP38Scripts.StartupAudioPlayer";
+
+        private static object StartupPlayer => new { type = Startup, startupClip = "startup", shutdownClip = "shutdown", audioSource = "Startup Sound" };
+
+        private static KeyValue.Runtime.KeyValueObject Keys(string carId) => TrainController.Shared.CarForId(carId)!.KeyValueObject;
+
+        [Fact]
+        public void AutoInitializeStartsANewLocomotiveAndLeavesItRunning()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer, "GP38Scripts.QOL.LocomotiveInitializer"));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 100");
+            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=False, EngStart=True, isoswitchkv=True\n", game.Execute("loco"));
+            game.Execute("frames 200");
+            string loco = game.Execute("loco");
+            Assert.Contains("notch 0, reverser 0, 318 rpm", loco);
+            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngRun=True, EngStart=False, HasInitialized=True, isoswitchkv=False\n", loco);
+        }
+
+        [Fact]
+        public void AutoInitializeGoesOnAfterThirtySecondsWithoutTheEngineRunningAndNotWhenTurnedOff()
+        {
+            using (var game = Start.Game(changeWorld: WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
+            {
+                game.Execute("select loco-diesel");
+                game.Execute("frames 900");
+                Assert.DoesNotContain("HasInitialized", game.Execute("loco"));
+                game.Execute("frames 150");
+                Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngStart=True, HasInitialized=True, isoswitchkv=False\n", game.Execute("loco"));
+            }
+            string mods = Start.CopyMods();
+            File.WriteAllText(Path.Combine(mods, "GP38Scripts", "Settings.xml"), "<Settings><enableLocomotiveInitializer>false</enableLocomotiveInitializer></Settings>");
+            using (var game = Start.Game(mods, WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
+            {
+                game.Execute("select loco-diesel");
+                game.Execute("frames 200");
+                Assert.Contains("  keys: \n", game.Execute("loco"));
+            }
+        }
+    
+        [Fact]
+        public void EngStartRunsTheStartSequenceAndEngStopTheStopSequence()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 40");
+            Assert.Contains("notch 0, reverser 0, 0 rpm", game.Execute("loco"));
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 30");
+            // Muted: the engine-sound object is off.
+            Assert.False(TrainController.Shared.CarForId("loco-diesel")!.transform.Find("Engine Sound")!.gameObject.activeSelf);
+            game.Execute("frames 100");
+            string running = game.Execute("loco");
+            Assert.Contains("318 rpm", running);
+            Assert.Contains("EngRun=True, EngStart=False", running);
+            Assert.Contains("Loop A: PrimeMoverLoop playing", running);
+            Assert.Contains("Startup Sound: startup playing", running);
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 40");
+            string stopped = game.Execute("loco");
+            Assert.Contains("0 rpm", stopped);
+            Assert.Contains("EngRun=False, EngStart=False, EngStop=False", stopped);
+            Assert.Contains("Startup Sound: shutdown playing", stopped);
+        }
+
+        [Fact]
+        public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnored()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));
+            Keys("loco-diesel")["EngRun"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("select loco-diesel");
+            game.Execute("frames 20");
+            Assert.Contains("318 rpm", game.Execute("loco"));
+            Assert.Contains("Loop A: PrimeMoverLoop playing", game.Execute("loco"));
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 40");
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 10");
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 120");
+            Assert.Contains("318 rpm", game.Execute("loco"));
+            Assert.Contains("EngRun=True, EngStart=False, EngStop=True", game.Execute("loco"));
+        }
     }
 }
