@@ -252,5 +252,65 @@ namespace Mods.Tests
             Assert.Contains("318 rpm", game.Execute("loco"));
             Assert.Contains("EngRun=True, EngStart=False, EngStop=True", game.Execute("loco"));
         }
+    
+        private static readonly object[] Gp38Switches = { "CustomizableGP38Base", StartupPlayer, "GeneratorField", "GP38Scripts.IsolationController", "GP38Scripts.MILController" };
+
+        [Fact]
+        public void F11OpensTheToolbarWhoseTabsWriteTheCabKeysAndShowTheReadouts()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Gp38Switches));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            string toolbar = game.Execute("press f11");
+            Assert.Equal("[Toolbar] Light Controls = Off\n[Toolbar] Locomotive Controls = Off\n[Toolbar] Locomotive Stats = Off", toolbar);
+            Assert.Contains("[Button] Front Crossover", game.Execute("click Locomotive Controls"));
+            game.Execute("click Front Crossover");
+            game.Execute("click EngFront");
+            Assert.Contains("[Label] Current Pressure: 105.0 PSI", game.Execute("set Feed Valve Pressure: = 105"));
+            Assert.Contains("keys: CSGF=True, CSGFSwitch=True, MILNP=True, frontcross=True, wiperengf=True\n", game.Execute("loco"));
+            string stats = game.Execute("click Locomotive Stats");
+            Assert.Contains("[Label] RPM: 0\n", stats);
+            Assert.Contains("[Label] Feed Valve: 105 PSI", stats);
+            Assert.Contains("[Window] Light Controls", game.Execute("click Light Controls"));
+            Assert.Contains("[Button] Front Headlight: Dim", game.Execute("click Front Headlight"));
+            Assert.Equal("", game.Execute("press f11"));
+            // A boxcar, and a locomotive without its air system, get no menu.
+            game.Execute("select box-1");
+            Assert.Equal("", game.Execute("press f11"));
+            UnityEngine.Object.Destroy(TrainController.Shared.CarForId("loco-steam")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!);
+            game.Execute("select loco-steam");
+            game.Execute("frames 1");
+            Assert.Equal("", game.Execute("press f11"));
+        }
+    
+        private static int SoundNotch(string carId) => TrainController.Shared.CarForId(carId)!.GetComponentInChildren<Audio.PrimeMoverAudioPlayer>(true)!.Notch;
+
+        [Fact]
+        public void IsolationHoldsTheEngineSoundAtIdleTheLampFollowsItAndTheGeneratorFieldGoesToTheTrailingUnit()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Gp38Switches));
+            TrainController.Shared.CarForId("loco-steam")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!.IsMuEnabled = true;
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            game.Execute("press f11");
+            game.Execute("click Locomotive Controls");
+            game.Execute("click Iso Switch");
+            Assert.Contains("MILNP=False, isoswitchkv=True", game.Execute("loco"));
+            game.Execute("click Iso Switch");
+            Assert.Contains("MILNP=True, isoswitchkv=False", game.Execute("loco"));
+            game.Execute("click Engine Start");
+            game.Execute("frames 150");
+            Keys("loco-diesel")["CSER"] = KeyValue.Runtime.Value.Bool(true);
+            Assert.Contains("MILNP=False", game.Execute("throttle 4"));
+            Assert.Equal(4, SoundNotch("loco-diesel"));
+            game.Execute("click Iso Switch");
+            game.Execute("frames 1");
+            Assert.Equal(0, SoundNotch("loco-diesel"));
+            Assert.Contains("notch 4, reverser 0, 570 rpm", game.Execute("loco"));
+            // The field off stops the power; the trailing unit in MU follows its leader.
+            game.Execute("click Gen Field");
+            Assert.Contains("notch 4, reverser 0, 0 rpm", game.Execute("loco"));
+            Assert.Equal("False", Keys("loco-steam")["CSGF"].ToString());
+        }
     }
 }

@@ -39,8 +39,7 @@ namespace GP38Scripts.F11GUI
 
         private void OnGUI()
         {
-            // The toolbar is drawn before the windows.
-            menuManager.OnGUI();
+            // The toolbar is drawn by the manager's own OnGUI, an engine message.
             lightControlsWindow.OnGUI();
             locomotiveControlsWindow.OnGUI();
             advancedControlsWindow.OnGUI();

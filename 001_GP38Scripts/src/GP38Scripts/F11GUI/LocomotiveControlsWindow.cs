@@ -129,7 +129,7 @@ namespace GP38Scripts.F11GUI
             // order. Their colour-per-state rule lives in GUIButtonHelpers.
             GUIButtonHelpers.RenderInvertedColoredButton(manager.KeyValueObject, "Iso Switch", "isoswitchkv", true, Color.green, Color.red);
             GUILayout.FlexibleSpace();
-            GUIButtonHelpers.RenderTwoColorButton(manager.KeyValueObject, "Gen Field", "GeneratorFieldSwitch", true, Color.red, Color.green);
+            GUIButtonHelpers.RenderTwoColorButton(manager.KeyValueObject, "Gen Field", "CSGFSwitch", true, Color.red, Color.green);
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();
