@@ -312,5 +312,15 @@ namespace Mods.Tests
             Assert.Contains("notch 4, reverser 0, 0 rpm", game.Execute("loco"));
             Assert.Equal("False", Keys("loco-steam")["CSGF"].ToString());
         }
+    
+        [Fact]
+        public void TheInspectorOfACustomizableLocomotiveHasABuildButtonOpeningTheBuildShop()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base"));
+            Assert.Equal("[Window] SOU 2001", game.Execute("inspector box-1"));
+            Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("inspector loco-diesel"));
+            Assert.StartsWith("[Window] Build Shop\n[Label] BRYS 101\n", game.Execute("click Build"));
+            Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("click Close"));
+        }
     }
 }
