@@ -319,8 +319,31 @@ namespace Mods.Tests
             using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base"));
             Assert.Equal("[Window] SOU 2001", game.Execute("inspector box-1"));
             Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("inspector loco-diesel"));
-            Assert.StartsWith("[Window] Build Shop\n[Label] BRYS 101\n", game.Execute("click Build"));
+            Assert.EndsWith("[Window] Build Shop\n[Label] BRYS 101\n[Button] Close", game.Execute("click Build"));
             Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("click Close"));
+        }
+    
+        [Fact]
+        public void TheBuildShopsPartsControlsWriteTheirKeysAndShowDependentControlsByTheirKey()
+        {
+            var parts = new
+            {
+                type = "LocomotivePartsUIBuilder", locomotiveScriptTypeName = "CustomizableGP38Base",
+                uiSections = new[] { new { sectionTitle = "Cab", elements = new object[]
+                {
+                    new { label = "Horn", keyName = "horntype", type = 0, dropdownOptions = new[] { "Single", "Double" }, dropdownValues = new[] { 0, 1 } },
+                    new { label = "Ditch Lights", keyName = "ditchlights", type = 1 },
+                    new { label = "Height", keyName = "ditchheight", type = 2, maxValue = 1, defaultSliderValue = 0.5, dependentKey = "ditchlights", dependentValue = true }
+                } } }
+            };
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base", parts));
+            game.Execute("inspector loco-diesel");
+            Assert.EndsWith("[Section] Cab\n[Dropdown] Horn = Single [Single | Double]\n[Toggle] Ditch Lights = False\n[Button] Close", game.Execute("click Build"));
+            game.Execute("set Horn = Double");
+            Assert.Contains("[Toggle] Ditch Lights = True\n[Slider] Height = 0.50\n", game.Execute("click Ditch Lights"));
+            game.Execute("set Height = 0.8");
+            Assert.Equal("1 True 0.8", $"{Keys("loco-diesel")["horntype"]} {Keys("loco-diesel")["ditchlights"]} {Keys("loco-diesel")["ditchheight"]}");
+            Assert.DoesNotContain("Height", game.Execute("click Ditch Lights"));
         }
     }
 }

@@ -1,11 +1,14 @@
 using Model;
+using UI.Builder;
+using UI.Common;
 using UnityEngine;
 
 namespace GP38Scripts.GameUI
 {
     /// <summary>
     /// The Build Shop window (kept on "{[GP38UI]}"), opened for one car by its inspector's "Build"
-    /// button to customize locomotive parts, paint and presets.
+    /// button to customize locomotive parts, paint and presets. The parts are the controls each
+    /// customization on the car (a LocomotivePartsUIBuilder) builds when it can customize the car.
     /// </summary>
     public class BasicWindow : MonoBehaviour
     {
@@ -13,7 +16,8 @@ namespace GP38Scripts.GameUI
         private static BasicWindow instance;
 
         private Car car;
-        private Rect windowRect = new Rect(200, 100, 0, 0);
+        private Window window;
+        private UIPanel panel;
 
         private void Awake()
         {
@@ -27,23 +31,38 @@ namespace GP38Scripts.GameUI
                 Debug.LogError("BasicWindow: the Build Shop is not set up.");
                 return;
             }
-            instance.car = car;
+            instance.Open(car);
         }
 
-        private void OnGUI()
+        private void Open(Car car)
         {
-            if (car == null) return;
-            windowRect = GUILayout.Window(10, windowRect, DoWindow, "Build Shop");
+            this.car = car;
+            window ??= gameObject.AddComponent<Window>();
+            window.Title = "Build Shop";
+            panel?.Dispose();
+            panel = WindowCreatorHelper.Shared.PopulateWindow(window, BuildWindow);
+            window.ShowWindow();
         }
 
-        private void DoWindow(int windowID)
+        private void BuildWindow(UIPanelBuilder builder)
         {
-            GUILayout.Label(car.DisplayName);
-            if (GUILayout.Button("Close"))
+            builder.AddLabel(car.DisplayName);
+            foreach (var customization in car.GetComponentsInChildren<AbstractLocomotiveCustomization>())
             {
-                car = null;
+                if (customization.CanCustomize(car))
+                {
+                    customization.BuildCustomPartsUI(builder, car);
+                }
             }
-            GUI.DragWindow();
+            builder.AddButton("Close", Close);
+        }
+
+        private void Close()
+        {
+            panel?.Dispose();
+            panel = null;
+            window.CloseWindow();
+            car = null;
         }
     }
 }
