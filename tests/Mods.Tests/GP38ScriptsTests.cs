@@ -345,5 +345,24 @@ namespace Mods.Tests
             Assert.Equal("1 True 0.8", $"{Keys("loco-diesel")["horntype"]} {Keys("loco-diesel")["ditchlights"]} {Keys("loco-diesel")["ditchheight"]}");
             Assert.DoesNotContain("Height", game.Execute("click Ditch Lights"));
         }
+    
+        [Fact]
+        public void TheCompressorLimitsFollowTheEngineAndTheLeakLowersTheMainReservoir()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer, "Model.Physics.DeadAirControl", "GP38Scripts.AirLeakageController"));
+            var air = TrainController.Shared.CarForId("loco-diesel")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
+            game.Execute("frames 150");
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 150");
+            Assert.Equal((128f, 140f), (air.compressorLimitLower, air.compressorLimitUpper));
+            float rate = Keys("loco-diesel")["airleakagerate"].FloatValue;
+            Assert.InRange(rate, 0.1f, 1f);
+            air.MainReservoir.Pressure = 140f;
+            game.Execute("frames 30");
+            Assert.InRange(140f - air.MainReservoir.Pressure, rate / 60 * 5, rate / 60 * 9);
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 2");
+            Assert.Equal((0f, 0f), (air.compressorLimitLower, air.compressorLimitUpper));
+        }
     }
 }
