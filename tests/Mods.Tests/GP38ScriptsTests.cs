@@ -364,5 +364,19 @@ namespace Mods.Tests
             game.Execute("frames 2");
             Assert.Equal((0f, 0f), (air.compressorLimitLower, air.compressorLimitUpper));
         }
+    
+        [Fact]
+        public void SandingFollowsTheSandKeySpendsTheSandAndStopsWhenItRunsOut()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", new { type = "GP38Scripts.RealisticPrimeMover.LocomotiveSandSystem", sandConsumptionRate = 60 }));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            Keys("loco-diesel")["sand"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 30");
+            Assert.Contains("[Label] Sand System: ACTIVE\n[Label] Sand Level: 40.0 / 100", game.Execute("screen"));
+            game.Execute("frames 60");
+            Assert.Contains("[Label] Sand System: inactive\n[Label] Sand Level: 0.0 / 100", game.Execute("screen"));
+            Assert.Equal("False 0", $"{Keys("loco-diesel")["sand"]} {Keys("loco-diesel")["sandLevel"]}");
+        }
     }
 }
