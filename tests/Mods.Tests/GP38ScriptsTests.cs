@@ -168,5 +168,215 @@ namespace Mods.Tests
             var diesel = (DieselLocomotive)TrainController.Shared.CarForId("loco-diesel")!;
             Assert.Equal(Math.Abs(Mathf.Sin(Time.time) * 10000f), diesel.TractiveEffort, 0.5f);
         }
+    
+        private const string Startup = "GP38Scripts.StartupAudioPlayer";
+
+        private static object StartupPlayer => new { type = Startup, startupClip = "startup", shutdownClip = "shutdown", audioSource = "Startup Sound" };
+
+        private static KeyValue.Runtime.KeyValueObject Keys(string carId) => TrainController.Shared.CarForId(carId)!.KeyValueObject;
+
+        [Fact]
+        public void AutoInitializeStartsANewLocomotiveAndLeavesItRunning()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer, "GP38Scripts.QOL.LocomotiveInitializer"));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 100");
+            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=False, EngStart=True, isoswitchkv=True\n", game.Execute("loco"));
+            game.Execute("frames 200");
+            string loco = game.Execute("loco");
+            Assert.Contains("notch 0, reverser 0, 318 rpm", loco);
+            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngRun=True, EngStart=False, HasInitialized=True, isoswitchkv=False\n", loco);
+        }
+
+        [Fact]
+        public void AutoInitializeGoesOnAfterThirtySecondsWithoutTheEngineRunningAndNotWhenTurnedOff()
+        {
+            using (var game = Start.Game(changeWorld: WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
+            {
+                game.Execute("select loco-diesel");
+                game.Execute("frames 900");
+                Assert.DoesNotContain("HasInitialized", game.Execute("loco"));
+                game.Execute("frames 150");
+                Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngStart=True, HasInitialized=True, isoswitchkv=False\n", game.Execute("loco"));
+            }
+            string mods = Start.CopyMods();
+            File.WriteAllText(Path.Combine(mods, "GP38Scripts", "Settings.xml"), "<Settings><enableLocomotiveInitializer>false</enableLocomotiveInitializer></Settings>");
+            using (var game = Start.Game(mods, WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
+            {
+                game.Execute("select loco-diesel");
+                game.Execute("frames 200");
+                Assert.Contains("  keys: \n", game.Execute("loco"));
+            }
+        }
+    
+        [Fact]
+        public void EngStartRunsTheStartSequenceAndEngStopTheStopSequence()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 40");
+            Assert.Contains("notch 0, reverser 0, 0 rpm", game.Execute("loco"));
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 30");
+            // Muted: the engine-sound object is off.
+            Assert.False(TrainController.Shared.CarForId("loco-diesel")!.transform.Find("Engine Sound")!.gameObject.activeSelf);
+            game.Execute("frames 100");
+            string running = game.Execute("loco");
+            Assert.Contains("318 rpm", running);
+            Assert.Contains("EngRun=True, EngStart=False", running);
+            Assert.Contains("Loop A: PrimeMoverLoop playing", running);
+            Assert.Contains("Startup Sound: startup playing", running);
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 40");
+            string stopped = game.Execute("loco");
+            Assert.Contains("0 rpm", stopped);
+            Assert.Contains("EngRun=False, EngStart=False, EngStop=False", stopped);
+            Assert.Contains("Startup Sound: shutdown playing", stopped);
+        }
+
+        [Fact]
+        public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnored()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));
+            Keys("loco-diesel")["EngRun"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("select loco-diesel");
+            game.Execute("frames 20");
+            Assert.Contains("318 rpm", game.Execute("loco"));
+            Assert.Contains("Loop A: PrimeMoverLoop playing", game.Execute("loco"));
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 40");
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 10");
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 120");
+            Assert.Contains("318 rpm", game.Execute("loco"));
+            Assert.Contains("EngRun=True, EngStart=False, EngStop=True", game.Execute("loco"));
+        }
+    
+        private static readonly object[] Gp38Switches = { "CustomizableGP38Base", StartupPlayer, "GeneratorField", "GP38Scripts.IsolationController", "GP38Scripts.MILController" };
+
+        [Fact]
+        public void F11OpensTheToolbarWhoseTabsWriteTheCabKeysAndShowTheReadouts()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Gp38Switches));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            string toolbar = game.Execute("press f11");
+            Assert.Equal("[Toolbar] Light Controls = Off\n[Toolbar] Locomotive Controls = Off\n[Toolbar] Locomotive Stats = Off", toolbar);
+            Assert.Contains("[Button] Front Crossover", game.Execute("click Locomotive Controls"));
+            game.Execute("click Front Crossover");
+            game.Execute("click EngFront");
+            Assert.Contains("[Label] Current Pressure: 105.0 PSI", game.Execute("set Feed Valve Pressure: = 105"));
+            Assert.Contains("keys: CSGF=True, CSGFSwitch=True, MILNP=True, frontcross=True, wiperengf=True\n", game.Execute("loco"));
+            string stats = game.Execute("click Locomotive Stats");
+            Assert.Contains("[Label] RPM: 0\n", stats);
+            Assert.Contains("[Label] Feed Valve: 105 PSI", stats);
+            Assert.Contains("[Window] Light Controls", game.Execute("click Light Controls"));
+            Assert.Contains("[Button] Front Headlight: Dim", game.Execute("click Front Headlight"));
+            Assert.Equal("", game.Execute("press f11"));
+            // A boxcar, and a locomotive without its air system, get no menu.
+            game.Execute("select box-1");
+            Assert.Equal("", game.Execute("press f11"));
+            UnityEngine.Object.Destroy(TrainController.Shared.CarForId("loco-steam")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!);
+            game.Execute("select loco-steam");
+            game.Execute("frames 1");
+            Assert.Equal("", game.Execute("press f11"));
+        }
+    
+        private static int SoundNotch(string carId) => TrainController.Shared.CarForId(carId)!.GetComponentInChildren<Audio.PrimeMoverAudioPlayer>(true)!.Notch;
+
+        [Fact]
+        public void IsolationHoldsTheEngineSoundAtIdleTheLampFollowsItAndTheGeneratorFieldGoesToTheTrailingUnit()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Gp38Switches));
+            TrainController.Shared.CarForId("loco-steam")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!.IsMuEnabled = true;
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            game.Execute("press f11");
+            game.Execute("click Locomotive Controls");
+            game.Execute("click Iso Switch");
+            Assert.Contains("MILNP=False, isoswitchkv=True", game.Execute("loco"));
+            game.Execute("click Iso Switch");
+            Assert.Contains("MILNP=True, isoswitchkv=False", game.Execute("loco"));
+            game.Execute("click Engine Start");
+            game.Execute("frames 150");
+            Keys("loco-diesel")["CSER"] = KeyValue.Runtime.Value.Bool(true);
+            Assert.Contains("MILNP=False", game.Execute("throttle 4"));
+            Assert.Equal(4, SoundNotch("loco-diesel"));
+            game.Execute("click Iso Switch");
+            game.Execute("frames 1");
+            Assert.Equal(0, SoundNotch("loco-diesel"));
+            Assert.Contains("notch 4, reverser 0, 570 rpm", game.Execute("loco"));
+            // The field off stops the power; the trailing unit in MU follows its leader.
+            game.Execute("click Gen Field");
+            Assert.Contains("notch 4, reverser 0, 0 rpm", game.Execute("loco"));
+            Assert.Equal("False", Keys("loco-steam")["CSGF"].ToString());
+        }
+    
+        [Fact]
+        public void TheInspectorOfACustomizableLocomotiveHasABuildButtonOpeningTheBuildShop()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base"));
+            Assert.Equal("[Window] SOU 2001", game.Execute("inspector box-1"));
+            Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("inspector loco-diesel"));
+            Assert.EndsWith("[Window] Build Shop\n[Label] BRYS 101\n[Button] Close", game.Execute("click Build"));
+            Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("click Close"));
+        }
+    
+        [Fact]
+        public void TheBuildShopsPartsControlsWriteTheirKeysAndShowDependentControlsByTheirKey()
+        {
+            var parts = new
+            {
+                type = "LocomotivePartsUIBuilder", locomotiveScriptTypeName = "CustomizableGP38Base",
+                uiSections = new[] { new { sectionTitle = "Cab", elements = new object[]
+                {
+                    new { label = "Horn", keyName = "horntype", type = 0, dropdownOptions = new[] { "Single", "Double" }, dropdownValues = new[] { 0, 1 } },
+                    new { label = "Ditch Lights", keyName = "ditchlights", type = 1 },
+                    new { label = "Height", keyName = "ditchheight", type = 2, maxValue = 1, defaultSliderValue = 0.5, dependentKey = "ditchlights", dependentValue = true }
+                } } }
+            };
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base", parts));
+            game.Execute("inspector loco-diesel");
+            Assert.EndsWith("[Section] Cab\n[Dropdown] Horn = Single [Single | Double]\n[Toggle] Ditch Lights = False\n[Button] Close", game.Execute("click Build"));
+            game.Execute("set Horn = Double");
+            Assert.Contains("[Toggle] Ditch Lights = True\n[Slider] Height = 0.50\n", game.Execute("click Ditch Lights"));
+            game.Execute("set Height = 0.8");
+            Assert.Equal("1 True 0.8", $"{Keys("loco-diesel")["horntype"]} {Keys("loco-diesel")["ditchlights"]} {Keys("loco-diesel")["ditchheight"]}");
+            Assert.DoesNotContain("Height", game.Execute("click Ditch Lights"));
+        }
+    
+        [Fact]
+        public void TheCompressorLimitsFollowTheEngineAndTheLeakLowersTheMainReservoir()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer, "Model.Physics.DeadAirControl", "GP38Scripts.AirLeakageController"));
+            var air = TrainController.Shared.CarForId("loco-diesel")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
+            game.Execute("frames 150");
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 150");
+            Assert.Equal((128f, 140f), (air.compressorLimitLower, air.compressorLimitUpper));
+            float rate = Keys("loco-diesel")["airleakagerate"].FloatValue;
+            Assert.InRange(rate, 0.1f, 1f);
+            air.MainReservoir.Pressure = 140f;
+            game.Execute("frames 30");
+            Assert.InRange(140f - air.MainReservoir.Pressure, rate / 60 * 5, rate / 60 * 9);
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 2");
+            Assert.Equal((0f, 0f), (air.compressorLimitLower, air.compressorLimitUpper));
+        }
+    
+        [Fact]
+        public void SandingFollowsTheSandKeySpendsTheSandAndStopsWhenItRunsOut()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", new { type = "GP38Scripts.RealisticPrimeMover.LocomotiveSandSystem", sandConsumptionRate = 60 }));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            Keys("loco-diesel")["sand"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 30");
+            Assert.Contains("[Label] Sand System: ACTIVE\n[Label] Sand Level: 40.0 / 100", game.Execute("screen"));
+            game.Execute("frames 60");
+            Assert.Contains("[Label] Sand System: inactive\n[Label] Sand Level: 0.0 / 100", game.Execute("screen"));
+            Assert.Equal("False 0", $"{Keys("loco-diesel")["sand"]} {Keys("loco-diesel")["sandLevel"]}");
+        }
     }
 }
