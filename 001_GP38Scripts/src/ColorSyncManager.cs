@@ -10,7 +10,7 @@ using UI.CarCustomizeWindow;
 
 /// <summary>
 /// Pushes a single color to the car's colorizers, stores each one under colorizer_&lt;name&gt; and
-/// colorizer_&lt;name&gt;_sync, and restores them from those keys.
+/// colorizer_&lt;name&gt;_sync, and after a preset load re-applies each colorizer's own key.
 /// </summary>
 public class ColorSyncManager : MonoBehaviour
 {
@@ -218,7 +218,9 @@ public class ColorSyncManager : MonoBehaviour
         var colorizers = car.GetComponentsInChildren<CustomColorizer>();
         foreach (var colorizer in colorizers)
         {
-            string colorKey = $"colorizer_{colorizer.colorizerName}";
+            // The colour the preset load just stored under the colorizer's own key (colorizer_<name>
+            // is written only by a sync, and would put back its older colour and link flag).
+            string colorKey = colorizer.colorizerName;
         
             // Get the stored color from KeyValueObject
             var colorValue = car.KeyValueObject.Get(colorKey);

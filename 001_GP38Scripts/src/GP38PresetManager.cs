@@ -103,7 +103,7 @@ public static class GP38PresetManager
             EnsureDirectoryExists(PresetBasePath);
             return Directory.GetDirectories(PresetBasePath)
                 .Select(Path.GetFileName)
-                .Where(modelId => !string.IsNullOrEmpty(modelId))
+                .Where(modelId => !string.IsNullOrEmpty(modelId) && Directory.GetFiles(GetModelPresetPath(modelId), "*" + FILE_EXTENSION).Length > 0)
                 .OrderBy(modelId => modelId)
                 .ToArray();
         }
@@ -179,7 +179,7 @@ public static class GP38PresetManager
                     colorManager = car.gameObject.AddComponent<ColorSyncManager>();
                 }
 
-                // Runs at 0.3 s, so the palette restore happens before the delayed colour load.
+                // Starts after 0.3 s and waits 0.25 s more, so it runs after the 0.5 s colour load.
                 car.StartCoroutine(DelayedColorRestore(colorManager));
             }
 

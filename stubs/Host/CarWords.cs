@@ -73,7 +73,7 @@ namespace Host
         private static string Describe(Component component) => component switch
         {
             DecalProjector d => string.Create(CultureInfo.InvariantCulture, $"DecalProjector size {d.size} pivot {d.pivot} draw distance {d.drawDistance} material {d.material?.name} {(d.enabled ? "on" : "off")}"),
-            Renderer r => $"{r.GetType().Name} material {r.sharedMaterial?.name}{(r.sharedMaterial?.mainTexture is { } t ? " texture " + t.name : "")}",
+            Renderer r => $"{r.GetType().Name} material {r.sharedMaterial?.name}{(r.sharedMaterial?.mainTexture is { } t ? " texture " + t.name : "")}{(r.sharedMaterial?.Properties.Values.GetValueOrDefault("_BaseColor") is Color tint ? " tint #" + ColorUtility.ToHtmlStringRGB(tint) : "")}",
             Light l => string.Create(CultureInfo.InvariantCulture, $"Light intensity {l.intensity:0.##}"),
             Collider c => $"{c.GetType().Name} {(c.enabled ? "on" : "off")}",
             DecalProjectorHelper h => $"DecalProjectorHelper {(h.Registered ? "registered" : "unregistered")}",

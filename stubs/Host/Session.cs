@@ -50,6 +50,8 @@ namespace Host
             ConsoleCommands.Clear();
             NewProcess.Reset();
             WallClock.Follow();
+            // The player's files (the game's persistent data) go to a folder of this start's, removed at its end.
+            Application.persistentDataPath = Directory.CreateTempSubdirectory("host-data-").FullName;
             // As in the game: the game starts (clock, controllers), the mods load, then the map and save (the world).
             World.Load(worldPath);
             Engine.FrameUpdate += () =>
@@ -235,6 +237,7 @@ namespace Host
             {
                 harmony.Unpatch(method, HarmonyPatchType.All, "*");
             }
+            Directory.Delete(Application.persistentDataPath, true);
         }
     }
 }

@@ -319,7 +319,7 @@ namespace Mods.Tests
             using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base"));
             Assert.Equal("[Window] SOU 2001", game.Execute("inspector box-1"));
             Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("inspector loco-diesel"));
-            Assert.EndsWith("[Window] Build Shop\n[Label] BRYS 101\n[Button] Close", game.Execute("click Build"));
+            Assert.Contains("[Window] Build Shop\n[Label] BRYS 101\n[Section] Presets\n", game.Execute("click Build"));
             Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("click Close"));
         }
     
@@ -338,7 +338,7 @@ namespace Mods.Tests
             };
             using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base", parts));
             game.Execute("inspector loco-diesel");
-            Assert.EndsWith("[Section] Cab\n[Dropdown] Horn = Single [Single | Double]\n[Toggle] Ditch Lights = False\n[Button] Close", game.Execute("click Build"));
+            Assert.Contains("[Section] Cab\n[Dropdown] Horn = Single [Single | Double]\n[Toggle] Ditch Lights = False\n[Section] Presets\n", game.Execute("click Build"));
             game.Execute("set Horn = Double");
             Assert.Contains("[Toggle] Ditch Lights = True\n[Slider] Height = 0.50\n", game.Execute("click Ditch Lights"));
             game.Execute("set Height = 0.8");

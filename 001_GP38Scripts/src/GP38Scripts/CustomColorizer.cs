@@ -15,8 +15,7 @@ namespace GP38Scripts
         [Header("Colorizer Settings")]
         public string colorizerName;
         /// <summary>
-        /// ApplyColor clears this whenever it applies a colour, and none of the shown code reads
-        /// it.
+        /// Whether ColorSyncManager's linked-only sync repaints this part in the car's base colour.
         /// </summary>
         public bool isLinkedToCarColor = true;
 
@@ -147,7 +146,6 @@ namespace GP38Scripts
                 }
                 // Stored as "#RRGGBB" with no alpha, so transparency is never kept.
                 keyValueObject.SetString(colorizerName, "#" + ColorUtility.ToHtmlStringRGB(color));
-                isLinkedToCarColor = false;
             }
             else
             {

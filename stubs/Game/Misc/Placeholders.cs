@@ -10,6 +10,13 @@ namespace RollingStock
 
         /// <summary>Paints the car in the scheme kept under "_colorScheme".</summary>
         private void UpdateForColorScheme(KeyValue.Runtime.Value value) => ColorSchemeChanged?.Invoke(CarColorScheme.From(value));
+
+        private System.IDisposable? _schemeObserver;
+
+        /// <summary>Repaints whenever the car's "_colorScheme" key changes.</summary>
+        private void Start() => _schemeObserver = GetComponentInParent<Model.Car>()?.KeyValueObject.Observe("_colorScheme", UpdateForColorScheme, false);
+
+        private void OnDestroy() => _schemeObserver?.Dispose();
     }
 }
 

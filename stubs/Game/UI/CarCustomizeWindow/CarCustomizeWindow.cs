@@ -1,4 +1,4 @@
-// Stand-in for the game's car customize window: its basics tab for one car and copying to the
+// Stand-in for the game's car customize window: its basics tab for one car (its base colour) and copying to the
 // coupled cars.
 using Model;
 using UI.Builder;
@@ -30,10 +30,25 @@ namespace UI.CarCustomizeWindow
         private void BuildBasicsTab(UIPanelBuilder builder)
         {
             builder.AddField("Car", _car.DisplayName);
+            var scheme = RollingStock.CarColorScheme.From(_car.KeyValueObject["_colorScheme"]);
+            builder.AddField("Base Color", builder.AddInputField(scheme.BaseHex, hex => SetBaseColor(hex, scheme.DecalHex)));
             builder.AddButton("Copy to Coupled", CopyToCoupled);
         }
 
-        /// <summary>The basics this stand-in keeps (none beyond the car's definition) go to the coupled cars.</summary>
+        /// <summary>The paint picked for the body: the car's "_colorScheme" (base and decal colours).</summary>
+        private void SetBaseColor(string hex, string decalHex)
+        {
+            if (ColorUtility.TryParseHtmlString(hex, out _))
+            {
+                _car.KeyValueObject["_colorScheme"] = KeyValue.Runtime.Value.Dictionary(new System.Collections.Generic.Dictionary<string, KeyValue.Runtime.Value>
+                {
+                    ["base"] = KeyValue.Runtime.Value.String(hex),
+                    ["decal"] = KeyValue.Runtime.Value.String(decalHex)
+                });
+            }
+        }
+
+        /// <summary>The basics this stand-in keeps (none beyond the car's definition; the colour scheme is not copied) go to the coupled cars.</summary>
         private void CopyToCoupled()
         {
         }
