@@ -34,21 +34,7 @@ namespace Track.V2.Ballast
     }
 }
 
-namespace UI.EngineControls
-{
-    internal static class Placeholder
-    {
-    }
-}
-
 namespace UI.Tabs
-{
-    internal static class Placeholder
-    {
-    }
-}
-
-namespace Game.Notices
 {
     internal static class Placeholder
     {
@@ -70,13 +56,6 @@ namespace Model.Ops.Timetable
 }
 
 namespace Model.Definition.Equipment
-{
-    internal static class Placeholder
-    {
-    }
-}
-
-namespace UI.CarInspector
 {
     internal static class Placeholder
     {
