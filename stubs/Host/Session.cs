@@ -41,10 +41,15 @@ namespace Host
         private UnityModManager.ModEntry? _openSettings;
         private IModTabHandler? _openTab;
         private UIPanel? _openTabPanel;
+        private readonly string _workingDirectory = Directory.GetCurrentDirectory();
 
         /// <param name="beforeMap">Runs once the parts have loaded, before the map loads (as a part's own code would).</param>
         public Session(string worldPath, string modsDirectory, Action<ModLoadContext>? beforeMap = null)
         {
+            // The game runs in the folder that holds its Mods folder: a part's path "Mods/..." is this session's.
+            worldPath = Path.GetFullPath(worldPath);
+            modsDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(modsDirectory));
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(modsDirectory)!);
             Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: "[{Level:u3}] {Message:lj}{NewLine}{Exception}").CreateLogger();
             Engine.Reset();
             ConsoleCommands.Clear();
@@ -210,6 +215,16 @@ namespace Host
         [HostWord("set")]
         private static string Set(string argument)
         {
+            // "set = value" ("set #2 = value"): the first (second) control that takes a value but has no label.
+            var blank = System.Text.RegularExpressions.Regex.Match(argument, @"^(?:#(\d+) )?= (.*)$");
+            if (blank.Success && DrawnControls.Screen.Where(c => c.Text.Length == 0 && c.Value != null && c.Input != null)
+                    .ElementAtOrDefault(blank.Groups[1].Success ? int.Parse(blank.Groups[1].Value) - 1 : 0) is { Input: { } field })
+            {
+                field(blank.Groups[2].Value);
+                Engine.RunFrame();
+                Engine.RunFrame();
+                return Screen("");
+            }
             int split = argument.LastIndexOf(" = ", StringComparison.Ordinal);
             return split < 0 ? "Usage: set <control text> = <value>" : Input(argument[..split], argument[(split + 3)..]);
         }
@@ -229,6 +244,7 @@ namespace Host
         {
             Close("");
             StateManager.Shared.UnloadMap();
+            Directory.SetCurrentDirectory(_workingDirectory);
             // Every patch goes, whatever its owner, so that the next start in this process begins unpatched.
             var harmony = new Harmony("host");
             foreach (var method in Harmony.GetAllPatchedMethods().ToList())

@@ -15,7 +15,8 @@ namespace StrangeCustoms
     public static class MapData
     {
         /// <summary>Reads the map file: {"tracks": [{id, from, to}], "areas": [{identifier, name, industries: [{identifier,
-        /// name, components: [{type, subIdentifier, name, trackSpans: [[segment, lower, upper]], extra fields}]}]}]}.
+        /// name, components: [{type, subIdentifier, name, trackSpans: [[segment, lower, upper] or [segment, lower, segment, upper]],
+        /// extra fields}]}]}]}.
         /// findType finds a component's type by its full name.</summary>
         public static void Load(string path, Func<string, Type?> findType)
         {
@@ -51,7 +52,7 @@ namespace StrangeCustoms
             child.SetActive(false);
             child.transform.SetParent(industry.transform);
             var component = (IndustryComponent)child.AddComponent(type);
-            var spans = (json["trackSpans"] ?? new JArray()).Select(s => new TrackSpan((string)s[0]!, (float)s[1]!, (float)s[2]!)).ToArray();
+            var spans = (json["trackSpans"] ?? new JArray()).Select(Span).ToArray();
             component.Industry = industry;
             component.subIdentifier = (string)json["subIdentifier"]!;
             component.DisplayName = (string?)json["name"] ?? component.subIdentifier;
@@ -68,6 +69,13 @@ namespace StrangeCustoms
                     ExtraData = json.Properties().Where(p => !known.Contains(p.Name)).ToDictionary(p => p.Name, p => p.Value)
                 }, new PatchingContext());
             }
+        }
+
+        /// <summary>[segment, lower, upper] (metres from its A end), or [segment, lower, other segment, upper] across a switch.</summary>
+        private static TrackSpan Span(JToken s)
+        {
+            Location At(JToken segment, JToken metres) => new(Graph.Shared.SegmentForId((string)segment!)!, (float)metres!, TrackSegment.End.A);
+            return s.Count() == 4 ? new TrackSpan(At(s[0]!, s[1]!), At(s[2]!, s[3]!)) : new TrackSpan((string)s[0]!, (float)s[1]!, (float)s[2]!);
         }
 
         private static Vector3 Point(JToken json) => new((float)json[0]!, (float)json[1]!, (float)json[2]!);

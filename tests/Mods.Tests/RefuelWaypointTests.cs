@@ -60,7 +60,7 @@ namespace Mods.Tests
             game.Execute("wait 60");
             Assert.Equal("BRYS 20 at east|325|B, 0.0 mph\nnotice ai-stop: Filled up coal", Place(game));
             game.Execute("select tender-1");
-            Assert.Equal("BRYS 20T at east|305.001|B, 0.0 mph\nslot 0 coal: 16000/16000\nslot 1 water: 3000/8000", Place(game));
+            Assert.Equal("BRYS 20T at east|305|B, 0.0 mph\nslot 0 coal: 16000/16000\nslot 1 water: 3000/8000", Place(game));
         }
 
         [Fact]

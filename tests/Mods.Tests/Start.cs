@@ -15,7 +15,8 @@ namespace Mods.Tests
 
         public static string CopyMods()
         {
-            string target = Path.Combine(Path.GetTempPath(), "mods-tests-" + Guid.NewGuid().ToString("N"));
+            // Named Mods, as the game's folder is: parts find "Mods/..." from the folder holding it.
+            string target = Path.Combine(Path.GetTempPath(), "mods-tests-" + Guid.NewGuid().ToString("N"), "Mods");
             foreach (string file in Directory.GetFiles(Path.Combine(Root, "Mods"), "*", SearchOption.AllDirectories))
             {
                 string copy = Path.Combine(target, Path.GetRelativePath(Path.Combine(Root, "Mods"), file));

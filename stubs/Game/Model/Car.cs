@@ -250,7 +250,8 @@ namespace Model
         /// <summary>The cars moved together with this one.</summary>
         public IntegrationSet set => new(EnumerateCoupled());
 
-        public float carLength { get; set; } = 12f;
+        /// <summary>Metres, as the definition gives it.</summary>
+        public float carLength => Definition.Length;
 
         public enum EndGearStateKey
         {

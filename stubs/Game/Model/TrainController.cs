@@ -49,6 +49,10 @@ namespace Model
             car.DefinitionInfo = definitionInfo;
             car.KeyValueObject = gameObject.AddComponent<KeyValueObject>();
             LocomotivePrefab.AddParts(car);
+            if (car.air == null)
+            {
+                gameObject.AddComponent<Model.Physics.CarAirSystem>();
+            }
             addParts?.Invoke(car);
             _cars.Add(car);
             car.Setup(descriptor ?? new CarDescriptor(definitionInfo, ident, carId, null, false, new Dictionary<string, Value>()));
@@ -91,11 +95,12 @@ namespace Model
             return car != null;
         }
 
-        /// <summary>A switch may be thrown unless a car stands within a car length of it; that car is given.</summary>
+        /// <summary>A switch may be thrown unless a car (an end or its middle) stands within a car length of it; that car is given.</summary>
         public bool CanSetSwitch(TrackNode node, bool thrown, out Car foulingCar)
         {
             foulingCar = Cars.FirstOrDefault(car => car.LocationA.IsValid &&
-                Vector3.Distance(car.GetCenterPosition(Graph.Shared), node.Position) < car.carLength)!;
+                new[] { car.LocationA.GetPosition(), car.LocationB.GetPosition(), car.GetCenterPosition(Graph.Shared) }
+                    .Min(point => Vector3.Distance(point, node.Position)) < car.carLength)!;
             return foulingCar == null;
         }
 
@@ -119,5 +124,50 @@ namespace Model
             locomotiveMapIconPrefab.SetActive(false);
             return locomotiveMapIconPrefab.GetComponent<UI.Map.MapIcon>() ?? locomotiveMapIconPrefab.AddComponent<UI.Map.MapIcon>();
         }
+
+        /// <summary>Cars coupled to no locomotive roll on (before the autopilot moves the trains, which push the cars
+        /// they meet): down the grade under them (9.81 m/s² times the rise per metre), slowed by rolling (0.02 m/s²) and by
+        /// handbrakes (0.5 m/s² times the share of the consist's cars braked); they stop at a car in the way and where the
+        /// track ends.</summary>
+        private void Update()
+        {
+            var done = new HashSet<Car>();
+            foreach (var first in _cars.Where(car => car.LocationA.IsValid).ToList())
+            {
+                if (done.Contains(first))
+                {
+                    continue;
+                }
+                var cars = first.EnumerateCoupled().ToList();
+                done.UnionWith(cars);
+                if (cars.Any(car => car.IsLocomotive))
+                {
+                    continue;
+                }
+                // Metres per second toward the cars' A ends; rise per metre toward them.
+                float speed = cars[0].FrontIsA ? cars[0].velocity : -cars[0].velocity;
+                float rise = cars.Average(car => Rise(car.LocationA) + Rise(car.LocationB)) / 2;
+                speed -= 9.81f * rise * Time.deltaTime;
+                float braked = cars.Count(car => car.KeyValueObject["handbrake"].BoolValue) / (float)cars.Count;
+                speed = System.Math.Sign(speed) * System.Math.Max(0f, System.Math.Abs(speed) - (0.02f + 0.5f * braked) * Time.deltaTime);
+                float step = 0;
+                if (speed != 0)
+                {
+                    Location leading = speed > 0 ? cars[0].LocationA : cars[^1].LocationB.Flipped();
+                    float reach = System.Math.Abs(speed) * Time.deltaTime;
+                    step = System.Math.Sign(speed) * (Graph.Shared.CarAhead(leading, cars, reach)?.distance ?? Graph.Shared.Clear(leading, reach));
+                    speed = System.Math.Abs(step) < reach - 0.0001f ? 0 : speed;
+                }
+                foreach (var car in cars)
+                {
+                    car.LocationA = Graph.Shared.LocationByMoving(car.LocationA, step, false, true);
+                    car.LocationB = Graph.Shared.LocationByMoving(car.LocationB, step, false, true);
+                    car.velocity = car.FrontIsA ? speed : -speed;
+                }
+            }
+        }
+
+        private static float Rise(Location location) =>
+            (location.end == TrackSegment.End.A ? location.segment.B - location.segment.A : location.segment.A - location.segment.B).normalized.y;
     }
 }

@@ -31,7 +31,7 @@ namespace Track
         }
 
         /// <summary>Moves along the track the way the location faces (back for a negative distance), keeping its facing;
-        /// where the track ends, it stops there. There are no switches, so checkSwitchAgainstMovement changes nothing.</summary>
+        /// where the track ends, it stops there. It takes a switch the way it is set; checkSwitchAgainstMovement changes nothing.</summary>
         public Location LocationByMoving(Location location, float distance, bool checkSwitchAgainstMovement = false, bool stopAtEndOfTrack = false)
         {
             if (distance < 0)
@@ -88,10 +88,17 @@ namespace Track
             return null;
         }
 
-        /// <summary>The other segment whose end meets this segment's end, and that end.</summary>
+        /// <summary>The other segment whose end meets this segment's end, and that end; at a switch, the branch it is set
+        /// to when coming from its entering segment, else the entering segment.</summary>
         private (TrackSegment segment, TrackSegment.End end)? SegmentMeeting(TrackSegment segment, TrackSegment.End end)
         {
             var point = segment.PointAt(end);
+            if (IsSwitch(NodeAt(point)))
+            {
+                DecodeSwitchAt(NodeAt(point), out var enter, out var normal, out var reversed);
+                var next = segment != enter ? enter : NodeAt(point).isThrown ? reversed : normal;
+                return (next, next.A == point ? TrackSegment.End.A : TrackSegment.End.B);
+            }
             foreach (var other in Segments.Where(s => s != segment))
             {
                 foreach (var otherEnd in new[] { TrackSegment.End.A, TrackSegment.End.B })

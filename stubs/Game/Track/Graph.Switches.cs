@@ -27,13 +27,16 @@ namespace Track
 
         public bool IsSwitch(TrackNode node) => SegmentsAt(node).Count == 3;
 
-        /// <summary>The switch's three segments: the one the other two branch from, then normal and reversed.</summary>
+        /// <summary>The switch's three segments: the one the other two branch from, then the straighter branch (normal)
+        /// and the other (reversed).</summary>
         public void DecodeSwitchAt(TrackNode node, out TrackSegment enter, out TrackSegment normal, out TrackSegment reversed)
         {
-            var segments = SegmentsAt(node).OrderBy(s => s.id).ToList();
-            enter = segments[0];
-            normal = segments[1];
-            reversed = segments[2];
+            Vector3 Out(TrackSegment s) => (s.A == node.Position ? s.B - s.A : s.A - s.B).normalized;
+            var segments = SegmentsAt(node);
+            var from = enter = segments.OrderBy(s => segments.Where(t => t != s).Sum(t => Vector3.Dot(Out(s), Out(t)))).First();
+            var branches = segments.Where(s => s != from).OrderBy(s => Vector3.Dot(Out(from), Out(s))).ToList();
+            normal = branches[0];
+            reversed = branches[1];
         }
 
         public float GetDistanceBetweenClose(Location a, Location b) => Vector3.Distance(a.GetPosition(), b.GetPosition());

@@ -506,8 +506,12 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
                                 }
                                 else
                                 {
-                                    // Track value n maps to SpanList[n - 1]; a value out of range
-                                    // resets to Default.
+                                    // Track value n maps to SpanList[n - 1]; 0 (Default, also unset) and a
+                                    // value out of range give the default span.
+                                    if (Storage.GetTrackInt(grabdisplayable.DisplayName) == 0)
+                                    {
+                                        return Storage.DefaultSpan;
+                                    }
                                     if (Storage.GetTrackInt(grabdisplayable.DisplayName) - 1 >= SpanList.Count)
                                     {
                                         Storage.SetTrackInt(grabdisplayable.DisplayName, 0);
