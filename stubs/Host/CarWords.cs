@@ -65,7 +65,9 @@ namespace Host
             {
                 var components = child.gameObject.GetComponentsInChildren<Component>(true)
                     .Where(c => c.gameObject == child.gameObject && c is not Transform).Select(Describe);
-                lines.Add($"{indent}{child.name} {(child.gameObject.activeSelf ? "on" : "off")} [{string.Join(", ", components)}]");
+                var turn = child.localEulerAngles;
+                lines.Add($"{indent}{child.name} {(child.gameObject.activeSelf ? "on" : "off")} [{string.Join(", ", components)}]"
+                    + (child.localRotation.Equals(Quaternion.identity) ? "" : string.Create(CultureInfo.InvariantCulture, $" turned {turn.x:0.#} {turn.y:0.#} {turn.z:0.#}")));
                 AddParts(lines, child, "  " + indent);
             }
         }
@@ -76,6 +78,8 @@ namespace Host
             Renderer r => $"{r.GetType().Name} material {r.sharedMaterial?.name}{(r.sharedMaterial?.mainTexture is { } t ? " texture " + t.name : "")}",
             Light l => string.Create(CultureInfo.InvariantCulture, $"Light intensity {l.intensity:0.##}"),
             Collider c => $"{c.GetType().Name} {(c.enabled ? "on" : "off")}",
+            Animation a => $"Animation {a.clip?.name}{(a.isPlaying ? " playing" : "")}",
+            RollingStock.ContinuousControls.RadialAnimatedControl t => $"RadialAnimatedControl {(t.enabled ? "on" : "off")}{(t.CheckAuthorized() ? "" : ", unauthorized")}",
             DecalProjectorHelper h => $"DecalProjectorHelper {(h.Registered ? "registered" : "unregistered")}",
             _ => component.GetType().Name
         };

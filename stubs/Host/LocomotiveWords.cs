@@ -18,6 +18,12 @@ namespace Host
         [HostWord("throttle")]
         private string Throttle(string value) => WithLocomotive(locomotive =>
         {
+            // The cab's throttle lever takes no hand while it is switched off or refuses the player.
+            if (locomotive.GetComponentInChildren<RollingStock.LocomotiveCabControlsHookup>()?.throttle is RollingStock.ContinuousControls.RadialAnimatedControl lever
+                && !(lever.enabled && lever.CheckAuthorized()))
+            {
+                throw new ArgumentException("The throttle is locked.");
+            }
             if (locomotive is DieselLocomotive diesel)
             {
                 diesel.primeMover.notch = Math.Clamp(int.Parse(value, Invariant), 0, 8);
@@ -95,8 +101,8 @@ namespace Host
             };
             lines.Add("  keys: " + string.Join(", ", locomotive.KeyValueObject.Keys.OrderBy(k => k, StringComparer.Ordinal)
                 .Select(key => $"{key}={locomotive.KeyValueObject[key]}")));
-            lines.AddRange(locomotive.GetComponentsInChildren<AudioSource>(true).Select(source => string.Format(Invariant, "  {0}: {1} {2}, pitch {3:F3}",
-                source.gameObject.name, source.clip?.name ?? "(no clip)", source.isPlaying ? "playing" : "stopped", source.pitch)));
+            lines.AddRange(locomotive.GetComponentsInChildren<AudioSource>(true).Select(source => string.Format(Invariant, "  {0}: {1} {2}, pitch {3:F3}, volume {4:F2}",
+                source.gameObject.name, source.clip?.name ?? "(no clip)", source.isPlaying ? "playing" : "stopped", source.pitch, source.volume)));
             return string.Join("\n", lines);
         }
     }

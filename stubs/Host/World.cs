@@ -115,6 +115,7 @@ namespace Host
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
         /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component or
         /// GameObject field (a light, a source...), the car's child of that name carrying it.
+        /// A child may be a path ("Handbrake/Wheel"); "localPosition": [x, y, z] places it.
         /// </summary>
         private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
         {
@@ -126,13 +127,16 @@ namespace Host
                 var target = car.gameObject;
                 if (spec["child"] is { } child)
                 {
-                    target = car.transform.Find((string)child!)?.gameObject ?? new GameObject((string)child!);
-                    target.transform.SetParent(car.transform);
+                    target = Child(car.transform, (string)child!).gameObject;
+                }
+                if (spec["localPosition"] is JArray at && type.GetField("localPosition") == null)
+                {
+                    target.transform.localPosition = new Vector3((float)at[0], (float)at[1], (float)at[2]);
                 }
                 var component = target.AddComponent(type);
                 foreach (var (name, value) in spec)
                 {
-                    if (name is "type" or "child")
+                    if (name is "type" or "child" || name == "localPosition" && value is JArray)
                     {
                         continue;
                     }
@@ -167,10 +171,9 @@ namespace Host
             if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject)) && value.Type == JTokenType.String)
             {
                 // A component or object field names the car's child that carries it.
-                var child = car.Find((string)value!)?.gameObject ?? new GameObject((string)value!);
-                child.transform.SetParent(car);
+                var child = Child(car, (string)value!).gameObject;
                 return type == typeof(GameObject) ? child
-                    : child.GetComponents<UnityEngine.Component>().FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);
+                    : child.GetComponents<UnityEngine.Component>().OrderBy(c => c is Transform).FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);
             }
             if (typeof(UnityEngine.Object).IsAssignableFrom(type) && value.Type == JTokenType.String)
             {
@@ -179,6 +182,23 @@ namespace Host
                 return placeholder;
             }
             return value.ToObject(type);
+        }
+
+        /// <summary>The car's child at that path of names split by '/', made where missing.</summary>
+        private static Transform Child(Transform car, string path)
+        {
+            var parent = car;
+            foreach (string name in path.Split('/'))
+            {
+                var next = parent.Find(name);
+                if (next == null)
+                {
+                    next = new GameObject(name).transform;
+                    next.SetParent(parent);
+                }
+                parent = next;
+            }
+            return parent;
         }
 
         private static Interchange AddInterchange(GameObject gameObject, JToken json)

@@ -51,7 +51,11 @@ namespace UnityEngine
             {
                 return false;
             }
+            isPlaying = true;
             return true;
         }
+
+        /// <summary>Set once a clip is played; a placeholder clip has no end.</summary>
+        public bool isPlaying { get; private set; }
     }
 }

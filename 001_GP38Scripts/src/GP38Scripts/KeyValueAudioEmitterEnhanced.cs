@@ -34,8 +34,8 @@ namespace GP38Scripts
         private Coroutine audioCoroutine;
         private bool currentState = false;
         /// <summary>
-        /// Set only after the sources exist, so the immediate callback from Observe is ignored; an
-        /// initial true state therefore does not start the sound.
+        /// Set once the sources exist, before the immediate callback from Observe, so a key already
+        /// true at load starts the sound.
         /// </summary>
         private bool isInitialized = false;
 
@@ -50,8 +50,8 @@ namespace GP38Scripts
 
             SetupAudioSources();
 
-            keyValueObserver = keyValueObject.Observe(keyValue, OnKeyValueChanged, true);
             isInitialized = true;
+            keyValueObserver = keyValueObject.Observe(keyValue, OnKeyValueChanged, true);
         }
 
         private void SetupAudioSources()

@@ -1,0 +1,94 @@
+using System.Linq;
+using Model;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Mods.Tests
+{
+    /// <summary>001's detail scripts (lights, key sounds, handbrake, MU, hoses, sign, numbers, audio routing), which only the
+    /// locomotive prefab attaches: the world's car "parts" add them; no frame has run when the game is handed over.</summary>
+    public class GP38ScriptsDetailTests
+    {
+        private static Host.Session Loco(params object[] parts)
+        {
+            var game = Start.Game(changeWorld: world =>
+                world["cars"]!.First(car => (string)car["id"]! == "loco-diesel")["parts"] = JArray.FromObject(parts));
+            game.Execute("select loco-diesel");
+            return game;
+        }
+
+        private static string Part(Host.Session game, string name) => game.Execute("inspect").Split('\n').First(line => line.Contains($"part {name} "));
+
+        private static string Sources(Host.Session game, string name) =>
+            string.Join(" | ", game.Execute("loco").Split('\n').Where(line => line.StartsWith($"  {name}: ")).Select(line => line[(name.Length + 4)..]));
+
+        [Fact]
+        public void TheMarsLightSwingsInAFigureEightAndTheStrobeTurnsAtItsRpm()
+        {
+            using var game = Loco(new { type = "MarsLightController", child = "Mars", amplitude = 20f, rotationAxis = "Y" },
+                new { type = "GP38Scripts.StrobeLightRotator", child = "Strobe", rotationSpeedRPM = 30f });
+            game.Execute("frames 15");
+            Assert.EndsWith("turned 0 20 0", Part(game, "Mars"));
+            Assert.EndsWith("turned 0 90 0", Part(game, "Strobe"));
+            game.Execute("frames 30");
+            Assert.EndsWith("turned 0 340 0", Part(game, "Mars"));
+            Assert.EndsWith("turned 0 270 0", Part(game, "Strobe"));
+        }
+
+        [Fact]
+        public void AKeyFadesItsClipInAndOutAndTheEnhancedEmitterRunsStartLoopAndEndFromAKeyTrueAtLoad()
+        {
+            using var game = Loco(new { type = "UnityEngine.AudioSource", child = "Bell", clip = "bell" },
+                new { type = "GP38Scripts.KeyValueAudioEmitter", child = "Bell", keyValue = "bell", loopAudio = true },
+                new { type = "GP38Scripts.KeyValueAudioEmitterEnhanced", child = "Blower", keyValue = "blower", loopClip = "spin",
+                    startClip = new { name = "spinup", length = 3f }, endClip = new { name = "spindown", length = 2f } });
+            game.Execute("key blower = true");
+            game.Execute("key bell = true");
+            game.Execute("frames 14");
+            Assert.Equal("bell playing, pitch 1.000, volume 0.50", Sources(game, "Bell"));
+            Assert.Equal("spinup playing, pitch 1.000, volume 0.53 | (no clip) stopped, pitch 1.000, volume 1.00", Sources(game, "Blower"));
+            game.Execute("key bell = false");
+            game.Execute("frames 90");
+            Assert.Equal("bell stopped, pitch 1.000, volume 0.00", Sources(game, "Bell"));
+            Assert.Equal("spinup stopped, pitch 1.000, volume 0.00 | spin playing, pitch 1.000, volume 1.00", Sources(game, "Blower"));
+            game.Execute("key blower = false");
+            game.Execute("frames 15");
+            Assert.Equal("spindown playing, pitch 1.000, volume 1.00 | spin stopped, pitch 1.000, volume 0.00", Sources(game, "Blower"));
+            game.Execute("frames 60");
+            Assert.Equal("spindown stopped, pitch 1.000, volume 0.00 | spin stopped, pitch 1.000, volume 0.00", Sources(game, "Blower"));
+        }
+
+        [Fact]
+        public void AClickOnTheHandbrakeTogglesItsKeyAnimationAndClip()
+        {
+            using var game = Loco(new { type = "UnityEngine.AudioSource", child = "Handbrake" },
+                new { type = "GP38Scripts.KeyValueAnimationToggler", child = "Handbrake", keyValue = "handbrake", setHandbrakeChildName = "Wheel",
+                    setHandbrakeAnimation = "apply", setHandbrakeClip = "ratchet", releaseHandbrakeChildName = "Wheel", releaseHandbrakeAnimation = "release",
+                    releaseHandbrakeClip = "clunk" },
+                new { type = "UnityEngine.Transform", child = "Handbrake/Wheel" });
+            game.Execute("frames 1");
+            Assert.Contains("Handbrake: Release Handbrake\n  keys: handbrake=True", game.Execute("pickable Handbrake"));
+            Assert.EndsWith("[Animation apply playing]", Part(game, "Wheel"));
+            Assert.StartsWith("ratchet playing", Sources(game, "Handbrake"));
+            Assert.Contains("Handbrake: Set Handbrake\n  keys: handbrake=False", game.Execute("pickable Handbrake"));
+            Assert.EndsWith("[Animation release playing]", Part(game, "Wheel"));
+            Assert.StartsWith("clunk playing", Sources(game, "Handbrake"));
+        }
+
+        [Fact]
+        public void InMultipleUnitTheThrottleLeverIsSwitchedOffAndRefusesThePlayerUntilTheValveIsCutOut()
+        {
+            using var game = Loco(new { type = "RollingStock.ContinuousControls.RadialAnimatedControl", child = "Throttle" },
+                new { type = "UnityEngine.BoxCollider", child = "Throttle" },
+                new { type = "RollingStock.LocomotiveCabControlsHookup", throttle = "Throttle" },
+                new { type = "GP38Scripts.MUControlDisabler", child = "Cab" });
+            game.Execute("mu on");
+            Assert.Equal("The throttle is locked.", game.Execute("throttle 3"));
+            Assert.EndsWith("[RadialAnimatedControl off, unauthorized, BoxCollider off]", Part(game, "Throttle"));
+            game.Execute("mu off");
+            Assert.Contains("notch 3", game.Execute("throttle 3"));
+            Assert.EndsWith("[RadialAnimatedControl on, BoxCollider on]", Part(game, "Throttle"));
+        }
+    }
+}
