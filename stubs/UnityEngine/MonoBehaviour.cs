@@ -80,7 +80,15 @@ namespace UnityEngine
                 var method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
                 if (method != null)
                 {
-                    method.Invoke(this, null);
+                    // As the engine does, a message that throws is logged and the frame goes on.
+                    try
+                    {
+                        method.Invoke(this, null);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        Debug.LogError(e.InnerException ?? e);
+                    }
                     return;
                 }
             }

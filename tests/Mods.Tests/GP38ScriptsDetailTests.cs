@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Model;
 using Newtonsoft.Json.Linq;
@@ -17,6 +19,8 @@ namespace Mods.Tests
             game.Execute("select loco-diesel");
             return game;
         }
+
+        private static Transform Child(string name) => TrainController.Shared.CarForId("loco-diesel")!.transform.Find(name)!;
 
         private static string Part(Host.Session game, string name) => game.Execute("inspect").Split('\n').First(line => line.Contains($"part {name} "));
 
@@ -89,6 +93,80 @@ namespace Mods.Tests
             game.Execute("mu off");
             Assert.Contains("notch 3", game.Execute("throttle 3"));
             Assert.EndsWith("[RadialAnimatedControl on, BoxCollider on]", Part(game, "Throttle"));
+        }
+
+        [Fact]
+        public void MultipleUnitHosesAreBuiltForEachSideAndTypeGiven()
+        {
+            using var game = Loco(new { type = "GP38Scripts.MUHose.MUHoseManager" },
+                new { type = "UnityEngine.MeshRenderer", child = "HoseMesh", sharedMaterial = "rubber" },
+                new { type = "GP38Scripts.MUHose.GP38MUHoseSetup", mainHoseProfile = "hang", hoseMeshPrefab = "HoseMesh",
+                    mainBrakePipeLeft = "MBP_L", mainBrakePipeRight = "MBP_R", mainReservoirLeft = "MR_L" });
+            game.Execute("frames 200");
+            string inspect = game.Execute("inspect");
+            foreach (string hose in new[] { "MBP_L on []\n  part MU_MainBrakePipe_Left", "MBP_R on []\n  part MU_MainBrakePipe_Right", "MR_L on []\n  part MU_MainReservoir_Left" })
+            {
+                Assert.Contains($"{hose} on [MUHose]\n    part MeshRenderer on [MeshFilter, MeshRenderer material rubber]", inspect);
+            }
+        }
+
+        [Fact]
+        public void AHoseManagerWithoutALocomotiveStopsAtItsSearchInsteadOfThrowingEverySecond()
+        {
+            var game = Start.Game(changeWorld: world => world["cars"]!.First(car => (string)car["id"]! == "box-1")["parts"] =
+                JArray.FromObject(new[] { new { type = "GP38Scripts.MUHose.MUHoseManager" } }));
+            var output = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                game.Execute("frames 300");
+            }
+            finally
+            {
+                Console.SetOut(output);
+                game.Dispose();
+            }
+            Assert.Single(log.ToString().Split("NullReferenceException").Skip(1));
+        }
+
+        [Fact]
+        public void TheSignShowsAQueuedMessageCentredOnItsDots()
+        {
+            using var game = Loco(Enumerable.Range(0, 350).Select(i => (object)new { type = "UnityEngine.MeshRenderer", child = $"Sign/Dot.{i:000}" })
+                .Append(new { type = "GP38Scripts.DotMatrix.DotMatrixDisplay", child = "Sign", onTexture = "lit" }).ToArray());
+            game.Execute("frames 1");
+            Assert.Equal(string.Join("\n", "..........#...#.#####.#.....#......###............", "..........#...#.#.....#.....#.....#...#...........",
+                "..........#...#.#.....#.....#.....#...#...........", "..........#####.####..#.....#.....#...#...........",
+                "..........#...#.#.....#.....#.....#...#...........", "..........#...#.#.....#.....#.....#...#...........",
+                "..........#...#.#####.#####.#####..###............"), game.Execute("sign Hello"));
+        }
+
+        [Fact]
+        public void TheRunningNumberShowsTheKeysNumberRightAligned()
+        {
+            using var game = Loco(new { type = "RollingStock.RunningNumberRenderer", child = "Number", digitParents = new[] { "N0", "N1", "N2", "N3" },
+                digitMeshes = Enumerable.Range(0, 10).Select(d => $"D{d}") });
+            string Shown() => string.Join(" ", new[] { "N0", "N1", "N2", "N3" }.Select(n => Child(n).Cast<Transform>().SingleOrDefault(d => d.gameObject.activeSelf)?.name[..2] ?? "-"));
+            game.Execute("key RunningNumber = 472");
+            Assert.Equal("- D4 D7 D2", Shown());
+            game.Execute("key RunningNumber = 7");
+            Assert.Equal("- - - D7", Shown());
+        }
+
+        [Fact]
+        public void TheAttachmentFollowsTheCouplerAtItsChosenEnd()
+        {
+            using var game = Loco(new { type = "RollingStock.Coupler", child = "FrontCoupler", end = "F", localPosition = new[] { 0f, 0.5f, 6f } },
+                new { type = "RollingStock.Coupler", child = "RearCoupler", end = "R", localPosition = new[] { 0f, 0.5f, -6f } },
+                new { type = "GP38Scripts.CouplerAttachment", child = "Plow", attachToEnd = "R", positionOffset = new { x = 0f, y = -0.2f, z = -0.5f },
+                    rotationOffset = new { x = 0f, y = 180f, z = 0f } });
+            game.Execute("frames 10");
+            Assert.Equal("(0.00, 0.30, -6.50)", Child("Plow").position.ToString());
+            Assert.EndsWith("turned 0 180 0", Part(game, "Plow"));
+            Child("RearCoupler").localPosition = new Vector3(0f, 0.5f, -7f);
+            game.Execute("frames 1");
+            Assert.Equal("(0.00, 0.30, -7.50)", Child("Plow").position.ToString());
         }
     }
 }

@@ -55,8 +55,7 @@ namespace GP38Scripts.MUHose
 
         private void Awake()
         {
-            // Must be found before Start runs. The search and Update both use it without a null
-            // check.
+            // Must be found before Start runs. The search uses it without a null check.
             _locomotive = GetComponentInParent<BaseLocomotive>();
             if (_locomotive == null)
             {
@@ -316,7 +315,7 @@ namespace GP38Scripts.MUHose
                 // Time.time and not on frame count.
                 _nextUpdateTime = Time.time + updateInterval;
 
-                var airSystem = _locomotive.locomotiveControl.air as LocomotiveAirSystem;
+                var airSystem = _locomotive?.locomotiveControl.air as LocomotiveAirSystem;
                 if (airSystem != null)
                 {
                     bool hasMU = airSystem.IsMuEnabled;
