@@ -10,7 +10,7 @@ namespace Host
     public sealed partial class Session
     {
         /// <summary>Clicks the selected car's pickable on the child of that name, with Shift and/or Ctrl held; runs a frame
-        /// and shows its tooltip and the car's keys.</summary>
+        /// and shows its tooltip and the car's keys; then lets go (another frame), showing the keys again if that changed them.</summary>
         [HostWord("pickable")]
         private static string Pickable(string line)
         {
@@ -28,9 +28,16 @@ namespace Host
             pickable.Activate(new PickableActivateEvent { IsShiftDown = words.Contains("shift"), IsControlDown = words.Contains("ctrl") });
             Engine.RunFrame();
             var tooltip = pickable.TooltipInfo;
-            return $"{tooltip.Title}: {tooltip.Text}\n  keys: " + string.Join(", ", car.KeyValueObject.Keys.OrderBy(k => k, System.StringComparer.Ordinal)
-                .Select(key => $"{key}={car.KeyValueObject[key]}"));
+            string pressed = Keys(car);
+            // The mouse button comes up: a part that acts only while held lets go.
+            pickable.Deactivate();
+            Engine.RunFrame();
+            string released = Keys(car);
+            return $"{tooltip.Title}: {tooltip.Text}\n  keys: {pressed}" + (released == pressed ? "" : $"\n  released: {released}");
         }
+
+        private static string Keys(Car car) => string.Join(", ", car.KeyValueObject.Keys.OrderBy(k => k, System.StringComparer.Ordinal)
+            .Select(key => $"{key}={car.KeyValueObject[key]}"));
 
         /// <summary>A cab control writes the selected car's key: "key name = value" (true/false, an integer, a number or
         /// text); runs a frame.</summary>

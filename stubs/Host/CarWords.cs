@@ -75,6 +75,9 @@ namespace Host
         private static string Describe(Component component) => component switch
         {
             DecalProjector d => string.Create(CultureInfo.InvariantCulture, $"DecalProjector size {d.size} pivot {d.pivot} draw distance {d.drawDistance} material {d.material?.name} {(d.enabled ? "on" : "off")}"),
+            SkinnedMeshRenderer s => "SkinnedMeshRenderer materials " + string.Join(", ", s.sharedMaterials.Select(m =>
+                $"{m?.name} ({m?.shader.name}{(m?.Properties.Values.GetValueOrDefault("_WearNoise") is Texture wear ? ", " + wear.name : "")})")),
+            AudioSource s when s.outputAudioMixerGroup != null => $"AudioSource to {s.outputAudioMixerGroup.name}",
             Renderer r => $"{r.GetType().Name} material {r.sharedMaterial?.name}{(r.sharedMaterial?.mainTexture is { } t ? " texture " + t.name : "")}",
             Light l => string.Create(CultureInfo.InvariantCulture, $"Light intensity {l.intensity:0.##}"),
             Collider c => $"{c.GetType().Name} {(c.enabled ? "on" : "off")}",

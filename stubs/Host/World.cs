@@ -36,6 +36,7 @@ namespace Host
             game.AddComponent<StateManager>().PlayerAccess = Enum.Parse<AuthorizationRequirement>((string?)world["player"]?["access"] ?? "LeadPartner");
             game.AddComponent<EventSystem>();
             game.AddComponent<Audio.AudioController>();
+            game.AddComponent<CarShaderHelper>();
             LoadPlayer(world, game);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Model;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -167,6 +168,53 @@ namespace Mods.Tests
             Child("RearCoupler").localPosition = new Vector3(0f, 0.5f, -7f);
             game.Execute("frames 1");
             Assert.Equal("(0.00, 0.30, -7.50)", Child("Plow").position.ToString());
+        }
+
+        [Fact]
+        public void ChildAudioSourcesGoToTheLocomotiveMixerGroup()
+        {
+            using var game = Loco(new { type = "UnityEngine.AudioSource", child = "Horn/Chime" }, "GP38Scripts.AudioSourceInitializer");
+            game.Execute("frames 1");
+            string inspect = game.Execute("inspect");
+            Assert.Contains("Loop A on [AudioSource to Locomotive]", inspect);
+            Assert.Contains("Chime on [AudioSource to Locomotive]", inspect);
+        }
+
+        [Fact]
+        public void PlayingSourcesAreLoggedEveryFiveSeconds()
+        {
+            using var game = Loco(new { type = "GP38Scripts.AudioDebugLogger", child = "Debug" });
+            var output = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                game.Execute("frames 330");
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+            Assert.Equal(3, log.ToString().Split("Audio Source Playing: PrimeMoverLoop\nVolume: 1\nLoop: False\nPitch: 1\nSpatial Blend: 0\nAttached GameObject: Loop A").Length - 1);
+        }
+
+        [Fact]
+        public void MaterialsOnTheSharedCarShaderGetTheGamesCarShaderAndWearTextures()
+        {
+            // The shared shader's name, as the part's own code matches it.
+            string shared = Regex.Match(File.ReadAllText(Path.Combine(Start.Root, "001_GP38Scripts", "src", "SkinnedMeshShaderHelper.cs")), "shader.name == \"([^\"]+)\"").Groups[1].Value;
+            using var game = Loco(new { type = "UnityEngine.SkinnedMeshRenderer", child = "Body", sharedMaterials = new object[] { new { name = "paint", shader = new { name = shared } }, new { name = "glass" } } },
+                new { type = "SkinnedMeshShaderHelper", child = "Body" });
+            game.Execute("frames 1");
+            Assert.EndsWith("[SkinnedMeshRenderer materials paint (Car Shader, Wear Noise), glass (Standard), SkinnedMeshShaderHelper]", Part(game, "Body"));
+        }
+
+        [Fact]
+        public void TheSkipButtonHoldsSkipForwardWhilePressed()
+        {
+            using var game = Loco(new { type = "GP38Scripts.SkipForwardButton", child = "Skip" });
+            game.Execute("frames 1");
+            Assert.EndsWith("keys: SkipForward=True\n  released: SkipForward=False", game.Execute("pickable Skip"));
         }
     }
 }
