@@ -42,6 +42,15 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void NightLightsWithoutATurbineSoundStillGoOutAtSix()
+        {
+            using var game = Loco(new { type = "UnityEngine.Light", child = "Night" },
+                new { type = "GP38Scripts.AutoLightController", controlledLights = new[] { "Night" }, enableFlash = false });
+            game.Execute("wait 31");
+            Assert.EndsWith("[Light intensity 0]", Part(game, "Night"));
+        }
+
+        [Fact]
         public void AKeyFadesItsClipInAndOutAndTheEnhancedEmitterRunsStartLoopAndEndFromAKeyTrueAtLoad()
         {
             using var game = Loco(new { type = "UnityEngine.AudioSource", child = "Bell", clip = "bell" },
@@ -141,6 +150,17 @@ namespace Mods.Tests
                 "..........#...#.#.....#.....#.....#...#...........", "..........#####.####..#.....#.....#...#...........",
                 "..........#...#.#.....#.....#.....#...#...........", "..........#...#.#.....#.....#.....#...#...........",
                 "..........#...#.#####.#####.#####..###............"), game.Execute("sign Hello"));
+        }
+
+        [Fact]
+        public void AMessageWiderThanTheSignHoldsAtTheLeftThenSlidesUntilItsEndShows()
+        {
+            using var game = Loco(Enumerable.Range(0, 350).Select(i => (object)new { type = "UnityEngine.MeshRenderer", child = $"Sign/Dot.{i:000}" })
+                .Append(new { type = "GP38Scripts.DotMatrix.DotMatrixDisplay", child = "Sign", onTexture = "lit" }).ToArray());
+            game.Execute("frames 1");
+            Assert.StartsWith("#...#.#####.#.....#......###........#...#..###..##\n", game.Execute("sign HELLO WORLD"));
+            game.Execute("frames 45");
+            Assert.StartsWith("..#......###........#...#..###..####..#.....###...\n", game.Execute("sign"));
         }
 
         [Fact]

@@ -75,16 +75,15 @@ namespace GP38Scripts
             }
             else
             {
+                // Flares start off so they don't show before the schedule first reports a state.
+                UpdateLensFlareState(false);
+                SetupSchedule();
                 if (turbineAudio == null)
                 {
                     Debug.LogError("Turbine AudioSource not assigned.");
                 }
                 else
                 {
-                    // Flares start off so they don't show before the schedule first reports a
-                    // state.
-                    UpdateLensFlareState(false);
-                    SetupSchedule();
                     StartCoroutine(MonitorBrakePressure());
                 }
             }
@@ -223,9 +222,9 @@ namespace GP38Scripts
                 }
             }
 
-            // turbineAudio is read here with no null check; Start only launches the monitor when
-            // it is set, but the schedule can call in regardless.
-            float startSpeed = turbineAudio.pitch;
+            // Start only launches the monitor when turbineAudio is set, but the schedule calls in
+            // regardless.
+            float startSpeed = turbineAudio != null ? turbineAudio.pitch : basePlaybackSpeed;
             // Set at the start of the fade, so ApplyCurrentSpeed uses the lit pitch for the whole
             // fade in.
             isFlashOn = lightOn;
