@@ -29,7 +29,7 @@ namespace Mods.Tests
             string.Join(" | ", game.Execute("loco").Split('\n').Where(line => line.StartsWith($"  {name}: ")).Select(line => line[(name.Length + 4)..]));
 
         [Fact]
-        public void TheMarsLightSwingsInAFigureEightAndTheStrobeTurnsAtItsRpm()
+        public void TheMarsLightSwingsEitherSideOfItsAxisAndTheStrobeTurnsAtItsRpm()
         {
             using var game = Loco(new { type = "MarsLightController", child = "Mars", amplitude = 20f, rotationAxis = "Y" },
                 new { type = "GP38Scripts.StrobeLightRotator", child = "Strobe", rotationSpeedRPM = 30f });
@@ -140,11 +140,13 @@ namespace Mods.Tests
             Assert.Single(log.ToString().Split("NullReferenceException").Skip(1));
         }
 
+        private static readonly object[] SignParts = Enumerable.Range(0, 350).Select(i => (object)new { type = "UnityEngine.MeshRenderer", child = $"Sign/Dot.{i:000}" })
+            .Append(new { type = "GP38Scripts.DotMatrix.DotMatrixDisplay", child = "Sign", onTexture = "lit" }).ToArray();
+
         [Fact]
         public void TheSignShowsAQueuedMessageCentredOnItsDots()
         {
-            using var game = Loco(Enumerable.Range(0, 350).Select(i => (object)new { type = "UnityEngine.MeshRenderer", child = $"Sign/Dot.{i:000}" })
-                .Append(new { type = "GP38Scripts.DotMatrix.DotMatrixDisplay", child = "Sign", onTexture = "lit" }).ToArray());
+            using var game = Loco(SignParts);
             game.Execute("frames 1");
             Assert.Equal(string.Join("\n", "..........#...#.#####.#.....#......###............", "..........#...#.#.....#.....#.....#...#...........",
                 "..........#...#.#.....#.....#.....#...#...........", "..........#####.####..#.....#.....#...#...........",
@@ -155,8 +157,7 @@ namespace Mods.Tests
         [Fact]
         public void AMessageWiderThanTheSignHoldsAtTheLeftThenSlidesUntilItsEndShows()
         {
-            using var game = Loco(Enumerable.Range(0, 350).Select(i => (object)new { type = "UnityEngine.MeshRenderer", child = $"Sign/Dot.{i:000}" })
-                .Append(new { type = "GP38Scripts.DotMatrix.DotMatrixDisplay", child = "Sign", onTexture = "lit" }).ToArray());
+            using var game = Loco(SignParts);
             game.Execute("frames 1");
             Assert.StartsWith("#...#.#####.#.....#......###........#...#..###..##\n", game.Execute("sign HELLO WORLD"));
             game.Execute("frames 45");
