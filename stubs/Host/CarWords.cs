@@ -65,7 +65,9 @@ namespace Host
             {
                 var components = child.gameObject.GetComponentsInChildren<Component>(true)
                     .Where(c => c.gameObject == child.gameObject && c is not Transform).Select(Describe);
-                lines.Add($"{indent}{child.name} {(child.gameObject.activeSelf ? "on" : "off")} [{string.Join(", ", components)}]");
+                var turn = child.localEulerAngles;
+                lines.Add($"{indent}{child.name} {(child.gameObject.activeSelf ? "on" : "off")} [{string.Join(", ", components)}]"
+                    + (child.localRotation.Equals(Quaternion.identity) ? "" : string.Create(CultureInfo.InvariantCulture, $" turned {turn.x:0.#} {turn.y:0.#} {turn.z:0.#}")));
                 AddParts(lines, child, "  " + indent);
             }
         }
@@ -73,9 +75,14 @@ namespace Host
         private static string Describe(Component component) => component switch
         {
             DecalProjector d => string.Create(CultureInfo.InvariantCulture, $"DecalProjector size {d.size} pivot {d.pivot} draw distance {d.drawDistance} material {d.material?.name} {(d.enabled ? "on" : "off")}"),
+            SkinnedMeshRenderer s => "SkinnedMeshRenderer materials " + string.Join(", ", s.sharedMaterials.Select(m =>
+                $"{m?.name} ({m?.shader.name}{(m?.Properties.Values.GetValueOrDefault("_WearNoise") is Texture wear ? ", " + wear.name : "")})")),
+            AudioSource s when s.outputAudioMixerGroup != null => $"AudioSource to {s.outputAudioMixerGroup.name}",
             Renderer r => $"{r.GetType().Name} material {r.sharedMaterial?.name}{(r.sharedMaterial?.mainTexture is { } t ? " texture " + t.name : "")}{(r.sharedMaterial?.Properties.Values.GetValueOrDefault("_BaseColor") is Color tint ? " tint #" + ColorUtility.ToHtmlStringRGB(tint) : "")}",
             Light l => string.Create(CultureInfo.InvariantCulture, $"Light intensity {l.intensity:0.##}"),
             Collider c => $"{c.GetType().Name} {(c.enabled ? "on" : "off")}",
+            Animation a => $"Animation {a.clip?.name}{(a.isPlaying ? " playing" : "")}",
+            RollingStock.ContinuousControls.RadialAnimatedControl t => $"RadialAnimatedControl {(t.enabled ? "on" : "off")}{(t.CheckAuthorized() ? "" : ", unauthorized")}",
             DecalProjectorHelper h => $"DecalProjectorHelper {(h.Registered ? "registered" : "unregistered")}",
             _ => component.GetType().Name
         };
