@@ -96,7 +96,8 @@ namespace Host
             lines.Add("  keys: " + string.Join(", ", locomotive.KeyValueObject.Keys.OrderBy(k => k, StringComparer.Ordinal)
                 .Select(key => $"{key}={locomotive.KeyValueObject[key]}")));
             lines.AddRange(locomotive.GetComponentsInChildren<AudioSource>(true).Select(source => string.Format(Invariant, "  {0}: {1} {2}, pitch {3:F3}",
-                source.gameObject.name, source.clip?.name ?? "(no clip)", source.isPlaying ? "playing" : "stopped", source.pitch)));
+                source.gameObject.name, source.clip?.name ?? "(no clip)", source.isPlaying ? "playing" : "stopped", source.pitch)
+                + (source.LastOneShot is { } shot ? ", played once " + shot.name : "")));
             return string.Join("\n", lines);
         }
     }

@@ -94,14 +94,18 @@ namespace UnityEngine
             isPlaying = false;
         }
 
-        /// <summary>Plays the clip once over the source's own: nothing to keep, it is not heard.</summary>
+        /// <summary>Plays the clip once over the source's own: kept as the last one played, it is not heard.</summary>
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
+            LastOneShot = clip;
         }
 
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var curve) ? curve : new AnimationCurve();
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
+
+        /// <summary>The clip PlayOneShot played last (the host shows it).</summary>
+        public AudioClip? LastOneShot { get; private set; }
     }
 
     public static class AudioSettings

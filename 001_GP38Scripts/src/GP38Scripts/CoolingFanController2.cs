@@ -53,10 +53,10 @@ namespace GP38Scripts
         private IDisposable _stateObserverFanStatus;
 
         /// <summary>
-        /// Update copies this flag into isCoolingFan2On each frame, and nothing shown ever sets it
-        /// to true.
+        /// Update copies this flag into isCoolingFan2On each frame: the fan runs at the engine's
+        /// RPM, with no temperature or engine-run switch.
         /// </summary>
-        private bool _CoolingFan2 = false;
+        private bool _CoolingFan2 = true;
 
         private void Start()
         {

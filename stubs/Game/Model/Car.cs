@@ -364,6 +364,15 @@ namespace Model
 
         /// <summary>Pounds the locomotive pulled with in the last frame (negative in reverse).</summary>
         public float TractiveEffort { get; protected set; }
+
+        /// <summary>Metres per second the driving wheels turn at: the car's speed, taken each frame.</summary>
+        private float _wheelVelocity;
+
+        protected new void Update()
+        {
+            base.Update();
+            _wheelVelocity = velocity;
+        }
     }
 
     public class DieselLocomotive : BaseLocomotive
