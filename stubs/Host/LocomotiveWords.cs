@@ -97,6 +97,7 @@ namespace Host
                 .Select(key => $"{key}={locomotive.KeyValueObject[key]}")));
             lines.AddRange(locomotive.GetComponentsInChildren<AudioSource>(true).Select(source => string.Format(Invariant, "  {0}: {1} {2}, pitch {3:F3}",
                 source.gameObject.name, source.clip?.name ?? "(no clip)", source.isPlaying ? "playing" : "stopped", source.pitch)
+                + (source.volume != 1f ? string.Format(Invariant, ", volume {0:F3}", source.volume) : "")
                 + (source.LastOneShot is { } shot ? ", played once " + shot.name : "")));
             return string.Join("\n", lines);
         }

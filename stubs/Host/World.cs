@@ -164,9 +164,9 @@ namespace Host
                 }
                 return values;
             }
-            if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject)) && value.Type == JTokenType.String)
+            if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject) || type.IsInterface) && value.Type == JTokenType.String)
             {
-                // A component or object field names the car's child that carries it.
+                // A component, interface or object field names the car's child that carries it.
                 var child = car.Find((string)value!)?.gameObject ?? new GameObject((string)value!);
                 child.transform.SetParent(car);
                 return type == typeof(GameObject) ? child

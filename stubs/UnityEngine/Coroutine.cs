@@ -64,7 +64,8 @@ namespace UnityEngine
                 }
                 if (!more)
                 {
-                    _stack.Pop();
+                    // A routine that stopped itself has an empty stack already.
+                    _stack.TryPop(out _);
                     continue;
                 }
                 switch (top.Current)

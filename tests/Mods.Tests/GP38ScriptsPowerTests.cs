@@ -4,17 +4,12 @@ using Model;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Mods.Tests
 {
     /// <summary>001's power, air, exhaust, gauge and brake-sound scripts, which only the locomotive prefab attaches.</summary>
     public class GP38ScriptsPowerTests
     {
-        private readonly ITestOutputHelper output;
-
-        public GP38ScriptsPowerTests(ITestOutputHelper output) => this.output = output;
-
         private static Host.Session Loco(params object[] parts)
         {
             var game = Start.Game(changeWorld: world =>
@@ -90,6 +85,117 @@ namespace Mods.Tests
             game.Execute("frames 180");
             Assert.Contains("CoolingFanRPM_Fan2=83.68421, CoolingFanStatus_Fan2=True", game.Execute("loco"));
             Assert.Contains("Fan2Sound: (no clip) stopped, pitch 0.335", game.Execute("loco"));
+        }
+
+        [Fact]
+        public void EachEngineStartGivesOneSmokeBurstThatRampsDown()
+        {
+            using var game = Loco(new { type = "RollingStock.Steam.SteamChuffParticleController", child = "Smoke" }, "GP38Scripts.GP38SmokeController");
+            var smoke = Diesel.GetComponentInChildren<RollingStock.Steam.SteamChuffParticleController>(true)!;
+            var effort = typeof(RollingStock.Steam.SteamChuffParticleController).GetField("_targetTractiveEffort", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            string Smoke() => $"{(smoke.gameObject.activeSelf ? "on" : "off")} {(smoke.isStopped ? "stopped" : "emitting")} {effort.GetValue(smoke)}";
+            Assert.Equal("off stopped 0", Smoke());
+            game.Execute("key EngStart = true");
+            game.Execute("frames 160");
+            Assert.Equal("on emitting 0.05", Smoke());
+            // 10 s at the top, then 2 s down to nothing, and off 5 s later.
+            game.Execute("frames 315");
+            Assert.InRange((float)effort.GetValue(smoke)!, 0.02f, 0.035f);
+            game.Execute("frames 200");
+            Assert.Equal("off stopped 0", Smoke());
+            game.Execute("key EngStart = false");
+            game.Execute("key EngStart = true");
+            game.Execute("frames 160");
+            Assert.Equal("off stopped 0", Smoke());
+            game.Execute("key EngStop = true");
+            game.Execute("key EngStart = false");
+            game.Execute("key EngStart = true");
+            game.Execute("frames 160");
+            Assert.Equal("on emitting 0.05", Smoke());
+        }
+
+        [Fact]
+        public void TheExhaustPlaysTheNotchLoopAtTheEnginesPitchLoudWithTheAmpsAndStopsWithoutFuel()
+        {
+            using var game = Loco(new { type = "Audio.ExhaustAudioController", sourceA = "ExhaustA", sourceB = "ExhaustB", notchLoops = Enumerable.Range(0, 9).Select(n => $"loop{n}"),
+                transitionsUp = Enumerable.Range(0, 8).Select(n => $"up{n}"), transitionsDown = Enumerable.Range(0, 8).Select(n => $"down{n}") });
+            Assert.Contains("ExhaustB: loop0 playing, pitch 1.000, volume 0.000", game.Execute("loco"));
+            // Up one notch: its transition, then the loop, each faded in over 0.25 s; 150 A of 1500 is a tenth of 0.75.
+            game.Execute("throttle 1");
+            Assert.Contains("ExhaustA: up0 playing", game.Execute("loco"));
+            game.Execute("frames 20");
+            Assert.Contains("ExhaustB: loop1 playing, pitch 1.000, volume 0.075", game.Execute("loco"));
+            Assert.DoesNotContain("Exhaust", string.Join("\n", game.Execute("fuel empty").Split('\n').Where(line => line.Contains(" playing"))));
+            // Refuelled in notch 4, the loop starts audible, at the engine sound's pitch.
+            Diesel.transform.Find("Engine Sound/Loop A")!.GetComponent<AudioSource>()!.pitch = 1.02f;
+            game.Execute("throttle 4");
+            Assert.Contains("loop4 playing, pitch 1.020, volume 0.413", game.Execute("fuel full"));
+        }
+
+        private static Transform Child(string name) => Diesel.transform.Find(name)!;
+
+        [Fact]
+        public void TheBrakeAirflowAndLoadNeedlesFollowTheCabHookupTheFlowAndTheAmps()
+        {
+            using var game = Loco(new { type = "RollingStock.Gauge", child = "BC" }, new { type = "RollingStock.LocomotiveCabControlsHookup", child = "Cab", brakeCylinder = "BC" },
+                new { type = "GP38Scripts.AirBrakeGaugeController", child = "BCGauge", needle = "BCNeedle", selectedGauge = "brakeCylinder", scaleDifferenceRotation = 10, maxRotation = 160 },
+                new { type = "GP38Scripts.AirflowGauge", child = "Airflow", rotationObject = "AirflowNeedle", audioSource = "AirflowSound" },
+                new { type = "GP38Scripts.DieselStats", child = "LoadMeter" });
+            var air = Diesel.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
+            air.BrakeCylinder.Pressure = 50f;
+            air.anglecockFlowA = 50f;
+            air.trainBrakePressure = air.brakeFeedValvePressure;
+            game.Execute("frames 20");
+            Assert.Equal(50f, Child("BCNeedle").localEulerAngles.x, 0.1f);
+            // Half the airflow gauge's 100 with the train line charged to the feed valve: the needle half way, the sound (50 - 5) / 195.
+            Assert.Equal(354.21f, Child("AirflowNeedle").localEulerAngles.z, 0.1f);
+            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.231", game.Execute("loco"));
+            air.trainBrakePressure = 70f;
+            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("frames 1") + game.Execute("loco"));
+            // Full amps swing the load meter to its stop, and in neutral it reads nothing.
+            game.Execute("key reverser = 1");
+            game.Execute("throttle 8");
+            Assert.Equal(136.49f, Child("LoadMeter").localEulerAngles.z, 0.1f);
+            game.Execute("key reverser = 0");
+            Assert.Equal(334.52f, Child("LoadMeter").localEulerAngles.z, 0.1f);
+        }
+
+        [Fact]
+        public void TheDigitalSpeedometerShowsTheWheelSpeedWhileRunningAndTheButtonCyclesTheMphChangeDisplay()
+        {
+            string[] digits = { "S1", "S2", "SP", "M10", "M1", "M01", "M100", "MNeg", "MDP" };
+            var numbers = Enumerable.Range(0, 10).Select(n => $"n{n}");
+            using var game = Loco(digits.Select(d => (object)new { type = "UnityEngine.MeshRenderer", child = d, sharedMaterial = "digit" })
+                .Append(new { type = "RollingStock.Gauge", child = "Speed" }).Append(new { type = "RollingStock.LocomotiveCabControlsHookup", child = "Cab", speedometer = "Speed" })
+                .Append(new { type = "GP38Scripts.DigitalSpeedometer", child = "Speedometer", digit1 = "S1", digit2 = "S2", decimalPoint = "SP", numberTextures = numbers, decimalTexture = "dot" })
+                .Append(new { type = "MPHChangeDisplay", child = "Change", digitTens = "M10", digitOnes = "M1", digitTenths = "M01", digitHundreds = "M100", negativeSign = "MNeg",
+                    decimalPoint = "MDP", numberTextures = numbers, negativeTexture = "minus" }).ToArray());
+            string Shown(params string[] names) => string.Join(" ", names.Select(d => Child(d).gameObject.activeSelf ? Child(d).GetComponent<Renderer>()!.material!.mainTexture?.name switch { null => "-", "" => "blank", var n => n } : "off"));
+            Diesel.velocity = 7.25f / 2.23694f;
+            game.Execute("frames 31");
+            Assert.Equal("blank blank off blank blank blank off off off", Shown(digits));
+            // Running: 7.2 mph; the change display's first second counts from the 0 it started at, past its 99.9.
+            game.Execute("key EngRun = true");
+            game.Execute("frames 31");
+            Assert.Equal("n7 n2 dot n9 n9 n9 off off -", Shown(digits));
+            Diesel.velocity = 7.75f / 2.23694f;
+            game.Execute("frames 31");
+            Assert.Equal("n7 n7 dot n3 n0 n0 off off -", Shown(digits));
+            // The button: feet run (7.75 mph is 11.4 ft a second), then the count is kept, then back to mph a minute.
+            game.Execute("key digitalsbutton = true");
+            game.Execute("frames 124");
+            Assert.Equal("n0 n0 n4 n5 off off", Shown("M10", "M1", "M01", "M100", "MNeg", "MDP"));
+            game.Execute("key digitalsbutton = true");
+            Diesel.velocity = 0f;
+            game.Execute("frames 62");
+            Assert.Equal("n0 n0 n4 n5", Shown("M10", "M1", "M01", "M100"));
+            Assert.Contains("digitalsFeet=45, digitalsMode=2, digitalsbutton=False", game.Execute("loco"));
+            game.Execute("key digitalsbutton = true");
+            game.Execute("frames 31");
+            // Back to mph a minute, from the 7.75 mph it last saw to the stop: past -99.9.
+            Assert.Equal("n9 n9 n9 off minus -", Shown("M10", "M1", "M01", "M100", "MNeg", "MDP"));
+            game.Execute("key EngRun = false");
+            Assert.Equal("blank blank off blank blank blank off off off", Shown(digits));
         }
     }
 }

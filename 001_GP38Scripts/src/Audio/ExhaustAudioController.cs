@@ -203,6 +203,7 @@ namespace Audio
         { 
             // Starts straight into the current notch loop, with no fade-in.
             PlayNext(notchLoops[Notch], true);
+            SwapSources();
             var lastNotch = Notch;
             while (true)
             {

@@ -381,10 +381,11 @@ namespace Model
 
         public PrimeMover primeMover => GetComponent<PrimeMover>()!;
 
-        /// <summary>The prime mover comes with the locomotive's prefab (LocomotivePrefab).</summary>
+        /// <summary>The prime mover and its engine-sound player come with the locomotive's prefab (LocomotivePrefab); set up, it knows its player.</summary>
         public override void FinishSetup()
         {
             base.FinishSetup();
+            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
         }
 
         private void Start()
@@ -393,7 +394,6 @@ namespace Model
             {
                 primeMover.startingTractiveEffort = (int)definition.StartingTractiveEffort;
             }
-            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
         }
 
         /// <summary>Each frame the engine-sound player follows the throttle; the car moves as a car does.</summary>

@@ -1,4 +1,5 @@
-// Stand-in for the game's cab gauges: each shows a value; a locomotive's cab hookup holds its gauges and controls.
+// Stand-in for the game's cab gauges: each shows a value; a locomotive's cab hookup holds its gauges and controls and
+// feeds the gauges each frame.
 using UnityEngine;
 
 namespace RollingStock
@@ -17,5 +18,30 @@ namespace RollingStock
         public IGauge? mainReservoir;
         public IGauge? speedometer;
         public Component? throttle;
+
+        /// <summary>Each frame the cab's gauges show their locomotive's air pressures and speed.</summary>
+        private void Update()
+        {
+            var car = GetComponentInParent<Model.Car>();
+            var air = car?.air;
+            Show(brakeCylinder, air?.BrakeCylinder.Pressure);
+            Show(brakePipe, air?.BrakeLine.Pressure);
+            Show(mainReservoir, (air as Model.Physics.LocomotiveAirSystem)?.MainReservoir.Pressure);
+            Show(speedometer, car?.VelocityMphAbs);
+        }
+
+        private static void Show(IGauge? gauge, float? value)
+        {
+            if (gauge is Gauge dial && value is { } reading)
+            {
+                dial.Value = reading;
+            }
+        }
+    }
+
+    /// <summary>A cab dial: shows what its locomotive's hookup reads for it.</summary>
+    public class Gauge : MonoBehaviour, IGauge
+    {
+        public float Value { get; internal set; }
     }
 }
