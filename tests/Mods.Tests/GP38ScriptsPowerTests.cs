@@ -10,10 +10,12 @@ namespace Mods.Tests
     /// <summary>001's power, air, exhaust, gauge and brake-sound scripts, which only the locomotive prefab attaches.</summary>
     public class GP38ScriptsPowerTests
     {
+        private static Action<JObject> WithParts(params object[] parts) => world =>
+            world["cars"]!.First(car => (string)car["id"]! == "loco-diesel")["parts"] = JArray.FromObject(parts);
+
         private static Host.Session Loco(params object[] parts)
         {
-            var game = Start.Game(changeWorld: world =>
-                world["cars"]!.First(car => (string)car["id"]! == "loco-diesel")["parts"] = JArray.FromObject(parts));
+            var game = Start.Game(changeWorld: WithParts(parts));
             game.Execute("select loco-diesel");
             game.Execute("frames 1");
             return game;
@@ -196,6 +198,59 @@ namespace Mods.Tests
             Assert.Equal("n9 n9 n9 off minus -", Shown("M10", "M1", "M01", "M100", "MNeg", "MDP"));
             game.Execute("key EngRun = false");
             Assert.Equal("blank blank off blank blank blank off off off", Shown(digits));
+        }
+
+        [Fact]
+        public void TheBrakeSoundsPlayWhileThePipeMovesWhileBrakingSlowlyAndWhenTheIndependentReleases()
+        {
+            using var game = Loco(new { type = "RollingStock.Gauge", child = "BC" }, new { type = "RollingStock.Gauge", child = "Speed" },
+                new { type = "RollingStock.LocomotiveCabControlsHookup", child = "Cab", brakeCylinder = "BC", speedometer = "Speed" },
+                new { type = "UnityEngine.AudioSource", child = "AutoBrake" }, new { type = "GP38Scripts.AutomaticBrakeSoundController", child = "AutoBrake", automaticAirBrakeLoop = "exhaust" },
+                new { type = "GP38Scripts.BrakeSquealController", child = "Squeal", squealClip = "squeal" },
+                new { type = "GP38Scripts.IndBrakeRel", child = "Release", pressureSoundClip = "hiss" });
+            var air = Diesel.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
+            game.Execute("frames 20");
+            // The automatic brake: the train line away from the feed valve, air flowing; still once it is back.
+            air.trainBrakePressure = 70f;
+            air.anglecockFlowA = 75f;
+            Assert.Contains("AutoBrake: exhaust playing", game.Execute("frames 30") + game.Execute("loco"));
+            air.trainBrakePressure = air.brakeFeedValvePressure;
+            Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 31") + game.Execute("loco"));
+            // Squeal below 20 mph with the cylinder applied, louder with its pressure (36 of 72 psi), higher below 3 mph.
+            air.BrakeCylinder.Pressure = 36f;
+            Diesel.velocity = 10f / 2.23694f;
+            game.Execute("frames 31");
+            Diesel.velocity = 2f / 2.23694f;
+            Assert.Contains("Squeal: squeal playing, pitch 1.033, volume 0.500", game.Execute("frames 2") + game.Execute("loco"));
+            Diesel.velocity = 25f / 2.23694f;
+            Assert.Contains("Squeal: squeal stopped", game.Execute("frames 31") + game.Execute("loco"));
+            // The independent applied silences the release hiss; released, it hisses.
+            game.Execute("key locoBrake = 0.5");
+            Assert.Contains("Release: hiss stopped", game.Execute("frames 31") + game.Execute("loco"));
+            Assert.Contains("Release: hiss playing", game.Execute("key locoBrake = 0") + game.Execute("loco"));
+        }
+
+        [Fact]
+        public void TheHornTakesTheChosenCustomHornAndTheOriginalWhenTurnedOffOrDisabled()
+        {
+            using var game = Start.Game(changeWorld: WithParts(new { type = "Audio.HornPlayer", child = "Horn" }, new { type = "Audio.LocomotiveAudio", horn = "Horn" },
+                new { type = "GP38Scripts.HornAudioManager", child = "HornManager", lowHornClips = new[] { "low0", "low1" }, highHornClips = new[] { "high0", "high1" } }));
+            var horn = Diesel.GetComponentInChildren<Audio.HornPlayer>()!;
+            (horn.profile.layers[0].clip, horn.profile.layers[1].clip) = (new AudioClip("stock low"), new AudioClip("stock high"));
+            game.Execute("select loco-diesel");
+            Assert.Contains("Horn A: low0 stopped, pitch 1.000\n  Horn B: high0", game.Execute("frames 2") + game.Execute("loco"));
+            Assert.Equal("GP38CustomHornProfile", horn.profile.name);
+            game.Execute("key horntype = 1");
+            Assert.Contains("Horn A: low1 stopped, pitch 1.000\n  Horn B: high1", game.Execute("loco"));
+            // customhornenabled true is the original horn (its log says "Custom horn disabled").
+            game.Execute("key customhornenabled = true");
+            Assert.Contains("Horn A: stock low stopped, pitch 1.000\n  Horn B: stock high", game.Execute("loco"));
+            game.Execute("key customhornenabled = false");
+            Assert.Contains("Horn A: low1", game.Execute("loco"));
+            Diesel.transform.Find("HornManager")!.gameObject.SetActive(false);
+            Assert.Contains("Horn A: stock low stopped, pitch 1.000\n  Horn B: stock high", game.Execute("frames 1") + game.Execute("loco"));
+            Diesel.transform.Find("HornManager")!.gameObject.SetActive(true);
+            Assert.Contains("Horn A: low1", game.Execute("frames 1") + game.Execute("loco"));
         }
     }
 }

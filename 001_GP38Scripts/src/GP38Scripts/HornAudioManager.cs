@@ -363,9 +363,7 @@ namespace GP38Scripts
         {
             if (hornPlayer != null && originalProfile != null)
             {
-                // Only the profile is restored here. Sources keep the custom clips until the next
-                // refresh.
-                hornPlayer.profile = originalProfile;
+                RevertToOriginalHorn();
                 Debug.Log($"HornAudioManager: Reverted to original horn profile for {parentCar.DisplayName}");
             }
         }
