@@ -113,7 +113,7 @@ namespace Host
         /// <summary>
         /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
-        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component or
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component, interface or
         /// GameObject field (a light, a source...), the car's child of that name carrying it.
         /// </summary>
         private static void AddParts(Car car, JToken? parts, Func<string, Type?> partType)
