@@ -87,6 +87,10 @@ namespace Mods.Tests
             game.Execute("frames 180");
             Assert.Contains("CoolingFanRPM_Fan2=83.68421, CoolingFanStatus_Fan2=True", game.Execute("loco"));
             Assert.Contains("Fan2Sound: (no clip) stopped, pitch 0.335", game.Execute("loco"));
+            Assert.NotEqual(Quaternion.identity, Child("Fan2").localRotation);
+            Diesel.GetComponent<Model.Physics.PrimeMover>()!.running = false;
+            game.Execute("frames 160");
+            Assert.Contains("CoolingFanRPM_Fan2=0, CoolingFanStatus_Fan2=True", game.Execute("loco"));
         }
 
         [Fact]
