@@ -205,13 +205,14 @@ namespace Mods.Tests
         }
 
         [Fact]
-        public void TheBrakeSoundsPlayWhileThePipeMovesWhileBrakingSlowlyAndWhenTheIndependentReleases()
+        public void TheBrakeSoundsPlayWhileThePipeMovesWhileBrakingSlowlyAndAsTheIndependentMoves()
         {
             using var game = Loco(new { type = "RollingStock.Gauge", child = "BC" }, new { type = "RollingStock.Gauge", child = "Speed" },
                 new { type = "RollingStock.LocomotiveCabControlsHookup", child = "Cab", brakeCylinder = "BC", speedometer = "Speed" },
                 new { type = "UnityEngine.AudioSource", child = "AutoBrake" }, new { type = "GP38Scripts.AutomaticBrakeSoundController", child = "AutoBrake", automaticAirBrakeLoop = "exhaust" },
                 new { type = "GP38Scripts.BrakeSquealController", child = "Squeal", squealClip = "squeal" },
-                new { type = "GP38Scripts.IndBrakeRel", child = "Release", pressureSoundClip = "hiss" });
+                new { type = "GP38Scripts.IndBrakeRel", child = "Release", pressureSoundClip = "hiss" },
+                new { type = "GP38Scripts.LocomotiveBrakeSound", child = "LocoBrake", brakeSoundClip = "bail" });
             var air = Diesel.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
             game.Execute("frames 20");
             // The automatic brake: the train line away from the feed valve, air flowing; still once it is back.
@@ -232,6 +233,9 @@ namespace Mods.Tests
             game.Execute("key locoBrake = 0.5");
             Assert.Contains("Release: hiss stopped", game.Execute("frames 31") + game.Execute("loco"));
             Assert.Contains("Release: hiss playing", game.Execute("key locoBrake = 0") + game.Execute("loco"));
+            // The locomotive brake's own clip below -0.1.
+            air.locomotiveBrakePressure = -1f;
+            Assert.Contains("LocoBrake: bail playing", game.Execute("frames 1") + game.Execute("loco"));
         }
 
         [Fact]
