@@ -114,7 +114,7 @@ namespace Host
         /// <summary>
         /// The components a car's prefab carries besides the game's own (a part's scripts): each a type name, or an
         /// object {"type", optional "child" (put on a child object of that name), field: value...}. A string given for
-        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component or
+        /// an engine object field (a clip, texture, material...) is a blank placeholder of that name; for a component, interface or
         /// GameObject field (a light, a source...), the car's child of that name carrying it.
         /// A child may be a path ("Handbrake/Wheel"); "localPosition": [x, y, z] places it.
         /// </summary>
@@ -169,9 +169,9 @@ namespace Host
                 }
                 return values;
             }
-            if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject)) && value.Type == JTokenType.String)
+            if ((typeof(UnityEngine.Component).IsAssignableFrom(type) || type == typeof(GameObject) || type.IsInterface) && value.Type == JTokenType.String)
             {
-                // A component or object field names the car's child that carries it.
+                // A component, interface or object field names the car's child that carries it.
                 var child = Child(car, (string)value!).gameObject;
                 return type == typeof(GameObject) ? child
                     : child.GetComponents<UnityEngine.Component>().OrderBy(c => c is Transform).FirstOrDefault(type.IsInstanceOfType) ?? child.AddComponent(type);

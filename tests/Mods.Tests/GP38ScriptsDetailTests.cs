@@ -60,17 +60,17 @@ namespace Mods.Tests
             game.Execute("key blower = true");
             game.Execute("key bell = true");
             game.Execute("frames 14");
-            Assert.Equal("bell playing, pitch 1.000, volume 0.50", Sources(game, "Bell"));
-            Assert.Equal("spinup playing, pitch 1.000, volume 0.53 | (no clip) stopped, pitch 1.000, volume 1.00", Sources(game, "Blower"));
+            Assert.Equal("bell playing, pitch 1.000, volume 0.500", Sources(game, "Bell"));
+            Assert.Equal("spinup playing, pitch 1.000, volume 0.533 | (no clip) stopped, pitch 1.000, volume 1.000", Sources(game, "Blower"));
             game.Execute("key bell = false");
             game.Execute("frames 90");
-            Assert.Equal("bell stopped, pitch 1.000, volume 0.00", Sources(game, "Bell"));
-            Assert.Equal("spinup stopped, pitch 1.000, volume 0.00 | spin playing, pitch 1.000, volume 1.00", Sources(game, "Blower"));
+            Assert.Equal("bell stopped, pitch 1.000, volume 0.000", Sources(game, "Bell"));
+            Assert.Equal("spinup stopped, pitch 1.000, volume 0.000 | spin playing, pitch 1.000, volume 1.000", Sources(game, "Blower"));
             game.Execute("key blower = false");
             game.Execute("frames 15");
-            Assert.Equal("spindown playing, pitch 1.000, volume 1.00 | spin stopped, pitch 1.000, volume 0.00", Sources(game, "Blower"));
+            Assert.Equal("spindown playing, pitch 1.000, volume 1.000 | spin stopped, pitch 1.000, volume 0.000", Sources(game, "Blower"));
             game.Execute("frames 60");
-            Assert.Equal("spindown stopped, pitch 1.000, volume 0.00 | spin stopped, pitch 1.000, volume 0.00", Sources(game, "Blower"));
+            Assert.Equal("spindown stopped, pitch 1.000, volume 0.000 | spin stopped, pitch 1.000, volume 0.000", Sources(game, "Blower"));
         }
 
         [Fact]

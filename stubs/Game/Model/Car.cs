@@ -365,6 +365,15 @@ namespace Model
 
         /// <summary>Pounds the locomotive pulled with in the last frame (negative in reverse).</summary>
         public float TractiveEffort { get; protected set; }
+
+        /// <summary>Metres per second the driving wheels turn at: the car's speed, taken each frame.</summary>
+        private float _wheelVelocity;
+
+        protected new void Update()
+        {
+            base.Update();
+            _wheelVelocity = velocity;
+        }
     }
 
     public class DieselLocomotive : BaseLocomotive
@@ -373,10 +382,11 @@ namespace Model
 
         public PrimeMover primeMover => GetComponent<PrimeMover>()!;
 
-        /// <summary>The prime mover comes with the locomotive's prefab (LocomotivePrefab).</summary>
+        /// <summary>The prime mover and its engine-sound player come with the locomotive's prefab (LocomotivePrefab); set up, it knows its player.</summary>
         public override void FinishSetup()
         {
             base.FinishSetup();
+            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
         }
 
         private void Start()
@@ -385,7 +395,6 @@ namespace Model
             {
                 primeMover.startingTractiveEffort = (int)definition.StartingTractiveEffort;
             }
-            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
         }
 
         /// <summary>Each frame the engine-sound player follows the throttle; the car moves as a car does.</summary>
