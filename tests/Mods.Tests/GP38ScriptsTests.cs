@@ -235,6 +235,17 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void AStartWithoutAStartupClipUnmutesTheEngineSound()
+        {
+            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Startup));
+            game.Execute("select loco-diesel");
+            game.Execute("frames 40");
+            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 200");
+            Assert.Contains("Loop A: PrimeMoverLoop playing", game.Execute("loco"));
+        }
+
+        [Fact]
         public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnored()
         {
             using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));

@@ -215,6 +215,10 @@ public class StartupAudioPlayer : MonoBehaviour
                 yield return new WaitForSeconds(remainingTime);
             }
         }
+        else
+        {
+            UnmutePrimeMoverAudio();
+        }
 
         // Complete startup sequence
         primeMover.notch = 1;
