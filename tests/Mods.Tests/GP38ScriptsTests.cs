@@ -389,5 +389,26 @@ namespace Mods.Tests
             Assert.Contains("[Label] Sand System: inactive\n[Label] Sand Level: 0.0 / 100", game.Execute("screen"));
             Assert.Equal("False 0", $"{Keys("loco-diesel")["sand"]} {Keys("loco-diesel")["sandLevel"]}");
         }
+
+        [Fact]
+        public void LocomotiveStatsShowTheTemperatureOfTheLocomotiveSelectedNow()
+        {
+            object Temperature(float f) => new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = f, ambientTemperature = f };
+            using var game = Start.Game(changeWorld: world =>
+            {
+                WithParts("loco-diesel", "CustomizableGP38Base", Temperature(180))(world);
+                WithParts("rs3-1", "CustomizableGP38Base", Temperature(120))(world);
+            });
+            game.Execute("select loco-diesel");
+            game.Execute("frames 2");
+            game.Execute("press f11");
+            game.Execute("click Locomotive Stats");
+            Assert.Contains("[Label] Engine Temperature: 18", game.Execute("frames 1") + game.Execute("screen"));
+            game.Execute("select rs3-1");
+            game.Execute("frames 2");
+            string stats = game.Execute("screen");
+            Assert.Contains("[Label] BRYS 201\n", stats);
+            Assert.Contains("[Label] Engine Temperature: 12", stats);
+        }
     }
 }

@@ -228,10 +228,9 @@ namespace GP38Scripts.F11GUI
 
         private void UpdateEngineTemperatureData()
         {
-            // The component lookup runs only once per initialization. It is not repeated when the
-            // selected locomotive changes, so the cached component can belong to the previous
-            // unit.
-            if (manager.HasCustomizableGP38Base && !engineTempInitialized)
+            // The component is looked up again whenever it does not belong to the selected
+            // locomotive (also each frame while that locomotive has none).
+            if (manager.HasCustomizableGP38Base && (!engineTempInitialized || (engtemp as Component)?.GetComponentInParent<Model.BaseLocomotive>() != manager.SelectedLocomotive))
             {
                 // Get the engine temperature sim if available
                 engtemp = manager.SelectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
