@@ -99,9 +99,9 @@ namespace Host
             }
             var consist = car.EnumerateCoupled().ToList();
             float mph = Math.Min(float.Parse(words[1], CultureInfo.InvariantCulture), consist.Min(c => c.maxSpeedMph));
-            consist.ForEach(c => c.VelocityMph = mph);
+            consist.ForEach(c => c.velocity = mph / 2.23694f);
             string answer = Wait(double.Parse(words[2], CultureInfo.InvariantCulture));
-            consist.ForEach(c => c.VelocityMph = 0);
+            consist.ForEach(c => c.velocity = 0);
             return answer;
         }
 

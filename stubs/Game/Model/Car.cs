@@ -177,9 +177,6 @@ namespace Model
         /// <summary>The fastest the car may go; FinishSetup sets it.</summary>
         public float maxSpeedMph;
 
-        /// <summary>The speed asked of the car; it moves at most at maxSpeedMph.</summary>
-        public float VelocityMph { get; set; }
-
         /// <summary>1 new, wearing down as the car moves.</summary>
         public float Condition { get; private set; } = 1f;
 
@@ -199,10 +196,10 @@ namespace Model
         /// <summary>Oil used for moving that many meters: a car's oil lasts 200 km.</summary>
         public float OilUseForMovement(float meters) => meters / 200_000f;
 
-        /// <summary>Moves the car at its speed (capped at maxSpeedMph) for this frame's game seconds.</summary>
+        /// <summary>Wears the car for its speed (capped at maxSpeedMph) over this frame's game seconds.</summary>
         protected void Update()
         {
-            float mph = Mathf.Max(0f, System.Math.Min(VelocityMph, maxSpeedMph));
+            float mph = System.Math.Min(VelocityMphAbs, maxSpeedMph);
             float meters = mph * 0.44704f * Time.deltaTime * Game.TimeWeather.TimeMultiplier;
             Condition = Mathf.Max(0f, Condition - WearForMovement(meters));
             Oiled = Mathf.Max(0f, Oiled - OilUseForMovement(meters));

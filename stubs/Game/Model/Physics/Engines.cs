@@ -52,7 +52,7 @@ namespace Model.Physics
 
         private void PeriodicUpdate(float dt)
         {
-            if (GetComponent<Car>() is { VelocityMph: > 0 })
+            if (GetComponent<Car>() is { VelocityMphAbs: > 0 })
             {
                 FuelUsed += FuelConsumptionRate * dt;
             }
@@ -107,7 +107,7 @@ namespace Model.Physics
 
         private void PeriodicUpdate(float dt)
         {
-            if (GetComponent<Car>() is { VelocityMph: > 0 })
+            if (GetComponent<Car>() is { VelocityMphAbs: > 0 })
             {
                 CoalUsed += CoalConsumptionRate * dt;
                 WaterUsed += WaterConsumptionRate * dt;
