@@ -15,8 +15,7 @@ namespace Mods.Tests
     {
         private static Host.Session Loco(params object[] parts)
         {
-            var game = Start.Game(changeWorld: world =>
-                world["cars"]!.First(car => (string)car["id"]! == "loco-diesel")["parts"] = JArray.FromObject(parts));
+            var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", parts));
             game.Execute("select loco-diesel");
             return game;
         }

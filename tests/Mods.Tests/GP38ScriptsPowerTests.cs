@@ -1,7 +1,5 @@
-using System;
 using System.Linq;
 using Model;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -10,12 +8,9 @@ namespace Mods.Tests
     /// <summary>001's power, air, exhaust, gauge and brake-sound scripts, which only the locomotive prefab attaches.</summary>
     public class GP38ScriptsPowerTests
     {
-        private static Action<JObject> WithParts(params object[] parts) => world =>
-            world["cars"]!.First(car => (string)car["id"]! == "loco-diesel")["parts"] = JArray.FromObject(parts);
-
         private static Host.Session Loco(params object[] parts)
         {
-            var game = Start.Game(changeWorld: WithParts(parts));
+            var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", parts));
             game.Execute("select loco-diesel");
             game.Execute("frames 1");
             return game;
@@ -241,7 +236,7 @@ namespace Mods.Tests
         [Fact]
         public void TheHornTakesTheChosenCustomHornAndTheOriginalWhenTurnedOffOrDisabled()
         {
-            using var game = Start.Game(changeWorld: WithParts(new { type = "Audio.HornPlayer", child = "Horn" }, new { type = "Audio.LocomotiveAudio", horn = "Horn" },
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", new { type = "Audio.HornPlayer", child = "Horn" }, new { type = "Audio.LocomotiveAudio", horn = "Horn" },
                 new { type = "GP38Scripts.HornAudioManager", child = "HornManager", lowHornClips = new[] { "low0", "low1" }, highHornClips = new[] { "high0", "high1" } }));
             var horn = Diesel.GetComponentInChildren<Audio.HornPlayer>()!;
             (horn.profile.layers[0].clip, horn.profile.layers[1].clip) = (new AudioClip("stock low"), new AudioClip("stock high"));

@@ -10,10 +10,6 @@ namespace Mods.Tests
 {
     public class GP38ScriptsTests
     {
-        /// <summary>The world with prefab parts (type names, or objects with fields) on a car.</summary>
-        private static Action<JObject> WithParts(string carId, params object[] parts) => world =>
-            world["cars"]!.First(car => (string)car["id"]! == carId)["parts"] = JArray.FromObject(parts);
-
         private const string Override = "GP38Scripts.RealisticPrimeMover.TractiveEffortOverride";
 
         /// <summary>The rest of the autopilot's orders, as the engine controls keep them.</summary>
@@ -52,7 +48,7 @@ namespace Mods.Tests
         [Fact]
         public void DisablingRemovesEveryPatchAndKeepsTheObjectsWhileEnablingAgainAddsABuildShop()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Override));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", Override));
             game.Execute("select loco-diesel");
             game.Execute("reverser 1");
             Assert.Contains("notch 3, reverser 1, 497 rpm, 600 A, 0.0 mph, tractive effort 50000 lb", game.Execute("throttle 3"));
@@ -70,7 +66,7 @@ namespace Mods.Tests
         [Fact]
         public void AutopilotModesLightTheDitchLightsAndGyralightAsTheOptionsSay()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "GP38Scripts.AIHeadlightAccessoryController"));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", "GP38Scripts.AIHeadlightAccessoryController"));
             game.Execute("select loco-diesel");
             game.Execute("frames 1");
             game.Execute("ai road");
@@ -107,7 +103,7 @@ namespace Mods.Tests
         {
             using var game = Start.Game(changeWorld: world =>
             {
-                WithParts("loco-diesel", "GP38Scripts.SpecialPrimeMoverModifier",
+                Start.WithParts("loco-diesel", "GP38Scripts.SpecialPrimeMoverModifier",
                     new { type = "GP38Scripts.CustomPrimeMoverAudioProfile", notchLoops = Enumerable.Range(0, 9).Select(n => $"notch{n}") })(world);
                 ((JArray)world["cars"]!).Add(JObject.FromObject(new { id = "loco-plain", definition = "gp7", mark = "BRYS", number = "102" }));
             });
@@ -131,8 +127,8 @@ namespace Mods.Tests
         {
             using var game = Start.Game(changeWorld: world =>
             {
-                WithParts("loco-diesel", new { type = Override, customTractiveEffort = 50000, physicsScaling = 0.7 })(world);
-                WithParts("loco-steam", new { type = Override, customTractiveEffort = 40000 })(world);
+                Start.WithParts("loco-diesel", new { type = Override, customTractiveEffort = 50000, physicsScaling = 0.7 })(world);
+                Start.WithParts("loco-steam", new { type = Override, customTractiveEffort = 40000 })(world);
             });
             game.Execute("select loco-diesel");
             Assert.Contains("tractive effort 35000 lb", game.Execute("reverser 1"));
@@ -150,8 +146,8 @@ namespace Mods.Tests
         {
             using var game = Start.Game(changeWorld: world =>
             {
-                WithParts("loco-diesel", new { type = Override, customTractiveEffort = 50000 }, "GP38Scripts.RealisticPrimeMover.TractiveEffortController")(world);
-                WithParts("loco-steam", new { type = Override, enableOverride = false })(world);
+                Start.WithParts("loco-diesel", new { type = Override, customTractiveEffort = 50000 }, "GP38Scripts.RealisticPrimeMover.TractiveEffortController")(world);
+                Start.WithParts("loco-steam", new { type = Override, enableOverride = false })(world);
             });
             game.Execute("select loco-steam");
             game.Execute("throttle 0.5");
@@ -178,7 +174,7 @@ namespace Mods.Tests
         [Fact]
         public void AutoInitializeStartsANewLocomotiveAndLeavesItRunning()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer, "GP38Scripts.QOL.LocomotiveInitializer"));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer, "GP38Scripts.QOL.LocomotiveInitializer"));
             game.Execute("select loco-diesel");
             game.Execute("frames 100");
             Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=False, EngStart=True, isoswitchkv=True\n", game.Execute("loco"));
@@ -191,7 +187,7 @@ namespace Mods.Tests
         [Fact]
         public void AutoInitializeGoesOnAfterThirtySecondsWithoutTheEngineRunningAndNotWhenTurnedOff()
         {
-            using (var game = Start.Game(changeWorld: WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
+            using (var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
             {
                 game.Execute("select loco-diesel");
                 game.Execute("frames 900");
@@ -201,7 +197,7 @@ namespace Mods.Tests
             }
             string mods = Start.CopyMods();
             File.WriteAllText(Path.Combine(mods, "GP38Scripts", "Settings.xml"), "<Settings><enableLocomotiveInitializer>false</enableLocomotiveInitializer></Settings>");
-            using (var game = Start.Game(mods, WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
+            using (var game = Start.Game(mods, Start.WithParts("loco-diesel", "GP38Scripts.QOL.LocomotiveInitializer")))
             {
                 game.Execute("select loco-diesel");
                 game.Execute("frames 200");
@@ -212,7 +208,7 @@ namespace Mods.Tests
         [Fact]
         public void EngStartRunsTheStartSequenceAndEngStopTheStopSequence()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer));
             game.Execute("select loco-diesel");
             game.Execute("frames 40");
             Assert.Contains("notch 0, reverser 0, 0 rpm", game.Execute("loco"));
@@ -237,7 +233,7 @@ namespace Mods.Tests
         [Fact]
         public void AStartWithoutAStartupClipUnmutesTheEngineSound()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Startup));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", Startup));
             game.Execute("select loco-diesel");
             game.Execute("frames 40");
             Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
@@ -248,7 +244,7 @@ namespace Mods.Tests
         [Fact]
         public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnored()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer));
             Keys("loco-diesel")["EngRun"] = KeyValue.Runtime.Value.Bool(true);
             game.Execute("select loco-diesel");
             game.Execute("frames 20");
@@ -269,7 +265,7 @@ namespace Mods.Tests
         [Fact]
         public void F11OpensTheToolbarWhoseTabsWriteTheCabKeysAndShowTheReadouts()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Gp38Switches));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", Gp38Switches));
             game.Execute("select loco-diesel");
             game.Execute("frames 2");
             string toolbar = game.Execute("press f11");
@@ -299,7 +295,7 @@ namespace Mods.Tests
         [Fact]
         public void IsolationHoldsTheEngineSoundAtIdleTheLampFollowsItAndTheGeneratorFieldGoesToTheTrailingUnit()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", Gp38Switches));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", Gp38Switches));
             TrainController.Shared.CarForId("loco-steam")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!.IsMuEnabled = true;
             game.Execute("select loco-diesel");
             game.Execute("frames 2");
@@ -327,7 +323,7 @@ namespace Mods.Tests
         [Fact]
         public void TheInspectorOfACustomizableLocomotiveHasABuildButtonOpeningTheBuildShop()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base"));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", "CustomizableGP38Base"));
             Assert.Equal("[Window] SOU 2001", game.Execute("inspector box-1"));
             Assert.Equal("[Window] BRYS 101\n[Button] Build", game.Execute("inspector loco-diesel"));
             Assert.Contains("[Window] Build Shop\n[Label] BRYS 101\n[Section] Presets\n", game.Execute("click Build"));
@@ -347,7 +343,7 @@ namespace Mods.Tests
                     new { label = "Height", keyName = "ditchheight", type = 2, maxValue = 1, defaultSliderValue = 0.5, dependentKey = "ditchlights", dependentValue = true }
                 } } }
             };
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", "CustomizableGP38Base", parts));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", "CustomizableGP38Base", parts));
             game.Execute("inspector loco-diesel");
             Assert.Contains("[Section] Cab\n[Dropdown] Horn = Single [Single | Double]\n[Toggle] Ditch Lights = False\n[Section] Presets\n", game.Execute("click Build"));
             game.Execute("set Horn = Double");
@@ -360,7 +356,7 @@ namespace Mods.Tests
         [Fact]
         public void TheCompressorLimitsFollowTheEngineAndTheLeakLowersTheMainReservoir()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", StartupPlayer, "Model.Physics.DeadAirControl", "GP38Scripts.AirLeakageController"));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer, "Model.Physics.DeadAirControl", "GP38Scripts.AirLeakageController"));
             var air = TrainController.Shared.CarForId("loco-diesel")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
             game.Execute("frames 150");
             Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
@@ -379,7 +375,7 @@ namespace Mods.Tests
         [Fact]
         public void SandingFollowsTheSandKeySpendsTheSandAndStopsWhenItRunsOut()
         {
-            using var game = Start.Game(changeWorld: WithParts("loco-diesel", new { type = "GP38Scripts.RealisticPrimeMover.LocomotiveSandSystem", sandConsumptionRate = 60 }));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", new { type = "GP38Scripts.RealisticPrimeMover.LocomotiveSandSystem", sandConsumptionRate = 60 }));
             game.Execute("select loco-diesel");
             game.Execute("frames 2");
             Keys("loco-diesel")["sand"] = KeyValue.Runtime.Value.Bool(true);
@@ -396,8 +392,8 @@ namespace Mods.Tests
             object Temperature(float f) => new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = f, ambientTemperature = f };
             using var game = Start.Game(changeWorld: world =>
             {
-                WithParts("loco-diesel", "CustomizableGP38Base", Temperature(180))(world);
-                WithParts("rs3-1", "CustomizableGP38Base", Temperature(120))(world);
+                Start.WithParts("loco-diesel", "CustomizableGP38Base", Temperature(180))(world);
+                Start.WithParts("rs3-1", "CustomizableGP38Base", Temperature(120))(world);
             });
             game.Execute("select loco-diesel");
             game.Execute("frames 2");

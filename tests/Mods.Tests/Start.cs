@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -31,6 +32,10 @@ namespace Mods.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, text);
         }
+
+        /// <summary>The world with prefab parts (type names, or objects with fields) on a car.</summary>
+        public static Action<JObject> WithParts(string carId, params object[] parts) => world =>
+            world["cars"]!.First(car => (string)car["id"]! == carId)["parts"] = JArray.FromObject(parts);
 
         public static Session Game(string? mods = null, Action<JObject>? changeWorld = null, Action<Host.ModLoadContext>? beforeMap = null)
         {
