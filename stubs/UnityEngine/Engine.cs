@@ -1,5 +1,5 @@
 // Stand-in for the engine's player loop: the host runs frames, each advancing the clock and
-// running Start/Update, coroutines and LateUpdate of the active behaviours, then what the game hooked on.
+// running FixedUpdate per fixed step due, Start/Update, coroutines and LateUpdate of the active behaviours, then what the game hooked on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +20,13 @@ namespace UnityEngine
         {
             Time.Advance();
             var behaviours = objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+            while (Time.NextFixedStep())
+            {
+                foreach (var behaviour in behaviours)
+                {
+                    behaviour.RunFrame("FixedUpdate");
+                }
+            }
             foreach (var behaviour in behaviours)
             {
                 behaviour.RunFrame("Update");

@@ -215,7 +215,8 @@ namespace Mods.Tests
             {
                 Console.SetOut(output);
             }
-            Assert.Equal(3, log.ToString().Split("Audio Source Playing: PrimeMoverLoop\nVolume: 1\nLoop: False\nPitch: 1\nSpatial Blend: 0\nAttached GameObject: Loop A").Length - 1);
+            // At 0 s the engine sound has not played yet (Start comes before the first fixed step), then at 5 and 10 s.
+            Assert.Equal(2, log.ToString().Split("Audio Source Playing: PrimeMoverLoop\nVolume: 1\nLoop: False\nPitch: 1\nSpatial Blend: 0\nAttached GameObject: Loop A").Length - 1);
         }
 
         [Fact]
