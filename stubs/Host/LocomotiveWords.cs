@@ -99,6 +99,7 @@ namespace Host
                 string.Format(Invariant, "{0}: {1}, {2:F1} mph, tractive effort {3:F0} lb, fuel {4}, autopilot {5}", locomotive.DisplayName,
                     controls, locomotive.VelocityMphAbs, locomotive.TractiveEffort, locomotive.HasFuel ? "yes" : "no", mode)
             };
+            lines.Add(AirGauges(locomotive));
             lines.Add("  keys: " + string.Join(", ", locomotive.KeyValueObject.Keys.OrderBy(k => k, StringComparer.Ordinal)
                 .Select(key => $"{key}={locomotive.KeyValueObject[key]}")));
             lines.AddRange(locomotive.GetComponentsInChildren<AudioSource>(true).Select(source => string.Format(Invariant, "  {0}: {1} {2}, pitch {3:F3}, volume {4:F3}",

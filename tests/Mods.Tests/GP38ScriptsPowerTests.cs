@@ -142,17 +142,18 @@ namespace Mods.Tests
                 new { type = "GP38Scripts.AirBrakeGaugeController", child = "BCGauge", needle = "BCNeedle", selectedGauge = "brakeCylinder", scaleDifferenceRotation = 10, maxRotation = 160 },
                 new { type = "GP38Scripts.AirflowGauge", child = "Airflow", rotationObject = "AirflowNeedle", audioSource = "AirflowSound" },
                 new { type = "GP38Scripts.DieselStats", child = "LoadMeter" });
-            var air = Diesel.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
-            air.BrakeCylinder.Pressure = 50f;
-            air.anglecockFlowA = 50f;
-            air.trainBrakePressure = air.brakeFeedValvePressure;
-            game.Execute("frames 20");
-            Assert.Equal(50f, Child("BCNeedle").localEulerAngles.x, 0.1f);
-            // Half the airflow gauge's 100 with the train line charged to the feed valve: the needle half way, the sound (50 - 5) / 195.
-            Assert.Equal(354.21f, Child("AirflowNeedle").localEulerAngles.z, 0.1f);
-            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.231", game.Execute("loco"));
-            air.trainBrakePressure = 70f;
-            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("frames 1") + game.Execute("loco"));
+            // The pipe charges with the main reservoir (1 psi a second), a fifth of the brake valve's full flow: of it the
+            // four cars behind take 16, shown while the train line stands at the feed valve; the sound (16 - 5) / 195.
+            game.Execute("frames 600");
+            Assert.Equal(317.35f, Child("AirflowNeedle").localEulerAngles.z, 0.1f);
+            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.056", game.Execute("loco"));
+            game.Execute("press f11");
+            Assert.Contains("[Label] Compressor: On\n[Label] Main Reservoir Pressure: 20 PSI", game.Execute("click Locomotive Stats"));
+            // The independent at 12 psi: the brake needle at 12 degrees; the automatic applied: no airflow shown.
+            game.Execute("brake 5 12");
+            game.Execute("frames 30");
+            Assert.Equal(12f, Child("BCNeedle").localEulerAngles.x, 0.1f);
+            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("loco"));
             // Full amps swing the load meter to its stop, and in neutral it reads nothing.
             game.Execute("key reverser = 1");
             game.Execute("throttle 8");
@@ -208,29 +209,23 @@ namespace Mods.Tests
                 new { type = "GP38Scripts.BrakeSquealController", child = "Squeal", squealClip = "squeal" },
                 new { type = "GP38Scripts.IndBrakeRel", child = "Release", pressureSoundClip = "hiss" },
                 new { type = "GP38Scripts.LocomotiveBrakeSound", child = "LocoBrake", brakeSoundClip = "bail" });
-            var air = Diesel.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
-            game.Execute("frames 20");
-            // The automatic brake: the train line away from the feed valve, air flowing; still once it is back.
-            air.trainBrakePressure = 70f;
-            air.anglecockFlowA = 75f;
-            Assert.Contains("AutoBrake: exhaust playing", game.Execute("frames 30") + game.Execute("loco"));
-            air.trainBrakePressure = air.brakeFeedValvePressure;
-            Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 31") + game.Execute("loco"));
-            // Squeal below 20 mph with the cylinder applied, louder with its pressure (36 of 72 psi), higher below 3 mph.
-            air.BrakeCylinder.Pressure = 36f;
+            // The pipe charged to 20 psi, then vented to the equalising 15: the loop plays while air flows, stops after.
+            game.Execute("frames 600");
+            Assert.Contains("AutoBrake: exhaust playing", game.Execute("brake 75") + game.Execute("frames 30") + game.Execute("loco"));
+            Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 60") + game.Execute("loco"));
+            // Squeal below 20 mph with the cylinder applied (5 psi reduced: 12.5 of 72 psi), higher below 3 mph.
             Diesel.velocity = 10f / 2.23694f;
             game.Execute("frames 31");
             Diesel.velocity = 2f / 2.23694f;
-            Assert.Contains("Squeal: squeal playing, pitch 1.033, volume 0.500", game.Execute("frames 2") + game.Execute("loco"));
+            Assert.Contains("Squeal: squeal playing, pitch 1.033, volume 0.174", game.Execute("frames 2") + game.Execute("loco"));
             Diesel.velocity = 25f / 2.23694f;
             Assert.Contains("Squeal: squeal stopped", game.Execute("frames 31") + game.Execute("loco"));
             // The independent applied silences the release hiss; released, it hisses.
-            game.Execute("key locoBrake = 0.5");
+            game.Execute("brake 75 10");
             Assert.Contains("Release: hiss stopped", game.Execute("frames 31") + game.Execute("loco"));
-            Assert.Contains("Release: hiss playing", game.Execute("key locoBrake = 0") + game.Execute("loco"));
-            // The locomotive brake's own clip below -0.1.
-            air.locomotiveBrakePressure = -1f;
-            Assert.Contains("LocoBrake: bail playing", game.Execute("frames 1") + game.Execute("loco"));
+            Assert.Contains("Release: hiss playing", game.Execute("brake 75 0"));
+            // Bailing off: the locomotive brake's own clip.
+            Assert.Contains("LocoBrake: bail playing", game.Execute("brake 75 -1"));
         }
 
         [Fact]
@@ -254,6 +249,16 @@ namespace Mods.Tests
             Assert.Contains("Horn A: stock low stopped, pitch 1.000, volume 1.000\n  Horn B: stock high", game.Execute("frames 1") + game.Execute("loco"));
             Diesel.transform.Find("HornManager")!.gameObject.SetActive(true);
             Assert.Contains("Horn A: low1", game.Execute("frames 1") + game.Execute("loco"));
+        }
+
+        [Fact]
+        public void TheTurbineRunsWhileTheBrakePipeStandsAbove40Psi()
+        {
+            using var game = Loco(new { type = "UnityEngine.AudioSource", child = "Turbine", clip = "turbine" },
+                new { type = "GP38Scripts.AutoLightController", child = "NightLights", controlledLights = new[] { "Night" }, turbineAudio = "Turbine", enableFlash = false });
+            // The pipe charged with the main reservoir to 45 psi: playing, pitched a tenth of the way from 0.25 (40 psi) to 1 (90).
+            Assert.Contains("Turbine: turbine playing, pitch 0.325", game.Execute("frames 1350") + game.Execute("loco"));
+            Assert.Contains("Turbine: turbine stopped", game.Execute("brake 60") + game.Execute("frames 90") + game.Execute("loco"));
         }
     }
 }

@@ -354,22 +354,22 @@ namespace Mods.Tests
         }
     
         [Fact]
-        public void TheCompressorLimitsFollowTheEngineAndTheLeakLowersTheMainReservoir()
+        public void TheCompressorRunsOnlyWithTheEngineRunAndAStoppedEnginesCylinderFollowsTheLeakingReservoirDown()
         {
-            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer, "Model.Physics.DeadAirControl", "GP38Scripts.AirLeakageController"));
-            var air = TrainController.Shared.CarForId("loco-diesel")!.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
-            game.Execute("frames 150");
-            Keys("loco-diesel")["EngStart"] = KeyValue.Runtime.Value.Bool(true);
-            game.Execute("frames 150");
-            Assert.Equal((128f, 140f), (air.compressorLimitLower, air.compressorLimitUpper));
-            float rate = Keys("loco-diesel")["airleakagerate"].FloatValue;
-            Assert.InRange(rate, 0.1f, 1f);
-            air.MainReservoir.Pressure = 140f;
-            game.Execute("frames 30");
-            Assert.InRange(140f - air.MainReservoir.Pressure, rate / 60 * 5, rate / 60 * 9);
-            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
-            game.Execute("frames 2");
-            Assert.Equal((0f, 0f), (air.compressorLimitLower, air.compressorLimitUpper));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", "Model.Physics.DeadAirControl", "GP38Scripts.AirLeakageController"));
+            game.Execute("select loco-diesel");
+            game.Execute("key airleakagerate = 0.6");
+            // The prime mover turns, but without EngRun the limits are 0/0: no compressor.
+            Assert.Contains("main reservoir 0.0 psi, compressor off", game.Execute("frames 150") + game.Execute("loco"));
+            game.Execute("key EngStart = true");
+            game.Execute("key EngRun = true");
+            Assert.Contains("main reservoir 9.4 psi, compressor on", game.Execute("frames 300") + game.Execute("loco"));
+            // The independent fills the cylinder from the reservoir (9.5 psi); stopped, the reservoir leaks 0.6 / 60 psi each
+            // 0.15 s and the cylinder is equalised down with it.
+            game.Execute("brake 0 20");
+            game.Execute("key EngStop = true");
+            Assert.Contains("main reservoir 8.3 psi, compressor off, equalising 90.0, brake pipe 9.5, brake cylinder 8.4, loco brake 20.0",
+                game.Execute("frames 600") + game.Execute("loco"));
         }
     
         [Fact]

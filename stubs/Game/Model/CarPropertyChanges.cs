@@ -10,13 +10,7 @@ namespace Model
             car.KeyValueObject["handbrake"] = apply;
         }
 
-        /// <summary>Bleeds the car's brake cylinder, releasing its air brake.</summary>
-        public static void SetBleed(Car car)
-        {
-            if (car.air != null)
-            {
-                car.air.BrakeCylinder.Pressure = 0f;
-            }
-        }
+        /// <summary>Bleeds the car's brake cylinder and reservoir, releasing its air brake.</summary>
+        public static void SetBleed(Car car) => car.air?.Bleed();
     }
 }
