@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using KeyValue.Runtime;
 using Model;
 using Model.AI;
 using UnityEngine;
@@ -14,7 +15,8 @@ namespace Host
     {
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
-        /// <summary>Diesel: the throttle notch 0..8; steam: the regulator 0..1.</summary>
+        /// <summary>The cab's throttle writes the locomotive's key <c>throttle</c>, its lever 0..1: a diesel's notch 0..8
+        /// (an eighth a notch), a steam locomotive's regulator 0..1.</summary>
         [HostWord("throttle")]
         private string Throttle(string value) => WithLocomotive(locomotive =>
         {
@@ -24,29 +26,17 @@ namespace Host
             {
                 throw new ArgumentException("The throttle is locked.");
             }
-            if (locomotive is DieselLocomotive diesel)
-            {
-                diesel.primeMover.notch = Math.Clamp(int.Parse(value, Invariant), 0, 8);
-            }
-            else if (locomotive is SteamLocomotive steam)
-            {
-                steam.engine.regulator = Math.Clamp(float.Parse(value, Invariant), 0f, 1f);
-            }
+            float position = locomotive is DieselLocomotive ? Math.Clamp(int.Parse(value, Invariant), 0, 8) / 8f : Math.Clamp(float.Parse(value, Invariant), 0f, 1f);
+            locomotive.KeyValueObject.Set("throttle", Value.Float(position), SetValueOrigin.User);
         });
 
-        /// <summary>Diesel: -1, 0 or 1 (by the sign given); steam: the cut-off -1..1.</summary>
+        /// <summary>The cab's reverser writes the locomotive's key <c>reverser</c>: a diesel's -1, 0 or 1 (by the sign
+        /// given), a steam locomotive's cut-off -1..1.</summary>
         [HostWord("reverser")]
         private string Reverser(string value) => WithLocomotive(locomotive =>
         {
             float position = Math.Clamp(float.Parse(value, Invariant), -1f, 1f);
-            if (locomotive is DieselLocomotive diesel)
-            {
-                diesel.primeMover.reverser = Math.Sign(position);
-            }
-            else if (locomotive is SteamLocomotive steam)
-            {
-                steam.engine.reverser = position;
-            }
+            locomotive.KeyValueObject.Set("reverser", Value.Float(locomotive is DieselLocomotive ? Math.Sign(position) : position), SetValueOrigin.User);
         });
 
         /// <summary>The fuel runs out ("empty") or the locomotive is refuelled ("full").</summary>

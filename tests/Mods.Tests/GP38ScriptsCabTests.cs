@@ -114,10 +114,10 @@ namespace Mods.Tests
             }
             using var game = Loco(part);
             Assert.Equal("Locomotive", Child("Reverser").GetComponent<AudioSource>()!.outputAudioMixerGroup!.name);
-            Assert.Contains("Reverser: RevF playing", game.Execute("key reverser = 1") + game.Execute("loco"));
-            Assert.Contains("Reverser: FortoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
-            Assert.Contains("Reverser: RevR playing", game.Execute("key reverser = -1") + game.Execute("loco"));
-            Assert.Contains("Reverser: RevtoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
+            Assert.Contains("Reverser: RevF playing", game.Execute("reverser 1"));
+            Assert.Contains("Reverser: FortoC playing", game.Execute("reverser 0"));
+            Assert.Contains("Reverser: RevR playing", game.Execute("reverser -1"));
+            Assert.Contains("Reverser: RevtoC playing", game.Execute("reverser 0"));
         }
 
         [Fact]

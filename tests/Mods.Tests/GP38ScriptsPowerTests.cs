@@ -50,11 +50,11 @@ namespace Mods.Tests
             Diesel.WheelState = CarWheelState.Slipping;
             game.Execute("frames 31");
             Assert.Contains("32 A, 15.0 mph, tractive effort 1013 lb", game.Execute("loco"));
-            Assert.Contains("sandwheelslipcontrol=True, wheelLock=False, wheelSlip=True", game.Execute("loco"));
+            Assert.Contains("sandwheelslipcontrol=True, throttle=0.125, wheelLock=False, wheelSlip=True", game.Execute("loco"));
             Diesel.WheelState = CarWheelState.Tracking;
             game.Execute("frames 340");
             Assert.Contains("105 A, 15.0 mph, tractive effort 3375 lb", game.Execute("loco"));
-            Assert.Contains("sandwheelslipcontrol=False, wheelLock=False, wheelSlip=False", game.Execute("loco"));
+            Assert.Contains("sandwheelslipcontrol=False, throttle=0.125, wheelLock=False, wheelSlip=False", game.Execute("loco"));
             game.Execute("key isoswitchkv = true");
             Assert.Contains("notch 1, reverser 1, 315 rpm, 0 A, 15.0 mph, tractive effort 0 lb", game.Execute("loco"));
         }

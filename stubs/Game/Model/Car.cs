@@ -357,6 +357,13 @@ namespace Model
 
         public CarWheelState WheelState { get; set; }
 
+        /// <summary>The cab's throttle (its lever 0..1) and reverser (-1..1) write the locomotive's keys; it follows them.</summary>
+        protected void FollowControls(System.Action<float> throttle, System.Action<float> reverser)
+        {
+            KeyValueObject.Observe("throttle", value => throttle(Mathf.Clamp01(value.FloatValueOrDefault(0f))));
+            KeyValueObject.Observe("reverser", value => reverser(Mathf.Clamp(value.FloatValueOrDefault(0f), -1f, 1f)));
+        }
+
         /// <summary>The controls the crew (or the autopilot) works: here the locomotive's own air brakes.</summary>
         public BaseLocomotive locomotiveControl => this;
 
@@ -392,6 +399,7 @@ namespace Model
             {
                 primeMover.startingTractiveEffort = (int)definition.StartingTractiveEffort;
             }
+            FollowControls(throttle => primeMover.notch = Mathf.RoundToInt(throttle * 8), reverser => primeMover.reverser = System.Math.Sign(reverser));
         }
 
         /// <summary>Each frame the engine-sound player follows the throttle; the car moves as a car does.</summary>
@@ -424,6 +432,8 @@ namespace Model
         {
             base.FinishSetup();
         }
+
+        private void Start() => FollowControls(throttle => engine.regulator = throttle, reverser => engine.reverser = reverser);
 
         private void LateUpdate()
         {
