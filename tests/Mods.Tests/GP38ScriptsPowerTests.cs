@@ -46,17 +46,21 @@ namespace Mods.Tests
             Assert.Contains("played once down", game.Execute("frames 1") + game.Execute("loco"));
             game.Execute("frames 150");
             Assert.Contains("105 A, 15.0 mph, tractive effort 3375 lb", game.Execute("loco"));
-            // A slip cuts the effort to 30% in 1 s and sands; 3 s after it ends the effort comes back over 8 s.
-            Diesel.WheelState = CarWheelState.Slipping;
+            // Too light to hold even 30% of it (a quarter of 3000 lb), the wheels slip: the effort is cut to 30% in 1 s and
+            // sands; 3 s after the slip ends (its weight back) the effort comes back over 8 s.
+            Diesel.Definition.WeightEmpty = 3000f;
             game.Execute("frames 31");
             Assert.Contains("32 A, 15.0 mph, tractive effort 1013 lb", game.Execute("loco"));
             Assert.Contains("sandwheelslipcontrol=True, throttle=0.125, wheelLock=False, wheelSlip=True", game.Execute("loco"));
-            Diesel.WheelState = CarWheelState.Tracking;
+            Diesel.Definition.WeightEmpty = 248000f;
             game.Execute("frames 340");
             Assert.Contains("105 A, 15.0 mph, tractive effort 3375 lb", game.Execute("loco"));
             Assert.Contains("sandwheelslipcontrol=False, throttle=0.125, wheelLock=False, wheelSlip=False", game.Execute("loco"));
             game.Execute("key isoswitchkv = true");
             Assert.Contains("notch 1, reverser 1, 315 rpm, 0 A, 15.0 mph, tractive effort 0 lb", game.Execute("loco"));
+            // Braked hard (above 42 psi) while moving, the wheels lock.
+            Diesel.air!.BrakeCylinder.Pressure = 50f;
+            Assert.Contains("wheelLock=True, wheelSlip=False", game.Execute("frames 2") + game.Execute("loco"));
         }
 
         [Fact]

@@ -355,7 +355,18 @@ namespace Model
             }
         }
 
+        /// <summary>Set each frame: the rail holds 25% of the weight on the driving wheels (35% with sand on, key
+        /// <c>sand</c>); the wheels slip while the tractive effort is more, and lock while the car moves and its brake
+        /// shoes hold more (0.6% of the weight a psi in the brake cylinder: 30% at 50 psi).</summary>
         public CarWheelState WheelState { get; set; }
+
+        private CarWheelState WheelStateNow()
+        {
+            float adhesion = KeyValueObject["sand"].BoolValue ? 0.35f : 0.25f;
+            float onDrivers = Definition is SteamLocomotiveDefinition { WeightOnDrivers: > 0 } steam ? steam.WeightOnDrivers : Weight;
+            return VelocityMphAbs > 0 && (air?.BrakeCylinder.Pressure ?? 0f) * 0.006f > adhesion ? CarWheelState.Locked
+                : System.Math.Abs(TractiveEffort) > adhesion * onDrivers ? CarWheelState.Slipping : CarWheelState.Tracking;
+        }
 
         /// <summary>The cab's throttle (its lever 0..1) and reverser (-1..1) write the locomotive's keys; it follows them.</summary>
         protected void FollowControls(System.Action<float> throttle, System.Action<float> reverser)
@@ -377,6 +388,7 @@ namespace Model
         {
             base.Update();
             _wheelVelocity = velocity;
+            WheelState = WheelStateNow();
         }
     }
 
