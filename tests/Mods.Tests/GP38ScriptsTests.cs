@@ -406,5 +406,26 @@ namespace Mods.Tests
             Assert.Contains("[Label] BRYS 201\n", stats);
             Assert.Contains("[Label] Engine Temperature: 12", stats);
         }
+
+        [Fact]
+        public void ATrailingUnitShowsItsLeadInTheStatsAndLeavesIsolationAtTheLeadsNotch()
+        {
+            using var game = Start.Game(changeWorld: world =>
+            {
+                Start.WithParts("loco-diesel", Gp38Switches)(world);
+                ((JArray)world["cars"]!).Add(JObject.FromObject(new { id = "loco-lead", definition = "gp7", mark = "BRYS", number = "100" }));
+                ((JArray)world["consists"]![0]!).Insert(0, "loco-lead");
+            });
+            game.Execute("select loco-lead");
+            game.Execute("throttle 4");
+            game.Execute("select loco-diesel");
+            game.Execute("key CSER = true");
+            game.Execute("key isoswitchkv = true");
+            game.Execute("mu on");
+            game.Execute("press f11");
+            Assert.Contains("[Label] MU Status: Controlled by BRYS 100\n", game.Execute("click Locomotive Stats"));
+            game.Execute("key isoswitchkv = false");
+            Assert.Contains("notch 4,", game.Execute("loco"));
+        }
     }
 }

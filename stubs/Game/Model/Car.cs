@@ -368,6 +368,26 @@ namespace Model
                 : System.Math.Abs(TractiveEffort) > adhesion * onDrivers ? CarWheelState.Slipping : CarWheelState.Tracking;
         }
 
+        /// <summary>The locomotive whose controls this one follows in multiple unit: with its MU valve in, the first unit
+        /// with its valve out, coupled to it through units with theirs in; none otherwise. (Not private: the callers
+        /// reflect on the locomotive's own type.)</summary>
+        protected BaseLocomotive? FindMuSourceLocomotive()
+        {
+            var consist = EnumerateCoupled().ToList();
+            int at = consist.IndexOf(this);
+            foreach (int step in new[] { -1, 1 })
+            {
+                for (int i = at + step; air is LocomotiveAirSystem { IsMuEnabled: true } && i >= 0 && i < consist.Count && consist[i] is BaseLocomotive unit; i += step)
+                {
+                    if (unit.air is LocomotiveAirSystem { IsMuEnabled: false })
+                    {
+                        return unit;
+                    }
+                }
+            }
+            return null;
+        }
+
         /// <summary>The cab's throttle (its lever 0..1) and reverser (-1..1) write the locomotive's keys; it follows them.</summary>
         protected void FollowControls(System.Action<float> throttle, System.Action<float> reverser)
         {
