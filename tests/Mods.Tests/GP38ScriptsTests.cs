@@ -427,5 +427,18 @@ namespace Mods.Tests
             game.Execute("key isoswitchkv = false");
             Assert.Contains("notch 4,", game.Execute("loco"));
         }
+
+        [Fact]
+        public void SteamStatsShowTheBoilerTheEffortsAndTheDefinitionsFigures()
+        {
+            using var game = Start.Game();
+            game.Execute("select loco-steam");
+            game.Execute("throttle 0.5");
+            game.Execute("reverser 1");
+            game.Execute("press f11");
+            string stats = game.Execute("click Locomotive Stats");
+            Assert.Contains("[Label] Boiler Pressure: 200.0 PSI\n[Label] Max Tractive Effort: 44783.8\n[Label] Current Tractive Effort: 22391.9\n[Label] Efficiency: 50%", stats);
+            Assert.Contains("[Label] Heating Surface: 2800.00 Sq Ft\n[Label] Weight on Drivers: 186000 Lbs\n[Label] Driver Diameter : 55.12 Inches\n[Label] Piston Stroke : 30.00 Inches", stats);
+        }
     }
 }

@@ -459,10 +459,19 @@ namespace Model
     {
         public SteamEngine engine => GetComponent<SteamEngine>()!;
 
-        /// <summary>The steam engine comes with the locomotive's prefab (LocomotivePrefab).</summary>
+        private SteamLocomotiveDefinition SteamDefinition => (SteamLocomotiveDefinition)Definition;
+
+        private float DriverDiameterInches => SteamDefinition.Wheelsets[SteamDefinition.MainDriverIndex].Diameter * 39.3701f;
+
+        /// <summary>The steam engine comes with the locomotive's prefab (LocomotivePrefab); set up, it has its
+        /// definition's figures, its boiler at full pressure.</summary>
         public override void FinishSetup()
         {
             base.FinishSetup();
+            var definition = SteamDefinition;
+            (engine.pressure, engine.totalHeatingSurface, engine.weightOnDrivers) = (definition.MaximumBoilerPressure, definition.TotalHeatingSurface, definition.WeightOnDrivers);
+            (engine.driverDiameterInches, engine.pistonStrokeInches, engine.pistonDiameterInches) = (DriverDiameterInches, definition.PistonStrokeInches, definition.PistonDiameterInches);
+            engine.MaximumTractiveEffort = FullTractiveEffort(0f);
         }
 
         private void Start() => FollowControls(throttle => engine.regulator = throttle, reverser => engine.reverser = reverser);
@@ -470,17 +479,20 @@ namespace Model
         private void LateUpdate()
         {
             TractiveEffort = CalculateTractiveEffort(velocity * 2.23694f);
+            engine.tractiveEffort = System.Math.Abs(TractiveEffort);
         }
 
         /// <summary>Pounds: the starting effort (published, else the cylinder formula at full boiler pressure) times
         /// the regulator, signed and scaled by the reverser.</summary>
-        public float CalculateTractiveEffort(float signedVelocityMph)
+        public float CalculateTractiveEffort(float signedVelocityMph) =>
+            engine.regulator * engine.reverser * FullTractiveEffort(System.Math.Abs(signedVelocityMph));
+
+        private float FullTractiveEffort(float absMph)
         {
-            var definition = (SteamLocomotiveDefinition)Definition;
-            float starting = definition.PublishedTractiveEffort > 0 ? definition.PublishedTractiveEffort
+            var definition = SteamDefinition;
+            return definition.PublishedTractiveEffort > 0 ? definition.PublishedTractiveEffort
                 : TrainMath.TractiveEffort(new TrainMath.SteamEngineCharacteristics(2, definition.PistonDiameterInches, definition.PistonStrokeInches,
-                    definition.Wheelsets[definition.MainDriverIndex].Diameter * 39.3701f, definition.TotalHeatingSurface, null), System.Math.Abs(signedVelocityMph), definition.MaximumBoilerPressure);
-            return engine.regulator * engine.reverser * starting;
+                    DriverDiameterInches, definition.TotalHeatingSurface, null), absMph, definition.MaximumBoilerPressure);
         }
     }
 }
