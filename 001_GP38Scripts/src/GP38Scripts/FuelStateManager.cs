@@ -19,6 +19,8 @@ public class FuelStateManager : MonoBehaviour
     {
         locomotive = loco;
         primeMover = locomotive.GetComponentInChildren<PrimeMover>();
+        // The first player is the active one from the start, so the first fuel-out silences it too.
+        activePrimeMoverAudioPlayer = primeMover != null ? primeMover.GetComponentInChildren<PrimeMoverAudioPlayer>() : null;
         
         // Subscribe to the OnHasFuelDidChange event
         locomotive.OnHasFuelDidChange += HandleFuelStateChange;
@@ -52,8 +54,9 @@ public class FuelStateManager : MonoBehaviour
                 // Assign the first found PrimeMoverAudioPlayer as active
                 activePrimeMoverAudioPlayer = audioPlayers[0];
 
-                // Reapply the required state changes
+                // Reapply the required state changes; they stop every source, so the loop is started again
                 PrimeMoverAudioPlayerPatches.PostfixOnEnable(activePrimeMoverAudioPlayer);
+                PrimeMoverAudioPlayerPatches.StartPlaying(activePrimeMoverAudioPlayer);
 
                 // Disable other audio players if there are multiple
                 for (var i = 1; i < audioPlayers.Length; i++)
@@ -71,8 +74,6 @@ public class FuelStateManager : MonoBehaviour
 
     private void StopActivePrimeMoverAudioPlayer()
     {
-        // Stays null until fuel has been restored at least once, so an out-of-fuel event before
-        // that stops nothing.
         if (activePrimeMoverAudioPlayer != null)
         {
             // Stop all AudioSources of the active PrimeMoverAudioPlayer while keeping volume settings intact

@@ -154,7 +154,7 @@ public class PrimeMoverAudioPlayerPatches
         }
     }
 
-    private static void StartPlaying(PrimeMoverAudioPlayer player)
+    internal static void StartPlaying(PrimeMoverAudioPlayer player)
     {
         // Reflection to call StartPlaying
         var startPlayingMethod = typeof(PrimeMoverAudioPlayer).GetMethod("StartPlaying",

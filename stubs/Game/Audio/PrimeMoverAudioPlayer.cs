@@ -1,5 +1,5 @@
-// Stand-in for the game's diesel engine sound: a player with two loop sources that plays while its prime mover runs
-// with fuel, told the notch by its locomotive each frame.
+// Stand-in for the game's diesel engine sound: a player with two loop sources that starts its loop as its prime mover
+// comes to run and stops it as the engine stops (fuel is not its concern), told the notch by its locomotive each frame.
 using Model.Physics;
 using UnityEngine;
 
@@ -36,7 +36,10 @@ namespace Audio
             _loopSourceB = new AudioSourceChild(transform, "Loop B") { clip = loop };
         }
 
-        private void OnEnable() => StartPlaying();
+        /// <summary>The engine's state the sound last followed; enabled, the player follows it afresh.</summary>
+        private bool _running;
+
+        private void OnEnable() => _running = false;
 
         private void OnDisable()
         {
@@ -44,20 +47,25 @@ namespace Audio
             _loopSourceB.Stop();
         }
 
-        /// <summary>Keeps the loop going while the engine runs with fuel, silent otherwise.</summary>
+        /// <summary>Starts the loop on the first frame the engine runs (enabled or started), stops it when the engine
+        /// stops; in between the sources are left as they are.</summary>
         private void Update()
         {
-            if (EngineSounds)
+            if (EngineSounds != _running)
             {
-                StartPlaying();
-            }
-            else
-            {
-                OnDisable();
+                _running = EngineSounds;
+                if (_running)
+                {
+                    StartPlaying();
+                }
+                else
+                {
+                    OnDisable();
+                }
             }
         }
 
-        private bool EngineSounds => GetComponentInParent<PrimeMover>() is { running: true, HasFuel: true };
+        private bool EngineSounds => GetComponentInParent<PrimeMover>() is { running: true };
 
         private void StartPlaying()
         {
