@@ -136,5 +136,14 @@ namespace Mods.Tests
             shown = game.Execute("inspect");
             Assert.Equal(new[] { "n9", "n9", "n9" }, new[] { "D1", "D2", "D3" }.Select(d => shown.Split($"{d} on [MeshRenderer material digit (Instance) texture ")[1].Split(']')[0]));
         }
+
+        [Fact]
+        public void AnOverheatedEngineIsHeldAtNotchFour()
+        {
+            using var game = Loco(new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = 260f, ambientTemperature = 260f });
+            game.Execute("throttle 8");
+            Assert.Contains("notch 4, reverser 0, 570 rpm", game.Execute("frames 1") + game.Execute("loco"));
+            Assert.Contains("notch 3, reverser 0, 497 rpm", game.Execute("throttle 3"));
+        }
     }
 }

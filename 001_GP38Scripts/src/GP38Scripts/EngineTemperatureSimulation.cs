@@ -6,7 +6,8 @@ namespace GP38Scripts
 {
     /// <summary>
     /// The engine's coolant temperature in °F on a locomotive (attached by its prefab), with the
-    /// cooling fans that register to cool it; Overheat is set while it is past its limit.
+    /// cooling fans that register to cool it; Overheat is set while it is past its limit, and limits the
+    /// prime mover to notch 4.
     /// </summary>
     public class EngineTemperatureSimulation : MonoBehaviour
     {
@@ -57,6 +58,11 @@ namespace GP38Scripts
             }
             engineTemperature = Mathf.Max(ambientTemperature, engineTemperature + rate * Time.deltaTime);
             Overheat = engineTemperature > overheatTemperature;
+            // Overheated, the throttle is limited to notch 4 (as the F11 stats say).
+            if (Overheat && primeMover != null && primeMover.notch > 4)
+            {
+                primeMover.notch = 4;
+            }
         }
     }
 }
