@@ -440,5 +440,16 @@ namespace Mods.Tests
             Assert.Contains("[Label] Boiler Pressure: 200.0 PSI\n[Label] Max Tractive Effort: 44783.8\n[Label] Current Tractive Effort: 22391.9\n[Label] Efficiency: 50%", stats);
             Assert.Contains("[Label] Heating Surface: 2800.00 Sq Ft\n[Label] Weight on Drivers: 186000 Lbs\n[Label] Driver Diameter : 55.12 Inches\n[Label] Piston Stroke : 30.00 Inches", stats);
         }
+
+        [Fact]
+        public void ThePlainStartsGp38StartsItselfOnItsOwnEngineLoops()
+        {
+            using var game = Start.Game();
+            game.Execute("select gp38-1");
+            game.Execute("frames 300");
+            string loco = game.Execute("loco");
+            Assert.Contains("EngRun=True, EngStart=False, HasInitialized=True", loco);
+            Assert.Contains("Loop A: notch0 playing", loco);
+        }
     }
 }
