@@ -114,10 +114,10 @@ namespace Mods.Tests
             }
             using var game = Loco(part);
             Assert.Equal("Locomotive", Child("Reverser").GetComponent<AudioSource>()!.outputAudioMixerGroup!.name);
-            Assert.Contains("Reverser: RevF playing", game.Execute("key reverser = 1") + game.Execute("loco"));
-            Assert.Contains("Reverser: FortoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
-            Assert.Contains("Reverser: RevR playing", game.Execute("key reverser = -1") + game.Execute("loco"));
-            Assert.Contains("Reverser: RevtoC playing", game.Execute("key reverser = 0") + game.Execute("loco"));
+            Assert.Contains("Reverser: RevF playing", game.Execute("reverser 1"));
+            Assert.Contains("Reverser: FortoC playing", game.Execute("reverser 0"));
+            Assert.Contains("Reverser: RevR playing", game.Execute("reverser -1"));
+            Assert.Contains("Reverser: RevtoC playing", game.Execute("reverser 0"));
         }
 
         [Fact]
@@ -135,6 +135,15 @@ namespace Mods.Tests
             game.Execute("frames 1");
             shown = game.Execute("inspect");
             Assert.Equal(new[] { "n9", "n9", "n9" }, new[] { "D1", "D2", "D3" }.Select(d => shown.Split($"{d} on [MeshRenderer material digit (Instance) texture ")[1].Split(']')[0]));
+        }
+
+        [Fact]
+        public void AnOverheatedEngineIsHeldAtNotchFour()
+        {
+            using var game = Loco(new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = 260f, ambientTemperature = 260f });
+            game.Execute("throttle 8");
+            Assert.Contains("notch 4, reverser 0, 570 rpm", game.Execute("frames 1") + game.Execute("loco"));
+            Assert.Contains("notch 3, reverser 0, 497 rpm", game.Execute("throttle 3"));
         }
     }
 }

@@ -406,5 +406,50 @@ namespace Mods.Tests
             Assert.Contains("[Label] BRYS 201\n", stats);
             Assert.Contains("[Label] Engine Temperature: 12", stats);
         }
+
+        [Fact]
+        public void ATrailingUnitShowsItsLeadInTheStatsAndLeavesIsolationAtTheLeadsNotch()
+        {
+            using var game = Start.Game(changeWorld: world =>
+            {
+                Start.WithParts("loco-diesel", Gp38Switches)(world);
+                ((JArray)world["cars"]!).Add(JObject.FromObject(new { id = "loco-lead", definition = "gp7", mark = "BRYS", number = "100" }));
+                ((JArray)world["consists"]![0]!).Insert(0, "loco-lead");
+            });
+            game.Execute("select loco-lead");
+            game.Execute("throttle 4");
+            game.Execute("select loco-diesel");
+            game.Execute("key CSER = true");
+            game.Execute("key isoswitchkv = true");
+            game.Execute("mu on");
+            game.Execute("press f11");
+            Assert.Contains("[Label] MU Status: Controlled by BRYS 100\n", game.Execute("click Locomotive Stats"));
+            game.Execute("key isoswitchkv = false");
+            Assert.Contains("notch 4,", game.Execute("loco"));
+        }
+
+        [Fact]
+        public void SteamStatsShowTheBoilerTheEffortsAndTheDefinitionsFigures()
+        {
+            using var game = Start.Game();
+            game.Execute("select loco-steam");
+            game.Execute("throttle 0.5");
+            game.Execute("reverser 1");
+            game.Execute("press f11");
+            string stats = game.Execute("click Locomotive Stats");
+            Assert.Contains("[Label] Boiler Pressure: 200.0 PSI\n[Label] Max Tractive Effort: 44783.8\n[Label] Current Tractive Effort: 22391.9\n[Label] Efficiency: 50%", stats);
+            Assert.Contains("[Label] Heating Surface: 2800.00 Sq Ft\n[Label] Weight on Drivers: 186000 Lbs\n[Label] Driver Diameter : 55.12 Inches\n[Label] Piston Stroke : 30.00 Inches", stats);
+        }
+
+        [Fact]
+        public void ThePlainStartsGp38StartsItselfOnItsOwnEngineLoops()
+        {
+            using var game = Start.Game();
+            game.Execute("select gp38-1");
+            game.Execute("frames 300");
+            string loco = game.Execute("loco");
+            Assert.Contains("EngRun=True, EngStart=False, HasInitialized=True", loco);
+            Assert.Contains("Loop A: notch0 playing", loco);
+        }
     }
 }

@@ -355,7 +355,45 @@ namespace Model
             }
         }
 
+        /// <summary>Set each frame: the rail holds 25% of the weight on the driving wheels (35% with sand on, key
+        /// <c>sand</c>); the wheels slip while the tractive effort is more, and lock while the car moves and its brake
+        /// shoes hold more (0.6% of the weight a psi in the brake cylinder: 30% at 50 psi).</summary>
         public CarWheelState WheelState { get; set; }
+
+        private CarWheelState WheelStateNow()
+        {
+            float adhesion = KeyValueObject["sand"].BoolValue ? 0.35f : 0.25f;
+            float onDrivers = Definition is SteamLocomotiveDefinition { WeightOnDrivers: > 0 } steam ? steam.WeightOnDrivers : Weight;
+            return VelocityMphAbs > 0 && (air?.BrakeCylinder.Pressure ?? 0f) * 0.006f > adhesion ? CarWheelState.Locked
+                : System.Math.Abs(TractiveEffort) > adhesion * onDrivers ? CarWheelState.Slipping : CarWheelState.Tracking;
+        }
+
+        /// <summary>The locomotive whose controls this one follows in multiple unit: with its MU valve in, the first unit
+        /// with its valve out, coupled to it through units with theirs in; none otherwise. (Not private: the callers
+        /// reflect on the locomotive's own type.)</summary>
+        protected BaseLocomotive? FindMuSourceLocomotive()
+        {
+            var consist = EnumerateCoupled().ToList();
+            int at = consist.IndexOf(this);
+            foreach (int step in new[] { -1, 1 })
+            {
+                for (int i = at + step; air is LocomotiveAirSystem { IsMuEnabled: true } && i >= 0 && i < consist.Count && consist[i] is BaseLocomotive unit; i += step)
+                {
+                    if (unit.air is LocomotiveAirSystem { IsMuEnabled: false })
+                    {
+                        return unit;
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>The cab's throttle (its lever 0..1) and reverser (-1..1) write the locomotive's keys; it follows them.</summary>
+        protected void FollowControls(System.Action<float> throttle, System.Action<float> reverser)
+        {
+            KeyValueObject.Observe("throttle", value => throttle(Mathf.Clamp01(value.FloatValueOrDefault(0f))));
+            KeyValueObject.Observe("reverser", value => reverser(Mathf.Clamp(value.FloatValueOrDefault(0f), -1f, 1f)));
+        }
 
         /// <summary>The controls the crew (or the autopilot) works: here the locomotive's own air brakes.</summary>
         public BaseLocomotive locomotiveControl => this;
@@ -370,6 +408,7 @@ namespace Model
         {
             base.Update();
             _wheelVelocity = velocity;
+            WheelState = WheelStateNow();
         }
     }
 
@@ -392,6 +431,7 @@ namespace Model
             {
                 primeMover.startingTractiveEffort = (int)definition.StartingTractiveEffort;
             }
+            FollowControls(throttle => primeMover.notch = Mathf.RoundToInt(throttle * 8), reverser => primeMover.reverser = System.Math.Sign(reverser));
         }
 
         /// <summary>Each frame the engine-sound player follows the throttle; the car moves as a car does.</summary>
@@ -419,26 +459,40 @@ namespace Model
     {
         public SteamEngine engine => GetComponent<SteamEngine>()!;
 
-        /// <summary>The steam engine comes with the locomotive's prefab (LocomotivePrefab).</summary>
+        private SteamLocomotiveDefinition SteamDefinition => (SteamLocomotiveDefinition)Definition;
+
+        private float DriverDiameterInches => SteamDefinition.Wheelsets[SteamDefinition.MainDriverIndex].Diameter * 39.3701f;
+
+        /// <summary>The steam engine comes with the locomotive's prefab (LocomotivePrefab); set up, it has its
+        /// definition's figures, its boiler at full pressure.</summary>
         public override void FinishSetup()
         {
             base.FinishSetup();
+            var definition = SteamDefinition;
+            (engine.pressure, engine.totalHeatingSurface, engine.weightOnDrivers) = (definition.MaximumBoilerPressure, definition.TotalHeatingSurface, definition.WeightOnDrivers);
+            (engine.driverDiameterInches, engine.pistonStrokeInches, engine.pistonDiameterInches) = (DriverDiameterInches, definition.PistonStrokeInches, definition.PistonDiameterInches);
+            engine.MaximumTractiveEffort = FullTractiveEffort(0f);
         }
+
+        private void Start() => FollowControls(throttle => engine.regulator = throttle, reverser => engine.reverser = reverser);
 
         private void LateUpdate()
         {
             TractiveEffort = CalculateTractiveEffort(velocity * 2.23694f);
+            engine.tractiveEffort = System.Math.Abs(TractiveEffort);
         }
 
         /// <summary>Pounds: the starting effort (published, else the cylinder formula at full boiler pressure) times
         /// the regulator, signed and scaled by the reverser.</summary>
-        public float CalculateTractiveEffort(float signedVelocityMph)
+        public float CalculateTractiveEffort(float signedVelocityMph) =>
+            engine.regulator * engine.reverser * FullTractiveEffort(System.Math.Abs(signedVelocityMph));
+
+        private float FullTractiveEffort(float absMph)
         {
-            var definition = (SteamLocomotiveDefinition)Definition;
-            float starting = definition.PublishedTractiveEffort > 0 ? definition.PublishedTractiveEffort
+            var definition = SteamDefinition;
+            return definition.PublishedTractiveEffort > 0 ? definition.PublishedTractiveEffort
                 : TrainMath.TractiveEffort(new TrainMath.SteamEngineCharacteristics(2, definition.PistonDiameterInches, definition.PistonStrokeInches,
-                    definition.Wheelsets[definition.MainDriverIndex].Diameter * 39.3701f, definition.TotalHeatingSurface, null), System.Math.Abs(signedVelocityMph), definition.MaximumBoilerPressure);
-            return engine.regulator * engine.reverser * starting;
+                    DriverDiameterInches, definition.TotalHeatingSurface, null), absMph, definition.MaximumBoilerPressure);
         }
     }
 }
