@@ -24,12 +24,12 @@ namespace Mods.Tests
         {
             using var game = Loco(new { type = "GP38Scripts.HeadlightControlManager", child = "SwitchF", isFrontHeadlight = true },
                 new { type = "GP38Scripts.HeadlightControlManager", child = "SwitchR" }, "GP38Scripts.DitchLightController");
-            Assert.Contains("Front Headlight: Dim\n  keys: headlight=1", game.Execute("pickable SwitchF"));
+            Assert.Contains("Front Headlight: Dim\n  keys: compressor=True, headlight=1", game.Execute("pickable SwitchF"));
             Assert.Contains("headlight=2", game.Execute("pickable SwitchF"));
             game.Execute("frames 3");
             Assert.Equal(90f, Child("SwitchF").localEulerAngles.y, 0.1f);
-            Assert.Contains("Rear Headlight: Dim\n  keys: headlight=6", game.Execute("pickable SwitchR"));
-            Assert.Contains("Front Headlight: Off\n  keys: headlight=4", game.Execute("pickable SwitchF"));
+            Assert.Contains("Rear Headlight: Dim\n  keys: compressor=True, headlight=6", game.Execute("pickable SwitchR"));
+            Assert.Contains("Front Headlight: Off\n  keys: compressor=True, headlight=4", game.Execute("pickable SwitchF"));
             game.Execute("key DitchLightsActive = true");
             Assert.Contains("DitchLightL=True, DitchLightR=True", game.Execute("loco"));
             Assert.Equal("DitchLightFlashButton=False", game.Execute("key DitchLightFlashButton = true"));

@@ -81,10 +81,10 @@ namespace Mods.Tests
                     releaseHandbrakeClip = "clunk" },
                 new { type = "UnityEngine.Transform", child = "Handbrake/Wheel" });
             game.Execute("frames 1");
-            Assert.Contains("Handbrake: Release Handbrake\n  keys: handbrake=True", game.Execute("pickable Handbrake"));
+            Assert.Contains("Handbrake: Release Handbrake\n  keys: compressor=True, handbrake=True", game.Execute("pickable Handbrake"));
             Assert.EndsWith("[Animation apply playing]", Part(game, "Wheel"));
             Assert.StartsWith("ratchet playing", Sources(game, "Handbrake"));
-            Assert.Contains("Handbrake: Set Handbrake\n  keys: handbrake=False", game.Execute("pickable Handbrake"));
+            Assert.Contains("Handbrake: Set Handbrake\n  keys: compressor=True, handbrake=False", game.Execute("pickable Handbrake"));
             Assert.EndsWith("[Animation release playing]", Part(game, "Wheel"));
             Assert.StartsWith("clunk playing", Sources(game, "Handbrake"));
         }
@@ -235,7 +235,7 @@ namespace Mods.Tests
         {
             using var game = Loco(new { type = "GP38Scripts.SkipForwardButton", child = "Skip" });
             game.Execute("frames 1");
-            Assert.EndsWith("keys: SkipForward=True\n  released: SkipForward=False", game.Execute("pickable Skip"));
+            Assert.EndsWith("keys: SkipForward=True, compressor=True\n  released: SkipForward=False, compressor=True", game.Execute("pickable Skip"));
         }
     }
 }

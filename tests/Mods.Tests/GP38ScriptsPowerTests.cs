@@ -64,6 +64,20 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void WithoutAWheelStateMonitorTheSd40TakesTheSlipFromTheLocomotive()
+        {
+            using var game = Loco(new { type = Sd40 + "TractiveEffortOverride", enableOverride = false }, Sd40 + "SD40EnhancedPrimeMover");
+            game.Execute("frames 31");
+            game.Execute("key CSER = true");
+            game.Execute("key CSGF = true");
+            game.Execute("reverser 1");
+            game.Execute("throttle 1");
+            Assert.Contains("tractive effort 40000 lb", game.Execute("frames 215") + game.Execute("loco"));
+            Diesel.Definition.WeightEmpty = 3000f;
+            Assert.Contains("tractive effort 12000 lb", game.Execute("frames 31") + game.Execute("loco"));
+        }
+
+        [Fact]
         public void TheCompressorLoopAndRateFollowTheNotchAndItsEndClipPlaysWhenItStops()
         {
             using var game = Loco(new { type = "UnityEngine.AudioSource", child = "Compressor" }, new { type = "GP38Scripts.CompressorAudioController", child = "Compressor",

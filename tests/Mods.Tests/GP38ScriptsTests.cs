@@ -70,20 +70,20 @@ namespace Mods.Tests
             game.Execute("select loco-diesel");
             game.Execute("frames 1");
             game.Execute("ai road");
-            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 1, " + Orders + "}, gyralight=True, headlight=2\n", game.Execute("loco"));
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 1, " + Orders + "}, compressor=True, gyralight=True, headlight=2\n", game.Execute("loco"));
             // Yard is off by default: what the autopilot lit goes back as it was.
             game.Execute("ai yard");
-            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 2, " + Orders + "}, gyralight=False, headlight=0\n", game.Execute("loco"));
+            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 2, " + Orders + "}, compressor=True, gyralight=False, headlight=0\n", game.Execute("loco"));
             game.Execute("settings GP38Scripts");
             game.Execute("click Yard Mode");
             Assert.Contains("gyralight=False", game.Execute("loco"));
             game.Execute("click Advanced:");
             Assert.Contains("[Button] Force Update", game.Execute("screen"));
             game.Execute("click Force Update");
-            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 2, " + Orders + "}, gyralight=True, headlight=2\n", game.Execute("loco"));
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 2, " + Orders + "}, compressor=True, gyralight=True, headlight=2\n", game.Execute("loco"));
             // Stopped, the lamps go back as they were.
             game.Execute("ai off");
-            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0, " + Orders + "}, gyralight=False, headlight=0\n", game.Execute("loco"));
+            Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0, " + Orders + "}, compressor=True, gyralight=False, headlight=0\n", game.Execute("loco"));
         }
 
         [Fact]
@@ -177,11 +177,11 @@ namespace Mods.Tests
             using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer, "GP38Scripts.QOL.LocomotiveInitializer"));
             game.Execute("select loco-diesel");
             game.Execute("frames 100");
-            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=False, EngStart=True, isoswitchkv=True\n", game.Execute("loco"));
+            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=False, EngStart=True, compressor=False, isoswitchkv=True\n", game.Execute("loco"));
             game.Execute("frames 200");
             string loco = game.Execute("loco");
             Assert.Contains("notch 0, reverser 0, 318 rpm", loco);
-            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngRun=True, EngStart=False, HasInitialized=True, isoswitchkv=False\n", loco);
+            Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngRun=True, EngStart=False, HasInitialized=True, compressor=True, isoswitchkv=False\n", loco);
         }
 
         [Fact]
@@ -193,7 +193,7 @@ namespace Mods.Tests
                 game.Execute("frames 900");
                 Assert.DoesNotContain("HasInitialized", game.Execute("loco"));
                 game.Execute("frames 150");
-                Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngStart=True, HasInitialized=True, isoswitchkv=False\n", game.Execute("loco"));
+                Assert.Contains("keys: CSCFP=True, CSER=True, CSGF=True, EngStart=True, HasInitialized=True, compressor=True, isoswitchkv=False\n", game.Execute("loco"));
             }
             string mods = Start.CopyMods();
             File.WriteAllText(Path.Combine(mods, "GP38Scripts", "Settings.xml"), "<Settings><enableLocomotiveInitializer>false</enableLocomotiveInitializer></Settings>");
@@ -201,7 +201,7 @@ namespace Mods.Tests
             {
                 game.Execute("select loco-diesel");
                 game.Execute("frames 200");
-                Assert.Contains("  keys: \n", game.Execute("loco"));
+                Assert.Contains("  keys: compressor=True\n", game.Execute("loco"));
             }
         }
     
@@ -274,7 +274,7 @@ namespace Mods.Tests
             game.Execute("click Front Crossover");
             game.Execute("click EngFront");
             Assert.Contains("[Label] Current Pressure: 105.0 PSI", game.Execute("set Feed Valve Pressure: = 105"));
-            Assert.Contains("keys: CSGF=True, CSGFSwitch=True, MILNP=True, frontcross=True, wiperengf=True\n", game.Execute("loco"));
+            Assert.Contains("keys: CSGF=True, CSGFSwitch=True, MILNP=True, compressor=False, frontcross=True, wiperengf=True\n", game.Execute("loco"));
             string stats = game.Execute("click Locomotive Stats");
             Assert.Contains("[Label] RPM: 0\n", stats);
             Assert.Contains("[Label] Feed Valve: 105 PSI", stats);
@@ -302,9 +302,9 @@ namespace Mods.Tests
             game.Execute("press f11");
             game.Execute("click Locomotive Controls");
             game.Execute("click Iso Switch");
-            Assert.Contains("MILNP=False, isoswitchkv=True", game.Execute("loco"));
+            Assert.Contains("MILNP=False, compressor=False, isoswitchkv=True", game.Execute("loco"));
             game.Execute("click Iso Switch");
-            Assert.Contains("MILNP=True, isoswitchkv=False", game.Execute("loco"));
+            Assert.Contains("MILNP=True, compressor=False, isoswitchkv=False", game.Execute("loco"));
             game.Execute("click Engine Start");
             game.Execute("frames 150");
             Keys("loco-diesel")["CSER"] = KeyValue.Runtime.Value.Bool(true);

@@ -5,7 +5,6 @@ namespace Model
     {
         Tracking,
         Slipping,
-        Locked,
-        Wheelslip
+        Locked
     }
 }

@@ -299,7 +299,7 @@ namespace GP38Scripts.RealisticPrimeMover
             }
             else if (locomotive != null)
             {
-                gameSlipping = locomotive.WheelState == CarWheelState.Wheelslip;
+                gameSlipping = locomotive.WheelState == CarWheelState.Slipping;
             }
             
             // Detect slip start

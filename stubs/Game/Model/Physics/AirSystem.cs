@@ -115,11 +115,17 @@ namespace Model.Physics
             _ => false
         };
 
-        /// <summary>The compressor runs from below its lower limit up to its upper one while the engine runs; the brake
+        /// <summary>The compressor runs from below its lower limit up to its upper one while the engine runs (the car's key
+        /// <c>compressor</c> says whether it does); the brake
         /// valve, when it works the consist's pipe, moves the pipe toward the equalising reservoir.</summary>
         protected override void Step(float dt)
         {
-            compressorRunning = EngineRuns && MainReservoir.Pressure < (compressorRunning ? compressorLimitUpper : compressorLimitLower);
+            bool running = EngineRuns && MainReservoir.Pressure < (compressorRunning ? compressorLimitUpper : compressorLimitLower);
+            if (running != compressorRunning && GetComponent<Car>() is { } self)
+            {
+                self.KeyValueObject["compressor"] = running;
+            }
+            compressorRunning = running;
             if (compressorRunning)
             {
                 MainReservoir.Pressure = Mathf.MoveTowards(MainReservoir.Pressure, compressorLimitUpper, compressorRate * dt);
