@@ -87,6 +87,20 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void LeavingWaypointModeBeforeArrivalLeavesALaterWaypointAlone()
+        {
+            using var game = Watching("rs3-1", "15", "west 201");
+            game.Execute("wait 1");
+            game.Execute("ai road");
+            game.Execute("wait 2");
+            Assert.Equal("[Section] Locos being watched:", game.Execute("tab RefuelWaypoint"));
+            game.Execute("ai waypoint 20");
+            game.Execute("pick west 250");
+            game.Execute("wait 30");
+            Assert.Equal("BRYS 201 at west|250|A, 0.0 mph\nslot 0 diesel-fuel: 300/1200", Place(game));
+        }
+
+        [Fact]
         public void AWatchEndsAfter1200Seconds()
         {
             using var game = Watching("rs3-1", "0", "west 201");

@@ -242,7 +242,7 @@ internal class rwMB : MonoBehaviour
                 if (listE._ordersHelper.Mode != AutoEngineerMode.Waypoint)
                 {
                     debugPrint("Loco " + listE._loco.name + "is no longer in Waypoint mode");
-                    modeChanges.Add(listE);
+                    modeChanges.Add(_locosToWatch[i]); // the stored entry: listE._speed has changed
                     continue;
                 }
                 OrderWaypoint? waypoint2 = listE._ordersHelper.Orders.Waypoint;
@@ -297,7 +297,7 @@ internal class rwMB : MonoBehaviour
                     if (listE._ordersHelper.Orders.Waypoint == null || listE._ordersHelper.Orders.Waypoint.ToString() == "")
                     {
                         debugPrint("Loco " + listE._loco.name + "has no Waypoint");
-                        modeChanges.Add(listE);
+                        modeChanges.Add(_locosToWatch[i]);
                         continue;
                     }
                     if (listE._waypoint != null && listE._waypoint.Value.LocationString != listE._ordersHelper.Orders.Waypoint.Value.LocationString)
