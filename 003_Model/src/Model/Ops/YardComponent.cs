@@ -306,7 +306,7 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
                             for (var j = 0; j < industryList.ElementAt(i).Count(); ++j)
                             {
                                 if (industryList.ElementAt(i).ElementAt(j).VisibleComponents.Count() > 0 &&
-                                    !ProgressionDisabled)
+                                    !industryList.ElementAt(i).ElementAt(j).ProgressionDisabled)
                                 {
                                     // Industry values use the same entries as areas, so
                                     // SpanListAreaIndustry bounds them.
