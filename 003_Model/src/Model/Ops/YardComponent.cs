@@ -310,7 +310,7 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
                                 {
                                     // Industry values use the same entries as areas, so
                                     // SpanListAreaIndustry bounds them.
-                                    if (Storage.GetIndustryInt(industryList[i][j].identifier) - 1 >=
+                                    if (Storage.GetIndustryInt(industryList[i][j].identifier) >=
                                         SpanListAreaIndustry.Count)
                                     {
                                         Storage.SetIndustryInt(industryList[i][j].identifier, 0);
@@ -340,7 +340,7 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
                                                     // Track settings are keyed by display name, so
                                                     // tracks with the same name share one setting.
                                                     if (Storage.GetTrackInt(
-                                                            trackList[i][j][k].DisplayName) - 1 >=
+                                                            trackList[i][j][k].DisplayName) >=
                                                         SpanListTrack.Count)
                                                     {
                                                         Storage.SetTrackInt(
