@@ -242,7 +242,7 @@ namespace Mods.Tests
         }
 
         [Fact]
-        public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnored()
+        public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnoredAndReleased()
         {
             using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer));
             Keys("loco-diesel")["EngRun"] = KeyValue.Runtime.Value.Bool(true);
@@ -257,7 +257,10 @@ namespace Mods.Tests
             Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
             game.Execute("frames 120");
             Assert.Contains("318 rpm", game.Execute("loco"));
-            Assert.Contains("EngRun=True, EngStart=False, EngStop=True", game.Execute("loco"));
+            Assert.Contains("EngRun=True, EngStart=False, EngStop=False", game.Execute("loco"));
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 40");
+            Assert.Contains("EngRun=False, EngStart=False, EngStop=False", game.Execute("loco"));
         }
     
         private static readonly object[] Gp38Switches = { "CustomizableGP38Base", StartupPlayer, "GeneratorField", "GP38Scripts.IsolationController", "GP38Scripts.MILController" };

@@ -140,10 +140,10 @@ public class StartupAudioPlayer : MonoBehaviour
         if (value.BoolValue && !engineRunning && !isStarting)
         {
             StartCoroutine(StartupSequence());
-            // Both start and stop keys behave as momentary switches and are set back to false one
-            // second later.
-            StartCoroutine(ResetMomentarySwitch(ENGINE_START_KEY));
         }
+        // Both start and stop keys behave as momentary switches and are set back to false one
+        // second later, also when the request is not acted on.
+        if (value.BoolValue) StartCoroutine(ResetMomentarySwitch(ENGINE_START_KEY));
     }
 
     private void OnEngineStopRequested(Value value)
@@ -151,8 +151,8 @@ public class StartupAudioPlayer : MonoBehaviour
         if (value.BoolValue && engineRunning && !isStopping)
         {
             StartCoroutine(ShutdownSequence());
-            StartCoroutine(ResetMomentarySwitch(ENGINE_STOP_KEY));
         }
+        if (value.BoolValue) StartCoroutine(ResetMomentarySwitch(ENGINE_STOP_KEY));
     }
 
     private IEnumerator ResetMomentarySwitch(string key)
