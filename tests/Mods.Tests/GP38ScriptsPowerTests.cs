@@ -233,13 +233,22 @@ namespace Mods.Tests
             Assert.Contains("LocoBrake: bail playing", game.Execute("frames 1") + game.Execute("loco"));
         }
 
+        private static readonly object[] Horn = { new { type = "Audio.HornPlayer", child = "Horn" }, new { type = "Audio.LocomotiveAudio", horn = "Horn" },
+            new { type = "GP38Scripts.HornAudioManager", child = "HornManager", lowHornClips = new[] { "low0", "low1" }, highHornClips = new[] { "high0", "high1" } } };
+
+        [Fact]
+        public void TheHornManagerStartsOnceAndWithoutErrors()
+        {
+            string load = Start.Printed(() => Start.Game(changeWorld: Start.WithParts("loco-diesel", Horn)).Dispose());
+            Assert.Single(load.Split("Horn Profile Active").Skip(1));
+            Assert.DoesNotContain("Exception", load);
+        }
+
         [Fact]
         public void TheHornTakesTheChosenCustomHornAndTheOriginalWhenTurnedOffOrDisabled()
         {
-            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", new { type = "Audio.HornPlayer", child = "Horn" }, new { type = "Audio.LocomotiveAudio", horn = "Horn" },
-                new { type = "GP38Scripts.HornAudioManager", child = "HornManager", lowHornClips = new[] { "low0", "low1" }, highHornClips = new[] { "high0", "high1" } }));
+            using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", Horn));
             var horn = Diesel.GetComponentInChildren<Audio.HornPlayer>()!;
-            (horn.profile.layers[0].clip, horn.profile.layers[1].clip) = (new AudioClip("stock low"), new AudioClip("stock high"));
             game.Execute("select loco-diesel");
             Assert.Contains("Horn A: low0 stopped, pitch 1.000, volume 1.000\n  Horn B: high0", game.Execute("frames 2") + game.Execute("loco"));
             Assert.Equal("GP38CustomHornProfile", horn.profile.name);
@@ -247,11 +256,11 @@ namespace Mods.Tests
             Assert.Contains("Horn A: low1 stopped, pitch 1.000, volume 1.000\n  Horn B: high1", game.Execute("loco"));
             // customhornenabled true is the original horn (its log says "Custom horn disabled").
             game.Execute("key customhornenabled = true");
-            Assert.Contains("Horn A: stock low stopped, pitch 1.000, volume 1.000\n  Horn B: stock high", game.Execute("loco"));
+            Assert.Contains("Horn A: (no clip) stopped, pitch 1.000, volume 1.000\n  Horn B: (no clip)", game.Execute("loco"));
             game.Execute("key customhornenabled = false");
             Assert.Contains("Horn A: low1", game.Execute("loco"));
             Diesel.transform.Find("HornManager")!.gameObject.SetActive(false);
-            Assert.Contains("Horn A: stock low stopped, pitch 1.000, volume 1.000\n  Horn B: stock high", game.Execute("frames 1") + game.Execute("loco"));
+            Assert.Contains("Horn A: (no clip) stopped, pitch 1.000, volume 1.000\n  Horn B: (no clip)", game.Execute("frames 1") + game.Execute("loco"));
             Diesel.transform.Find("HornManager")!.gameObject.SetActive(true);
             Assert.Contains("Horn A: low1", game.Execute("frames 1") + game.Execute("loco"));
         }

@@ -37,6 +37,23 @@ namespace Mods.Tests
         public static Action<JObject> WithParts(string carId, params object[] parts) => world =>
             world["cars"]!.First(car => (string)car["id"]! == carId)["parts"] = JArray.FromObject(parts);
 
+        /// <summary>What the game prints while the actions run.</summary>
+        public static string Printed(params Action[] actions)
+        {
+            var console = Console.Out;
+            var seen = new StringWriter();
+            Console.SetOut(seen);
+            try
+            {
+                Array.ForEach(actions, action => action());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return seen.ToString();
+        }
+
         public static Session Game(string? mods = null, Action<JObject>? changeWorld = null, Action<Host.ModLoadContext>? beforeMap = null)
         {
             string world = Path.Combine(Root, "stubs", "Host", "world.json");

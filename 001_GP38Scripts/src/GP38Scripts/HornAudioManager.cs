@@ -45,13 +45,6 @@ namespace GP38Scripts
         private const float COMPONENT_SEARCH_TIMEOUT = 5f;
         private const float COMPONENT_SEARCH_INTERVAL = 0.5f;
 
-        void Start()
-        {
-            // OnEnable also starts initialization on first enable. Both coroutines then run, so
-            // observers are registered more than once.
-            StartCoroutine(InitializeComponentsCoroutine());
-        }
-
         void OnEnable()
         {
             StartCoroutine(ReinitializeAudio());
@@ -66,6 +59,11 @@ namespace GP38Scripts
                 if (TryInitializeComponents())
                 {
                     CreateCustomProfile();
+                    // Observed after the custom profile is made: the first callbacks come at once.
+                    // Observe horn type changes
+                    keyValueObject.Observe(keyValue, OnHornTypeChanged, true);
+                    // Observe custom horn enabled state changes
+                    keyValueObject.Observe(enabledKeyValue, OnEnabledKeyValueChanged, true);
                     InitializeKeyValues();
                     yield break;
                 }
@@ -161,11 +159,6 @@ namespace GP38Scripts
                 // original across later runs.
                 originalProfile = hornPlayer.profile;
             }
-
-            // Observe horn type changes
-            keyValueObject.Observe(keyValue, OnHornTypeChanged, true);
-            // Observe custom horn enabled state changes
-            keyValueObject.Observe(enabledKeyValue, OnEnabledKeyValueChanged, true);
 
             return true;
         }
