@@ -55,13 +55,14 @@ namespace Mods.Tests
         }
 
         [Fact]
-        public void ConversionToSteamOrDieselKeepsComponentsAndSetsKindFields()
+        public void ConversionToSteamOrDieselKeepsComponentsAndLengthAndSetsKindFields()
         {
             using var game = Start.Game(ModsWithEdits(
                 ("steam.json", "{\"identifier\":\"boxcar-40\",\"clone\":true,\"newIdentifier\":\"box-steam\",\"definitionKind\":\"SteamLocomotive\",\"pistonDiameterInches\":20}"),
-                ("diesel.json", "{\"identifier\":\"boxcar-40\",\"clone\":true,\"newIdentifier\":\"box-diesel\",\"definitionKind\":\"DieselLocomotive\"}")));
+                ("diesel.json", "{\"identifier\":\"boxcar-40\",\"clone\":true,\"newIdentifier\":\"box-diesel\",\"definitionKind\":\"DieselLocomotive\"}")),
+                world => world["definitions"]!["boxcar-40"]!["Length"] = 12);
             var steam = Assert.IsType<SteamLocomotiveDefinition>(Definition("box-steam"));
-            Assert.Equal((20f, 28f, "default_tender", "Decal:Herald"), (steam.PistonDiameterInches, steam.PistonStrokeInches, steam.TenderIdentifier, Kinds("box-steam")));
+            Assert.Equal((20f, 28f, "default_tender", "Decal:Herald", 12f), (steam.PistonDiameterInches, steam.PistonStrokeInches, steam.TenderIdentifier, Kinds("box-steam"), steam.Length));
             Assert.Equal((49500f, "Decal:Herald"), (Assert.IsType<DieselLocomotiveDefinition>(Definition("box-diesel")).StartingTractiveEffort, Kinds("box-diesel")));
         }
 

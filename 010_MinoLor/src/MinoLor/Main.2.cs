@@ -444,6 +444,7 @@ namespace MinoLor
                 ? new List<LoadSlot>(car.LoadSlots)
                 : new List<LoadSlot>();
             result.TruckSeparation = car.TruckSeparation;
+            result.Length = car.Length;
             result.CouplerHeight = car.CouplerHeight;
             result.AirHosePosition = car.AirHosePosition;
             result.BrakeAnimations = (car.BrakeAnimations != null)
