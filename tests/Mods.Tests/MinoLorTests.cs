@@ -55,6 +55,13 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void ACloneWithoutANewIdentifierIsMadeOnceAndTheStartGoesOn()
+        {
+            using var game = Start.Game(ModsWithEdits(("same.json", "{\"identifier\":\"tank-8k\",\"clone\":true,\"newIdentifier\":\"\",\"price\":9999}")));
+            Assert.Contains("\"basePrice\":9999", game.Execute("editor tank-8k"));
+        }
+
+        [Fact]
         public void ConversionToSteamOrDieselKeepsComponentsAndLengthAndSetsKindFields()
         {
             using var game = Start.Game(ModsWithEdits(

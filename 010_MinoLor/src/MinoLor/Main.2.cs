@@ -99,7 +99,7 @@ namespace MinoLor
                             
                             HandleDefinitioning(newItemUntouched, cloneWrapper.json.clone , cloneWrapper.json);
                             itemsToAdd.Add(newItemUntouched);
-                            queueOfTargets.Add(newItemUntouched.Identifier);
+                            if (newItemUntouched.Identifier != item.Identifier) queueOfTargets.Add(newItemUntouched.Identifier);
 
 
 
@@ -107,7 +107,8 @@ namespace MinoLor
                         // Clones can themselves be the target of further edit files. Identifiers
                         // are handled breadth-first, so a clone of a clone also gets its edits and
                         // clones. The queue grows as new clones are made and ends when no new
-                        // identifier is produced.
+                        // identifier is produced: a clone that keeps its source's identifier (empty
+                        // newIdentifier) is not queued again.
                         while (queueOfTargets.Count > 0)
                         {
                             if (LibraryOfStuff.definitionIdentifiers.Contains(queueOfTargets[0]))
@@ -146,7 +147,7 @@ namespace MinoLor
                                             LibraryOfStuff.myModEntry.Logger.Log("Cloning " + newItemUntouched.Identifier +" into "+ cloneWrapper.json.newIdentifier + " from: " + cloneWrapper.path);
                                             HandleDefinitioning(newItemUntouched, cloneWrapper.json.clone, cloneWrapper.json);
                                             newItems.Add(newItemUntouched);
-                                            queueOfTargets.Add(newItemUntouched.Identifier);
+                                            if (newItemUntouched.Identifier != itemToClone.Identifier) queueOfTargets.Add(newItemUntouched.Identifier);
 
                                         }
                                     }
