@@ -412,8 +412,8 @@ namespace AlraRix
         void Start()
         {
             attachedCar = GetComponent<Car>();
-            // The valueUpdated flag stops a second Start from resetting pay and due time. A car
-            // with no waybill at Start never gets a due time, so dueAt stays at its default.
+            // The valueUpdated flag stops a second Start from resetting pay and due time. Update
+            // clears it for a waybill given later (none at Start, or a newer one).
             if (attachedCar.Waybill != null && !valueUpdated)
             {
                 Waybill waybill = attachedCar.Waybill.Value;
@@ -431,6 +431,11 @@ namespace AlraRix
         }
         void Update()
         {
+            if (attachedCar.Waybill != null && attachedCar.Waybill.Value.Created.AddingHours(Main.settings.ExpressDeliveryTime) > dueAt)
+            {
+                valueUpdated = false;
+                Start();
+            }
             if (attachedCar.Waybill != null && dueAt < TimeWeather.Now)
             {
                 Waybill waybill = attachedCar.Waybill.Value;

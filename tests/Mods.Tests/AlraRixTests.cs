@@ -109,6 +109,22 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void AnExpressCarWaybilledAfterItsStartOrAgainGetsExpressPay()
+        {
+            // REA 7 stands unloading without a waybill, REA 8 with one; at 06:00 both are emptied and waybilled by the game.
+            using var game = Start.Game(changeWorld: world =>
+            {
+                ((JArray)world["cars"]!).Add(JObject.Parse("{\"id\":\"rea-7\",\"definition\":\"express-box\",\"mark\":\"REA\",\"number\":\"7\",\"at\":\"alarka-unloader\",\"load\":\"lumber\",\"quantity\":40}"));
+                ((JArray)world["cars"]!).Add(JObject.Parse("{\"id\":\"rea-8\",\"definition\":\"express-box\",\"mark\":\"REA\",\"number\":\"8\",\"at\":\"alarka-unloader\",\"load\":\"lumber\",\"quantity\":40,\"from\":\"bryson-interchange\"}"));
+                world["industries"]![3]!["components"]![0]!["carTypes"] = "EX";
+            });
+            game.Execute("wait 31");
+            string waybills = game.Execute("waybills");
+            Assert.Contains("REA 7 at alarka-unloader, empty, waybill to whittier-interchange from alarka-unloader, $300, 0 grace days", waybills);
+            Assert.Contains("REA 8 at alarka-unloader, empty, waybill to bryson-interchange from alarka-unloader, $300, 0 grace days", waybills);
+        }
+
+        [Fact]
         public void ExpressCarsArePaidExpressPayAndLoseThePenaltyForEachHourLate()
         {
             using var game = Start.Game(changeWorld: world => DayTwo(world, 600));
