@@ -455,7 +455,7 @@ namespace AlraRix
         {
             // The null check prevents a duplicate component when Setup runs more than once on the
             // same car.
-            if (__instance.GetComponent<ExpressFreightScript>() == null && __instance.Definition.CarType == "EX")
+            if (__instance.GetComponent<ExpressFreightScript>() == null && __instance.Definition.CarType.StartsWith("EX"))
             {
                 __instance.gameObject.AddComponent<ExpressFreightScript>();
             }

@@ -127,7 +127,12 @@ namespace Mods.Tests
         [Fact]
         public void ExpressCarsArePaidExpressPayAndLoseThePenaltyForEachHourLate()
         {
-            using var game = Start.Game(changeWorld: world => DayTwo(world, 600));
+            // The order takes "EX*": an EXR car gets the express script as an EX car does.
+            using var game = Start.Game(changeWorld: world =>
+            {
+                DayTwo(world, 600);
+                world["definitions"]!["express-box"]!["CarType"] = "EXR";
+            });
             Company(game, "Express Freight", "Contract = Tier 1", "Bryson Amount = 0.5");
             game.Execute("wait 31");
             // 20 a day × contract 0.2 = 4 for each other interchange, × the source's slider.
