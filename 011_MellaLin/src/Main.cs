@@ -713,9 +713,9 @@ namespace MellaLin
         /// <summary>
         /// Entries with zero miles never match any trip, because GetBaggageForMiles needs miles
         /// strictly below the trip.
+        /// An array, so that reading saved settings replaces these defaults (a pre-filled list
+        /// would get the saved entries added at each load).
         /// </summary>
-        // An array, so that reading saved settings replaces these defaults; the serializer added the
-        // saved entries to a pre-filled list, which grew at each load.
         public MilageEntry[] milageEntries = new MilageEntry[] 
                                                                         { new MilageEntry(), 
                                                                         new MilageEntry(), 
@@ -757,7 +757,7 @@ namespace MellaLin
         public MilageEntry[] GetEntries()
         {
             // Sorted by miles so GetBaggageForMiles can take the last match. The array holds the
-            // same objects as the list, not copies.
+            // same objects as milageEntries, not copies.
             return milageEntries.OrderBy(m => m.miles).ToArray();
         }
     }

@@ -148,8 +148,8 @@ namespace GP38Scripts
                 }
             }
 
-            // The values are written every frame, and those writes can trigger OnRPMChange, which
-            // restarts the spin coroutine from the current speed.
+            // The values are written every frame; OnRPMChange passes over its own speed coming
+            // back, so the spin coroutine runs on.
             SaveState();
         }
 

@@ -172,8 +172,8 @@ namespace GP38Scripts
                 }
             }
 
-            // State is written every frame. This may trigger the observers registered on these
-            // keys, which then restart the ramp.
+            // State is written every frame; OnRPMChange passes over its own speed coming back, so
+            // the ramp runs on.
             SaveState();
         }
 

@@ -3,15 +3,15 @@ using UnityEngine;
 namespace GP38Scripts
 {
     /// <summary>
-    /// A part of the locomotive that follows a string key of its car (attached by the prefab);
-    /// the key is one of the car's customizations kept in presets.
+    /// A part of the locomotive that names a string key of its car (attached by the prefab); it
+    /// holds only the name: the key is one of the car's customizations kept in presets.
     /// </summary>
     public class KeyValueObjectHandler : MonoBehaviour
     {
         public string keyValue;
     }
 
-    /// <summary>A part of the locomotive that follows an int key of its car (attached by the prefab).</summary>
+    /// <summary>A part of the locomotive that names an int key of its car (attached by the prefab), kept in presets.</summary>
     public class KeyValueIntObjectHandler : MonoBehaviour
     {
         public string keyValue;
