@@ -84,6 +84,12 @@ namespace Mods.Tests
             // Stopped, the lamps go back as they were.
             game.Execute("ai off");
             Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0, " + Orders + "}, gyralight=False, headlight=0\n", game.Execute("loco"));
+            // Lamps the player had on stay on.
+            game.Execute("key DitchLightsActive = true");
+            game.Execute("key gyralight = true");
+            game.Execute("ai road");
+            game.Execute("ai off");
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 0, " + Orders + "}, gyralight=True, headlight=0\n", game.Execute("loco"));
         }
 
         [Fact]

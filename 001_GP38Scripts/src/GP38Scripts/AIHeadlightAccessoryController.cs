@@ -30,8 +30,8 @@ namespace GP38Scripts
 
         private KeyValueObject keyValueObject;
         private IDisposable ordersObserver;
-        /// <summary>The headlight value before the autopilot lit the accessories; null while it has not.</summary>
-        private int? headlightBefore;
+        /// <summary>The headlight, ditch lights and gyralight values before the autopilot lit the accessories; null while it has not.</summary>
+        private (int headlight, bool ditchLights, bool gyralight)? lightsBefore;
 
         public static void SetRoadModeEnabled(bool enabled) => ModeEnabled[AutoEngineerMode.Road] = enabled;
 
@@ -67,23 +67,21 @@ namespace GP38Scripts
             if (lit)
             {
                 int headlight = keyValueObject[headlightKey].IntValueOrDefault(0);
-                headlightBefore ??= headlight;
+                lightsBefore ??= (headlight, keyValueObject[ditchLightsKey].BoolValueOrDefault(false), keyValueObject[gyralightKey].BoolValueOrDefault(false));
                 if ((headlight & 0b11) == 0)
                 {
                     keyValueObject.Set(headlightKey, headlight | 0b10);
                 }
+                keyValueObject.Set(ditchLightsKey, true);
+                keyValueObject.Set(gyralightKey, true);
             }
-            else if (headlightBefore is { } before)
+            else if (lightsBefore is { } before)
             {
-                keyValueObject.Set(headlightKey, before);
-                headlightBefore = null;
+                keyValueObject.Set(headlightKey, before.headlight);
+                keyValueObject.Set(ditchLightsKey, before.ditchLights);
+                keyValueObject.Set(gyralightKey, before.gyralight);
+                lightsBefore = null;
             }
-            else
-            {
-                return;
-            }
-            keyValueObject.Set(ditchLightsKey, lit);
-            keyValueObject.Set(gyralightKey, lit);
         }
     }
 }
