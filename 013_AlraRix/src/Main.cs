@@ -412,8 +412,8 @@ namespace AlraRix
         void Start()
         {
             attachedCar = GetComponent<Car>();
-            // The valueUpdated flag stops a second Start from resetting pay and due time. A car
-            // with no waybill at Start never gets a due time, so dueAt stays at its default.
+            // The valueUpdated flag stops a second Start from resetting pay and due time. Update
+            // clears it for a waybill given later (none at Start, or a newer one).
             if (attachedCar.Waybill != null && !valueUpdated)
             {
                 Waybill waybill = attachedCar.Waybill.Value;
@@ -431,6 +431,11 @@ namespace AlraRix
         }
         void Update()
         {
+            if (attachedCar.Waybill != null && attachedCar.Waybill.Value.Created.AddingHours(Main.settings.ExpressDeliveryTime) > dueAt)
+            {
+                valueUpdated = false;
+                Start();
+            }
             if (attachedCar.Waybill != null && dueAt < TimeWeather.Now)
             {
                 Waybill waybill = attachedCar.Waybill.Value;
@@ -450,7 +455,7 @@ namespace AlraRix
         {
             // The null check prevents a duplicate component when Setup runs more than once on the
             // same car.
-            if (__instance.GetComponent<ExpressFreightScript>() == null && __instance.Definition.CarType == "EX")
+            if (__instance.GetComponent<ExpressFreightScript>() == null && __instance.Definition.CarType.StartsWith("EX"))
             {
                 __instance.gameObject.AddComponent<ExpressFreightScript>();
             }

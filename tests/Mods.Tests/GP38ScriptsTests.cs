@@ -84,6 +84,12 @@ namespace Mods.Tests
             // Stopped, the lamps go back as they were.
             game.Execute("ai off");
             Assert.Contains("keys: DitchLightsActive=False, aiOrders={mode: 0, " + Orders + "}, compressor=True, gyralight=False, headlight=0\n", game.Execute("loco"));
+            // Lamps the player had on stay on.
+            game.Execute("key DitchLightsActive = true");
+            game.Execute("key gyralight = true");
+            game.Execute("ai road");
+            game.Execute("ai off");
+            Assert.Contains("keys: DitchLightsActive=True, aiOrders={mode: 0, " + Orders + "}, compressor=True, gyralight=True, headlight=0\n", game.Execute("loco"));
         }
 
         [Fact]
@@ -242,7 +248,7 @@ namespace Mods.Tests
         }
 
         [Fact]
-        public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnored()
+        public void ALocomotiveLoadedRunningRunsAndAStopDuringTheStartIsIgnoredAndReleased()
         {
             using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", StartupPlayer));
             Keys("loco-diesel")["EngRun"] = KeyValue.Runtime.Value.Bool(true);
@@ -257,7 +263,10 @@ namespace Mods.Tests
             Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
             game.Execute("frames 120");
             Assert.Contains("318 rpm", game.Execute("loco"));
-            Assert.Contains("EngRun=True, EngStart=False, EngStop=True", game.Execute("loco"));
+            Assert.Contains("EngRun=True, EngStart=False, EngStop=False", game.Execute("loco"));
+            Keys("loco-diesel")["EngStop"] = KeyValue.Runtime.Value.Bool(true);
+            game.Execute("frames 40");
+            Assert.Contains("EngRun=False, EngStart=False, EngStop=False", game.Execute("loco"));
         }
     
         private static readonly object[] Gp38Switches = { "CustomizableGP38Base", StartupPlayer, "GeneratorField", "GP38Scripts.IsolationController", "GP38Scripts.MILController" };

@@ -306,11 +306,11 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
                             for (var j = 0; j < industryList.ElementAt(i).Count(); ++j)
                             {
                                 if (industryList.ElementAt(i).ElementAt(j).VisibleComponents.Count() > 0 &&
-                                    !ProgressionDisabled)
+                                    !industryList.ElementAt(i).ElementAt(j).ProgressionDisabled)
                                 {
                                     // Industry values use the same entries as areas, so
                                     // SpanListAreaIndustry bounds them.
-                                    if (Storage.GetIndustryInt(industryList[i][j].identifier) - 1 >=
+                                    if (Storage.GetIndustryInt(industryList[i][j].identifier) >=
                                         SpanListAreaIndustry.Count)
                                     {
                                         Storage.SetIndustryInt(industryList[i][j].identifier, 0);
@@ -340,7 +340,7 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
                                                     // Track settings are keyed by display name, so
                                                     // tracks with the same name share one setting.
                                                     if (Storage.GetTrackInt(
-                                                            trackList[i][j][k].DisplayName) - 1 >=
+                                                            trackList[i][j][k].DisplayName) >=
                                                         SpanListTrack.Count)
                                                     {
                                                         Storage.SetTrackInt(
