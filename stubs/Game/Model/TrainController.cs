@@ -127,8 +127,8 @@ namespace Model
 
         /// <summary>Cars coupled to no locomotive roll on (before the autopilot moves the trains, which push the cars
         /// they meet): down the grade under them (9.81 m/s² times the rise per metre), slowed by rolling (0.02 m/s²) and by
-        /// handbrakes (0.5 m/s² times the share of the consist's cars braked); they stop at a car in the way and where the
-        /// track ends.</summary>
+        /// handbrakes (0.1 m/s² times the share of the consist's cars braked); they couple to a car they meet and stop
+        /// where the track ends.</summary>
         private void Update()
         {
             var done = new HashSet<Car>();
@@ -149,14 +149,18 @@ namespace Model
                 float rise = cars.Average(car => Rise(car.LocationA) + Rise(car.LocationB)) / 2;
                 speed -= 9.81f * rise * Time.deltaTime;
                 float braked = cars.Count(car => car.KeyValueObject["handbrake"].BoolValue) / (float)cars.Count;
-                speed = System.Math.Sign(speed) * System.Math.Max(0f, System.Math.Abs(speed) - (0.02f + 0.5f * braked) * Time.deltaTime);
+                speed = System.Math.Sign(speed) * System.Math.Max(0f, System.Math.Abs(speed) - (0.02f + 0.1f * braked) * Time.deltaTime);
                 float step = 0;
                 if (speed != 0)
                 {
                     Location leading = speed > 0 ? cars[0].LocationA : cars[^1].LocationB.Flipped();
                     float reach = System.Math.Abs(speed) * Time.deltaTime;
-                    step = System.Math.Sign(speed) * (Graph.Shared.CarAhead(leading, cars, reach)?.distance ?? Graph.Shared.Clear(leading, reach));
-                    speed = System.Math.Abs(step) < reach - 0.0001f ? 0 : speed;
+                    var ahead = Graph.Shared.CarAhead(leading, cars, reach);
+                    step = System.Math.Sign(speed) * (ahead?.distance ?? Graph.Shared.Clear(leading, reach));
+                    if (System.Math.Abs(step) < reach - 0.0001f)
+                    {
+                        speed = ahead == null ? 0 : CoupleOnto(cars, speed, ahead.Value.car, done);
+                    }
                 }
                 foreach (var car in cars)
                 {
@@ -165,6 +169,28 @@ namespace Model
                     car.velocity = car.FrontIsA ? speed : -speed;
                 }
             }
+        }
+
+        /// <summary>The rolling cars' leading end couples to the car it meets; the joined cars share the momentum (weight times
+        /// speed) of both, none when a locomotive (its brakes) holds them. Returns the speed toward the rolling cars' A ends.</summary>
+        private static float CoupleOnto(List<Car> cars, float speed, Car met, HashSet<Car> done)
+        {
+            var (own, ownEnd) = speed > 0 ? (cars[0], Car.LogicalEnd.A) : (cars[^1], Car.LogicalEnd.B);
+            var ownPoint = (speed > 0 ? own.LocationA : own.LocationB).GetPosition();
+            var metEnd = Vector3.Distance(ownPoint, met.LocationA.GetPosition()) < Vector3.Distance(ownPoint, met.LocationB.GetPosition()) ? Car.LogicalEnd.A : Car.LogicalEnd.B;
+            var others = met.EnumerateCoupled().ToList();
+            if (own.CoupledTo(ownEnd) == null && met.CoupledTo(metEnd) == null)
+            {
+                own.CoupleTo(ownEnd, met, metEnd);
+            }
+            done.UnionWith(others);
+            // The met cars' A ends point the rolling cars' way when the rolling cars meet their B end ahead (A end behind).
+            float sameWay = (metEnd == Car.LogicalEnd.B) == (speed > 0) ? 1 : -1;
+            float metSpeed = sameWay * (met.FrontIsA ? met.velocity : -met.velocity);
+            float ownWeight = cars.Sum(car => car.Weight), metWeight = others.Sum(car => car.Weight);
+            float joined = others.Any(car => car.IsLocomotive) ? 0 : (ownWeight * speed + metWeight * metSpeed) / (ownWeight + metWeight);
+            others.ForEach(car => car.velocity = (car.FrontIsA ? 1 : -1) * sameWay * joined);
+            return joined;
         }
 
         private static float Rise(Location location) =>
