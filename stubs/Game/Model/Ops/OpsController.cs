@@ -133,9 +133,10 @@ namespace Model.Ops
             Areas.FirstOrDefault(area => area.Industries.Any(industry => industry.identifier == position.Identifier ||
                 industry.Components.Any(c => c.subIdentifier == position.Identifier || c.Identifier == position.Identifier)));
 
-        /// <summary>The cars standing (by their middle) on one of the position's spans.</summary>
+        /// <summary>The cars standing (by their middle) on the position's spans, each span's in order from its lower end.</summary>
         public IEnumerable<Car> CarsAtPosition(OpsCarPosition position) =>
-            TrainController.Shared.Cars.Where(car => (position.Spans ?? Array.Empty<TrackSpan>()).Any(span => span.Contains(car)));
+            (position.Spans ?? Array.Empty<TrackSpan>()).SelectMany(span => TrainController.Shared.Cars.Where(car => span.Contains(car))
+                .OrderBy(car => Vector3.Distance(car.GetCenterPosition(Graph.Shared), span.lower.GetPosition()))).Distinct();
 
         /// <summary>Where the car's waybill sends it; false when it has none.</summary>
         public bool TryGetDestinationInfo(Car car, out string text, out bool isUnloaded, out Vector3 worldPosition, out OpsCarPosition position)
