@@ -79,6 +79,17 @@ namespace Mods.Tests
         }
 
         [Fact]
+        public void PassengersRideTheMovedTrainFromTheirStopToTheirDestinationAndPay()
+        {
+            using var game = Start.Game();
+            game.Execute("wait 1");
+            game.Execute("move pax-loco 20 41");
+            game.Execute("wait 1");
+            // Six of Bryson's ten for Whittier (12 mi) are off in a minute, one every 10 s.
+            Assert.StartsWith("Whittier (whittier), mile 12, fares 72, cars [coach-1]", Stop(game, "Whittier"));
+        }
+
+        [Fact]
         public void RidersArePaidAtTheirStopWithBaggageOffAndOthersGoBackToWaiting()
         {
             using var game = Start.Game(changeWorld: world =>

@@ -2,8 +2,9 @@
 // top speed at once). In Waypoint mode it runs to the waypoint, the end that can reach it sooner leading, throwing the
 // switches on its way (and first backing its whole train past a switch when the waypoint lies on another branch of
 // it); on arrival it stops, couples to the waypoint's car and clears the waypoint. In Road and Yard modes it runs the
-// way Forward says (toward the locomotive's front). It pushes cars without a locomotive that stand against its
-// leading end, and stops at any other car in the way and where the track ends.
+// way Forward says (toward the locomotive's front). Off, it leaves its train standing, and a train that the player
+// gives a speed runs at it. It pushes cars without a locomotive that stand against its leading end, and stops at any
+// other car in the way and where the track ends.
 using System.Collections.Generic;
 using System.Linq;
 using Game.Messages;
@@ -16,6 +17,9 @@ namespace Model.AI
     {
         /// <summary>Where a train backs to (its leading end: 1 front, -1 back) before it runs to its waypoint, by locomotive.</summary>
         private readonly Dictionary<Car, (string waypoint, int lead, Location point)> _reversals = new();
+
+        /// <summary>The locomotives it drives: turned off, it leaves their trains standing.</summary>
+        private readonly HashSet<Car> _driven = new();
 
         private void Update()
         {
@@ -45,6 +49,10 @@ namespace Model.AI
         {
             var persistence = new AutoEngineerPersistence(locomotive.KeyValueObject);
             Orders orders = persistence.Orders;
+            if (orders.Mode != AutoEngineerMode.Off)
+            {
+                _driven.Add(locomotive);
+            }
             Location front = cars[0].LocationA, back = cars[^1].LocationB.Flipped();
             float reach = orders.MaxSpeedMph * 0.44704f * Time.deltaTime;
             int lead;
@@ -98,6 +106,12 @@ namespace Model.AI
             else if (orders.Mode is AutoEngineerMode.Road or AutoEngineerMode.Yard)
             {
                 lead = orders.Forward == locomotive.FrontIsA ? 1 : -1;
+            }
+            else if (orders.Mode == AutoEngineerMode.Off && !_driven.Remove(locomotive) && cars[0].velocity != 0)
+            {
+                float speed = cars[0].FrontIsA ? cars[0].velocity : -cars[0].velocity;
+                lead = speed > 0 ? 1 : -1;
+                reach = System.Math.Abs(speed) * Time.deltaTime;
             }
             else
             {
