@@ -115,7 +115,8 @@ namespace Mods.Tests
             Assert.Equal(("Sam", 8, Item(0.6f)), ((string)requests[0]["purchaser"], ((string)requests[0]["id"]).Length, requests[0]["item"]));
             Assert.Equal((true, 0, 50000 - 14850), (Store[ToPurchase].IsNull, Store[Items].ArrayValue.Count, StateManager.Shared.Balance));
             var bought = Bought();
-            Assert.Equal(new[] { "mogul", "mogul-tender" }, bought[0].EnumerateCoupled().Select(c => c.DefinitionInfo.Identifier));
+            // Numbered by the placement: the lowest free number of the mark from the definition's base one (BRYS 20 is taken), else from 100.
+            Assert.Equal(new[] { "mogul BRYS 21", "mogul-tender BRYS 100" }, bought[0].EnumerateCoupled().Select(c => $"{c.DefinitionInfo.Identifier} {c.DisplayName}"));
             Assert.Contains("key owned = True\nkey condition = 0.6\nkey miles = 10000", game.Execute($"inspect {bought[1].id}"));
         }
 

@@ -60,19 +60,34 @@ namespace Model
             return car;
         }
 
-        /// <summary>Places the cars as a train: each set up from its descriptor (a new id when it has none), the first
-        /// one's A end at the location, each coupled behind the one before.</summary>
+        /// <summary>Places the cars as a train: each set up from its descriptor (a new id when it has none; without a road
+        /// number, the lowest free one of its mark from its definition's base road number up), the first one's A end at the
+        /// location, each coupled behind the one before.</summary>
         public void PlaceTrain(Location location, List<CarDescriptor> descriptors, IEnumerable<int>? handbrakesToSet, float velocity, int options)
         {
             Car? previous = null;
-            foreach (var descriptor in descriptors)
+            foreach (var given in descriptors)
             {
+                var descriptor = given.Ident.RoadNumber.Length > 0 ? given : new CarDescriptor(given.DefinitionInfo, new CarIdent(given.Ident.ReportingMark,
+                    FreeRoadNumber(given.Ident.ReportingMark, int.TryParse(given.DefinitionInfo.Definition.BaseRoadNumber, out int number) ? number : 100)),
+                    given.Id, given.LoadInfo, given.Flipped, given.Properties);
                 var car = CreateCar(descriptor.DefinitionInfo, descriptor.Ident, descriptor.Id ?? $"{descriptor.DefinitionInfo.Identifier}-{_cars.Count + 1}", descriptor);
                 previous?.CoupleTo(Car.LogicalEnd.B, car, Car.LogicalEnd.A);
                 car.LocationA = location;
                 car.LocationB = location = Graph.Shared.LocationByMoving(location, -car.Definition.Length, false, true);
                 previous = car;
             }
+        }
+
+        /// <summary>The lowest road number from that one up that no car of the mark has.</summary>
+        internal string FreeRoadNumber(string reportingMark, int number)
+        {
+            var used = _cars.Where(car => car.Ident.ReportingMark == reportingMark).Select(car => car.Ident.RoadNumber).ToHashSet();
+            while (used.Contains(number.ToString()))
+            {
+                number++;
+            }
+            return number.ToString();
         }
 
         /// <summary>The prefabs and profiles of the parts the game puts on every car: placeholders, the art is absent.</summary>

@@ -45,17 +45,7 @@ namespace Model.Ops
         }
 
         /// <summary>The lowest road number from 100 up that no car of the mark has.</summary>
-        public string RoadNumberForNewCar(string reportingMark)
-        {
-            var used = TrainController.Shared.Cars.Where(car => car.Ident.ReportingMark == reportingMark)
-                .Select(car => car.Ident.RoadNumber).ToHashSet();
-            int number = 100;
-            while (used.Contains(number.ToString()))
-            {
-                number++;
-            }
-            return number.ToString();
-        }
+        public string RoadNumberForNewCar(string reportingMark) => TrainController.Shared.FreeRoadNumber(reportingMark, 100);
 
         /// <summary>While the company's interchange blocking is on, the cars come in a random order.</summary>
         public void ShuffleIfNeeded<T>(List<T> cars)
