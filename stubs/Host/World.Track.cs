@@ -40,12 +40,12 @@ namespace Host
             foreach (var json in world["cars"]!)
             {
                 var car = TrainController.Shared.CarForId((string)json["id"]!)!;
-                foreach (var target in world["definitions"]![car.DefinitionInfo.Identifier]!["loadTargets"] ?? new JArray())
+                foreach (var target in car.Definition.LoadTargets ?? new())
                 {
-                    var targetObject = new GameObject($"{car.id} load target {target["slot"]}");
+                    var targetObject = new GameObject($"{car.id} load target {target.Slot}");
                     targetObject.transform.SetParent(car.transform);
-                    targetObject.transform.localPosition = new Vector3(0, 0, (float)target["z"]!);
-                    targetObject.AddComponent<CarLoadTarget>().slotIndex = (int)target["slot"]!;
+                    targetObject.transform.localPosition = new Vector3(0, 0, target.Z);
+                    targetObject.AddComponent<CarLoadTarget>().slotIndex = target.Slot;
                 }
                 int slot = 0;
                 foreach (var quantity in json["loads"] ?? new JArray())

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Model;
 using Model.Definition.Data;
+using Newtonsoft.Json.Linq;
 using UnityModManagerNet;
 using Xunit;
 
@@ -52,6 +53,14 @@ namespace Mods.Tests
             Assert.Equal((0, "Decal:Herald"), (Definition("box-plain").BasePrice, Kinds("box-plain")));
             Assert.Equal(("coal", "Decal:Herald"), (Definition("box-coal").LoadSlots.Single().RequiredLoadIdentifier, Kinds("box-coal")));
             Assert.False(Host.World.Definitions.ContainsKey("ignored"));
+        }
+
+        [Fact]
+        public void AWorldCarOfAClonedDefinitionIsBuiltLikeTheSourcesCars()
+        {
+            using var game = Start.Game(ModsWithEdits(("rs3.json", "{\"identifier\":\"rs3\",\"clone\":true,\"newIdentifier\":\"rs3-blue\"}")),
+                world => ((JArray)world["cars"]!).Add(JObject.Parse("{\"id\":\"blue\",\"definition\":\"rs3-blue\",\"mark\":\"BRYS\",\"number\":\"777\"}")));
+            Assert.Contains("part blue load target 0 on [CarLoadTarget]", game.Execute("inspect blue"));
         }
 
         [Fact]

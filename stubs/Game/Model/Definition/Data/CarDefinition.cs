@@ -69,7 +69,12 @@ namespace Model.Definition.Data
 
         /// <summary>Seats for passengers; a passenger car has some.</summary>
         public int Seats { get; set; }
+
+        /// <summary>Where the car's prefab holds a slot's load target (metres ahead of its middle); the host builds them.</summary>
+        public List<LoadTargetPlace>? LoadTargets { get; set; }
     }
+
+    public record LoadTargetPlace(int Slot, float Z);
 
     public class DieselLocomotiveDefinition : CarDefinition
     {
