@@ -98,7 +98,7 @@ namespace Host
             }
             if (line.StartsWith('/'))
             {
-                return ConsoleCommands.Execute(line);
+                return Logged(() => ConsoleCommands.Execute(line));
             }
             string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             string argument = words.Length > 1 ? words[1].Trim() : "";
@@ -106,7 +106,22 @@ namespace Host
             {
                 return $"Unknown word: {words[0]}";
             }
-            return (string)method.Invoke(method.IsStatic ? null : this, new object[] { argument })!;
+            return Logged(() => (string)method.Invoke(method.IsStatic ? null : this, new object[] { argument })!);
+        }
+
+        /// <summary>What the player's action answers. As in the engine, an exception out of the code it reaches (an
+        /// observer, a button, a rebuild) is logged, and play goes on.</summary>
+        private static string Logged(Func<string> action)
+        {
+            try
+            {
+                return action();
+            }
+            catch (Exception e)
+            {
+                Debug.LogError(e is TargetInvocationException { InnerException: { } inner } ? inner : e);
+                return "";
+            }
         }
 
         [HostWord("select")]

@@ -61,6 +61,8 @@ namespace Mods.Tests
             Assert.Contains("Current Color: Off", game.Execute("pickable Class shift"));
             Assert.Contains("Current Color: white\n  keys: ClassLight_Class=2", game.Execute("pickable Class shift"));
             Assert.Contains("Current Color: Off\n  keys: ClassLight_Class=0", game.Execute("pickable Class ctrl"));
+            // A colour it lacks throws out of its key observer: logged as the engine does, and play goes on.
+            Assert.Equal("", game.Execute("key ClassLight_Class = 9"));
             game.Execute("key aux = 1");
             game.Execute("frames 30");
             Assert.Contains("Aux on [Light intensity 0.5,", game.Execute("inspect"));
