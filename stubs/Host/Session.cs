@@ -201,6 +201,7 @@ namespace Host
             {
                 _openSettings.OnSaveGUI?.Invoke(_openSettings);
                 _openSettings = null;
+                Engine.DrawGui();
                 return "Closed.";
             }
             if (_openTab != null)

@@ -33,6 +33,14 @@ namespace UnityEngine
                 behaviour.RunFrame("LateUpdate");
             }
             FrameUpdate?.Invoke();
+            DrawGui(behaviours);
+        }
+
+        /// <summary>A GUI pass between frames, as the engine runs one for each input event: what is on screen now.</summary>
+        public static void DrawGui() => DrawGui(objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList());
+
+        private static void DrawGui(List<MonoBehaviour> behaviours)
+        {
             DrawnControls.BeginPass();
             foreach (var behaviour in behaviours.Where(b => b.Runs))
             {

@@ -69,6 +69,7 @@ namespace Mods.Tests
             game.Execute("set Maximum number of cabeese for sale = 5");
             game.Execute("close");
             Assert.Contains("<maxOfMisc>5</maxOfMisc>", File.ReadAllText(Path.Combine(UnityModManager.FindMod("PelviZa")!.Path, "Settings.xml")));
+            Assert.Equal("", game.Execute("screen"));
         }
 
         [Fact]
