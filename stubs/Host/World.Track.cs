@@ -1,4 +1,4 @@
-// Reads the world file's track: segments, loads and loaders beside the track, where cars stand (a
+// Reads the world file's track: segments, loads (id and description) and loaders beside the track, where cars stand (a
 // consist behind its first car) and what their load slots hold; adds the autopilot and its waypoint picker.
 using System.Linq;
 using Model;
@@ -26,7 +26,7 @@ namespace Host
 
             CarPrototypeLibrary.instance = new CarPrototypeLibrary
             {
-                opsLoads = (world["loads"] ?? new JArray()).Select(id => new Load { name = (string)id! }).ToArray()
+                opsLoads = ((JObject?)world["loads"] ?? new JObject()).Properties().Select(load => new Load { name = load.Name, description = (string)load.Value! }).ToArray()
             };
             foreach (var json in world["loaders"] ?? new JArray())
             {

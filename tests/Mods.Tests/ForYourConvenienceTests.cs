@@ -44,7 +44,7 @@ namespace Mods.Tests
         public void TagShowsEachLoadSlotAndTheSpeed()
         {
             using var game = GameWith("{ \"CarTagMode\": 3 }");
-            Assert.Equal("BRYS 20T\n25% 4000 coal\n38% 3000 water\n0.0 mph", game.Execute("tag tender-1"));
+            Assert.Equal("BRYS 20T\n25% 4000 Coal\n38% 3000 Water\n0.0 mph", game.Execute("tag tender-1"));
         }
 
         [Fact]
@@ -78,7 +78,7 @@ namespace Mods.Tests
             game.Execute("tab ForYourConvenience");
             Assert.Contains("[Item] whittier-sawmill = selected", game.Execute("click Inconveniently placed button"));
             string loader = game.Execute("click sawmill-loader");
-            Assert.Contains("[Field] Production Rate = 10.0/h\n[Field] Car Load Rate = 20.0/h\n[Field] Storage = 80.0/200.0", loader);
+            Assert.Contains("[Field] Load = Lumber\n[Field] Production Rate = 10.0/h\n[Field] Car Load Rate = 20.0/h\n[Field] Storage = 80.0/200.0", loader);
             Assert.Contains("[Field] SOU 3004 = 0.0/40.0 (0.0%; empty)", loader);
             game.Execute("click alarka-team-track");
             Assert.Contains("[Field] SOU 3003 = 40.0/40.0 (100.0%; no est.)", game.Execute("click alarka-unloader"));
