@@ -1,4 +1,4 @@
-// Reads the world file's track: segments, loads and loaders beside the track, where cars stand (a
+// Reads the world file's track: segments, loads (id and description) and loaders beside the track, where cars stand (a
 // consist behind its first car) and what their load slots hold; adds the autopilot and its waypoint picker.
 using System.Linq;
 using Model;
@@ -26,7 +26,7 @@ namespace Host
 
             CarPrototypeLibrary.instance = new CarPrototypeLibrary
             {
-                opsLoads = (world["loads"] ?? new JArray()).Select(id => new Load { name = (string)id! }).ToArray()
+                opsLoads = ((JObject?)world["loads"] ?? new JObject()).Properties().Select(load => new Load { name = load.Name, description = (string)load.Value! }).ToArray()
             };
             foreach (var json in world["loaders"] ?? new JArray())
             {
@@ -40,12 +40,12 @@ namespace Host
             foreach (var json in world["cars"]!)
             {
                 var car = TrainController.Shared.CarForId((string)json["id"]!)!;
-                foreach (var target in world["definitions"]![car.DefinitionInfo.Identifier]!["loadTargets"] ?? new JArray())
+                foreach (var target in car.Definition.LoadTargets ?? new())
                 {
-                    var targetObject = new GameObject($"{car.id} load target {target["slot"]}");
+                    var targetObject = new GameObject($"{car.id} load target {target.Slot}");
                     targetObject.transform.SetParent(car.transform);
-                    targetObject.transform.localPosition = new Vector3(0, 0, (float)target["z"]!);
-                    targetObject.AddComponent<CarLoadTarget>().slotIndex = (int)target["slot"]!;
+                    targetObject.transform.localPosition = new Vector3(0, 0, target.Z);
+                    targetObject.AddComponent<CarLoadTarget>().slotIndex = target.Slot;
                 }
                 int slot = 0;
                 foreach (var quantity in json["loads"] ?? new JArray())
