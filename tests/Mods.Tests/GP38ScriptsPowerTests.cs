@@ -253,7 +253,8 @@ namespace Mods.Tests
         public void TheHornManagerStartsOnceAndWithoutErrors()
         {
             string load = Start.Printed(() => Start.Game(changeWorld: Start.WithParts("loco-diesel", Horn)).Dispose());
-            Assert.Single(load.Split("Horn Profile Active").Skip(1));
+            // Once for each of the two horns: loco-diesel's and the world's GP38's.
+            Assert.Equal(2, load.Split("Horn Profile Active").Length - 1);
             Assert.DoesNotContain("Exception", load);
         }
 
