@@ -31,7 +31,7 @@ namespace Host
         /// independent brake, the flow through its anglecocks.</summary>
         private static string AirGauges(BaseLocomotive locomotive) => locomotive.air is LocomotiveAirSystem air
             ? string.Format(Invariant, "  air: main reservoir {0:F1} psi, compressor {1}, equalising {2:F1}, brake pipe {3:F1}, brake cylinder {4:F1}, loco brake {5:F1}, flow A {6:F1} B {7:F1}",
-                air.MainReservoir.Pressure, air.compressorRunning ? "on" : "off", air.trainBrakePressure, air.BrakeLine.Pressure, air.BrakeCylinder.Pressure,
+                air.MainReservoir.Pressure, air.compressorRunning ? "on" : "off", air.EqualizingReservoirPressure, air.BrakeLine.Pressure, air.BrakeCylinder.Pressure,
                 air.locomotiveBrakePressure, air.anglecockFlowA, air.anglecockFlowB)
             : "  air: none";
     }

@@ -140,11 +140,13 @@ namespace Mods.Tests
         }
 
         [Fact]
-        public void AnOverheatedEngineIsHeldAtNotchFour()
+        public void AnOverheatedEngineIsHeldAtNotchFourUntilItCools()
         {
-            using var game = Loco(new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = 260f, ambientTemperature = 260f });
+            // At notch 8 it heats 0.8 °F a second and loses 1.81 to the air: under its 250 °F limit after a second.
+            using var game = Loco(new { type = "GP38Scripts.EngineTemperatureSimulation", engineTemperature = 251f, ambientCoolingRate = 0.01f });
             game.Execute("throttle 8");
             Assert.Contains("notch 4, reverser 0, 570 rpm", game.Execute("frames 1") + game.Execute("loco"));
+            Assert.Contains("notch 8,", game.Execute("frames 60") + game.Execute("loco"));
             Assert.Contains("notch 3, reverser 0, 497 rpm", game.Execute("throttle 3"));
         }
     }

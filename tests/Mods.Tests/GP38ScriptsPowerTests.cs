@@ -160,18 +160,19 @@ namespace Mods.Tests
                 new { type = "GP38Scripts.AirBrakeGaugeController", child = "BCGauge", needle = "BCNeedle", selectedGauge = "brakeCylinder", scaleDifferenceRotation = 10, maxRotation = 160 },
                 new { type = "GP38Scripts.AirflowGauge", child = "Airflow", rotationObject = "AirflowNeedle", audioSource = "AirflowSound" },
                 new { type = "GP38Scripts.DieselStats", child = "LoadMeter" });
-            // The pipe charges with the main reservoir (1 psi a second), a fifth of the brake valve's full flow: of it the
-            // four cars behind take 16, shown while the train line stands at the feed valve; the sound (16 - 5) / 195.
+            // The pipe charges with the main reservoir (1 psi a second): the train line stands below the feed valve, so the
+            // flow into the four cars behind is not shown.
             game.Execute("frames 600");
-            Assert.Equal(317.35f, Child("AirflowNeedle").localEulerAngles.z, 0.1f);
-            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.056", game.Execute("loco"));
+            Assert.Equal(302f, Child("AirflowNeedle").localEulerAngles.z, 0.1f);
+            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("loco"));
             game.Execute("press f11");
-            Assert.Contains("[Label] Compressor: On\n[Label] Main Reservoir Pressure: 20 PSI", game.Execute("click Locomotive Stats"));
-            // The independent at 12 psi: the brake needle at 12 degrees; the automatic applied: no airflow shown.
+            string stats = game.Execute("click Locomotive Stats");
+            Assert.Contains("[Label] Main Reservoir Pressure: 20 PSI", stats);
+            Assert.Contains("[Label] Brake Pipe: 20 PSI", stats);
+            // The independent at 12 psi: the brake needle at 12 degrees.
             game.Execute("brake 5 12");
             game.Execute("frames 30");
             Assert.Equal(12f, Child("BCNeedle").localEulerAngles.x, 0.1f);
-            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("loco"));
             // Full amps swing the load meter to its stop, and in neutral it reads nothing.
             game.Execute("key reverser = 1");
             game.Execute("throttle 8");
@@ -227,8 +228,9 @@ namespace Mods.Tests
                 new { type = "GP38Scripts.BrakeSquealController", child = "Squeal", squealClip = "squeal" },
                 new { type = "GP38Scripts.IndBrakeRel", child = "Release", pressureSoundClip = "hiss" },
                 new { type = "GP38Scripts.LocomotiveBrakeSound", child = "LocoBrake", brakeSoundClip = "bail" });
-            // The pipe charged to 20 psi, then vented to the equalising 15: the loop plays while air flows, stops after.
-            game.Execute("frames 600");
+            // The pipe charging (20 psi) with the main reservoir: the loop plays, the train line short of the feed valve;
+            // then vented to the equalising 15: the loop plays while air flows, stops after.
+            Assert.Contains("AutoBrake: exhaust playing", game.Execute("frames 600") + game.Execute("loco"));
             Assert.Contains("AutoBrake: exhaust playing", game.Execute("brake 75") + game.Execute("frames 30") + game.Execute("loco"));
             Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 60") + game.Execute("loco"));
             // Squeal below 20 mph with the cylinder applied (5 psi reduced: 12.5 of 72 psi), higher below 3 mph.
@@ -242,7 +244,11 @@ namespace Mods.Tests
             game.Execute("brake 75 10");
             Assert.Contains("Release: hiss stopped", game.Execute("frames 31") + game.Execute("loco"));
             Assert.Contains("Release: hiss playing", game.Execute("brake 75 0"));
-            // Bailing off: the locomotive brake's own clip.
+            // Bailing off: the locomotive brake's own clip, faded out in 4 s once applied again, and in at the next bail-off.
+            Assert.Contains("LocoBrake: bail playing", game.Execute("brake 75 -1"));
+            game.Execute("frames 60");
+            game.Execute("brake 75 10");
+            Assert.Contains("LocoBrake: bail stopped", game.Execute("frames 130") + game.Execute("loco"));
             Assert.Contains("LocoBrake: bail playing", game.Execute("brake 75 -1"));
         }
 

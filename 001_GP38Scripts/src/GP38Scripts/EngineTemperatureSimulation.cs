@@ -57,11 +57,17 @@ namespace GP38Scripts
                 rate -= fan.coolingContribution * fan.CurrentRPM / 10f;
             }
             engineTemperature = Mathf.Max(ambientTemperature, engineTemperature + rate * Time.deltaTime);
+            bool wasOverheated = Overheat;
             Overheat = engineTemperature > overheatTemperature;
-            // Overheated, the throttle is limited to notch 4 (as the F11 stats say).
+            // Overheated, the throttle is limited to notch 4 (as the F11 stats say); cooled, the prime mover takes the
+            // lever's notch again.
             if (Overheat && primeMover != null && primeMover.notch > 4)
             {
                 primeMover.notch = 4;
+            }
+            else if (wasOverheated && !Overheat && primeMover != null && GetComponentInParent<Model.Car>() is { } car)
+            {
+                primeMover.notch = Mathf.RoundToInt(Mathf.Clamp01(car.KeyValueObject["throttle"].FloatValueOrDefault(0f)) * 8);
             }
         }
     }

@@ -18,6 +18,7 @@ namespace GP38Scripts
         private Model.Physics.LocomotiveAirSystem _locomotiveAirSystem;
         private Coroutine fadeCoroutine;
         private bool _isAudioPlaying = false;
+        private bool _isFadingOut = false;
 
         void Start()
         {
@@ -56,8 +57,10 @@ namespace GP38Scripts
 
         public void StopBrakeSound()
         {
-            if (_audioSource != null && _isAudioPlaying)
+            // One fade-out runs: Update calls this each frame while the pressure stays above 1.
+            if (_audioSource != null && _isAudioPlaying && !_isFadingOut)
             {
+                _isFadingOut = true;
                 // Cancels a running fade-in so two fades never fight over the volume; the fade-out
                 // then starts from whatever volume was reached.
                 if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
@@ -88,6 +91,7 @@ namespace GP38Scripts
             {
                 audioSource.Stop();
                 _isAudioPlaying = false;
+                _isFadingOut = false;
             }
         }
 

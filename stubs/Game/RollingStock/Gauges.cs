@@ -19,14 +19,14 @@ namespace RollingStock
         public IGauge? speedometer;
         public Component? throttle;
 
-        /// <summary>Each frame the cab's gauges show their locomotive's air pressures (equalising: the train brake) and speed.</summary>
+        /// <summary>Each frame the cab's gauges show their locomotive's air pressures and speed.</summary>
         private void Update()
         {
             var car = GetComponentInParent<Model.Car>();
             var air = car?.air;
             Show(brakeCylinder, air?.BrakeCylinder.Pressure);
             Show(brakePipe, air?.BrakeLine.Pressure);
-            Show(equalizingReservoir, (air as Model.Physics.LocomotiveAirSystem)?.trainBrakePressure);
+            Show(equalizingReservoir, (air as Model.Physics.LocomotiveAirSystem)?.EqualizingReservoirPressure);
             Show(mainReservoir, (air as Model.Physics.LocomotiveAirSystem)?.MainReservoir.Pressure);
             Show(speedometer, car?.VelocityMphAbs);
         }

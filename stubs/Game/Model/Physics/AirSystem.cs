@@ -85,8 +85,11 @@ namespace Model.Physics
 
         public float brakeFeedValvePressure = 90f;
 
-        /// <summary>The equalising reservoir: the feed valve less the automatic brake handle's reduction.</summary>
+        /// <summary>The train line at the brake valve: the locomotive's brake pipe.</summary>
         public float trainBrakePressure;
+
+        /// <summary>The equalising reservoir: the feed valve less the automatic brake handle's reduction.</summary>
+        public float EqualizingReservoirPressure => Mathf.Max(0f, brakeFeedValvePressure - automaticBrakeReduction);
 
         /// <summary>The independent brake handle: psi, below 0 bailing off the automatic application.</summary>
         public float locomotiveBrakePressure;
@@ -130,16 +133,16 @@ namespace Model.Physics
             {
                 MainReservoir.Pressure = Mathf.MoveTowards(MainReservoir.Pressure, compressorLimitUpper, compressorRate * dt);
             }
-            trainBrakePressure = Mathf.Max(0f, brakeFeedValvePressure - automaticBrakeReduction);
             var (cars, valve) = Consist();
             if (valve == this)
             {
-                BrakeLine.Pressure = Toward(BrakeLine.Pressure, trainBrakePressure, MainReservoir.Pressure, PipeRate * dt);
+                BrakeLine.Pressure = Toward(BrakeLine.Pressure, EqualizingReservoirPressure, MainReservoir.Pressure, PipeRate * dt);
                 foreach (var car in cars.Where(car => car.air != this))
                 {
                     car.air!.BrakeLine.Pressure = Mathf.MoveTowards(car.air.BrakeLine.Pressure, BrakeLine.Pressure, PipeRate * dt);
                 }
             }
+            trainBrakePressure = BrakeLine.Pressure;
             base.Step(dt);
         }
 
