@@ -142,7 +142,7 @@ namespace Model
 
         /// <summary>Cars coupled to no locomotive roll on (before the autopilot moves the trains, which push the cars
         /// they meet): down the grade under them (9.81 m/s² times the rise per metre), slowed by rolling (0.02 m/s²) and by
-        /// handbrakes (0.05 m/s² times the share of the consist's cars braked); they couple to a car they meet and stop
+        /// handbrakes (1 m/s² times the share of the consist's cars braked); they couple to a car they meet and stop
         /// where the track ends.</summary>
         private void Update()
         {
@@ -164,7 +164,7 @@ namespace Model
                 float rise = cars.Average(car => Rise(car.LocationA) + Rise(car.LocationB)) / 2;
                 speed -= 9.81f * rise * Time.deltaTime;
                 float braked = cars.Count(car => car.KeyValueObject["handbrake"].BoolValue) / (float)cars.Count;
-                speed = System.Math.Sign(speed) * System.Math.Max(0f, System.Math.Abs(speed) - (0.02f + 0.05f * braked) * Time.deltaTime);
+                speed = System.Math.Sign(speed) * System.Math.Max(0f, System.Math.Abs(speed) - (0.02f + 1f * braked) * Time.deltaTime);
                 float step = 0;
                 if (speed != 0)
                 {
