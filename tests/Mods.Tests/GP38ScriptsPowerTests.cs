@@ -179,6 +179,19 @@ namespace Mods.Tests
             Assert.Equal(136.49f, Child("LoadMeter").localEulerAngles.z, 0.1f);
             game.Execute("key reverser = 0");
             Assert.Equal(334.52f, Child("LoadMeter").localEulerAngles.z, 0.1f);
+            // Charged, applied and released: the pipe at the locomotive meets the feed valve 4 s after the release, before the
+            // cars behind it, and the needle and its loop show the flow to them until they are charged.
+            game.Execute("frames 3000");
+            game.Execute("brake 20");
+            game.Execute("frames 300");
+            game.Execute("brake 0");
+            game.Execute("frames 240");
+            Assert.Contains("brake pipe 90.0", game.Execute("loco"));
+            Assert.InRange(Child("AirflowNeedle").localEulerAngles.z, 310f, 350f);
+            Assert.DoesNotContain("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("loco"));
+            game.Execute("frames 900");
+            Assert.Equal(302f, Child("AirflowNeedle").localEulerAngles.z, 0.1f);
+            Assert.Contains("AirflowSound: (no clip) stopped, pitch 1.000, volume 0.000", game.Execute("loco"));
         }
 
         [Fact]
@@ -229,10 +242,10 @@ namespace Mods.Tests
                 new { type = "GP38Scripts.IndBrakeRel", child = "Release", pressureSoundClip = "hiss" },
                 new { type = "GP38Scripts.LocomotiveBrakeSound", child = "LocoBrake", brakeSoundClip = "bail" });
             // The pipe charging (20 psi) with the main reservoir: the loop plays, the train line short of the feed valve;
-            // then vented to the equalising 15: the loop plays while air flows, stops after.
+            // then vented to the equalising 15: the loop plays while air flows from the cars behind, stops after.
             Assert.Contains("AutoBrake: exhaust playing", game.Execute("frames 600") + game.Execute("loco"));
             Assert.Contains("AutoBrake: exhaust playing", game.Execute("brake 75") + game.Execute("frames 30") + game.Execute("loco"));
-            Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 60") + game.Execute("loco"));
+            Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 390") + game.Execute("loco"));
             // Squeal below 20 mph with the cylinder applied (5 psi reduced: 12.5 of 72 psi), higher below 3 mph.
             Diesel.velocity = 10f / 2.23694f;
             game.Execute("frames 31");

@@ -17,8 +17,8 @@ namespace Model.Physics
         // toward its pressure, a brake cylinder 15; either fills only from a reservoir holding more (the pipe from the
         // main reservoir, a car's cylinder from its auxiliary reservoir: at most 5/7 of what the pipe charged it to, a
         // locomotive's from the main reservoir) and exhausts freely. An anglecock's flow is the percent of the brake
-        // valve's full flow (the pipe moving 5 psi a second) passing it: the share of the consist's pipe fed through it,
-        // out of the car (+) or into it (-).
+        // valve's full flow (the consist's pipe moving 5 psi a second) passing it: what the cars beyond it took in (+, out
+        // of the car) or gave up (-) in their last step.
         protected const float PipeRate = 5f, CylinderRate = 15f;
 
         public Reservoir BrakeLine { get; } = new();
@@ -37,6 +37,9 @@ namespace Model.Physics
 
         private float _lastPipe;
 
+        /// <summary>Psi a second the pipe moved in the car's last step.</summary>
+        private float _pipeRate;
+
         /// <summary>Bleeding empties the cylinder and the auxiliary reservoir, until the pipe charges it again.</summary>
         internal void Bleed() => BrakeCylinder.Pressure = _charged = 0f;
 
@@ -47,8 +50,9 @@ namespace Model.Physics
         protected virtual void Step(float dt)
         {
             float pipe = BrakeLine.Pressure;
-            ShowFlow((pipe - _lastPipe) / dt);
+            _pipeRate = (pipe - _lastPipe) / dt;
             _lastPipe = pipe;
+            ShowFlow();
             _charged = Mathf.Max(_charged, pipe);
             float target = CylinderTarget(Mathf.Clamp(2.5f * (_charged - pipe), 0f, _charged * 5f / 7f));
             BrakeCylinder.Pressure = Toward(BrakeCylinder.Pressure, target, CylinderSupply, CylinderRate * dt);
@@ -69,13 +73,13 @@ namespace Model.Physics
             return (cars, cars.Select(car => car.air).OfType<LocomotiveAirSystem>().FirstOrDefault(air => !air.IsCutOut));
         }
 
-        private void ShowFlow(float pipeRate)
+        private void ShowFlow()
         {
             var (cars, valve) = Consist();
             int n = cars.Count, i = cars.IndexOf(GetComponent<Car>()!), v = valve == null ? -1 : cars.IndexOf(valve.GetComponent<Car>()!);
-            float Flow(int share) => valve == null || share == 0 ? 0f : pipeRate / PipeRate * 100f * share / n;
-            anglecockFlowA = Flow(v >= 0 && v < i ? -(n - i) : i);
-            anglecockFlowB = Flow(v > i ? -(i + 1) : n - i - 1);
+            float Flow(int from, int to) => valve == null ? 0f : cars.Skip(from).Take(to - from).Sum(car => car.air!._pipeRate) / PipeRate * 100f / n;
+            anglecockFlowA = v >= 0 && v < i ? -Flow(i, n) : Flow(0, i);
+            anglecockFlowB = v > i ? -Flow(0, i + 1) : Flow(i + 1, n);
         }
     }
 
@@ -120,7 +124,7 @@ namespace Model.Physics
 
         /// <summary>The compressor runs from below its lower limit up to its upper one while the engine runs (the car's key
         /// <c>compressor</c> says whether it does); the brake
-        /// valve, when it works the consist's pipe, moves the pipe toward the equalising reservoir.</summary>
+        /// valve, when it works the consist's pipe, moves the pipe toward the equalising reservoir, and the cars' pipes follow it.</summary>
         protected override void Step(float dt)
         {
             bool running = EngineRuns && MainReservoir.Pressure < (compressorRunning ? compressorLimitUpper : compressorLimitLower);
@@ -137,14 +141,24 @@ namespace Model.Physics
             if (valve == this)
             {
                 BrakeLine.Pressure = Toward(BrakeLine.Pressure, EqualizingReservoirPressure, MainReservoir.Pressure, PipeRate * dt);
-                foreach (var car in cars.Where(car => car.air != this))
+                int v = cars.IndexOf(GetComponent<Car>()!);
+                for (int i = v - 1; i >= 0; i--)
                 {
-                    car.air!.BrakeLine.Pressure = Mathf.MoveTowards(car.air.BrakeLine.Pressure, BrakeLine.Pressure, PipeRate * dt);
+                    Follow(cars[i].air!, cars[i + 1].air!, dt);
+                }
+                for (int i = v + 1; i < cars.Count; i++)
+                {
+                    Follow(cars[i].air!, cars[i - 1].air!, dt);
                 }
             }
             trainBrakePressure = BrakeLine.Pressure;
             base.Step(dt);
         }
+
+        /// <summary>A car's pipe moves toward its neighbour's nearer the valve by the psi between them a second (at most 5),
+        /// so the cars farther from the valve charge and vent later.</summary>
+        private static void Follow(CarAirSystem car, CarAirSystem nearer, float dt) => car.BrakeLine.Pressure =
+            Mathf.MoveTowards(car.BrakeLine.Pressure, nearer.BrakeLine.Pressure, Mathf.Min(Mathf.Abs(nearer.BrakeLine.Pressure - car.BrakeLine.Pressure), PipeRate) * dt);
 
         protected override float CylinderTarget(float automatic) => locomotiveBrakePressure < 0f ? 0f : Mathf.Max(automatic, locomotiveBrakePressure);
 
