@@ -74,7 +74,7 @@ public class UsedItem
         {
             Main.myModEntry.Logger.Log("Broke: " + e.Message + "\nStatck Trace: " + e.StackTrace);
         }
-        return usedItem;
+        return null;
 
     }
 

@@ -87,6 +87,11 @@ namespace Mods.Tests
                 "[Selectable] Miles = 10000.00Mi\n[Selectable] Price = $14,850\n[Selectable] Description = 'LIGHT FREIGHT ENGINE'\n" +
                 "[Selectable] Amenities\n[Selectable] Color\n[Button] Purchase", string.Join("\n", game.Execute("click Mogul 2-6-0").Split('\n')[3..]));
             Assert.Equal("", game.Execute("press u"));
+
+            // A saved item without its miles is not offered.
+            Store[Items] = Value.Array(new[] { Item(0.6f), Value.Dictionary(new Dictionary<string, Value> { ["condition"] = 0.5f, ["identifier"] = "gp7" }) });
+            Assert.Equal(new[] { "[Group] Used Steam Locomotives", "[Item] Mogul 2-6-0 = selected" },
+                game.Execute("press u").Split('\n').Where(line => line.StartsWith("[Group]") || line.StartsWith("[Item]")));
         }
 
         [Fact]
