@@ -36,16 +36,16 @@ public static class OpsPatches
                 if (industryComponent is not IndustryLoader loader) continue;
                 if (!loader.carTypeFilter.Matches(car.CarType) || !loader.orderEmpties) continue;
                 var inStorage = context.QuantityInStorage(loader.load);
-                // Arriving counts both open orders and free space in cars already heading there,
-                // so storage is not oversubscribed.
+                // Arriving counts both open orders and free space in cars already there, so no
+                // more empties are sent than the goods fill.
                 var arriving = context.QuantityOnOrder(loader.load)
                                   + context.AvailableCapacityInCars(loader.carTypeFilter, loader.load);
-                // Full or overbooked industries are dropped, so every kept weight is strictly
-                // positive.
-                if (inStorage + arriving >= loader.maxStorage) continue;
-                // Weight is remaining free storage, e.g. max 100, stored 30, arriving 20 gives
-                // weight 50.
-                destinations.Add((industryComponent, loader.maxStorage - inStorage - arriving));
+                // Loaders whose goods the cars there or on their way already carry are dropped, so
+                // every kept weight is strictly positive.
+                if (inStorage - arriving <= 0) continue;
+                // Weight is the goods still waiting for a car, e.g. stored 30, arriving 20 gives
+                // weight 10.
+                destinations.Add((industryComponent, inStorage - arriving));
 			}
 		}
 		if (destinations.Count > 0)

@@ -6,13 +6,18 @@ namespace Mods.Tests
     public class AbsoluteMadnessTests
     {
         [Fact]
-        public void ReleasedCarsGoToLoadersAndUnloadersWithRoomAtTheGamesPrice()
+        public void ReleasedCarsGoToLoadersWithGoodsWaitingAndUnloadersWithRoomAtTheGamesPrice()
         {
-            // The Alarka loader's grain storage is full, so the sawmill is the one loader with room.
-            using var game = Start.Game(changeWorld: world => world["industries"]![3]!["storage"] = new JObject { ["grain"] = 120 });
+            // The Alarka loader's grain storage is full and box-4 takes the sawmill's last lumber, so Alarka is the one
+            // loader with goods waiting for a car.
+            using var game = Start.Game(changeWorld: world =>
+            {
+                world["industries"]![3]!["storage"] = new JObject { ["grain"] = 120 };
+                world["industries"]![2]!["storage"] = new JObject { ["lumber"] = 40 };
+            });
             game.Execute("disable SomeKindOfMadness");
             game.Execute("wait 60");
-            Assert.Equal("to sawmill-loader from alarka-unloader, $162, 1 grace days", SomeKindOfMadnessTests.Waybill(game, "box-3"));
+            Assert.Equal("to alarka-loader from alarka-unloader, $25, 1 grace days", SomeKindOfMadnessTests.Waybill(game, "box-3"));
             Assert.Equal("to alarka-unloader from sawmill-loader, $162, 1 grace days", SomeKindOfMadnessTests.Waybill(game, "box-4"));
         }
 
