@@ -152,12 +152,20 @@ namespace Mods.Tests
                 library.GetEvent("OnWorldLoad")!.AddEventHandler(null, (Action)(() => loads++));
                 library.GetEvent("OnWorldUnload")!.AddEventHandler(null, (Action)(() => unloads++));
                 library.GetMethod("CreateNewWindow")!.Invoke(null, new object[] { library.Assembly.GetType("MinoLor.WindowBase")!, "Yard Book", "<Keyboard>/f9" });
+                library.GetMethod("CreateNewWindow")!.Invoke(null, new object[] { library.Assembly.GetType("MinoLor.WindowBase")!, "Crew Book", "<Keyboard>/f10" });
             });
             using (game)
             {
                 Assert.Equal("[Window] New Window", game.Execute("press f9"));
                 Assert.Equal("", game.Execute("press <Keyboard>/f9"));
                 Assert.Equal("Nothing is bound to f8.", game.Execute("press f8"));
+
+                // A window that is not the last one made closes its own window.
+                var yardBook = UnityEngine.GameObject.Find("Yard Book")!.GetComponent<UnityEngine.MonoBehaviour>()!;
+                yardBook.GetType().GetMethod("Show")!.Invoke(yardBook, null);
+                Assert.Equal("[Window] New Window", game.Execute("screen"));
+                yardBook.GetType().GetMethod("Close")!.Invoke(yardBook, null);
+                Assert.Equal("", game.Execute("screen"));
             }
             Assert.Equal((1, 1), (loads, unloads));
         }

@@ -146,9 +146,9 @@ public class WindowBase : MonoBehaviour
 
     public void Close()
     {
-        if (WindowBase.Shared._window.IsShown)
+        if (_window.IsShown)
         {
-            WindowBase.Shared._window.CloseWindow();
+            _window.CloseWindow();
         }
     }
 }
