@@ -53,12 +53,14 @@ public class WindowBase : MonoBehaviour
     {
         Messenger.Default.Register<MapDidLoadEvent>(this, OnMapLoaded);
         Messenger.Default.Register<MapWillUnloadEvent>(this, OnMapUnload);
-
+        toggleAction?.Enable();
     }
     private void OnDisable()
     {
-        // Drops both map subscriptions so a disabled component gets no map events.
+        // Drops both map subscriptions and the shortcut so a disabled component gets no map
+        // events or key presses.
         Messenger.Default.Unregister(this);
+        toggleAction?.Disable();
         if (_panel != null)
         {
             _panel.Dispose();
