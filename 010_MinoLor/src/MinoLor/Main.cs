@@ -628,9 +628,9 @@ namespace MinoLor
 
 		public static void LoadJsonDefinitions()
 		{
-			// More than one loaded definition counts as already loaded and returns early. With
-			// zero or one definition, the folders are scanned again and the lists are appended to.
-			if (newDefinitions.Count > 1)
+			// Any loaded definition counts as already loaded and returns early. With none, the
+			// folders are scanned again.
+			if (newDefinitions.Count > 0)
 				return;
 
 			List<string> jsonFiles = new List<string>();
