@@ -302,8 +302,7 @@ public class MarketWindow : MonoBehaviour
         var passenger = allRollingStock.Where(definition => (definition.Definition.Archetype == CarArchetype.Coach || definition.Definition.Archetype == CarArchetype.Baggage) && !definition.Definition.Archetype.IsLocomotive()).ToArray();
         var freight = allRollingStock.Where(definition => definition.Definition.Archetype.IsFreight()).ToArray();
         var misc = allRollingStock.Where(definition => definition.Definition.Archetype.IsMisc()).ToArray();
-        // Each count is rolled once, the maximum included, and a kind with nothing for sale offers none (seen: the
-        // bound rolled again each pass never reached the maximum, and an empty kind threw, so the market never opened).
+        // Each count is rolled once, the maximum included, and a kind with nothing for sale offers none.
         for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfSteam, Main.settings.maxOfSteam + 1); i < n && steamLocos.Length > 0; i++)
         {
             UsedItem item = UsedItem.Random(steamLocos[(int)UnityEngine.Random.Range(0, steamLocos.Length)]);

@@ -560,7 +560,7 @@ namespace MellaLin
         {
             List<Car> carconsist = car.EnumerateCoupled(Car.LogicalEnd.A).ToList();
             // The car's own Car-type components; its Train-type ones are counted once, with the
-            // consist's below (counted here too, they were added twice).
+            // consist's below.
             foreach (CustomBonusComponent component in car.Definition.Components.OfType<CustomBonusComponent>())
             {
                 if (component.bonusType == CustomBonusComponent.BonusType.Train)
