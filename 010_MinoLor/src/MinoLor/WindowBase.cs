@@ -53,12 +53,14 @@ public class WindowBase : MonoBehaviour
     {
         Messenger.Default.Register<MapDidLoadEvent>(this, OnMapLoaded);
         Messenger.Default.Register<MapWillUnloadEvent>(this, OnMapUnload);
-
+        toggleAction?.Enable();
     }
     private void OnDisable()
     {
-        // Drops both map subscriptions so a disabled component gets no map events.
+        // Drops both map subscriptions and the shortcut so a disabled component gets no map
+        // events or key presses.
         Messenger.Default.Unregister(this);
+        toggleAction?.Disable();
         if (_panel != null)
         {
             _panel.Dispose();
@@ -146,9 +148,9 @@ public class WindowBase : MonoBehaviour
 
     public void Close()
     {
-        if (WindowBase.Shared._window.IsShown)
+        if (_window.IsShown)
         {
-            WindowBase.Shared._window.CloseWindow();
+            _window.CloseWindow();
         }
     }
 }
