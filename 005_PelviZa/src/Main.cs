@@ -165,7 +165,7 @@ static public class Main
         }
 
         Network.Multiplayer.Broadcast(name + " has purchased a \"new\" " + list[0].DefinitionInfo.Metadata.Name + " for $" + price.ToString("N0"));
-        StateManager.Shared.ApplyToBalance(-price, Game.State.Ledger.Category.Equipment, (EntityReference?)null, (string)null, 0);
+        StateManager.Shared.ApplyToBalance(-price, Game.State.Ledger.Category.Payroll, (EntityReference?)null, (string)null, 0);
 
         return true;
     }

@@ -29,7 +29,7 @@ namespace Game.State
     {
         public enum Category
         {
-            Equipment
+            Payroll
         }
     }
 
