@@ -251,6 +251,11 @@ namespace Mods.Tests
             game.Execute("frames 31");
             Diesel.velocity = 2f / 2.23694f;
             Assert.Contains("Squeal: squeal playing, pitch 1.033, volume 0.174", game.Execute("frames 2") + game.Execute("loco"));
+            // Slowed again within its 1 s fade-out, it squeals on.
+            Diesel.velocity = 25f / 2.23694f;
+            game.Execute("frames 10");
+            Diesel.velocity = 10f / 2.23694f;
+            Assert.Contains("Squeal: squeal playing", game.Execute("frames 31") + game.Execute("loco"));
             Diesel.velocity = 25f / 2.23694f;
             Assert.Contains("Squeal: squeal stopped", game.Execute("frames 31") + game.Execute("loco"));
             // The independent applied silences the release hiss; released, it hisses.
@@ -263,6 +268,24 @@ namespace Mods.Tests
             game.Execute("brake 75 10");
             Assert.Contains("LocoBrake: bail stopped", game.Execute("frames 130") + game.Execute("loco"));
             Assert.Contains("LocoBrake: bail playing", game.Execute("brake 75 -1"));
+            // Released once the main reservoir has charged: as the train line meets the feed valve, the loop fades out from
+            // the flow's volume (about half) in its second.
+            game.Execute("frames 2400");
+            game.Execute("brake 0 0");
+            var air = Diesel.GetComponent<Model.Physics.LocomotiveAirSystem>()!;
+            while (air.trainBrakePressure < air.brakeFeedValvePressure - 0.05f)
+            {
+                game.Execute("frames 1");
+            }
+            Assert.Contains("AutoBrake: exhaust playing", game.Execute("frames 8") + game.Execute("loco"));
+            Assert.Contains("AutoBrake: exhaust stopped", game.Execute("frames 30") + game.Execute("loco"));
+        }
+
+        [Fact]
+        public void ASquealWithoutCabGaugesStaysQuietWithoutErrors()
+        {
+            using var game = Loco(new { type = "GP38Scripts.BrakeSquealController", child = "Squeal", squealClip = "squeal" });
+            Assert.DoesNotContain("Exception", Start.Printed(() => game.Execute("frames 5")));
         }
 
         private static readonly object[] Horn = { new { type = "Audio.HornPlayer", child = "Horn" }, new { type = "Audio.LocomotiveAudio", horn = "Horn" },

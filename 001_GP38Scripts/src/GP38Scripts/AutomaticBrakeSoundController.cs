@@ -20,6 +20,7 @@ namespace GP38Scripts
         private Queue<float> flowReadings;
         private int smoothingLength = 30;
         private bool isPlaying = false;
+        private Coroutine fadeCoroutine;
         private float pressureEqualityThreshold = 0.05f;
 
         private void Start()
@@ -96,20 +97,22 @@ namespace GP38Scripts
                 // Calculate factor for scaling airflow readings for the audio volume
                 // By 150% airflow it's about max volume, but 100% is still quite loud which is realistic, so we just tweak it to behave as we like.
                 float normalizedFlow = Mathf.Clamp01(averageFlow / 150f);
-                // Set every frame, so it overrides any running FadeVolume step each frame.
-                audioSource.volume = normalizedFlow;
+                // Set every frame while playing, so it overrides the fade-in step each frame; a
+                // fade-out is left to run to zero.
+                if (isPlaying) audioSource.volume = normalizedFlow;
 
                 if (averageFlow > 0.1f && !isPlaying)
                 {
                     audioSource.Play();
                     isPlaying = true;
-                    // isPlaying blocks repeat starts, but stop fades may run again every frame
-                    // until one of them ends.
-                    StartCoroutine(FadeVolume(1f, true));
+                    // isPlaying blocks repeat starts; a fade-out still running is replaced, so it
+                    // cannot stop the source just started.
+                    if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
+                    fadeCoroutine = StartCoroutine(FadeVolume(1f, true));
                 }
                 else if (averageFlow <= 0.1f && isPlaying)
                 {
-                    StartCoroutine(FadeVolume(0f, false));
+                    StopAudio();
                 }
             }
             else
@@ -154,8 +157,7 @@ namespace GP38Scripts
 
             audioSource.volume = newVolume;
 
-            // Only a fade to zero stops the source and clears isPlaying, so a later rise can start
-            // it again.
+            // Only a fade to zero stops the source; isPlaying was cleared as the fade-out began.
             if (newVolume == 0f)
             {
                 audioSource.Stop();
@@ -167,7 +169,11 @@ namespace GP38Scripts
         {
             if (isPlaying)
             {
-                StartCoroutine(FadeVolume(0f, false));
+                // One fade-out runs, in place of the fade-in, which never ends while the flow
+                // sets the volume each frame.
+                isPlaying = false;
+                StopCoroutine(fadeCoroutine);
+                fadeCoroutine = StartCoroutine(FadeVolume(0f, false));
             }
         }
     }

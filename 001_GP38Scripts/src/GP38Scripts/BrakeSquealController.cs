@@ -26,6 +26,7 @@ namespace GP38Scripts
         private float lastBrakePressure;
         private bool isAudioPlaying = false;
         private bool isAboveMinSpeed = false;
+        private Coroutine fadeCoroutine;
         private string carId; // Store the car's ID for reference
 
         void Start()
@@ -46,7 +47,8 @@ namespace GP38Scripts
 
             // Reuses an AudioSource already on the object so only one source carries the squeal
             // clip.
-            audioSource = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            audioSource = GetComponent<AudioSource>();
+            if (audioSource == null) audioSource = gameObject.AddComponent<AudioSource>();
 
             // Find the speedometer and brakeCylinder gauges directly
             speedometer = FindGaugeForCurrentLocomotive("speedometer");
@@ -54,8 +56,7 @@ namespace GP38Scripts
             // so a squeal never reads another locomotive's gauges.
             brakeCylinder = FindGaugeForCurrentLocomotive("brakeCylinder");
 
-            // On an early return here the gauges stay null and Update would throw when it reads
-            // them.
+            // On an early return here the gauges stay null and Update does nothing.
             if (speedometer == null || brakeCylinder == null || audioSource == null)
             {
                 Debug.LogError("Necessary components are missing from the GameObject.");
@@ -70,6 +71,8 @@ namespace GP38Scripts
 
         void Update()
         {
+            if (speedometer == null || brakeCylinder == null) return;
+
             float currentSpeed = speedometer.Value;
             float currentBrakePressure = brakeCylinder.Value;
 
@@ -127,7 +130,8 @@ namespace GP38Scripts
                 // The flag is set at once, not when the fade ends, so later frames do not start a
                 // second fade.
                 isAudioPlaying = true;
-                StartCoroutine(FadeAudioSource(audioSource, fadeInDuration, 1f, false));
+                if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
+                fadeCoroutine = StartCoroutine(FadeAudioSource(audioSource, fadeInDuration, 1f, false));
             }
         }
 
@@ -135,9 +139,10 @@ namespace GP38Scripts
         {
             if (isAudioPlaying)
             {
-                StartCoroutine(FadeAudioSource(audioSource, fadeOutDuration, 0f, false));
-                // The flag clears before the fade ends, so a restart can start a fade-in while the
-                // fade-out coroutine is still running on the same source.
+                if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
+                fadeCoroutine = StartCoroutine(FadeAudioSource(audioSource, fadeOutDuration, 0f, false));
+                // The flag clears before the fade ends, so a restart stops this fade-out and fades
+                // in again.
                 isAudioPlaying = false;
             }
         }
