@@ -70,6 +70,14 @@ namespace Mods.Tests
             Assert.Equal("spindown playing, pitch 1.000, volume 1.000 | spin stopped, pitch 1.000, volume 0.000", Sources(game, "Blower"));
             game.Execute("frames 60");
             Assert.Equal("spindown stopped, pitch 1.000, volume 0.000 | spin stopped, pitch 1.000, volume 0.000", Sources(game, "Blower"));
+            // On, off within the start clip's fade-in and on again: the start clip plays on.
+            game.Execute("key blower = true");
+            game.Execute("frames 10");
+            game.Execute("key blower = false");
+            game.Execute("frames 5");
+            game.Execute("key blower = true");
+            game.Execute("frames 30");
+            Assert.StartsWith("spinup playing, pitch 1.000, volume 1.000", Sources(game, "Blower"));
         }
 
         [Fact]

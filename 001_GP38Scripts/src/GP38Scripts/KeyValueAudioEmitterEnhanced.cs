@@ -152,7 +152,7 @@ namespace GP38Scripts
                 primaryAudioSource.volume = 0f;
                 primaryAudioSource.Play();
                 
-                yield return StartCoroutine(FadeIn(primaryAudioSource, fadeInDuration));
+                yield return FadeIn(primaryAudioSource, fadeInDuration);
                 
                 // Wait for start clip to finish minus crossfade time
                 yield return new WaitForSeconds(startClip.length - fadeInDuration - crossfadeDuration);
@@ -172,12 +172,12 @@ namespace GP38Scripts
                 if (startClip != null)
                 {
                     // Crossfade from start to loop
-                    yield return StartCoroutine(Crossfade(primaryAudioSource, secondaryAudioSource, crossfadeDuration));
+                    yield return Crossfade(primaryAudioSource, secondaryAudioSource, crossfadeDuration);
                 }
                 else
                 {
                     // Just fade in loop
-                    yield return StartCoroutine(FadeIn(secondaryAudioSource, fadeInDuration));
+                    yield return FadeIn(secondaryAudioSource, fadeInDuration);
                 }
                 
                 // Keep loop playing until state changes
@@ -201,23 +201,23 @@ namespace GP38Scripts
                 primaryAudioSource.Play();
                 
                 // Crossfade from loop to end
-                yield return StartCoroutine(Crossfade(secondaryAudioSource, primaryAudioSource, crossfadeDuration));
+                yield return Crossfade(secondaryAudioSource, primaryAudioSource, crossfadeDuration);
                 
                 // Wait for end clip to finish minus remaining fade out
                 yield return new WaitForSeconds(endClip.length - crossfadeDuration - fadeOutDuration);
                 
                 // Fade out
-                yield return StartCoroutine(FadeOut(primaryAudioSource, fadeOutDuration));
+                yield return FadeOut(primaryAudioSource, fadeOutDuration);
             }
             else if (secondaryAudioSource.isPlaying)
             {
                 // Just fade out the loop
-                yield return StartCoroutine(FadeOut(secondaryAudioSource, fadeOutDuration));
+                yield return FadeOut(secondaryAudioSource, fadeOutDuration);
             }
             else if (primaryAudioSource.isPlaying)
             {
                 // Fade out the start clip if no loop is playing
-                yield return StartCoroutine(FadeOut(primaryAudioSource, fadeOutDuration));
+                yield return FadeOut(primaryAudioSource, fadeOutDuration);
             }
             
             // Stop all audio
