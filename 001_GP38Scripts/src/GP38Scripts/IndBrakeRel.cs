@@ -29,14 +29,15 @@ namespace GP38Scripts
         private void Start()
         {
             // Initialize the AudioSource component
-            _audioSource = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            _audioSource = GetComponent<AudioSource>();
+            if (_audioSource == null) _audioSource = gameObject.AddComponent<AudioSource>();
             _audioSource.clip = pressureSoundClip;
             _audioSource.playOnAwake = false; // Prevent the sound from playing on awake
 
             // Try to get KeyValueObject from the current GameObject, its children, or its parents
-            keyValueObject = GetComponent<KeyValueObject>() 
-                             ?? GetComponentInChildren<KeyValueObject>() 
-                             ?? GetComponentInParent<KeyValueObject>();
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
 
             if (keyValueObject != null)
             {
@@ -86,6 +87,8 @@ namespace GP38Scripts
             // steady play is already under way.
             if (!_isAudioPlaying)
             {
+                // A fade-out still running is stopped, so it cannot stop the restarted clip.
+                if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
                 _audioSource.volume = 0.0f; // Set the initial volume to 0 for fade-in effect
                 _audioSource.Play();
                 // Set before the fade starts so that a rise arriving during the fade-in is allowed
@@ -113,6 +116,8 @@ namespace GP38Scripts
                 // The fade-out starts from whatever volume the interrupted fade-in had reached, so
                 // a half-faded sound does not jump back to full.
                 fadeCoroutine = StartCoroutine(FadeAudioSource(_audioSource, fadeOutDuration, 0.0f));
+                // Cleared as the fade-out starts, so a new drop during it plays the sound again.
+                _isAudioPlaying = false;
             }
         }
 
@@ -142,8 +147,6 @@ namespace GP38Scripts
             if (targetVolume == 0.0f)
             {
                 audioSource.Stop();
-                // Only a fade to zero clears the flag, so a fade-out cut short by a new drop
-                // leaves the sound marked as playing and PlayPressureSound then does nothing.
                 _isAudioPlaying = false;
             }
         }

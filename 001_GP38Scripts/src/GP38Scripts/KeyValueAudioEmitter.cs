@@ -24,7 +24,9 @@ namespace GP38Scripts
 
         private void Start()
         {
-            keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
             audioSource = GetComponent<AudioSource>();
 
             if (audioSource == null || audioSource.clip == null)

@@ -23,7 +23,8 @@ namespace GP38Scripts
         void Start()
         {
             // Reuses an existing AudioSource if the object already has one, otherwise adds one.
-            _audioSource = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            _audioSource = GetComponent<AudioSource>();
+            if (_audioSource == null) _audioSource = gameObject.AddComponent<AudioSource>();
             _audioSource.clip = brakeSoundClip;
             _audioSource.playOnAwake = false;
             StartCoroutine(FindLocomotiveAirSystem());

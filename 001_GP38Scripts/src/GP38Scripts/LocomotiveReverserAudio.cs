@@ -35,9 +35,9 @@ namespace GP38Scripts
             }
             // Both positions start at 0 so the first change is treated as a move out of centre.
             currentPosition = lastPosition = 0;
-            keyValueObject = GetComponent<KeyValueObject>()
-                ?? GetComponentInChildren<KeyValueObject>()
-                ?? GetComponentInParent<KeyValueObject>();
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
             if (keyValueObject != null)
             {
                 // The observer handle is kept so it can be disposed in OnDestroy.
