@@ -29,9 +29,8 @@ namespace GP38Scripts
                     {
                         if (audio.isPlaying)
                         {
-                            // clip.name is read without a null check, so a playing source with no
-                            // clip would throw here and end the loop.
-                            Debug.Log($"Audio Source Playing: {audio.clip.name}" +
+                            // A one-shot can play on a source with no clip of its own.
+                            Debug.Log($"Audio Source Playing: {(audio.clip != null ? audio.clip.name : "(no clip)")}" +
                                       $"\nVolume: {audio.volume}" +
                                       $"\nLoop: {audio.loop}" +
                                       $"\nPitch: {audio.pitch}" +

@@ -165,6 +165,11 @@ namespace GP38Scripts
 
         private void CreateCustomProfile()
         {
+            // Each enable makes a new profile, so the one from an earlier enable is destroyed.
+            if (customProfile != null)
+            {
+                Destroy(customProfile);
+            }
             customProfile = ScriptableObject.CreateInstance<HornProfile>();
             customProfile.name = customProfileName;
             customProfile.layers = new HornProfile.Layer[2];

@@ -188,7 +188,8 @@ namespace GP38Scripts.RealisticPrimeMover
             }
             
             // Play the transition audio once (no looping for transitions)
-            audioSource.PlayOneShot(clipToPlay, audioVolume);
+            // The source's volume is already audioVolume, so the clip plays at full scale.
+            audioSource.PlayOneShot(clipToPlay);
             
             if (enableDebugLogging)
                 Debug.Log($"[SD40-Audio] Playing transition {direction} audio: {clipToPlay.name}");
