@@ -97,9 +97,9 @@ namespace GP38Scripts
                 // Calculate factor for scaling airflow readings for the audio volume
                 // By 150% airflow it's about max volume, but 100% is still quite loud which is realistic, so we just tweak it to behave as we like.
                 float normalizedFlow = Mathf.Clamp01(averageFlow / 150f);
-                // Set every frame while playing, so it overrides the fade-in step each frame; a
-                // fade-out is left to run to zero.
-                if (isPlaying) audioSource.volume = normalizedFlow;
+                // Set every frame while it plays or is about to start, so it overrides the fade-in
+                // step each frame; a fade-out is left to run to zero.
+                if (isPlaying || averageFlow > 0.1f) audioSource.volume = normalizedFlow;
 
                 if (averageFlow > 0.1f && !isPlaying)
                 {
