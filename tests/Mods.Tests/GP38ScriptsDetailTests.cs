@@ -102,6 +102,14 @@ namespace Mods.Tests
             game.Execute("mu off");
             Assert.Contains("notch 3", game.Execute("throttle 3"));
             Assert.EndsWith("[RadialAnimatedControl on, BoxCollider on]", Part(game, "Throttle"));
+            // A lever the game's access rules refuse this player stays refused once MU mode has come and gone.
+            Child("Throttle").GetComponent<RollingStock.ContinuousControls.RadialAnimatedControl>()!.CheckAuthorized =
+                () => Game.State.StateManager.Shared.PlayerAccess >= Game.AccessControl.AuthorizationRequirement.Engineer;
+            Game.State.StateManager.Shared.PlayerAccess = Game.AccessControl.AuthorizationRequirement.Player;
+            game.Execute("mu on");
+            game.Execute("mu off");
+            Assert.Equal("The throttle is locked.", game.Execute("throttle 2"));
+            Assert.EndsWith("[RadialAnimatedControl on, unauthorized, BoxCollider on]", Part(game, "Throttle"));
         }
 
         [Fact]

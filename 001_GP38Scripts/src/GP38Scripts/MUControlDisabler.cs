@@ -3,6 +3,7 @@ using RollingStock;
 using Model.Physics;
 using Model;
 using RollingStock.ContinuousControls;
+using System;
 
 namespace GP38Scripts
 {
@@ -16,6 +17,7 @@ namespace GP38Scripts
         private LocomotiveCabControlsHookup cabControls;
         private LocomotiveAirSystem locomotiveAirSystem;
         private RadialAnimatedControl throttleControl;
+        private Func<bool> throttleAuthorization;
         private Collider throttleCollider;
         private Car car;
 
@@ -94,7 +96,8 @@ namespace GP38Scripts
                 {
                     throttleControl.enabled = false;
                     // Blocks authorization too, so the control rejects input even by paths that
-                    // skip the collider.
+                    // skip the collider; the check it had is kept for when MU mode ends.
+                    throttleAuthorization = throttleControl.CheckAuthorized;
                     throttleControl.CheckAuthorized = () => false;
                     throttleCollider.enabled = false;
                     Debug.Log("MU Control Disabler-Throttle control and collider disabled due to MU mode "+car.DisplayName);
@@ -102,9 +105,8 @@ namespace GP38Scripts
                 else
                 {
                     throttleControl.enabled = true;
-                    // Authorization is reset to always allowed, replacing any earlier check rather
-                    // than restoring it.
-                    throttleControl.CheckAuthorized = () => true;
+                    // The check the control had before MU mode comes back.
+                    throttleControl.CheckAuthorized = throttleAuthorization ?? throttleControl.CheckAuthorized;
                     throttleCollider.enabled = true;
                 }
             }
