@@ -297,6 +297,14 @@ namespace Mods.Tests
             game.Execute("select loco-steam");
             game.Execute("frames 1");
             Assert.Equal("", game.Execute("press f11"));
+            // With the controls open on the diesel, selecting that locomotive closes the menu.
+            game.Execute("select loco-diesel");
+            game.Execute("frames 1");
+            game.Execute("press f11");
+            game.Execute("click Locomotive Controls");
+            game.Execute("select loco-steam");
+            game.Execute("frames 1");
+            Assert.Equal("", game.Execute("screen"));
         }
     
         private static int SoundNotch(string carId) => TrainController.Shared.CarForId(carId)!.GetComponentInChildren<Audio.PrimeMoverAudioPlayer>(true)!.Notch;

@@ -100,6 +100,12 @@ namespace GP38Scripts.F11GUI
                         hasValidLocomotiveType = primeMover != null || steamEngine != null;
                         hasCustomizableGP38Base = selectedLocomotive.GetComponentInChildren<CustomizableGP38Base>() != null;
                         isSteamEngine = steamEngine != null;
+                        // An open menu stays open only while the new locomotive has what it needs,
+                        // as ToggleMenu asks before opening it.
+                        if (showMenu && !CheckRequiredComponents())
+                        {
+                            CloseMenuAndWindows();
+                        }
                     }
                     else
                     {
