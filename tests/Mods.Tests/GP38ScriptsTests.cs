@@ -46,7 +46,7 @@ namespace Mods.Tests
         }
 
         [Fact]
-        public void DisablingRemovesEveryPatchAndKeepsTheObjectsWhileEnablingAgainAddsABuildShop()
+        public void DisablingRemovesEveryPatchAndKeepsTheObjectsThatEnablingAgainReuses()
         {
             using var game = Start.Game(changeWorld: Start.WithParts("loco-diesel", Override));
             game.Execute("select loco-diesel");
@@ -60,7 +60,7 @@ namespace Mods.Tests
             Assert.NotNull(GameObject.Find("F11Menu"));
             game.Execute("enable GP38Scripts");
             Assert.Contains("600 A, 0.0 mph, tractive effort 50000 lb", game.Execute("throttle 3"));
-            Assert.Equal(2, UiObjects());
+            Assert.Equal(1, UiObjects());
         }
 
         [Fact]

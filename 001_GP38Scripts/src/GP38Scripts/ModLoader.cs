@@ -213,11 +213,15 @@ namespace GP38Scripts
 
         private static void ApplyPatches()
         {
-            // This object is created on every enable without a lookup, unlike the two below.
-            var gameUI = new GameObject("{[GP38UI]}");
-            UnityEngine.Object.DontDestroyOnLoad(gameUI);
-            var basicWindow = gameUI.AddComponent<BasicWindow>();
-            Debug.Log("TestInteface initialized");
+            // Checked by name, like the two below, so re-enabling the mod does not create a second
+            // Build Shop.
+            if (GameObject.Find("{[GP38UI]}") == null)
+            {
+                var gameUI = new GameObject("{[GP38UI]}");
+                UnityEngine.Object.DontDestroyOnLoad(gameUI);
+                var basicWindow = gameUI.AddComponent<BasicWindow>();
+                Debug.Log("TestInteface initialized");
+            }
 
             // Checked by name so re-enabling the mod does not create a second F11 menu.
             if (GameObject.Find("F11Menu") == null)

@@ -16,7 +16,7 @@ namespace GP38Scripts.GameUI
     /// </summary>
     public class BasicWindow : MonoBehaviour
     {
-        /// <summary>The window made last; each enable of the mod makes a new one.</summary>
+        /// <summary>The window, made on the mod's first enable.</summary>
         private static BasicWindow instance;
 
         private Car car;
