@@ -119,6 +119,14 @@ namespace Mods.Tests
             game.Execute("click Load Red");
             game.Execute("frames 60");
             Assert.Equal("#FF0000", Tint(game, "loco-diesel", "Hood"));
+            // Unlinked and linked again, the part takes the base colour and follows it.
+            game.Execute("click hood Linked");
+            game.Execute("click hood Linked");
+            Assert.Equal("#808080", Tint(game, "loco-diesel", "Hood"));
+            game.Execute("select loco-diesel");
+            game.Execute("customize");
+            game.Execute("set Base Color = #0000FF");
+            Assert.Equal("#0000FF", Tint(game, "loco-diesel", "Hood"));
         }
     }
 }

@@ -157,6 +157,11 @@ namespace GP38Scripts
         {
             isLinkedToCarColor = true;
             ApplyInitialColor();
+            // The part takes the car's base colour, so it follows the base from now on.
+            if (ColorUtility.TryParseHtmlString(previousBaseColorHex, out Color baseColor))
+            {
+                ApplyColor(baseColor);
+            }
         }
     }
 }
