@@ -263,8 +263,8 @@ namespace GP38Scripts.RealisticPrimeMover
                 availableVoltage = loco.mainGeneratorVoltage - backEmf;
             }
             
-            // Ensure minimum voltage (motors can't have negative voltage, but can have very low voltage)
-            availableVoltage = Mathf.Max(availableVoltage, 1.0f);
+            // Motors can't have negative voltage: with back EMF at or above the generator voltage they draw nothing
+            availableVoltage = Mathf.Max(availableVoltage, 0f);
             
             // Calculate motor current using V = I * R, so I = V / R
             float motorCurrent = availableVoltage / MOTOR_ARMATURE_RESISTANCE;
@@ -360,11 +360,12 @@ namespace GP38Scripts.RealisticPrimeMover
         }
         
         /// <summary>
-        /// Leaves the load regulator and fuel level unchanged, so the regulator position carries
-        /// over into the next start.
+        /// Leaves the fuel level unchanged; the load regulator goes back to 0, so the next start
+        /// loads the engine up again from rest.
         /// </summary>
         private static void ResetElectricalSystem(Model.Physics.PrimeMover original, EnhancedLocomotiveData loco)
         {
+            loco.loadRegulatorPosition = 0f;
             original.amps = 0f;
             original.rpms = 0f;
             original.tractiveEffort = 0f;
