@@ -315,9 +315,9 @@ namespace GP38Scripts.RealisticPrimeMover
             if (targetLocomotive is DieselLocomotive diesel)
             {
                 int reverser = diesel.primeMover.reverser;
-                // A diesel reverser at 0 gives Sign(0) = 1 in Unity, so full forward effort is
-                // returned in neutral.
-                return magnitude * Mathf.Sign(reverser);
+                // System.Math.Sign gives 0 for a reverser in neutral (Unity's Sign(0) is 1), so no
+                // effort is returned there.
+                return magnitude * System.Math.Sign(reverser);
             }
             else if (targetLocomotive is SteamLocomotive steam)
             {
