@@ -124,10 +124,9 @@ public class MPHChangeDisplay : MonoBehaviour
                 return false;
             }
 
-            // A missing or non-numeric stored value ends up in the catch below, which fails the
-            // whole initialization.
-            currentMode = (int)keyValueObject[digitalsMode];
-            savedFeet = (int)keyValueObject[digitalsFeet];
+            // Keys never stored yet, as on a new car, start the display in mode 0 with no feet saved.
+            currentMode = keyValueObject[digitalsMode].IntValueOrDefault(0);
+            savedFeet = keyValueObject[digitalsFeet].IntValueOrDefault(0);
 
             previousSpeed = speedometer.Value;
             Debug.Log($"Initialized MPHChangeDisplay for car {carId}, initial EngRun state: {engineRunning}");
