@@ -28,8 +28,8 @@ namespace GP38Scripts
             if (cabControls == null)
             {
                 // car is read here and in later logs; it may be null if no Car is in the parent
-                // chain.
-                Debug.LogError("MU Control Disabler-LocomotiveCabControlsHookup not found in parent hierarchy."+car.DisplayName);
+                // chain, and then the message names none.
+                Debug.LogError("MU Control Disabler-LocomotiveCabControlsHookup not found in parent hierarchy."+car?.DisplayName);
                 return;
             }
 
