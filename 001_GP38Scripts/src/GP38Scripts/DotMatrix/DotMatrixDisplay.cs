@@ -69,6 +69,7 @@ namespace GP38Scripts.DotMatrix
             {
                 messageQueue.Clear();
                 currentMessage = null;
+                previousMessage = null;
             }
 
             if (isUrgent)

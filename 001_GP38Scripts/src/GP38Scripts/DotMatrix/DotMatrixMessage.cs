@@ -103,9 +103,8 @@ namespace GP38Scripts.DotMatrix
             StaticScrollPauseTime = 0f;
             IsClearing = false;
             ClearTimeElapsed = 0f;
-            // HasStartedScrolling is not cleared here, so a message restarted this way can skip
-            // its initial pause before scrolling.
             HasReachedEnd = false;
+            HasStartedScrolling = false;
         }
     }
 }
