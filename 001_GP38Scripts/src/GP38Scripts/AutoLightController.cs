@@ -196,12 +196,13 @@ namespace GP38Scripts
         /// </summary>
         private IEnumerator FlashLight()
         {
+            // The fades run inside this coroutine, so stopping it stops the fade under way too.
             while (isLightActive)
             {
-                yield return StartCoroutine(FadeLight(onIntensity, fadeInTime, true));
+                yield return FadeLight(onIntensity, fadeInTime, true);
                 UpdateLensFlareState(true);
                 yield return new WaitForSeconds(flashOnTime);
-                yield return StartCoroutine(FadeLight(offIntensity, fadeOutTime, false));
+                yield return FadeLight(offIntensity, fadeOutTime, false);
                 UpdateLensFlareState(false);
                 yield return new WaitForSeconds(flashOffTime);
             }
