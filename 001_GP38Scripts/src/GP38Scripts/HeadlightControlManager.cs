@@ -37,8 +37,10 @@ namespace GP38Scripts
         private void Start()
         {
             // The hierarchy search runs in this order: this object, then children, then parents.
-            // The first match wins.
-            keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+            // The first match wins; == null (not ??) also passes over the editor's fake-null.
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
             audioSource = GetComponent<AudioSource>();
 
             if (keyValueObject == null)
