@@ -50,8 +50,7 @@ namespace GP38Scripts.QOL
         
         private bool ShouldInitialize()
         {
-            // Catches a second call on the same instance, such as ForceInitialize while a run is
-            // still in progress.
+            // Catches a second call on the same instance once a run has started.
             if (hasRunInitialization) return false;
             
             // Check mod settings if available
@@ -214,8 +213,10 @@ namespace GP38Scripts.QOL
             if (locomotiveKeyValueObject != null)
             {
                 // Clears only the local guard; HasInitialized is not checked on this path, so a
-                // forced run repeats every phase.
+                // forced run repeats every phase. A run still under way is stopped first, so the
+                // two do not write the switches side by side.
                 hasRunInitialization = false;
+                StopAllCoroutines();
                 StartCoroutine(InitializeLocomotive());
             }
         }
