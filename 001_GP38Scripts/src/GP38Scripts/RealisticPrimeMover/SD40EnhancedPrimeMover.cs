@@ -362,7 +362,7 @@ namespace GP38Scripts.RealisticPrimeMover
             }, true));
             
             // Observe sanding control
-            observers.Add(keyValueObject.Observe("isoswitchkv", (value) =>
+            observers.Add(keyValueObject.Observe("sandwheelslipcontrol", (value) =>
             {
                 sandwheelslipcontrol = value.BoolValue;
             }, true));
@@ -503,7 +503,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 
                 // Maintain sanding during slip and recovery
                 if (sandingDuration_elapsed >= sandingDuration && 
-                    wheelslipState != WheelslipControlState.InitialReduction)
+                    wheelslipState != WheelslipControlState.InitialReduction && !gameSlipDetected)
                 {
                     isSanding = false;
                     locomotive.KeyValueObject["sandwheelslipcontrol"] = Value.Bool(false);
@@ -1368,6 +1368,7 @@ namespace GP38Scripts.RealisticPrimeMover
 
         private void OnDestroy()
         {
+            observers.ForEach(observer => observer.Dispose());
             Serilog.Log.Information($"[SD40-2] Simplified PrimeMover component destroyed");
         }
     }
