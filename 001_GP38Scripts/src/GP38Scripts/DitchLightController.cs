@@ -30,6 +30,7 @@ namespace GP38Scripts
 
         private bool previousDitchLightRState = false;
         private bool previousDitchLightLState = false;
+        private readonly System.Collections.Generic.List<System.IDisposable> observers = new System.Collections.Generic.List<System.IDisposable>();
 
         private void Awake()
         {
@@ -42,10 +43,15 @@ namespace GP38Scripts
             }
 
             // Observe changes to the keys
-            keyValueObject.Observe(ditchLightsActiveKey, OnDitchLightsActiveChanged);
-            keyValueObject.Observe("horn", OnHornChanged);
-            keyValueObject.Observe("DitchLightHornToggle", OnDitchLightHornToggleChanged);
-            keyValueObject.Observe("DitchLightFlashButton", OnDitchLightFlashButtonChanged);
+            observers.Add(keyValueObject.Observe(ditchLightsActiveKey, OnDitchLightsActiveChanged));
+            observers.Add(keyValueObject.Observe("horn", OnHornChanged));
+            observers.Add(keyValueObject.Observe("DitchLightHornToggle", OnDitchLightHornToggleChanged));
+            observers.Add(keyValueObject.Observe("DitchLightFlashButton", OnDitchLightFlashButtonChanged));
+        }
+
+        private void OnDestroy()
+        {
+            observers.ForEach(observer => observer.Dispose());
         }
 
         private void Update()
