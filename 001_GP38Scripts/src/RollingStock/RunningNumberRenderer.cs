@@ -22,6 +22,7 @@ namespace RollingStock
         public string runningNumberKey = "RunningNumber";
         
         private KeyValueObject _keyValueObject;
+        private System.IDisposable _observer;
         /// <summary>
         /// Holds 4 positions by 10 values. Entries stay null where the parent or mesh was not
         /// assigned, and ShowDigit and HideAllDigits skip them.
@@ -39,10 +40,15 @@ namespace RollingStock
             
             // The digits must exist before observing, since the callback may draw at once.
             InitializeDigits();
-            _keyValueObject.Observe(
+            _observer = _keyValueObject.Observe(
                 runningNumberKey,
                 OnRunningNumberChanged
             );
+        }
+
+        private void OnDestroy()
+        {
+            _observer?.Dispose();
         }
 
         private void InitializeDigits()
