@@ -21,6 +21,7 @@ namespace GP38Scripts.Lights
         private string colorKeyBase;
 
         private bool switchState = false;
+        private Material displayMaterial;
 
         private System.IDisposable _colorStateObserver;
         private System.IDisposable _switchStateObserver;
@@ -161,9 +162,12 @@ namespace GP38Scripts.Lights
             // Decide which color to display: use selectedColorIndex if the switch is on; otherwise, use 0 (OFF)
             int displayColorIndex = switchState ? selectedColorIndex : 0;
             // Assigning renderer.material makes a per-renderer material instance, so changing
-            // mainTexture does not affect other objects using the same material.
+            // mainTexture does not affect other objects using the same material; the instance
+            // made last time is destroyed, as this one replaces it.
+            if (displayMaterial != null) Destroy(displayMaterial);
             renderer.material = (displayColorIndex == 0) ? offMaterial : coloredMaterial;
             renderer.material.mainTexture = textures[displayColorIndex];
+            displayMaterial = renderer.material;
         }
 
         private void SaveColorState()
