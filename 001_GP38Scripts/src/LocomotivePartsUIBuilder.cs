@@ -97,8 +97,9 @@ public class LocomotivePartsUIBuilder : AbstractLocomotiveCustomization
         if (string.IsNullOrEmpty(locomotiveScriptTypeName)) return false;
         
         // Type.GetType resolves a short name only within the calling assembly or core library;
-        // other types need an assembly-qualified name.
-        return car.GetComponentInChildren(System.Type.GetType(locomotiveScriptTypeName)) != null;
+        // other types need an assembly-qualified name, else no car is claimed.
+        var locomotiveScriptType = System.Type.GetType(locomotiveScriptTypeName);
+        return locomotiveScriptType != null && car.GetComponentInChildren(locomotiveScriptType) != null;
     }
     
     
