@@ -24,6 +24,7 @@ namespace GP38Scripts
         private Color? currentColor;
         private KeyValueObject keyValueObject;
         private IDisposable colorObserver;
+        private CarColorController colorController;
 
         void Start()
         {
@@ -57,10 +58,9 @@ namespace GP38Scripts
             colorObserver = keyValueObject.Observe(colorizerName, OnColorValueChanged);
 
             // Observe changes to the base color scheme
-            CarColorController colorController = GetComponentInParent<CarColorController>();
+            colorController = GetComponentInParent<CarColorController>();
             if (colorController != null)
             {
-                // This handler is never removed in OnDestroy.
                 colorController.ColorSchemeChanged += OnBaseColorChanged;
             }
         }
@@ -68,6 +68,12 @@ namespace GP38Scripts
         void OnDestroy()
         {
             colorObserver?.Dispose();
+            // The base-colour handler and the material copies made in Start go with the component.
+            if (colorController != null) colorController.ColorSchemeChanged -= OnBaseColorChanged;
+            if (targetMaterials != null)
+            {
+                foreach (Material material in targetMaterials) Destroy(material);
+            }
         }
 
         void ApplyInitialColor()
