@@ -32,6 +32,7 @@ namespace GP38Scripts.F11GUI
         private Car car;
 
         private InputAction toggleMenuAction;
+        private Coroutine keyValuePolling;
 
         // Properties to expose state to other scripts
         public bool ShowMenu => showMenu;
@@ -70,13 +71,13 @@ namespace GP38Scripts.F11GUI
             toggleMenuAction = new InputAction(binding: "<Keyboard>/f11");
             toggleMenuAction.performed += _ => ToggleMenu();
             toggleMenuAction.Enable();
-            StartCoroutine(UpdateKeyValuesPeriodically());
+            keyValuePolling = StartCoroutine(UpdateKeyValuesPeriodically());
         }
 
         private void OnDisable()
         {
             toggleMenuAction.Disable();
-            StopCoroutine(UpdateKeyValuesPeriodically());
+            StopCoroutine(keyValuePolling);
         }
 
         private void Update()
