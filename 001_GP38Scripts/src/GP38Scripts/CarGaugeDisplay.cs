@@ -115,22 +115,26 @@ namespace GP38Scripts
 
         void OnDestroy()
         {
-            // Clear the textures on the renderer materials
+            // Clear the textures on the renderer materials, and destroy the copies Update made
             if (digit1Renderer != null && digit1Renderer.material != null)
             {
                 digit1Renderer.material.mainTexture = null;
+                Destroy(digit1Renderer.material);
             }
             if (digit2Renderer != null && digit2Renderer.material != null)
             {
                 digit2Renderer.material.mainTexture = null;
+                Destroy(digit2Renderer.material);
             }
             if (digit3Renderer != null && digit3Renderer.material != null)
             {
                 digit3Renderer.material.mainTexture = null;
+                Destroy(digit3Renderer.material);
             }
             if (decimalRenderer != null && decimalRenderer.material != null)
             {
                 decimalRenderer.material.mainTexture = null;
+                Destroy(decimalRenderer.material);
             }
 
             // Clear references
