@@ -32,6 +32,7 @@ namespace GP38Scripts.F11GUI
         private Car car;
 
         private InputAction toggleMenuAction;
+        private Coroutine keyValuePolling;
 
         // Properties to expose state to other scripts
         public bool ShowMenu => showMenu;
@@ -70,13 +71,13 @@ namespace GP38Scripts.F11GUI
             toggleMenuAction = new InputAction(binding: "<Keyboard>/f11");
             toggleMenuAction.performed += _ => ToggleMenu();
             toggleMenuAction.Enable();
-            StartCoroutine(UpdateKeyValuesPeriodically());
+            keyValuePolling = StartCoroutine(UpdateKeyValuesPeriodically());
         }
 
         private void OnDisable()
         {
             toggleMenuAction.Disable();
-            StopCoroutine(UpdateKeyValuesPeriodically());
+            StopCoroutine(keyValuePolling);
         }
 
         private void Update()
@@ -100,6 +101,12 @@ namespace GP38Scripts.F11GUI
                         hasValidLocomotiveType = primeMover != null || steamEngine != null;
                         hasCustomizableGP38Base = selectedLocomotive.GetComponentInChildren<CustomizableGP38Base>() != null;
                         isSteamEngine = steamEngine != null;
+                        // An open menu stays open only while the new locomotive has what it needs,
+                        // as ToggleMenu asks before opening it.
+                        if (showMenu && !CheckRequiredComponents())
+                        {
+                            CloseMenuAndWindows();
+                        }
                     }
                     else
                     {
