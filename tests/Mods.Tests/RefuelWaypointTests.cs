@@ -61,6 +61,15 @@ namespace Mods.Tests
             Assert.Equal("BRYS 20 at east|325|B, 0.0 mph\nnotice ai-stop: Filled up coal", Place(game));
             game.Execute("select tender-1");
             Assert.Equal("BRYS 20T at east|305|B, 0.0 mph\nslot 0 coal: 16000/16000\nslot 1 water: 3000/8000", Place(game));
+
+            // The water tower lies behind: the engine backs, tender first, until the water slot stands at it.
+            game.Execute("select mogul-1");
+            game.Execute("ai waypoint 15");
+            game.Execute("pick east 427");
+            game.Execute("wait 100");
+            game.Execute("select tender-1");
+            Assert.Equal("BRYS 20T at east|183|B, 0.0 mph\nslot 0 coal: 16000/16000\nslot 1 water: 8000/8000", Place(game));
+            Assert.Contains("notice ai-stop: Filled up water", game.Execute("inspect mogul-1"));
         }
 
         [Fact]

@@ -465,14 +465,14 @@ internal class rwMB : MonoBehaviour
             }
 
 
-            // Half the length minus the target's z gives the distance from the car end to the
-            // slot. This assumes z is measured from the car centre.
+            // Half the length minus the target's local z gives the distance from the car end to
+            // the slot. This assumes z is measured from the car centre.
             cor = locoF.Definition.Length / 2;
             foreach (CarLoadTarget lt in lts)
             {
                 if (lt.slotIndex == cs)
                 {
-                    cor = cor - lt.transform.position.z;
+                    cor = cor - lt.transform.localPosition.z;
                     break;
                 }
             }
@@ -514,7 +514,7 @@ internal class rwMB : MonoBehaviour
             {
                 if (lt.slotIndex == cs)
                 {
-                    cor = cor + lt.transform.position.z;
+                    cor = cor + lt.transform.localPosition.z;
                     break;
                 }
             }

@@ -119,10 +119,22 @@ namespace Model
 
         public bool FrontIsA { get; set; } = true;
 
-        /// <summary>Where the car's A and B ends stand on the track, both facing the way the A end points.</summary>
-        public Location LocationA { get; set; }
+        private Location _locationA, _locationB;
 
-        public Location LocationB { get; set; }
+        /// <summary>Where the car's A and B ends stand on the track, both facing the way the A end points; on the track,
+        /// the car's transform stands midway between them, turned toward its front, as the game places a car.</summary>
+        public Location LocationA { get => _locationA; set { _locationA = value; PlaceTransform(); } }
+
+        public Location LocationB { get => _locationB; set { _locationB = value; PlaceTransform(); } }
+
+        private void PlaceTransform()
+        {
+            if (_locationA.IsValid && _locationB.IsValid)
+            {
+                transform.position = GetCenterPosition(Graph.Shared);
+                transform.rotation = LocationF.GetRotation();
+            }
+        }
 
         /// <summary>The front and rear ends, both facing the way the front points.</summary>
         public Location LocationF => FrontIsA ? LocationA : LocationB.Flipped();
