@@ -50,10 +50,13 @@ public class RefuelWaypoint : PluginBase, IUpdateHandler, IModTabHandler
         new Harmony("VELSANIA.RefuelWaypoint").PatchAll();
 
         // The watcher lives on its own GameObject so its coroutine can run independently of this
-        // plugin object.
-        GameObject gameObject = new GameObject();
-        gameObject.AddComponent<rwMB>();
-        gameObject.SetActive(true);
+        // plugin object. It outlives OnDisable, so enabling again keeps the one made before.
+        if (rwMB.Shared == null)
+        {
+            GameObject gameObject = new GameObject();
+            gameObject.AddComponent<rwMB>();
+            gameObject.SetActive(true);
+        }
     }
 
     public override void OnDisable()
@@ -256,6 +259,7 @@ internal class rwMB : MonoBehaviour
 
                     debugPrint("Loco " + listE._loco.name + "Move " + offset + "m in direction " + listE._speed);
                     listE._maxQuantity = maxQuantity;
+                    listE._fCSO = fCSO;
                     // The offset is measured from the originally picked loader point, not from
                     // where the engine stopped.
                     Location newBoundaryLocation = Graph.Shared.ResolveLocationString(listE._waypoint.Value.LocationString);
@@ -326,9 +330,9 @@ internal class rwMB : MonoBehaviour
 
                 if (listE._mode == 1)
                 {
-                    // _fCSO is always 0 as written, since the tuple value is not stored. The check
-                    // point is therefore the car end facing travel.
-                    Location distLoco = Graph.Shared.LocationByMoving(listE._speed > 0 ? car.LocationF : car.LocationR, -listE._fCSO, false, true);
+                    // The check point is the load slot: _fCSO back from the car end leading the
+                    // travel, faced the way of travel.
+                    Location distLoco = Graph.Shared.LocationByMoving(listE._speed > 0 ? car.LocationF : car.LocationR.Flipped(), -listE._fCSO, false, true);
                     Vector3 cor3 = distLoco.GetPosition();
                     CarLoadTargetLoader[] objs = FindObjectsOfType<CarLoadTargetLoader>();
                     for (int j = 0; j < objs.Length; j++)
