@@ -89,6 +89,7 @@ namespace Model.Ops
                     }
 
                 }
+                inited = true;
                 return true;
             }
             else
@@ -97,7 +98,7 @@ namespace Model.Ops
             }
         }
 
-        public string ToString() {
+        public override string ToString() {
             String s = this.major + "." + this.minor + "." + this.sub;
             return s;
         }
