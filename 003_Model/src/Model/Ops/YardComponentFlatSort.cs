@@ -107,7 +107,10 @@ namespace Model.Ops
                                 // Every car on the target is one being sorted, so the track is
                                 // treated as empty.
                                 if (trackSetList.Except(carList).Count() == 0) // No occupied cars on target (all target cars also attempting)
-                                    WaypointToEmptyTrack(ordersHelper, target_span);
+                                {
+                                    if (WaypointToEmptyTrack(ordersHelper, target_span)) //Failed Waypoint
+                                        return;
+                                }
                                 else //Some occupied cars on target - set waypoint to occupied cars
                                 {
                                     if (WaypointToOcuupiedTrack(ordersHelper, target_span, trackSetList.Except(carList))) //Failed Waypoint
@@ -122,7 +125,8 @@ namespace Model.Ops
                         }
                         else //empty set, set waypoint to track end of span
                         {
-                            WaypointToEmptyTrack(ordersHelper, target_span);
+                            if (WaypointToEmptyTrack(ordersHelper, target_span)) //Failed Waypoint
+                                return;
                         }
 
                         // Mode 3 starts with a fresh counter for each new waypoint.
@@ -209,7 +213,7 @@ namespace Model.Ops
                                                 carList[i - 1].ApplyEndGearChange(Car.LogicalEnd.A, Car.EndGearStateKey.Anglecock, 0f);
                                                 c.ApplyEndGearChange(Car.LogicalEnd.B, Car.EndGearStateKey.Anglecock, 0f);
                                                 c.HandleCouplerClick(c.EndGearB.Coupler);
-                                                logger.Information("{indName}: Decoupled {ccarName} from {carsm1Name} at NOB{FR}", Industry.name, c.DisplayName, carList[i - 1].DisplayName, c.LogicalToEnd(Car.LogicalEnd.A) == Car.End.F ? "F" : "R");
+                                                logger.Information("{indName}: Decoupled {ccarName} from {carsm1Name} at NOB{FR}", Industry.name, c.DisplayName, carList[i - 1].DisplayName, c.LogicalToEnd(Car.LogicalEnd.B) == Car.End.F ? "F" : "R");
 
                                                 Storage.LastCarEnd = c.LogicalToEnd(Car.LogicalEnd.B);
                                                 CoDone = true;
@@ -368,17 +372,23 @@ namespace Model.Ops
             }
         }
 
-        private void WaypointToEmptyTrack(AutoEngineerOrdersHelper ordersHelper, TrackSpan targetSpan)
+        /// <summary>
+        /// Returns true when no waypoint was set, and the caller then leaves Service without
+        /// entering mode 3.
+        /// </summary>
+        private bool WaypointToEmptyTrack(AutoEngineerOrdersHelper ordersHelper, TrackSpan targetSpan)
         {
             // An empty target gets a waypoint at the span's lower location, the far end of the
             // track.
             if (targetSpan.lower is Location lower_loc)
             {
                 ordersHelper.SetWaypoint(lower_loc, "");
+                return false;
             }
             else
             {
-                Multiplayer.Broadcast($"");
+                Multiplayer.Broadcast($"{Industry.name}: {SpanListDefault.ElementAt(SpanList.IndexOf(targetSpan))}" + $": Error: Span {targetSpan.id} has lower location null");
+                return true;
             }
 
         }
