@@ -297,7 +297,7 @@ public static class GP38PresetManager
             EnsureDirectoryExists(modelPath);
             
             var preset = new Dictionary<string, string>();
-            var obj = car.KeyValueObject;
+            var keyValueObject = car.KeyValueObject;
             
             // Save scheme first using the same format as parts
             var scheme = CarColorScheme.From(car.KeyValueObject["_colorScheme"]);
@@ -314,7 +314,7 @@ public static class GP38PresetManager
             var allKeys = GetDynamicPresetKeys(car);
             foreach (var key in allKeys)
             {
-                var value = obj.Get(key);
+                var value = keyValueObject.Get(key);
                 // Unset keys are written as the text null, which loads back as Value.Null.
                 preset[key] = value.IsNull ? "null" : SerializeValue(value);
             }
