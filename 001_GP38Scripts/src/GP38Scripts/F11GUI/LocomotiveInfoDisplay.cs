@@ -16,7 +16,7 @@ namespace GP38Scripts.F11GUI
         /// Kept as object and read by reflection by field name. Changing the simulation's field
         /// names breaks the readout without any error at compile time.
         /// </summary>
-        private object engtemp;
+        private object engTempSim;
         private bool hasEngTempSim = false;
         private bool engineTempInitialized = false;
 
@@ -193,19 +193,19 @@ namespace GP38Scripts.F11GUI
         {
             // All four flags are checked so that reflection is only tried once a simulation
             // component has been found.
-            if (manager.HasCustomizableGP38Base && engineTempInitialized && hasEngTempSim && engtemp != null)
+            if (manager.HasCustomizableGP38Base && engineTempInitialized && hasEngTempSim && engTempSim != null)
             {
                 try
                 {
-                    FieldInfo tempField = engtemp.GetType().GetField("engineTemperature");
-                    FieldInfo overheatField = engtemp.GetType().GetField("Overheat");
+                    FieldInfo tempField = engTempSim.GetType().GetField("engineTemperature");
+                    FieldInfo overheatField = engTempSim.GetType().GetField("Overheat");
                     
                     if (tempField != null && overheatField != null)
                     {
                         // These casts throw if the fields are not exactly float and bool. The
                         // catch below then turns the readout off.
-                        float engTemp = (float)tempField.GetValue(engtemp);
-                        bool isOverheat = (bool)overheatField.GetValue(engtemp);
+                        float engTemp = (float)tempField.GetValue(engTempSim);
+                        bool isOverheat = (bool)overheatField.GetValue(engTempSim);
 
                         GUILayout.Label("Engine Temperature: " + engTemp.ToString("F1") + " °F");
                         GUILayout.Label("Cooling Fan 1 Status: depreciated");
@@ -221,7 +221,7 @@ namespace GP38Scripts.F11GUI
                     // If we encounter an error, mark as not available to prevent future attempts
                     engineTempInitialized = false;
                     hasEngTempSim = false;
-                    engtemp = null;
+                    engTempSim = null;
                 }
             }
         }
@@ -230,11 +230,11 @@ namespace GP38Scripts.F11GUI
         {
             // The component is looked up again whenever it does not belong to the selected
             // locomotive (also each frame while that locomotive has none).
-            if (manager.HasCustomizableGP38Base && (!engineTempInitialized || (engtemp as Component)?.GetComponentInParent<Model.BaseLocomotive>() != manager.SelectedLocomotive))
+            if (manager.HasCustomizableGP38Base && (!engineTempInitialized || (engTempSim as Component)?.GetComponentInParent<Model.BaseLocomotive>() != manager.SelectedLocomotive))
             {
                 // Get the engine temperature sim if available
-                engtemp = manager.SelectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
-                hasEngTempSim = engtemp != null;
+                engTempSim = manager.SelectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
+                hasEngTempSim = engTempSim != null;
                 engineTempInitialized = true;
             }
         }
