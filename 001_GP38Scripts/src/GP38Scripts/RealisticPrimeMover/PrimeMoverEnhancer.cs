@@ -180,13 +180,13 @@ namespace GP38Scripts.RealisticPrimeMover
             // The larger of the two limiters decides; excitation only builds while demand is above
             // both of them.
             float combinedFeedback = Mathf.Max(powerControlFeedback, performanceControlFeedback);
-            bool animate = excitationDemand > combinedFeedback;
+            bool energizeField = excitationDemand > combinedFeedback;
 
             // Field current calculation
             float maxFieldCurrent = 108f;
             // Field current is three times the margin over feedback; a 10 V margin gives 30 A,
             // capped at 108.
-            float excitationLevel = animate ?
+            float excitationLevel = energizeField ?
                 Mathf.Clamp((excitationDemand - combinedFeedback) * 3f, 0f, maxFieldCurrent) : 0f;
 
             // Field buildup/decay rate
@@ -511,9 +511,8 @@ namespace GP38Scripts.RealisticPrimeMover
         /// </summary>
         private static void CleanupOldInstances()
         {
-            // Despite the name, this is the current time; an entry is removed once it is more than
-            // 120 s older.
-            float cutoffTime = Time.time;
+            // An entry is removed once it is more than 120 s older than the current time.
+            float currentTime = Time.time;
             var keysToRemove = new List<int>();
             
             // Find instances that haven't been accessed in TTL seconds
@@ -521,7 +520,7 @@ namespace GP38Scripts.RealisticPrimeMover
             {
                 // Keys are gathered first because removing entries from a Dictionary while
                 // enumerating it throws.
-                if (cutoffTime - kvp.Value > CLEANUP_TTL_SECONDS)
+                if (currentTime - kvp.Value > CLEANUP_TTL_SECONDS)
                 {
                     keysToRemove.Add(kvp.Key);
                 }

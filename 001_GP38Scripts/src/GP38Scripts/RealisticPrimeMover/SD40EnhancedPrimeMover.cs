@@ -499,10 +499,10 @@ namespace GP38Scripts.RealisticPrimeMover
         {
             if (isSanding)
             {
-                float sandingDuration_elapsed = Time.time - sandingStartTime;
+                float sandingElapsed = Time.time - sandingStartTime;
                 
                 // Maintain sanding during slip and recovery
-                if (sandingDuration_elapsed >= sandingDuration && 
+                if (sandingElapsed >= sandingDuration && 
                     wheelslipState != WheelslipControlState.InitialReduction && !gameSlipDetected)
                 {
                     isSanding = false;
