@@ -241,8 +241,7 @@ namespace GP38Scripts.RealisticPrimeMover
         private static void CalculateMotorPerformance(Model.Physics.PrimeMover original, EnhancedLocomotiveData loco)
         {
             // Determine motor connection
-            bool motorsInSeries = DetermineMotorConnection(loco);
-            loco.motorsInSeriesParallel = motorsInSeries;
+            loco.motorsInSeriesParallel = DetermineMotorConnection(loco);
             
             // Calculate back EMF and available voltage
             // Back EMF rises with motor speed, reducing the current the motors can draw
