@@ -41,7 +41,7 @@ namespace GP38Scripts
             foreach (var audioSource in childAudioSources)
             {
                 // Runs only once, so sources added after Start keep their own mixer group.
-                audioSource.outputAudioMixerGroup = (UnityEngine.Audio.AudioMixerGroup)Audio.AudioController.Group.Locomotive;
+                audioSource.outputAudioMixerGroup = Audio.AudioController.Group.Locomotive;
             }
 
             Log.Debug("Set {count} AudioSource components to Locomotive mixer group", childAudioSources.Length);
