@@ -80,9 +80,9 @@ namespace GP38Scripts
                 {
                     // The rate is divided by 60 but applied every 0.15 s, so a rate of 0.6 removes
                     // 0.01 per tick, about 0.067 per second.
-                    float leakPerSecond = leakageRate / 60f;
+                    float leakPerTick = leakageRate / 60f;
                     // Clamped so pressure never drops below zero.
-                    mainReservoir.Pressure = Mathf.Max(0, mainReservoir.Pressure - leakPerSecond);
+                    mainReservoir.Pressure = Mathf.Max(0, mainReservoir.Pressure - leakPerTick);
                 }
 
                 yield return new WaitForSeconds(0.15f); // small delay so we're not calling it too often.

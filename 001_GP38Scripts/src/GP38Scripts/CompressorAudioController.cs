@@ -105,9 +105,9 @@ namespace GP38Scripts
 
         private void OnCompressorValueChanged(Value value)
         {
-            bool newCompressed = value.BoolValueOrDefault(false);
+            bool compressorOn = value.BoolValueOrDefault(false);
 
-            if (newCompressed && !previousCompressorState)
+            if (compressorOn && !previousCompressorState)
             {
                 audioSource.Stop();
                 if (startCoroutine != null)
@@ -118,7 +118,7 @@ namespace GP38Scripts
                 // delayed start.
                 startCoroutine = StartCoroutine(DelayedLoopStart());
             }
-            else if (!newCompressed && previousCompressorState)
+            else if (!compressorOn && previousCompressorState)
             {
                 if (startCoroutine != null)
                 {
@@ -129,7 +129,7 @@ namespace GP38Scripts
             }
 
             // Recorded after the branches, so repeated values with no change do nothing.
-            previousCompressorState = newCompressed;
+            previousCompressorState = compressorOn;
         }
 
         private IEnumerator DelayedLoopStart()
