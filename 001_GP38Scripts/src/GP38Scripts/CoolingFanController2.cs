@@ -139,10 +139,9 @@ namespace GP38Scripts
 
             // Whenever this flag differs from isCoolingFan2On, isCoolingFan2On is reset to it.
             // That overrides a loaded or observed "off" status one frame later.
-            bool localIsCoolingFan2 = _CoolingFan2;
-            if (localIsCoolingFan2 != isCoolingFan2On)
+            if (_CoolingFan2 != isCoolingFan2On)
             {
-                isCoolingFan2On = localIsCoolingFan2;
+                isCoolingFan2On = _CoolingFan2;
                 UpdateFanState();
             }
 
