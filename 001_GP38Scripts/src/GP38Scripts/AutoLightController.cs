@@ -44,7 +44,7 @@ namespace GP38Scripts
         public float flashSpeedReduction = 0.05f;
         public float audioFadeTime = 0.5f;
         /// <summary>
-        /// Not read by the code shown.
+        /// Not read anywhere.
         /// </summary>
         public float flashSpeedTransitionTime = 0.2f;
 
@@ -274,7 +274,7 @@ namespace GP38Scripts
         }
 
         /// <summary>
-        /// Same logic as UpdateBaseSpeed; not called in the code shown.
+        /// Same logic as UpdateBaseSpeed; not called anywhere.
         /// </summary>
         private void UpdateAudioState(float pressure)
         {
@@ -324,7 +324,7 @@ namespace GP38Scripts
         }
 
         /// <summary>
-        /// Not called in the code shown.
+        /// Not called anywhere.
         /// </summary>
         private void UpdateCurrentPlaybackSpeed()
         {
