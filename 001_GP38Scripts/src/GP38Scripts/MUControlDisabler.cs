@@ -50,7 +50,7 @@ namespace GP38Scripts
                 }
             }
 
-            // Step 1: Find the BaseLocomotive component
+            // Find the BaseLocomotive component
             var baseLocomotive = GetComponentInParent<BaseLocomotive>();
             if (baseLocomotive != null)
             {

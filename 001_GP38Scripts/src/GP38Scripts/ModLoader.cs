@@ -219,7 +219,7 @@ namespace GP38Scripts
             {
                 var gameUI = new GameObject("{[GP38UI]}");
                 UnityEngine.Object.DontDestroyOnLoad(gameUI);
-                var basicWindow = gameUI.AddComponent<BasicWindow>();
+                gameUI.AddComponent<BasicWindow>();
                 Debug.Log("TestInteface initialized");
             }
 
