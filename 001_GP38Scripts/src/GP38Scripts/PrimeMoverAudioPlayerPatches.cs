@@ -74,9 +74,9 @@ public class PrimeMoverAudioPlayerPatches
         }
     }
 
-    private static void ApplyStoredPitch(PrimeMoverAudioPlayer __instance)
+    private static void ApplyStoredPitch(PrimeMoverAudioPlayer player)
     {
-        var pitchHolder = __instance.gameObject.GetComponent<RandomPitchHolder>();
+        var pitchHolder = player.gameObject.GetComponent<RandomPitchHolder>();
         if (pitchHolder == null)
         {
             Debug.LogWarning("RandomPitchHolder not found, cannot apply stored pitch.");
@@ -87,8 +87,8 @@ public class PrimeMoverAudioPlayerPatches
         var storedPitch = pitchHolder.CurrentPitch;
 
         // Apply the stored pitch to the audio sources
-        var loopSourceA = GetPrivateField<IAudioSource>(__instance, "_loopSourceA");
-        var loopSourceB = GetPrivateField<IAudioSource>(__instance, "_loopSourceB");
+        var loopSourceA = GetPrivateField<IAudioSource>(player, "_loopSourceA");
+        var loopSourceB = GetPrivateField<IAudioSource>(player, "_loopSourceB");
 
         if (loopSourceA != null)
             loopSourceA.pitch = storedPitch;
@@ -97,7 +97,7 @@ public class PrimeMoverAudioPlayerPatches
             loopSourceB.pitch = storedPitch;
 
         // Apply pitch to all AudioSources
-        var allAudioSources = __instance.GetComponentsInChildren<AudioSource>();
+        var allAudioSources = player.GetComponentsInChildren<AudioSource>();
         foreach (var source in allAudioSources) source.pitch = storedPitch;
     }
 
@@ -127,9 +127,7 @@ public class PrimeMoverAudioPlayerPatches
     {
         var loopSourceA = GetPrivateField<IAudioSource>(player, "_loopSourceA");
         var loopSourceB = GetPrivateField<IAudioSource>(player, "_loopSourceB");
-        var isPlaying = (loopSourceA != null && loopSourceA.isPlaying) || (loopSourceB != null && loopSourceB.isPlaying);
-
-        return isPlaying;
+        return (loopSourceA != null && loopSourceA.isPlaying) || (loopSourceB != null && loopSourceB.isPlaying);
     }
 
     private static void ChangeAudioClips(PrimeMoverAudioPlayer player, CustomPrimeMoverAudioProfile profile)
@@ -176,10 +174,10 @@ public class PrimeMoverAudioPlayerPatches
         return default;
     }
 
-    public static void StopAllAudioSources(PrimeMoverAudioPlayer __instance)
+    public static void StopAllAudioSources(PrimeMoverAudioPlayer player)
     {
         // Get all AudioSource components attached to this object or its children
-        var audioSources = __instance.GetComponentsInChildren<AudioSource>();
+        var audioSources = player.GetComponentsInChildren<AudioSource>();
         
         foreach (var source in audioSources)
         {
