@@ -39,7 +39,7 @@ public static class HitLocationPatch
 
         var hitType = hit.GetType();
         var hitLocField = hitType.GetField("Location", BindingFlags.Instance | BindingFlags.Public);
-        Location Location = (Location)(hitLocField ?? throw new MissingFieldException(hitType.FullName, "Location")).GetValue(hit);
+        Location hitLocation = (Location)(hitLocField ?? throw new MissingFieldException(hitType.FullName, "Location")).GetValue(hit);
 
         var hitCarInfoField = hitType.GetField("CarInfo", BindingFlags.Instance | BindingFlags.Public);
         var hitCarInfo = (hitCarInfoField ?? throw new MissingFieldException(hitType.FullName, "CarInfo")).GetValue(hit);
@@ -56,31 +56,31 @@ public static class HitLocationPatch
             return;
         }
 
-        var position = Graph.Shared.GetPosition(Location);
+        var position = Graph.Shared.GetPosition(hitLocation);
 
-        CarLoadTargetLoader[] objs = Object.FindObjectsOfType<CarLoadTargetLoader>();
-        Location nL;
-        foreach (var obj in objs)
+        CarLoadTargetLoader[] loaders = Object.FindObjectsOfType<CarLoadTargetLoader>();
+        Location loaderLocation;
+        foreach (var loader in loaders)
         {
 
-            var cor = obj.transform.position;
-            cor = Helpers.WorldTransformer.WorldToGame(cor);
+            var loaderPoint = loader.transform.position;
+            loaderPoint = Helpers.WorldTransformer.WorldToGame(loaderPoint);
 
-            if(!Graph.Shared.TryGetLocationFromGamePoint(cor, 10, out nL )) {
+            if(!Graph.Shared.TryGetLocationFromGamePoint(loaderPoint, 10, out loaderLocation )) {
                 continue;
             }
 
 
-            if (Vector3.Distance(position, Graph.Shared.GetPosition(nL)) >= 2)
+            if (Vector3.Distance(position, Graph.Shared.GetPosition(loaderLocation)) >= 2)
             {
                 continue;
             }
 
             // This placeholder car exists only to carry the id. SetWaypoint intercepts it before
             // any coupling happens.
-            var nC = new Car();
-            nC.id = "rwHij" + obj.load.id;
-            var nHit = Activator.CreateInstance(hitType, new[] { (object)nL, (object)new ValueTuple<Car, Car.End>(nC, Car.End.A) });
+            var placeholderCar = new Car();
+            placeholderCar.id = "rwHij" + loader.load.id;
+            var nHit = Activator.CreateInstance(hitType, new[] { (object)loaderLocation, (object)new ValueTuple<Car, Car.End>(placeholderCar, Car.End.A) });
             __result = nHit;
 
             return;
