@@ -131,7 +131,7 @@ internal class rwMB : MonoBehaviour
         public int _speed;
         public float _maxQuantity;
         public AutoEngineerOrdersHelper _ordersHelper;
-        public float _fCSO;
+        public float _slotOffset;
         DateTime time;
         public DateTime _dateTime
         {
@@ -151,7 +151,7 @@ internal class rwMB : MonoBehaviour
             _mode = mode;
             _load = load;
             _speed = 0;
-            _fCSO = 0;
+            _slotOffset = 0;
             _maxQuantity = -1;
             _ordersHelper = helper;
             if (helper.Orders.Waypoint != null)
@@ -213,7 +213,7 @@ internal class rwMB : MonoBehaviour
 
         // Removals are collected and applied after the loop, because removing during the indexed
         // loop would skip entries.
-        List<listEntry> modeChanges = new List<listEntry>();
+        List<listEntry> removals = new List<listEntry>();
 
         var now = DateTime.Now;
 
@@ -223,7 +223,7 @@ internal class rwMB : MonoBehaviour
 
             if (listE._loco == null)
             {
-                modeChanges.Add(listE);
+                removals.Add(listE);
                 continue;
             }
             // Entries older than 1200 s are dropped whatever their mode, so a stuck engine is
@@ -233,7 +233,7 @@ internal class rwMB : MonoBehaviour
 
             if (secondDelta > 120 * 10)
             {
-                modeChanges.Add(listE);
+                removals.Add(listE);
                 continue;
             }
             if (listE._mode == 0)
@@ -245,21 +245,21 @@ internal class rwMB : MonoBehaviour
                 if (listE._ordersHelper.Mode != AutoEngineerMode.Waypoint)
                 {
                     debugPrint("Loco " + listE._loco.name + "is no longer in Waypoint mode");
-                    modeChanges.Add(_locosToWatch[i]); // the stored entry: listE._speed has changed
+                    removals.Add(_locosToWatch[i]); // the stored entry: listE._speed has changed
                     continue;
                 }
-                OrderWaypoint? waypoint2 = listE._ordersHelper.Orders.Waypoint;
+                OrderWaypoint? waypoint = listE._ordersHelper.Orders.Waypoint;
                 // An empty waypoint string together with the engine within 1 m of the stored
                 // waypoint means the first leg is done.
-                if (waypoint2.ToString() == "" && atWaypoint(listE))
+                if (waypoint.ToString() == "" && atWaypoint(listE))
                 {
                     listE._mode = 1;
 
-                    (float offset, float maxQuantity, float fCSO) = calcLoaderDist(listE._loco, listE._speed, listE._load);
+                    (float offset, float maxQuantity, float slotOffset) = calcLoaderDist(listE._loco, listE._speed, listE._load);
 
                     debugPrint("Loco " + listE._loco.name + "Move " + offset + "m in direction " + listE._speed);
                     listE._maxQuantity = maxQuantity;
-                    listE._fCSO = fCSO;
+                    listE._slotOffset = slotOffset;
                     // The offset is measured from the originally picked loader point, not from
                     // where the engine stopped.
                     Location newBoundaryLocation = Graph.Shared.ResolveLocationString(listE._waypoint.Value.LocationString);
@@ -290,7 +290,7 @@ internal class rwMB : MonoBehaviour
 
                     // Caps the speed at 5 so the fine positioning move can stop close to the
                     // target.
-                    listE._ordersHelper.SetOrdersValue((AutoEngineerMode?)null, (bool?)null, new int?(5), (float?)null, (ValueTuple<Location, string>?)null);
+                    listE._ordersHelper.SetOrdersValue(null, null, 5, null, null);
 
                     listE._ordersHelper.SetWaypoint(Graph.Shared.LocationByMoving(newBoundaryLocation, offset, true, true), "");
                 }
@@ -301,7 +301,7 @@ internal class rwMB : MonoBehaviour
                     if (listE._ordersHelper.Orders.Waypoint == null || listE._ordersHelper.Orders.Waypoint.ToString() == "")
                     {
                         debugPrint("Loco " + listE._loco.name + "has no Waypoint");
-                        modeChanges.Add(_locosToWatch[i]);
+                        removals.Add(_locosToWatch[i]);
                         continue;
                     }
                     if (listE._waypoint != null && listE._waypoint.Value.LocationString != listE._ordersHelper.Orders.Waypoint.Value.LocationString)
@@ -330,10 +330,10 @@ internal class rwMB : MonoBehaviour
 
                 if (listE._mode == 1)
                 {
-                    // The check point is the load slot: _fCSO back from the car end leading the
+                    // The check point is the load slot: _slotOffset back from the car end leading the
                     // travel, faced the way of travel.
-                    Location distLoco = Graph.Shared.LocationByMoving(listE._speed > 0 ? car.LocationF : car.LocationR.Flipped(), -listE._fCSO, false, true);
-                    Vector3 cor3 = distLoco.GetPosition();
+                    Location distLoco = Graph.Shared.LocationByMoving(listE._speed > 0 ? car.LocationF : car.LocationR.Flipped(), -listE._slotOffset, false, true);
+                    Vector3 slotPosition = distLoco.GetPosition();
                     CarLoadTargetLoader[] objs = FindObjectsOfType<CarLoadTargetLoader>();
                     for (int j = 0; j < objs.Length; j++)
                     {
@@ -345,24 +345,24 @@ internal class rwMB : MonoBehaviour
                         }
 
 
-                        Vector3 cor2 = WorldTransformer.WorldToGame(obj.transform.position);
+                        Vector3 loaderPosition = WorldTransformer.WorldToGame(obj.transform.position);
 
-                        if (!Graph.Shared.TryGetLocationFromGamePoint(cor2, 10, out Location objLoc))
+                        if (!Graph.Shared.TryGetLocationFromGamePoint(loaderPosition, 10, out Location objLoc))
                         {
-                            debugPrint("no location for " + obj.GetInstanceID() + " at " + cor2);
+                            debugPrint("no location for " + obj.GetInstanceID() + " at " + loaderPosition);
                             continue;
                         }
                         // Snaps the loader onto the track so both points lie on the graph and the
                         // distance compares like with like.
-                        cor2 = Graph.Shared.GetPosition(objLoc);
+                        loaderPosition = Graph.Shared.GetPosition(objLoc);
 
-                        float dist = Vector3.Distance(cor3, cor2);
+                        float dist = Vector3.Distance(slotPosition, loaderPosition);
 
                         // The tolerance grows with speed: at 3 mph a gap under 1 m counts as
                         // arrived. A stopped engine (0 mph) never satisfies this test.
                         if (dist * 3 < listE._loco.VelocityMphAbs)
                         {
-                            debugPrint("At position, dist:" + dist + " Cor:" + cor3 + cor2 + listE._fCSO);
+                            debugPrint("At position, dist:" + dist + " Cor:" + slotPosition + loaderPosition + listE._slotOffset);
                             listE._mode = 2;
                             break;
                         }
@@ -377,12 +377,12 @@ internal class rwMB : MonoBehaviour
                     if (listE._maxQuantity - car.GetLoadInfo(listE._load.id, out _).GetValueOrDefault().Quantity < 25)
                     {
                         listE._loco.PostNotice("ai-stop", "Filled up " + listE._load.name);
-                        modeChanges.Add(listE);
+                        removals.Add(listE);
                     }
                     // Moving off above 10 mph counts as giving up on loading.
                     if (listE._loco.VelocityMphAbs > 10)
                     {
-                        modeChanges.Add(listE);
+                        removals.Add(listE);
                     }
                 }
             }
@@ -392,9 +392,9 @@ internal class rwMB : MonoBehaviour
 
 
         }
-        foreach (listEntry MC in modeChanges)
+        foreach (listEntry entry in removals)
         {
-            _locosToWatch.Remove(MC);
+            _locosToWatch.Remove(entry);
         }
         // The ticker stops when the list empties. AddLocoToWatch restarts it.
         if (_locosToWatch.Count < 1)
@@ -432,7 +432,7 @@ internal class rwMB : MonoBehaviour
     {
         float val = 0;
         float maxQuantity = -1;
-        float cor = 0f;
+        float slotOffset = 0f;
         debugPrint("calcLoaderDist");
         if (direction > 0)
         {
@@ -455,14 +455,14 @@ internal class rwMB : MonoBehaviour
 
             CarLoadTarget[] lts = locoF.GetComponentsInChildren<CarLoadTarget>();
 
-            int cs = -1;
+            int slotIndex = -1;
 
 
             for (int i = 0; i < locoF.Definition.LoadSlots.Count; i++)
             {
                 if (locoF.Definition.LoadSlots[i].RequiredLoadIdentifier == load.name)
                 {
-                    cs = i;
+                    slotIndex = i;
                     maxQuantity = locoF.Definition.LoadSlots[i].MaximumCapacity;
                     break;
                 }
@@ -471,18 +471,18 @@ internal class rwMB : MonoBehaviour
 
             // Half the length minus the target's local z gives the distance from the car end to
             // the slot. This assumes z is measured from the car centre.
-            cor = locoF.Definition.Length / 2;
+            slotOffset = locoF.Definition.Length / 2;
             foreach (CarLoadTarget lt in lts)
             {
-                if (lt.slotIndex == cs)
+                if (lt.slotIndex == slotIndex)
                 {
-                    cor = cor - lt.transform.localPosition.z;
+                    slotOffset = slotOffset - lt.transform.localPosition.z;
                     break;
                 }
             }
 
 
-            val = val + cor;
+            val = val + slotOffset;
 
             // step is always 1 here, so this multiplication leaves val unchanged.
             val = val * step;
@@ -501,30 +501,30 @@ internal class rwMB : MonoBehaviour
             }
 
             CarLoadTarget[] lts = locoFront.GetComponentsInChildren<CarLoadTarget>();
-            int cs = -1;
+            int slotIndex = -1;
 
             for (int i = 0; i < locoFront.Definition.LoadSlots.Count; i++)
             {
                 if (locoFront.Definition.LoadSlots[i].RequiredLoadIdentifier == load.name)
                 {
-                    cs = i;
+                    slotIndex = i;
                     maxQuantity = locoFront.Definition.LoadSlots[i].MaximumCapacity;
                     break;
                 }
             }
 
-            cor = locoFront.Definition.Length / 2;
+            slotOffset = locoFront.Definition.Length / 2;
             foreach (CarLoadTarget lt in lts)
             {
-                if (lt.slotIndex == cs)
+                if (lt.slotIndex == slotIndex)
                 {
-                    cor = cor + lt.transform.localPosition.z;
+                    slotOffset = slotOffset + lt.transform.localPosition.z;
                     break;
                 }
             }
-            val = val + cor;
+            val = val + slotOffset;
         }
-        return (val, maxQuantity, cor);
+        return (val, maxQuantity, slotOffset);
     }
 
 
