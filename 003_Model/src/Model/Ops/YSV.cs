@@ -99,8 +99,7 @@ namespace Model.Ops
         }
 
         public override string ToString() {
-            String s = this.major + "." + this.minor + "." + this.sub;
-            return s;
+            return this.major + "." + this.minor + "." + this.sub;
         }
 
         /// <summary>

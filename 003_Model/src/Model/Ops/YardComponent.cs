@@ -180,17 +180,17 @@ internal abstract class YardComponent : IndustryComponent, ICustomIndustryCompon
 
     protected void BPLoco(UI.Builder.UIPanelBuilder builder2)
     {
-        var EngineList = TrainController.Shared.Cars.Where(c => c is BaseLocomotive).Cast<BaseLocomotive>().OrderBy(e => e.SortName).ToList();
-        if (EngineList.Count > 0)
+        var engineList = TrainController.Shared.Cars.Where(c => c is BaseLocomotive).Cast<BaseLocomotive>().OrderBy(e => e.SortName).ToList();
+        if (engineList.Count > 0)
         {
-            if (Storage.SelectedLoco == null) Storage.SelectedLoco = EngineList[0];
+            if (Storage.SelectedLoco == null) Storage.SelectedLoco = engineList[0];
             builder2.AddField("Select Engine:",
-                builder2.AddDropdown(EngineList.Select(car => car.DisplayName).ToList(),
-                    Storage.SelectedLoco == null ? 0 : EngineList.IndexOf(Storage.SelectedLoco), newValue =>
+                builder2.AddDropdown(engineList.Select(car => car.DisplayName).ToList(),
+                    Storage.SelectedLoco == null ? 0 : engineList.IndexOf(Storage.SelectedLoco), newValue =>
                     {
                         // The engine can change only while Mode is 0, meaning not sorting; the
                         // rebuild puts the dropdown back to the stored engine.
-                        if (Storage.Mode == 0) Storage.SelectedLoco = EngineList.ElementAt(newValue);
+                        if (Storage.Mode == 0) Storage.SelectedLoco = engineList.ElementAt(newValue);
                         else Toast.Present(
                             "Stop the sorting prcoess to select a different engine");
                         builder2.Rebuild();

@@ -62,9 +62,9 @@ namespace Model.Ops
                 if (value == null) return;
                 else
                 {
-                    if (((Car)value).IsLocomotive)
+                    if (value.IsLocomotive)
                     {
-                        _keyValueObject["SortModDefLoco"] = ((Car)value).id;
+                        _keyValueObject["SortModDefLoco"] = value.id;
                     }
                 }
             }
@@ -107,8 +107,7 @@ namespace Model.Ops
         {
             get
             {
-                int num = _keyValueObject["SortModDefSpan"].IsNull ? 0 : (int)_keyValueObject["SortModDefSpan"];
-                return num;
+                return _keyValueObject["SortModDefSpan"].IsNull ? 0 : (int)_keyValueObject["SortModDefSpan"];
             }
             set
             {
@@ -120,8 +119,7 @@ namespace Model.Ops
         {
             get
             {
-                int num = _keyValueObject["SortModCutLength"].IsNull ? 0 : (int)_keyValueObject["SortModCutLength"];
-                return num;
+                return _keyValueObject["SortModCutLength"].IsNull ? 0 : (int)_keyValueObject["SortModCutLength"];
             }
             set
             {
@@ -133,8 +131,7 @@ namespace Model.Ops
         {
             get
             {
-                int num = _keyValueObject["SortModMode"].IsNull ? 0 : (int)_keyValueObject["SortModMode"];
-                return num;
+                return _keyValueObject["SortModMode"].IsNull ? 0 : (int)_keyValueObject["SortModMode"];
             }
             set
             {
@@ -250,14 +247,14 @@ namespace Model.Ops
                         }
                         else new_dict.Add(k, Value.Int(dict[k]));
                     }
-                    YSV YSLoadoutVer = new YSV(major, minor, sub);
+                    YSV loadoutVer = new YSV(major, minor, sub);
                     // Loadouts from a newer version are refused.
-                    if (ver.lowerThan(YSLoadoutVer))
+                    if (ver.lowerThan(loadoutVer))
                     {
                         Multiplayer.Broadcast(cname + ": Loadout not loaded. Loadout is newer than local mod version");
                         return;
                     }
-                    if (YSLoadoutVer.lowerThan(new YSV(1, 9, 0)))
+                    if (loadoutVer.lowerThan(new YSV(1, 9, 0)))
                     {
                         Dictionary<string, Value> pre190_loaded_values = new Dictionary<string, Value>();
                         foreach (string key in new_dict.Keys)
@@ -267,7 +264,7 @@ namespace Model.Ops
                                 // Before 1.9.0 industry choices were one lower; nonzero values are
                                 // shifted up by one and zeros are dropped, so they read back as
                                 // the default.
-                                if ((int)Value.Int((int)new_dict[key]) != 0) pre190_loaded_values.Add(key, Value.Int(new_dict[key].IntValue + 1));
+                                if ((int)new_dict[key] != 0) pre190_loaded_values.Add(key, Value.Int(new_dict[key].IntValue + 1));
                                 continue;
                             }
                             pre190_loaded_values.Add(key, Value.Int(new_dict[key].IntValue));
@@ -343,16 +340,16 @@ namespace Model.Ops
             bool converted = false;
             string name = "SortModInts";
             if (_keyValueObject[name].IsNull) return;
-            Dictionary<string, KeyValue.Runtime.Value> Values = new Dictionary<string, KeyValue.Runtime.Value>((IDictionary<string, Value>)_keyValueObject[name].DictionaryValue);
-            foreach (Model.Ops.Area Area in areaList)
+            Dictionary<string, KeyValue.Runtime.Value> values = new Dictionary<string, KeyValue.Runtime.Value>((IDictionary<string, Value>)_keyValueObject[name].DictionaryValue);
+            foreach (Model.Ops.Area area in areaList)
             {
-                if (Values.Keys.Contains(_id + ".a." + Area.identifier))
+                if (values.Keys.Contains(_id + ".a." + area.identifier))
                 {
                     // Old keys were prefixed with the component id; a nonzero old value is moved
                     // to the unprefixed key unless that key already exists, and the old key is
                     // removed.
-                    if ((int)Values[_id + ".a." + Area.identifier] != 0 && !Values.Keys.Contains("a." + Area.identifier)) Values.Add("a." + Area.identifier, Values[_id + ".a." + Area.identifier]);
-                    Values.Remove(_id + ".a." + Area.identifier);
+                    if ((int)values[_id + ".a." + area.identifier] != 0 && !values.Keys.Contains("a." + area.identifier)) values.Add("a." + area.identifier, values[_id + ".a." + area.identifier]);
+                    values.Remove(_id + ".a." + area.identifier);
                     converted = true;
                 }
                 
@@ -361,16 +358,16 @@ namespace Model.Ops
             {
                 foreach (Industry industry in industries)
                 {
-                    if (Values.Keys.Contains(_id + ".i." + industry.identifier))
+                    if (values.Keys.Contains(_id + ".i." + industry.identifier))
                     {
-                        if ((int)Values[_id + ".i." + industry.identifier] != 0 && !Values.Keys.Contains("i." + industry.identifier)) Values.Add("i." + industry.identifier, Values[_id + ".i." + industry.identifier]);
-                        Values.Remove(_id + ".i." + industry.identifier);
+                        if ((int)values[_id + ".i." + industry.identifier] != 0 && !values.Keys.Contains("i." + industry.identifier)) values.Add("i." + industry.identifier, values[_id + ".i." + industry.identifier]);
+                        values.Remove(_id + ".i." + industry.identifier);
                         converted = true;
                     }
                 }
             }
             // Written back even when nothing changed.
-            _keyValueObject[name] = Value.Dictionary((IReadOnlyDictionary<string, Value>)Values);
+            _keyValueObject[name] = Value.Dictionary((IReadOnlyDictionary<string, Value>)values);
             if (converted) Multiplayer.Broadcast(cname + ": Converted stored values");
         }
     }
