@@ -1,6 +1,6 @@
 namespace YardSort;
 
-// Gap: FlatSort imports this with `using static`; no member of it is used.
+// FlatSort imports this with `using static`; no member of it is used.
 internal static class SerilogUtilities
 {
 }

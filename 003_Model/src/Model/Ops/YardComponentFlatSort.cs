@@ -48,8 +48,8 @@ namespace Model.Ops
 
         public override void Service(IIndustryContext ctx)
         {
-            Car OutCarA;
-            Car OutCarB;
+            Car outCarA;
+            Car outCarB;
             // Lazy setup runs on the first service when areaList has not been built yet.
             if (areaList == null) init();
 
@@ -178,11 +178,11 @@ namespace Model.Ops
                                         logSet(c);
 
                                         //I'm sure there's a way to do this generally but I can't be bothered
-                                        c.TryGetAdjacentCar(Car.LogicalEnd.A, out OutCarA);
-                                        c.TryGetAdjacentCar(Car.LogicalEnd.B, out OutCarB);
+                                        c.TryGetAdjacentCar(Car.LogicalEnd.A, out outCarA);
+                                        c.TryGetAdjacentCar(Car.LogicalEnd.B, out outCarB);
 
                                         //More copious error handling
-                                        logger.Information("{thisIndustryname} Info Dump: -1:{carsm1DisplayName}{carsp1}{A}{B}", Industry.name, carList[i - 1].DisplayName, carList.Count > i + 1 ? ", +1:" + carList[i + 1].DisplayName : "", OutCarA != null ? ", A:" + OutCarA.DisplayName : "", OutCarB != null ? ", B:" + OutCarB.DisplayName : "");
+                                        logger.Information("{thisIndustryname} Info Dump: -1:{carsm1DisplayName}{carsp1}{A}{B}", Industry.name, carList[i - 1].DisplayName, carList.Count > i + 1 ? ", +1:" + carList[i + 1].DisplayName : "", outCarA != null ? ", A:" + outCarA.DisplayName : "", outCarB != null ? ", B:" + outCarB.DisplayName : "");
                                         // carList[i - 1] always exists here, because skip becomes
                                         // 1 only after an earlier element has matched LastCar.
                                         // That means i is at least 1.
@@ -192,8 +192,8 @@ namespace Model.Ops
                                         // The coupler is opened on whichever end of c faces the
                                         // previous car, checked first on A and then on B. CoDone
                                         // stops a second cut on the B side.
-                                        if (OutCarA != null)
-                                            if (OutCarA.id == carList[i - 1].id)
+                                        if (outCarA != null)
+                                            if (outCarA.id == carList[i - 1].id)
                                             {
                                                 // Both anglecocks on the joint are closed before the
                                                 // coupler is clicked.
@@ -207,8 +207,8 @@ namespace Model.Ops
                                                 Storage.LastCarEnd = c.LogicalToEnd(Car.LogicalEnd.A);
                                                 CoDone = true;
                                             }
-                                        if (OutCarB != null && !CoDone)
-                                            if (OutCarB.id == carList[i - 1].id)
+                                        if (outCarB != null && !CoDone)
+                                            if (outCarB.id == carList[i - 1].id)
                                             {
                                                 carList[i - 1].ApplyEndGearChange(Car.LogicalEnd.A, Car.EndGearStateKey.Anglecock, 0f);
                                                 c.ApplyEndGearChange(Car.LogicalEnd.B, Car.EndGearStateKey.Anglecock, 0f);
@@ -223,7 +223,7 @@ namespace Model.Ops
                                         // repeats on the next service.
                                         if (!CoDone)
                                         {
-                                            logger.Information("{IndName}: ERROR: NLC {ccarName} can't find LCC {carsm1Name} ({OutCarAName},{OutCarBName})", Industry.name, c.DisplayName, carList[i - 1].DisplayName, OutCarA != null ? OutCarA.DisplayName : "no Car", OutCarB != null ? OutCarB.DisplayName : "no Car");
+                                            logger.Information("{IndName}: ERROR: NLC {ccarName} can't find LCC {carsm1Name} ({OutCarAName},{OutCarBName})", Industry.name, c.DisplayName, carList[i - 1].DisplayName, outCarA != null ? outCarA.DisplayName : "no Car", outCarB != null ? outCarB.DisplayName : "no Car");
                                             return;
                                         }
                                         dbugSetCar1 = c;
@@ -443,15 +443,15 @@ namespace Model.Ops
         /// </summary>
         public void logSet(Car refCar)
         {
-            IntegrationSet thing = refCar.set;
-            logger.Information<string, uint>("New Set Info Dump ({modid}):{setid}", base.Industry.identifier, thing.Id);
-            foreach (Car c in thing.Cars)
+            IntegrationSet integrationSet = refCar.set;
+            logger.Information<string, uint>("New Set Info Dump ({modid}):{setid}", base.Industry.identifier, integrationSet.Id);
+            foreach (Car c in integrationSet.Cars)
             {
                 Car outCarA;
                 Car outCarB;
-                string AName = c.TryGetAdjacentCar(Car.LogicalEnd.A, out outCarA) ? outCarA.DisplayName : "none";
-                string BName = c.TryGetAdjacentCar(Car.LogicalEnd.B, out outCarB) ? outCarB.DisplayName : "none";
-                logger.Information("[Car: {id}:(EndA:{carA}),(EndB:{carB}),(FisA:{fisA})]", c.DisplayName, AName, BName, c.FrontIsA);
+                string nameA = c.TryGetAdjacentCar(Car.LogicalEnd.A, out outCarA) ? outCarA.DisplayName : "none";
+                string nameB = c.TryGetAdjacentCar(Car.LogicalEnd.B, out outCarB) ? outCarB.DisplayName : "none";
+                logger.Information("[Car: {id}:(EndA:{carA}),(EndB:{carB}),(FisA:{fisA})]", c.DisplayName, nameA, nameB, c.FrontIsA);
 
             }
         }

@@ -348,7 +348,7 @@ namespace Model.Ops
             List<Car> carsOnEntry = OpsController.Shared.CarsAtPosition(new OpsCarPosition("", "", SpanList.ToArray())).ToList();
             List<Car> removeCars = new List<Car>();
             // Target speed outside 2 to 15 mph falls back to 8 mph.
-            float speedVfloat = (targetSpeed >= 2.0f && targetSpeed <= 15.0f) ? targetSpeed : 8f;
+            float targetMph = (targetSpeed >= 2.0f && targetSpeed <= 15.0f) ? targetSpeed : 8f;
 
             foreach (var car in brakingCars)
             {
@@ -363,8 +363,8 @@ namespace Model.Ops
 
                 float weight = list.Sum((car) => car.Weight);
                 // lighter cars need the handbreak to be released later
-                float maxSpeed = weight > 200000 ? speedVfloat + 0.5f : -0.000010f * weight + 2.5f + speedVfloat;
-                float minSpeed = weight > 200000 ? speedVfloat : -0.000010f * weight + 2.0f + speedVfloat;
+                float maxSpeed = weight > 200000 ? targetMph + 0.5f : -0.000010f * weight + 2.5f + targetMph;
+                float minSpeed = weight > 200000 ? targetMph : -0.000010f * weight + 2.0f + targetMph;
 
                 if (car.VelocityMphAbs > maxSpeed)
                 {
@@ -441,7 +441,7 @@ namespace Model.Ops
         private void Tick()
         {
             // Service is called with a default context, so it must not depend on ctx.
-            Service((IIndustryContext)default(IndustryContext));
+            Service(default(IndustryContext));
         }
 
         public override void StartPr()
