@@ -56,9 +56,8 @@ namespace CanIMakeIt {
                 // The third argument is a comma list of locomotive identifiers to leave out of the
                 // effort sum.
                 string[] parts = components[2].Split(',');
-                List<string> ignoredCarsParts = new(parts.Length);
-                ignoredCarsParts.AddRange(parts);
-                ignoredCars = ignoredCarsParts;
+                ignoredCars = new(parts.Length);
+                ignoredCars.AddRange(parts);
             }
             var totalWeight = 0f;
             var totalTractiveEffort = 0f;
@@ -107,9 +106,9 @@ namespace CanIMakeIt {
                     float boilerHeatingSurfaceAreaSquareFeet = steamDefinition.TotalHeatingSurface;
                     // Only a negative published effort reaches here, and it is passed on as the
                     // constant.
-                    float? TractiveEffortConstant = steamDefinition.PublishedTractiveEffort != 0 ? steamDefinition.PublishedTractiveEffort : null;
+                    float? tractiveEffortConstant = steamDefinition.PublishedTractiveEffort != 0 ? steamDefinition.PublishedTractiveEffort : null;
                     return TrainMath.TractiveEffort(new TrainMath.SteamEngineCharacteristics(cylinders, pistonDiameterInches, pistonStrokeInches, mainWheelDiameterInches, 
-                                boilerHeatingSurfaceAreaSquareFeet, TractiveEffortConstant), 0,steamDefinition.MaximumBoilerPressure);
+                                boilerHeatingSurfaceAreaSquareFeet, tractiveEffortConstant), 0,steamDefinition.MaximumBoilerPressure);
                 }
             }
             var dieselDefinition = definition as DieselLocomotiveDefinition;
