@@ -40,7 +40,7 @@ static public class Main
 
     static bool Load(ModEntry modEntry)
     {
-        var harmony = (Harmony)null;
+        Harmony harmony = null;
         settings = ModSettings.Load<Settings>(modEntry);
         modEntry.OnGUI = OnGUI;
         modEntry.OnSaveGUI = OnSaveGUI;
@@ -305,27 +305,27 @@ public class MarketWindow : MonoBehaviour
         // Each count is rolled once, the maximum included, and a kind with nothing for sale offers none.
         for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfSteam, Main.settings.maxOfSteam + 1); i < n && steamLocos.Length > 0; i++)
         {
-            UsedItem item = UsedItem.Random(steamLocos[(int)UnityEngine.Random.Range(0, steamLocos.Length)]);
+            UsedItem item = UsedItem.Random(steamLocos[UnityEngine.Random.Range(0, steamLocos.Length)]);
             usedItems.Add(item);
         }
         for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfDiesel, Main.settings.maxOfDiesel + 1); i < n && dieselLocos.Length > 0; i++)
         {
-            UsedItem item = UsedItem.Random(dieselLocos[(int)UnityEngine.Random.Range(0, dieselLocos.Length)]);
+            UsedItem item = UsedItem.Random(dieselLocos[UnityEngine.Random.Range(0, dieselLocos.Length)]);
             usedItems.Add(item);
         }
         for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfPassenger, Main.settings.maxOfPassenger + 1); i < n && passenger.Length > 0; i++)
         {
-            UsedItem item = UsedItem.Random(passenger[(int)UnityEngine.Random.Range(0, passenger.Length)]);
+            UsedItem item = UsedItem.Random(passenger[UnityEngine.Random.Range(0, passenger.Length)]);
             usedItems.Add(item);
         }
         for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfFreight, Main.settings.maxOfFreight + 1); i < n && freight.Length > 0; i++)
         {
-            UsedItem item = UsedItem.Random(freight[(int)UnityEngine.Random.Range(0, freight.Length)]);
+            UsedItem item = UsedItem.Random(freight[UnityEngine.Random.Range(0, freight.Length)]);
             usedItems.Add(item);
         }
         for (int i = 0, n = UnityEngine.Random.Range(Main.settings.minOfMisc, Main.settings.maxOfMisc + 1); i < n && misc.Length > 0; i++)
         {
-            UsedItem item = UsedItem.Random(misc[(int)UnityEngine.Random.Range(0, misc.Length)]);
+            UsedItem item = UsedItem.Random(misc[UnityEngine.Random.Range(0, misc.Length)]);
             usedItems.Add(item);
         }
         StoreValues();
@@ -462,7 +462,7 @@ public class MarketWindow : MonoBehaviour
         builder.AddField("Condition", builder.AddSelectableControl(true, (entry.condition * 100).ToString("f2") + "%", null));
         if (Main.settings.useKilos)
         {
-            builder.AddField("Miles", builder.AddSelectableControl(true, ((float)entry.miles * 1.609344f).ToString("f2") + "Km", null));
+            builder.AddField("Miles", builder.AddSelectableControl(true, (entry.miles * 1.609344f).ToString("f2") + "Km", null));
         }
         else
         {
@@ -583,9 +583,9 @@ public class MarketWindow : MonoBehaviour
 
 
         usedItems.Clear();
-        foreach (var boop in val.ArrayValue)
+        foreach (var itemValue in val.ArrayValue)
         {
-            var item = UsedItem.LoadFromValue(boop);
+            var item = UsedItem.LoadFromValue(itemValue);
             if(item == null)
             {
                 item = new UsedItem();

@@ -33,7 +33,7 @@ public class PurchaseRequest
         }
         
     }
-    // Filled from its caller (Main.cs:513): a new request, with a generated id.
+    // A new request, with a generated id.
     public PurchaseRequest(UsedItem usedItem, string player) : this(usedItem, player, null)
     {
     }

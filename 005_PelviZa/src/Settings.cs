@@ -20,7 +20,7 @@ public class Settings : UnityModManager.ModSettings, IDrawable
     [Draw("Maximum number of freight cars for sale")] public int maxOfFreight = 20;
     [Draw("Minimum number of cabeese for sale")] public int minOfMisc = 1;
     [Draw("Maximum number of cabeese for sale")] public int maxOfMisc = 3;
-    // Filled from its caller (Main.cs:461): the market shows kilometres instead of miles; kept in the settings file, not drawn.
+    // The market shows kilometres instead of miles; kept in the settings file, not drawn.
     public bool useKilos;
     
 

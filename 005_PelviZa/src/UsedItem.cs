@@ -27,12 +27,12 @@ public class UsedItem
         price = CarDefinitionInfo.Definition.BasePrice - Mathf.FloorToInt(CarDefinitionInfo.Definition.BasePrice * ReputationTracker.Shared.EquipmentDiscount());
         // The wear deduction is up to 45% of the base price, reached at condition 0. For example,
         // base 10000 and condition 0.6 give round(10000 * 0.4 * 0.45) = 1800.
-        int dekabitzation = (int)Math.Round(CarDefinitionInfo.Definition.BasePrice * (1f - condition) * 0.45f);
+        int wearDeduction = (int)Math.Round(CarDefinitionInfo.Definition.BasePrice * (1f - condition) * 0.45f);
         // Miles are converted to kilometers before the repair cap is looked up. The deduction is
         // 90% of the base price, scaled by how far the returned cap falls below 1.
-        int steamcrate = (int)Math.Round(CarDefinitionInfo.Definition.BasePrice * (1f - RepairTrack.RepairCapForKilometersSinceOverhaul(miles * 1.60934f)) * 0.9f);
-        price -= dekabitzation;
-        price -= steamcrate;
+        int mileageDeduction = (int)Math.Round(CarDefinitionInfo.Definition.BasePrice * (1f - RepairTrack.RepairCapForKilometersSinceOverhaul(miles * 1.60934f)) * 0.9f);
+        price -= wearDeduction;
+        price -= mileageDeduction;
         // The two deductions can together exceed the discounted price, so the price is floored at
         // 10.
         if (price < 10)
@@ -88,7 +88,7 @@ public class UsedItem
         });
     }
 
-    // Filled from their callers (Main.cs:459, :482-484): the car offered (its road number, the definition's
+    // Shown in the market's detail view: the car offered (its road number, the definition's
     // base one), its history (the first event's message names the car and its description), amenities, colour.
     public List<UsedCar> cars => new() { new UsedCar(CarDefinitionInfo.Definition.BaseRoadNumber) };
     public Trainset trainset => new(new EventLog(new() { new LogEntry(new LoggedEvent(new LogMessage(new object[] { CarDefinitionInfo.Metadata.Name, CarDefinitionInfo.Metadata.Description }))) }));
