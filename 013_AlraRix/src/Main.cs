@@ -31,7 +31,7 @@ namespace AlraRix
         public static float expressBonus = 3;
         public static int expressPenalty = -200;
         public static ModEntry myModEntry;
-        public static string JsonFolder = Path.Combine("CrossTrafficLoads", "CarLoads.json");
+        public static string JsonPath = Path.Combine("CrossTrafficLoads", "CarLoads.json");
         public static List<CarLoads> carLoads = new List<CarLoads>();
 
         static bool Load(ModEntry modEntry)
@@ -48,18 +48,17 @@ namespace AlraRix
 
             try
             {
-                List<ModEntry> list = modEntries;
                 // The mod's own JSON file is read first. Any mod that lists this mod's Id in its
                 // Requirements adds its own file at the same relative path, and all their entries
                 // are merged.
-                List<string> paths = new List<string> { Path.Combine(modEntry.Path, JsonFolder) };
+                List<string> paths = new List<string> { Path.Combine(modEntry.Path, JsonPath) };
 
-                foreach (var mod in list)
+                foreach (var mod in modEntries)
                 {
                     if (mod.Info.Requirements != null && mod.Info.Requirements.Contains(modEntry.Info.Id))
                     {
-                        modEntry.Logger.Log("Adding path: " + Path.Combine(mod.Path, JsonFolder));
-                        paths.Add(Path.Combine(mod.Path, JsonFolder));
+                        modEntry.Logger.Log("Adding path: " + Path.Combine(mod.Path, JsonPath));
+                        paths.Add(Path.Combine(mod.Path, JsonPath));
                     }
                 }
 
@@ -81,8 +80,8 @@ namespace AlraRix
                 harmony = new Harmony(modEntry.Info.Id);
                 // The builder is a nested type, so it is looked up by its reflection name with a
                 // '+' separator. A null result aborts loading.
-                Type unityClass = typeof(LocationsPanelBuilder).Assembly.GetType("UI.CompanyWindow.LocationsPanelBuilder+IndustryDetailBuilder");
-                if (unityClass == null)
+                Type builderType = typeof(LocationsPanelBuilder).Assembly.GetType("UI.CompanyWindow.LocationsPanelBuilder+IndustryDetailBuilder");
+                if (builderType == null)
                 {
                     throw new Exception("Failed to find private class");
                 }
@@ -90,7 +89,7 @@ namespace AlraRix
                 {
                     myModEntry.Logger.Log("Found Class");
                 }
-                var original = unityClass.GetMethod("AddContractSection", BindingFlags.Instance | BindingFlags.NonPublic);
+                var original = builderType.GetMethod("AddContractSection", BindingFlags.Instance | BindingFlags.NonPublic);
 
                 if (original == null)
                 {
@@ -195,7 +194,7 @@ namespace AlraRix
                 {
                     // The integer Random.Range excludes its upper bound, hence the + 1. A cut is
                     // between 1 and the smaller of maxCutOfCars and the remaining count.
-                    int tmpORders = UnityEngine.Random.Range(1, Math.Min(settings.maxCutOfCars, tmpAmount) + 1);
+                    int cutSize = UnityEngine.Random.Range(1, Math.Min(settings.maxCutOfCars, tmpAmount) + 1);
                     // This needs at least one entry loaded from the JSON files. With an empty list
                     // the index range is empty.
                     CarLoads loads = carLoads[UnityEngine.Random.Range(0, carLoads.Count)];
@@ -206,15 +205,15 @@ namespace AlraRix
                     Order order;
                     if (index == loads.Loads.Length)
                     {
-                        order = new Order(new CarTypeFilter(carType), null, interchange, tmpORders);
+                        order = new Order(new CarTypeFilter(carType), null, interchange, cutSize);
                     }
                     else
                     {
                         Load load = TrainController.Shared.carPrototypeLibrary.LoadForId(loads.Loads[index]);
-                        order = new Order(new CarTypeFilter(carType), load, interchange, tmpORders);
+                        order = new Order(new CarTypeFilter(carType), load, interchange, cutSize);
                     }
                     currentInterchange.AddOrder(order);
-                    tmpAmount -= tmpORders;
+                    tmpAmount -= cutSize;
                 }
             }
         }
@@ -385,15 +384,15 @@ namespace AlraRix
                         // Each source interchange scales the shared count by its own slider value,
                         // 0 to 1. The value defaults to 1 when the key has never been set.
                         int tmpAmount = (int)Math.Round(amountOfCars * amount);
-                        List<Interchange> interchanges2 = OpsController.Shared.EnabledInterchanges.ToList();
-                        interchanges2.Remove(interchange);
-                        foreach (Interchange interchange2 in interchanges2)
+                        List<Interchange> otherInterchanges = OpsController.Shared.EnabledInterchanges.ToList();
+                        otherInterchanges.Remove(interchange);
+                        foreach (Interchange otherInterchange in otherInterchanges)
                         {
                             // Every other enabled interchange gets an order of the full tmpAmount,
                             // so the total grows with the number of interchanges. The filter
                             // matches car types starting with EX, and CarSetupPatch attaches the
                             // express script to those cars.
-                            Order order = new Order(new CarTypeFilter("EX*"), TrainController.Shared.carPrototypeLibrary.LoadForId("bravario-express-freight"), interchange2, tmpAmount);
+                            Order order = new Order(new CarTypeFilter("EX*"), TrainController.Shared.carPrototypeLibrary.LoadForId("bravario-express-freight"), otherInterchange, tmpAmount);
                             interchange.AddOrder(order);
                         }
                     }
