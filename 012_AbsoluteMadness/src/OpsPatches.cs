@@ -51,9 +51,9 @@ public static class OpsPatches
 		if (destinations.Count > 0)
 		{
             var totalWeight = 0f;
-            foreach (var _ in destinations)
+            foreach (var entry in destinations)
             {
-                totalWeight += _.Item2;
+                totalWeight += entry.Item2;
             }
             // Roulette pick: with weights 50 and 10, p in [0,60) lands on the first entry about
             // five times in six.
@@ -122,9 +122,9 @@ public static class OpsPatches
 		if (destinations.Count > 0)
 		{
             var totalWeight = 0f;
-            foreach (var _ in destinations)
+            foreach (var entry in destinations)
             {
-                totalWeight += _.Item2;
+                totalWeight += entry.Item2;
             }
             var p = Random.Range(0f, totalWeight);
             var i = -1;
