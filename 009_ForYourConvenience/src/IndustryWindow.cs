@@ -96,19 +96,19 @@ internal static class IndustryWindow
 					                   // updated afterward.
 					                   if (cargoValues.TryGetValue(item, out var oldValue))
 					                   {
-						                   float val = amount - oldValue.amount;
+						                   float progress = amount - oldValue.amount;
 						                   // The estimate needs forward progress; an unchanged or
 						                   // falling amount would give a division by zero or a
 						                   // negative time.
-						                   if(val > float.Epsilon)
+						                   if(progress > float.Epsilon)
 						                   {
 						                        double ago = TimeWeather.Now.TotalSeconds - oldValue.time.TotalSeconds;
 						                        // Remaining amount divided by the progress so far
 						                        // gives how many more elapsed periods are needed.
 						                        // For example, with max 100, amount 40 and progress
 						                        // 20, the result is 3 periods.
-						                        float val2 = (max - amount) / val;
-						                        est = GameDateTimeInterval.IntervalString(context.Now, TimeWeather.Now.AddingSeconds((float)(val2 * ago)), GameDateTimeInterval.Style.Full);
+						                        float periodsLeft = (max - amount) / progress;
+						                        est = GameDateTimeInterval.IntervalString(context.Now, TimeWeather.Now.AddingSeconds((float)(periodsLeft * ago)), GameDateTimeInterval.Style.Full);
 						                   }
 						                   else
 						                   {
@@ -193,28 +193,28 @@ internal static class IndustryWindow
 	                // This is the contract multiplier converted to per-hour, used to scale the
 	                // formulaic terms.
 	                float multi = RateToValue(industry.GetContractMultiplier(), data.Context.DeltaTime);
-	                IndustryComponent variableComponent = data.Component;
+	                IndustryComponent component = data.Component;
 	                IIndustryContext context = data.Context;
 
 	                // Rebuilds every 10 seconds so storage and rates stay current.
 	                builder.RebuildOnInterval(10f);
 
-	                if (variableComponent is IndustryLoader industryLoader)
+	                if (component is IndustryLoader industryLoader)
 	                {
 		                float contractMultiplier = industry!.GetContractMultiplier();
 		                float rate = industryLoader.productionRate * contractMultiplier;
-		                float rate2 = industryLoader.carLoadRate * contractMultiplier;
+		                float loadRate = industryLoader.carLoadRate * contractMultiplier;
 		                builder.AddSection("Loader",
 		                                   @as =>
 		                                   {
 			                                   @as.AddField("Load", industryLoader.load.description).Height(18f);
 			                                   @as.AddField("Production Rate", FormatUnit(RateToValue(rate, context.DeltaTime), industryLoader.load) + "/h").Height(18f);
-			                                   @as.AddField("Car Load Rate", FormatUnit(RateToValue(rate2, context.DeltaTime), industryLoader.load) + "/h").Height(18f);
+			                                   @as.AddField("Car Load Rate", FormatUnit(RateToValue(loadRate, context.DeltaTime), industryLoader.load) + "/h").Height(18f);
 			                                   @as.AddField("Storage", FormatUnit(context.QuantityInStorage(industryLoader.load), industryLoader.load, addUnit: false) + "/" + FormatUnit(industryLoader.maxStorage, industryLoader.load)).Height(18f);
 		                                   });
 		                AddCarList(industryLoader, industryLoader.load, context, cargoValues, builder);
 	                }
-	                else if(variableComponent is TeleportLoadingIndustry tele)
+	                else if(component is TeleportLoadingIndustry tele)
 	                {
 		                float contractMultiplier = industry!.GetContractMultiplier();
 		                float rate = contractMultiplier * tele.productionRate;
@@ -229,23 +229,23 @@ internal static class IndustryWindow
 
 		                AddCarList(tele, tele.load, context, cargoValues, builder);
 	                }
-	                else if (variableComponent is IndustryUnloader unloader)
+	                else if (component is IndustryUnloader unloader)
 	                {
-		                float contractMultiplier2 = industry!.GetContractMultiplier();
+		                float contractMultiplier = industry!.GetContractMultiplier();
 		                builder.AddSection("Unloader",
 		                                   @as =>
 		                                   {
 			                                   @as.AddField("Load", unloader.load.description).Height(18f);
-			                                   @as.AddField("Consumption Rate", FormatUnit(RateToValue(contractMultiplier2 * unloader.storageConsumptionRate, context.DeltaTime), unloader.load) + "/h").Height(18f);
-			                                   @as.AddField("Car Unload Rate", FormatUnit(RateToValue(contractMultiplier2 * unloader.carUnloadRate, context.DeltaTime), unloader.load) + "/h");
+			                                   @as.AddField("Consumption Rate", FormatUnit(RateToValue(contractMultiplier * unloader.storageConsumptionRate, context.DeltaTime), unloader.load) + "/h").Height(18f);
+			                                   @as.AddField("Car Unload Rate", FormatUnit(RateToValue(contractMultiplier * unloader.carUnloadRate, context.DeltaTime), unloader.load) + "/h");
 			                                   // Only here is maxStorage scaled by the contract
 			                                   // multiplier; the loader branches show the raw
 			                                   // maxStorage.
-			                                   @as.AddField("Storage", FormatUnit(context.QuantityInStorage(unloader.load), unloader.load, addUnit: false) + "/" + FormatUnit(contractMultiplier2 * unloader.maxStorage, unloader.load)).Height(18f);
+			                                   @as.AddField("Storage", FormatUnit(context.QuantityInStorage(unloader.load), unloader.load, addUnit: false) + "/" + FormatUnit(contractMultiplier * unloader.maxStorage, unloader.load)).Height(18f);
 		                                   });
 		                AddCarList(unloader, unloader.load, context, cargoValues, builder);
 	                }
-	                else if (variableComponent is FormulaicIndustryComponent form)
+	                else if (component is FormulaicIndustryComponent form)
 	                {
 		                var output = form.outputTerms.Select(term =>
 		                             {
@@ -256,10 +256,10 @@ internal static class IndustryWindow
 			                             // production, clamped to 0 to 1. For example, 50 free
 			                             // space against 100 per hour gives 0.5. Zero production
 			                             // gives 0.
-			                             float a = value == 0 ? 0f : Mathf.Clamp01((availableStorage - amount) / value);
-			                             var vals = new[] { $"Storage: {FormatUnit(amount, term.load, addUnit: false)}/{FormatUnit(availableStorage, term.load)} ({a * 100f:0.0}%)",
+			                             float score = value == 0 ? 0f : Mathf.Clamp01((availableStorage - amount) / value);
+			                             var vals = new[] { $"Storage: {FormatUnit(amount, term.load, addUnit: false)}/{FormatUnit(availableStorage, term.load)} ({score * 100f:0.0}%)",
 			                                                $"Production: {FormatUnit(value, term.load)}/h" };
-			                             return (term.load, vals, a);
+			                             return (term.load, vals, score);
 		                             }).ToList();
 
 		                var input = form.inputTerms.Select(term =>
@@ -270,10 +270,10 @@ internal static class IndustryWindow
 			                            // Input score is the stock divided by one hour of
 			                            // consumption, clamped to 0 to 1. Zero consumption gives
 			                            // 0.
-			                            float a = ask == 0 ? 0f : Mathf.Clamp01(have / ask);
+			                            float score = ask == 0 ? 0f : Mathf.Clamp01(have / ask);
 			                            var vals = new[] { $"Storage: {FormatUnit(have, term.load, addUnit: false)}/{FormatUnit(available, term.load)} ({have * 100f / available:0.0}%)",
 			                                               $"Consumption: {FormatUnit(term.unitsPerDay * multi, term.load)}/h" };
-			                            return (term.load, vals, a);
+			                            return (term.load, vals, score);
 		                            }).ToList();
 
 		                builder.AddSection("Outputs",
@@ -319,12 +319,12 @@ internal static class IndustryWindow
 		                    return;
 
 		                // Overall efficiency is the worst single input or output score.
-		                float val = Mathf.Min(input.Min(s => s.a), output.Min(s => s.a));
-		                builder.AddLabel($"Result: {val * 100f:0.0}% efficiency");
+		                float efficiency = Mathf.Min(input.Min(s => s.score), output.Min(s => s.score));
+		                builder.AddLabel($"Result: {efficiency * 100f:0.0}% efficiency");
 	                }
 	                else
 	                {
-		                builder.AddLabel(variableComponent.GetType().FullName);
+		                builder.AddLabel(component.GetType().FullName);
 	                }
 	        });
 	    });
