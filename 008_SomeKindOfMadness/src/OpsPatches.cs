@@ -170,7 +170,7 @@ public static class OpsPatches
     /// Returns false when a waybill was set, which skips the original order method; true leaves the
     /// car to normal interchange routing.
     /// </summary>
-    private static bool WaybillCar(OpsController __instance, IOpsCar car, OpsCarPosition start, List<TargetIndustry> targets)
+    private static bool WaybillCar(OpsController opsController, IOpsCar car, OpsCarPosition start, List<TargetIndustry> targets)
     {
         if (targets.Count > 0)
         {
@@ -232,9 +232,9 @@ public static class OpsPatches
             var to = (OpsCarPosition)destination;
             // A proposed payout is used as-is; otherwise the distance price is scaled by the
             // multiplier, then rounded.
-            var payout = Mathf.RoundToInt(targets[chosenIndex].ProposedPayout ?? __instance.PaymentForMove(start, destination, car.WeightInTons) * SKOMPlugin.Settings.PaymentMultiplier);
+            var payout = Mathf.RoundToInt(targets[chosenIndex].ProposedPayout ?? opsController.PaymentForMove(start, destination, car.WeightInTons) * SKOMPlugin.Settings.PaymentMultiplier);
             var overcharge = false;
-            var graceDays = targets[chosenIndex].ProposedGraceDays ?? __instance.CalculateGraceDays(start, destination);
+            var graceDays = targets[chosenIndex].ProposedGraceDays ?? opsController.CalculateGraceDays(start, destination);
             var waybill = new Waybill(
                 now,
                 origin,
