@@ -777,10 +777,10 @@ namespace MinoLor
 
 		public static void CreateNewWindow(Type windowClass, string windowName, string binding)
 		{
-			GameObject _ = new GameObject(windowName);
-			WindowBase window = (WindowBase)_.AddComponent(windowClass);
+			GameObject windowObject = new GameObject(windowName);
+			WindowBase window = (WindowBase)windowObject.AddComponent(windowClass);
 			// The window object survives scene changes. Each call creates another one.
-			UnityEngine.Object.DontDestroyOnLoad(_);
+			UnityEngine.Object.DontDestroyOnLoad(windowObject);
 			window.SetupAction(windowName + "Action", binding);
 		}
 	}

@@ -671,13 +671,13 @@ namespace MinoLor
             try
             {
                 // Only cars that have a group handler spread their group states.
-                if (____car.TryGetComponent<ComponentGroupHandler>(out var e))
+                if (____car.TryGetComponent<ComponentGroupHandler>(out var handler))
                 {
                     foreach (var car in ____car.EnumerateCoupled(Car.LogicalEnd.A))
                     {
                         if (car.IsOwnedByPlayer)
                         {
-                            foreach (var id in e.AllGroupIDs())
+                            foreach (var id in handler.AllGroupIDs())
                             {
                                 // Groups are only set on coupled cars that already hold that ID as
                                 // a key. The value is read from the source car and cast to bool.
