@@ -253,7 +253,7 @@ namespace MinoLor
                 }
                 catch
                 {
-                    ((CarDefinition)((DieselLocomotiveDefinition)newDefinition.Definition)).TruckIdentifier = newJson.truckIdentifier;
+                    ((DieselLocomotiveDefinition)newDefinition.Definition).TruckIdentifier = newJson.truckIdentifier;
                 }
             }
             if (newJson.truckSeperation != -1f)
@@ -264,7 +264,7 @@ namespace MinoLor
                 }
                catch
                 {
-                    ((CarDefinition)((DieselLocomotiveDefinition)newDefinition.Definition)).TruckSeparation = newJson.truckSeperation;
+                    ((DieselLocomotiveDefinition)newDefinition.Definition).TruckSeparation = newJson.truckSeperation;
                 }
             
             }
@@ -393,7 +393,7 @@ namespace MinoLor
             // existing slots.
             if (newJson.newLoads.Length != 0)
             {
-                ((CarDefinition)newDefinition.Definition).LoadSlots = ((DefinitionEditorJsonObject)newJson).newLoads.ToList<Model.Definition.Data.LoadSlot>();
+                ((CarDefinition)newDefinition.Definition).LoadSlots = newJson.newLoads.ToList<Model.Definition.Data.LoadSlot>();
             }
             
         }
@@ -599,9 +599,9 @@ namespace MinoLor
     {
         public static void Postfix(SteamLocomotive __instance)
         {
-            if (LibraryOfStuff.GetAttributeComponent(((Car)__instance).Definition.Components).MaxSpeed >= 0)
+            if (LibraryOfStuff.GetAttributeComponent(__instance.Definition.Components).MaxSpeed >= 0)
             {
-                ((Car)__instance).maxSpeedMph = LibraryOfStuff.GetAttributeComponent(((Car)__instance).Definition.Components).MaxSpeed;
+                __instance.maxSpeedMph = LibraryOfStuff.GetAttributeComponent(__instance.Definition.Components).MaxSpeed;
             }
         }
     }
@@ -610,9 +610,9 @@ namespace MinoLor
     {
         public static void Postfix(DieselLocomotive __instance)
         {
-            if (LibraryOfStuff.GetAttributeComponent(((Car)__instance).Definition.Components).MaxSpeed >= 0)
+            if (LibraryOfStuff.GetAttributeComponent(__instance.Definition.Components).MaxSpeed >= 0)
             {
-                ((Car)__instance).maxSpeedMph = LibraryOfStuff.GetAttributeComponent(((Car)__instance).Definition.Components).MaxSpeed;
+                __instance.maxSpeedMph = LibraryOfStuff.GetAttributeComponent(__instance.Definition.Components).MaxSpeed;
             }
         }
     }
@@ -754,7 +754,7 @@ namespace MinoLor
 	        {
 	            // "<>4__this" holds the DetailModelController that owns the running iterator.
 	            var thisField = __instance.GetType().GetField("<>4__this");
-	            if (thisField != null && thisField != null && thisField.GetValue(__instance) != null)
+	            if (thisField != null && thisField.GetValue(__instance) != null)
 	            {
 	                ((DetailModelController)thisField.GetValue(__instance)).GetComponentInParent<ComponentGroupHandler>()?.DetailModelLoaded();
 	            }
