@@ -212,19 +212,19 @@ namespace MellaLin
 
                 CarLoadInfo carLoadInfo = optional.Value;
                 float quantity = carLoadInfo.Quantity;
-                float num = Mathf.Clamp(carLoadInfo.Quantity - amount, 0f, slot.MaximumCapacity);
-                if (num < 0.001f)
+                float newQuantity = Mathf.Clamp(carLoadInfo.Quantity - amount, 0f, slot.MaximumCapacity);
+                if (newQuantity < 0.001f)
                 {
                     car.SetLoadInfo(index, null);
                 }
                 else
                 {
-                    carLoadInfo.Quantity = num;
+                    carLoadInfo.Quantity = newQuantity;
                     car.SetLoadInfo(index, carLoadInfo);
                 }
 
                 // Subtract only what this slot actually gave up, which may be less than asked for.
-                amount -= quantity - num;
+                amount -= quantity - newQuantity;
             }
 
             return amount;
@@ -300,9 +300,9 @@ namespace MellaLin
         {
             PassengerMarker passengerMarker = (PassengerMarker)MarkerForCarFunction.Invoke(__instance, new object[] { car });
             // Free seats left in this car.
-            int num = (int)PassengerCapacityFunction.Invoke(__instance, new object[] { car }) - passengerMarker.TotalPassengers;
+            int freeSeats = (int)PassengerCapacityFunction.Invoke(__instance, new object[] { car }) - passengerMarker.TotalPassengers;
 
-            if (num <= 0)
+            if (freeSeats <= 0)
             {
                 __result = false;
                 return false;
@@ -310,7 +310,7 @@ namespace MellaLin
 
             // The last three slots are out arguments, filled with the group's origin, destination
             // and boarding time.
-            object[] arguments = { num, passengerMarker.Destinations, null, null, null };
+            object[] arguments = { freeSeats, passengerMarker.Destinations, null, null, null };
             int count = (int)AllocateWaitingPassengersForDestinationsFunction.Invoke(__instance, arguments);
 
             string origin = (string)arguments[2];
@@ -390,25 +390,25 @@ namespace MellaLin
             // The multiplier is worked out before the marker changes, so the bonus reflects the
             // car as it arrived.
             float multiplier = (float)CalculateBonusMultiplierFunction.Invoke(__instance, new object[] { car });
-            var PassengerMarker = (PassengerMarker)MarkerForCarFunction.Invoke(__instance, new object[] { car });
-            bool flag = string.IsNullOrEmpty(PassengerMarker.LastStopIdentifier);
-            if (!flag && PassengerMarker.LastStopIdentifier != __instance.identifier)
+            var passengerMarker = (PassengerMarker)MarkerForCarFunction.Invoke(__instance, new object[] { car });
+            bool noLastStop = string.IsNullOrEmpty(passengerMarker.LastStopIdentifier);
+            if (!noLastStop && passengerMarker.LastStopIdentifier != __instance.identifier)
             {
-                FirePassengerStopEdgeMovedFunction.Invoke(__instance, new object[] { PassengerMarker.LastStopIdentifier });
+                FirePassengerStopEdgeMovedFunction.Invoke(__instance, new object[] { passengerMarker.LastStopIdentifier });
             }
             // Records this stop as the last one so the edge-moved event fires only once per move
             // to a new stop.
-            if (flag || PassengerMarker.LastStopIdentifier != __instance.identifier)
+            if (noLastStop || passengerMarker.LastStopIdentifier != __instance.identifier)
             {
-                PassengerMarker.LastStopIdentifier = __instance.identifier;
-                car.SetPassengerMarker(PassengerMarker);
+                passengerMarker.LastStopIdentifier = __instance.identifier;
+                car.SetPassengerMarker(passengerMarker);
             }
             string destination;
             string origin;
             GameDateTime boarded;
-            if (PassengerMarker.TryRemovePassenger(__instance.identifier, out destination, out origin, out boarded))
+            if (passengerMarker.TryRemovePassenger(__instance.identifier, out destination, out origin, out boarded))
             {
-                car.SetPassengerMarker(PassengerMarker);
+                car.SetPassengerMarker(passengerMarker);
                 if (destination == __instance.identifier)
                 {
                     // Pays only passengers whose trip ends here; others are put back to wait for a
