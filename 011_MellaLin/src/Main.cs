@@ -507,12 +507,12 @@ namespace MellaLin
                         continue;
                     }
 
-                    PassengerMarker value = passengerMarker.GetValueOrDefault();
-                    bool flag = false;
+                    PassengerMarker marker = passengerMarker.GetValueOrDefault();
+                    bool removedAny = false;
                     // Walk backwards so RemoveAt does not shift groups not yet checked.
-                    for (int num = value.Groups.Count - 1; num >= 0; num--)
+                    for (int index = marker.Groups.Count - 1; index >= 0; index--)
                     {
-                        PassengerGroup passengerGroup = value.Groups[num];
+                        PassengerGroup passengerGroup = marker.Groups[index];
                         if (!(passengerGroup.Boarded >= expiration))
                         {
                             count += passengerGroup.Count;
@@ -529,14 +529,14 @@ namespace MellaLin
                                 }
                             }
 
-                            value.Groups.RemoveAt(num);
-                            flag = true;
+                            marker.Groups.RemoveAt(index);
+                            removedAny = true;
                         }
                     }
 
-                    if (flag)
+                    if (removedAny)
                     {
-                        car.SetPassengerMarker(value);
+                        car.SetPassengerMarker(marker);
                     }
                 }
 
