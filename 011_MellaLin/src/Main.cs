@@ -680,17 +680,17 @@ namespace MellaLin
         {
             // Starts at one, so the count is one more than the number of matching cars in the
             // consist.
-            int invariant = 1;
+            int count = 1;
 
             foreach(Car car in consist)
             {
                 if (car.CarType == carType)
-                    invariant++;
+                    count++;
             }          
             // A maximum of zero means only the minimum is checked.
             if (maximum > 0)
             {
-                if (invariant <= maximum && invariant >= minimum)
+                if (count <= maximum && count >= minimum)
                 {
                     return true;
                 }
@@ -698,7 +698,7 @@ namespace MellaLin
             }
             else
             {
-                if (invariant >= minimum)
+                if (count >= minimum)
                 {
                     return true;
                 }
